@@ -1,0 +1,14 @@
+namespace Zenletia.Common.Store;
+
+/// <summary>
+/// Values reuse ItemFlags bits, so Existent equals Loaded and Check equals Unnamed.
+/// </summary>
+public enum ItemKeyFlags
+{
+	Existent = (int)ItemFlags.Loaded,
+	Check = (int)ItemFlags.Unnamed,
+	/// <summary>
+	/// Abstract is both bits together, value 3.
+	/// </summary>
+	Abstract = Check | Existent,
+}

@@ -1,0 +1,160 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+
+namespace Zenletia.Matchine.Runtime
+{
+  public abstract class SchItem<T>
+  {
+    public T value;
+    public object toSchematize;
+
+    protected SchItem()
+    {
+    }
+  }
+
+  public sealed class SchItem<T, U> : SchItem<T>
+  {
+    public U data;
+
+    internal SchItem(T value, U data)
+    {
+      this.value = value;
+      this.data = data;
+    }
+
+    internal SchItem(object toSchematize, U data)
+    {
+      this.toSchematize = toSchematize;
+      this.data = data;
+    }
+  }
+
+  public class StringSchItem : SchItem<string>
+  {
+    public int id;
+  }
+
+  public class Schematizer
+  {
+    /// <summary>
+    /// Flattens o into a sequence of items, recursing into any item that still carries a nested
+    /// object to schematize.
+    /// </summary>
+    public IEnumerable<SchItem<T>> Schematize<T>(object o)
+    {
+      var sch = GetSchematizer(o);
+      return sch.Schematize<T>(o);
+    }
+
+    private ISchematizer GetSchematizer(object o)
+    {
+      // With this returning null, the call in Schematize throws a NullReferenceException for every
+      // input.
+      return null;
+    }
+  }
+
+  public abstract partial class BaseSchematizer<T>
+  {
+    protected abstract IEnumerable<SchItem<TParam>> Schematize<TParam>(T toSchematize);
+
+    public IEnumerable<SchItem<TParam>> Schematize<TParam>(Schematizer sch, object toSchematize)
+    {
+      // The cast throws InvalidCastException when the object is not a T.
+      foreach (var item in Schematize<TParam>((T)toSchematize))
+      {
+        // Leaf items pass through unchanged; an item holding a nested object is replaced by that
+        // object's own flattened items.
+        if (item.toSchematize == null)
+          yield return item;
+        else
+          foreach (var item2 in sch.Schematize<TParam>(item.toSchematize))
+            yield return item2;
+      }
+    }
+
+    /// <summary>
+    /// Returns a copy of toClone with the listed items written back; the original is left
+    /// untouched.
+    /// </summary>
+    protected abstract T CloneAndReplace<TParam>(T toClone, IList<SchItem<TParam>> items);
+
+    public object CloneAndReplace<TParam>(object toClone, IList<SchItem<TParam>> items)
+    {
+      return CloneAndReplace<TParam>((T)toClone, items);
+    }
+  }
+
+  public class Schematizer1<T> : BaseSchematizer<List<T>>
+  {
+    protected override IEnumerable<SchItem<TParam>> Schematize<TParam>(List<T> s)
+    {
+      // The first item carries the element count with data -1, so it is not tied to any position.
+      yield return SchResult<TParam, int, int>(s.Count, -1);
+
+      var i = 0;
+      foreach (var item in s)
+      {
+        T e = item;
+        int b = i;
+        i = b + 1;
+        // Each element is yielded with its zero-based position as data; for [a, b] this gives
+        // (2,-1), (a,0), (b,1).
+        yield return SchResult<TParam, T, int>(e, b);
+      }
+    }
+
+    protected override List<T> CloneAndReplace<TParam>(List<T> toClone, IList<SchItem<TParam>> items)
+    {
+      List<T> result = new List<T>(toClone);
+      // Every item must be SchItem<TParam, int>, otherwise the foreach cast throws; an item with
+      // data -1 makes the indexer throw ArgumentOutOfRangeException.
+      foreach (SchItem<TParam, int> item in items)
+        result[item.data] = (T)(object)item.value;
+
+      return result;
+    }
+  }
+
+  public class Schematizer2 : BaseSchematizer<string>
+  {
+    protected override string CloneAndReplace<TParam>(string toClone, IList<SchItem<TParam>> items)
+    {
+      StringBuilder builder = null;
+      foreach (SchItem<TParam, int> item in items)
+      {
+        // Skips the length header (data -1), which has no character slot.
+        if (item.data >= 0)
+        {
+          // The builder is created only on the first real replacement, so with no replacements the
+          // same string instance comes back.
+          if (builder == null)
+            builder = new StringBuilder(toClone);
+
+          builder[item.data] = (char)(object)item.value;
+        }
+      }
+
+      return builder == null ? toClone : builder.ToString();
+    }
+
+    protected override IEnumerable<SchItem<TParam>> Schematize<TParam>(string toSchematize)
+    {
+      // Emits the length first with data -1, then each char with its index; "ab" gives (2,-1),
+      // ('a',0), ('b',1).
+      yield return SchResult<TParam, int, int>(toSchematize.Length, -1);
+
+      var i = 0;
+      foreach (char item in toSchematize)
+      {
+        char e = item;
+        int b = i;
+        i = b + 1;
+        yield return SchResult<TParam, char, int>(e, b);
+      }
+    }
+  }
+}

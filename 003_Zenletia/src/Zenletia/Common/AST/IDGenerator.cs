@@ -1,0 +1,176 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Threading;
+
+namespace Zenletia.Common.AST
+{
+	/// <summary>
+	/// Unique ID generation
+	/// </summary>
+	public abstract class IdGenerator
+	{
+		protected readonly uint setSize;
+
+		protected IdGenerator(uint setSize) => this.setSize = setSize;
+
+		internal uint SetSize => setSize;
+
+		public abstract ulong GetId();
+
+		protected internal virtual ulong GetInitialValue() => 0;
+		protected internal virtual void ValidateNextValue(ref ulong nextSeed) { }
+	}
+
+    public abstract partial class IdGeneratorFactory
+	{
+		/// <summary>
+		/// Chooses the factory type by operating system. Instance builds it lazily, and
+		/// CompareExchange keeps the first one published even when several threads race.
+		/// </summary>
+		internal static Func<IdGeneratorFactory> factory = 
+            RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ?
+                    (() => new SingleMachineIdGeneratorFactory()) : 
+                    (() => new SingleMachineUserIdGeneratorFactory());
+
+        private static IdGeneratorFactory instance;
+		public static IdGeneratorFactory Instance
+		{
+			get
+			{
+				if (instance == null)
+					Interlocked.CompareExchange(ref instance, factory(), null);
+				return instance;
+			}
+		}
+
+		internal abstract object CreateGeneratorContext(long key);
+
+		public IdGenerator Create(long key, uint setSize, bool refreshable)
+		{
+			IdGenerator generator; 
+			if (!refreshable)
+			{
+				generator = new SimpleIdGenerator(key, setSize, this);
+			}
+			else
+			{
+				generator = new RefreshableIdGenerator(key, setSize, this);
+			}
+			return generator;
+		}
+	}
+
+	class SimpleIdGenerator : IdGenerator
+	{
+		ulong currentId;
+
+		internal SimpleIdGenerator(long key, uint setSize, IdGeneratorFactory factory) : base(setSize) 
+		{
+			// The seed is the starting counter. GetId returns the value before each increment and
+			// throws once the incremented value reaches SetSize.
+			currentId = factory.GetNextSeed(this, factory.CreateGeneratorContext(key));
+		}
+
+		public override ulong GetId()
+		{			
+			var newValue = (ulong)Interlocked.Increment(ref Unsafe.As<ulong, long>(ref currentId));
+			if (newValue >= SetSize)
+				throw new InvalidOperationException("No more IDs available");
+			return newValue - 1;
+		}
+	}
+
+	partial class RefreshableIdGenerator : IdGenerator
+	{
+        readonly IdGeneratorFactory factory;		
+		readonly object context;
+		int initDone;
+		Set setA, setB;
+		volatile bool flip;
+
+		internal RefreshableIdGenerator(long key, uint setSize, IdGeneratorFactory factory) : this(setSize, key, factory) 
+		{
+			// Both sets start at 1, so the first increment yields 2.
+			setA.lastId = setB.lastId = 1;
+		}
+
+		protected RefreshableIdGenerator(uint setSize, long key, IdGeneratorFactory factory) : base(setSize) 
+		{
+			this.factory = factory;
+			this.context = factory.CreateGeneratorContext(key);
+        }
+
+		/// <summary>
+		/// Takes an ID from one set only while that set's limit is current. The thread that lands
+		/// exactly on limit performs the refresh, and later arrivals fail. When the refresh throws,
+		/// lastId is rolled back below limit so another caller can try again.
+		/// </summary>
+		bool GetId(ref ulong nextId, ulong limit, ref Set set)
+		{
+			if (limit != set.limit || set.lastId >= limit)
+				return false;
+			nextId = (ulong)Interlocked.Increment(ref Unsafe.As<ulong, long>(ref set.lastId));
+			if (nextId < limit)
+				return true;
+			if (nextId > limit)
+				return false;
+			// refresh limit
+			try
+			{
+				nextId = Refresh();
+			}
+			catch
+			{
+				Volatile.Write(ref set.lastId, limit - 1);
+				throw;
+			}
+			return true;
+        }
+
+		protected internal override void ValidateNextValue(ref ulong nextSeed)
+		{
+			// Wraps to 0 before the seed could overflow within two further sets.
+			if (nextSeed > ulong.MaxValue - SetSize * 2)
+				nextSeed = 0;
+		}
+
+		struct Set
+		{
+			public ulong lastId, limit;
+		}
+	}
+
+    class CompositeIdGenerator : RefreshableIdGenerator
+	{
+        private readonly uint windowSize;
+        private Func<ulong> seedGenerator;
+		private ulong limit;
+
+        public CompositeIdGenerator(long key, uint setSize, uint compositeSize, IdGeneratorFactory factory, Func<ulong> seedGenerator) 
+            : base(setSize, key, factory) 
+		{
+			if (compositeSize < setSize)
+				throw new ArgumentException("Must be greather or equals to setSize.", nameof(compositeSize));
+			// Rounded down to a whole number of sets. For example, compositeSize 10 with setSize 4
+			// gives 8.
+			this.windowSize = compositeSize / setSize * setSize;
+			this.seedGenerator = seedGenerator;
+        }
+
+		protected internal override ulong GetInitialValue()
+		{
+			var initialValue = seedGenerator();
+			limit = initialValue + windowSize;
+			return initialValue;
+		}
+
+        protected internal override void ValidateNextValue(ref ulong nextSeed)
+        {
+			// Past the window limit, a new window is started from seedGenerator, which also resets
+			// limit.
+			if (nextSeed > limit)
+                nextSeed = GetInitialValue();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Zenletia.XMapStudio.Infrastructure.Services
+{
+    /// <summary>
+    /// UI helper that closes the ribbon backstage.
+    /// </summary>
+    public interface IUiUtilsService
+    {
+        void CloseBackStage();
+    }
+}

@@ -1,0 +1,10 @@
+namespace Zenletia.XMapStudio.Infrastructure.ViewModels
+{
+    /// <summary>
+    /// Implemented by view models that need to be given the module they serve.
+    /// </summary>
+    public interface IMapModuleAware
+    {
+        IMapModule MapModule { set; get; }
+    }
+}
