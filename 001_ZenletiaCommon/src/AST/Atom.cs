@@ -4,7 +4,6 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
-using Miberia.Matchine;
 using Miberia.Common.Collections;
 using Zenletia.Common.Tools;
 using Zenletia.Common.Visitor;

@@ -1,5 +1,10 @@
 namespace Zenletia.Common.AST;
 
+using System.Collections.Immutable;
+using System.ComponentModel.Composition;
+using System.Runtime.CompilerServices;
+using Zenletia.Common.Serialization;
+
 /// <summary>
 /// Base class for all comments.
 /// </summary>

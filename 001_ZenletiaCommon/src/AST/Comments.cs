@@ -1,5 +1,7 @@
 namespace Zenletia.Common.AST;
 
+using Miberia.Common.Collections;
+
 public struct Comments
 {
     /// <summary>

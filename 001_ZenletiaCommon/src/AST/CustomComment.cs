@@ -1,5 +1,7 @@
 namespace Zenletia.Common.AST;
 
+using Zenletia.Common.Serialization;
+
 public abstract class CustomComment : Comment
 {
     /// <summary>

@@ -3,7 +3,7 @@ namespace Zenletia.Common.AST;
 using Zenletia.Common.Tools;
 using Zenletia.Common.Tools.Parser;
 using Zenletia.Common.Visitor;
-using Zenletia.Common.Collections;
+using Miberia.Common.Collections;
 using Zenletia.Common.Serialization;
 using System;
 using System.Collections.Generic;
@@ -228,6 +228,13 @@ public interface IAstBuilder
 {
     int TypeId { get; }
     ICompound BuildAst();
+}
+
+[CLSCompliant(true)]
+public interface IAstBuilder<out T> : IBuilder<T>, IAstBuilder
+{
+    internal void AddComments(ref List<IComment> comments, bool atEnd) => ((BaseBuilder.IBaseBuilder)this).AddComments(ref comments, atEnd);
+    internal void ReplaceOwner(BaseBuilder value) => ((BaseBuilder)this).ReplaceOwner(value);
 }
 
 [CLSCompliant(true)]

@@ -2,7 +2,7 @@ namespace Zenletia.Common.AST;
 
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
-using Zenletia.Common.Collections;
+using Miberia.Common.Collections;
 using Zenletia.Common.Tools;
 using Miberia.Common.Collections;
 

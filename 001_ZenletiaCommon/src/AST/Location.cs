@@ -1,8 +1,6 @@
 using System;
 using System.Dynamic;
 using System.Runtime.CompilerServices;
-using Zenletia.Common.AST.SBR;
-using Zenletia.Common.AST.SBR.Utils;
 using Zenletia.Common.Serialization;
 using Miberia.Common.Text;
 

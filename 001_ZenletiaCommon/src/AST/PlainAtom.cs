@@ -1,6 +1,5 @@
 namespace Zenletia.Common.AST;
 
-using Zenletia.Common.Errors;
 
 #pragma warning disable CA1000, S2743
 

@@ -1,7 +1,7 @@
 namespace Zenletia.Common.AST;
 
 using System.Collections.Immutable;
-using Zenletia.Common.Collections;
+using Miberia.Common.Collections;
 using Zenletia.Common.Tools;
 
 #region Base classes

@@ -1,7 +1,7 @@
 using System.Buffers;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using static PackedArray;
+using static Zenletia.Common.AST.PackedArray;
 using System.Collections.Immutable;
 
 namespace Zenletia.Common.AST;

@@ -9,7 +9,6 @@ using System.Collections.Generic;
 
 using Zenletia.Common.AST;
 using Zenletia.Common.Tools;
-using Zenletia.Common.XmlSynthesizer;
 using Zenletia.Parsers.Coco.Buffers;
 
 using Buffer = Zenletia.Parsers.Coco.Buffer;

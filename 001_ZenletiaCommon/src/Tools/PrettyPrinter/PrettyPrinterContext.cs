@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Zenletia.Common.Text;
 using Zenletia.Common.AST;
-using Zenletia.Common.CodeGeneration;
 using Zenletia.Common.Tools.Parser;
 using Miberia.Common.Collections;
 using Miberia.Common.Text;
