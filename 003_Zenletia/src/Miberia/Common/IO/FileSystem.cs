@@ -21,6 +21,9 @@ public abstract partial class FileSystem
     public abstract FileStream OpenFileStream(string path, FileMode mode, FileAccess access, FileShare share,
         int bufferSize, FileOptions options, bool anyAuthenticatedUserAccessible = false);
 
+    public FileStream OpenFileStream(string path, FileMode mode, FileAccess access, FileShare share)
+        => OpenFileStream(path, mode, access, share, 4096, FileOptions.None);
+
     public abstract string GetCommonApplicationDataFolder();
 
     internal abstract void ResetFileAttributes(SafeFileHandle handle);
@@ -44,6 +47,12 @@ public abstract partial class FileSystem
         public bool Success => errorCode == NoError;
         public int OsErrorCode => osErrorCode;
         public uint ErrorCode => errorCode;
+
+        internal unsafe Result(int osErrorCode, delegate*<int, uint> mapError)
+        {
+            this.osErrorCode = osErrorCode;
+            errorCode = mapError(osErrorCode);
+        }
     }
 
     internal abstract Result GetUniqueFileId(string filename, [UnscopedRef] out (ulong, uint) uniqueId,
@@ -202,11 +211,19 @@ public class LinuxFileSystem : UnixFileSystem
 {
     private const int STAT_VER_LINUX = 1;
     /// <summary>
+    /// Arm64 uses the generic kernel stat layout (StatStructArm64), whose version is 0.
+    /// </summary>
+    private const int STAT_VER_KERNEL = 0;
+    private static readonly bool isArm64 = RuntimeInformation.ProcessArchitecture == Architecture.Arm64;
+    /// <summary>
     /// Special nanosecond values of utimensat/futimens; UTIME_OMIT leaves that timestamp unchanged.
     /// </summary>
     private const long UTIME_NOW = (1L << 30) - 1L;		//  1_073_741_823
     private const long UTIME_OMIT = (1L << 30) - 2L;    //  1_073_741_822
 
+    /// <summary>
+    /// The x86-64 layout of struct stat; Arm64 results are copied into it.
+    /// </summary>
     [StructLayout(LayoutKind.Sequential)]
     private struct StatStruct64
     {
@@ -227,6 +244,36 @@ public class LinuxFileSystem : UnixFileSystem
         private ulong reserved0;
         private ulong reserved1;
         private ulong reserved2;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct StatStructArm64
+    {
+        public ulong DeviceID;
+        public ulong InodeNumber;
+        public uint Mode;
+        public uint HardLinks;
+        public uint UserID;
+        public uint GroupID;
+        public ulong SpecialDeviceID;
+        private ulong pad1;
+        public long Size;
+        public int BlockSize;
+        private int pad2;
+        public long Blocks;
+        public TimeSpec TimeLastAccess;
+        public TimeSpec TimeLastModification;
+        public TimeSpec TimeLastStatusChange;
+        private uint unused4;
+        private uint unused5;
+
+        public StatStruct64 ToStatStruct64() => new()
+        {
+            DeviceID = DeviceID, InodeNumber = InodeNumber, HardLinks = HardLinks, Mode = Mode,
+            UserID = UserID, GroupID = GroupID, SpecialDeviceID = SpecialDeviceID, Size = Size,
+            BlockSize = BlockSize, Blocks = Blocks, TimeLastAccess = TimeLastAccess,
+            TimeLastModification = TimeLastModification, TimeLastStatusChange = TimeLastStatusChange
+        };
     }
 
     public override FileSystemKind Kind => FileSystemKind.Linux;
@@ -250,7 +297,8 @@ public class LinuxFileSystem : UnixFileSystem
     protected override uint GetFileMode(SafeFileHandle handle)
     {
         int result;
-        while ((result = fstat(handle, out var status)) < 0 && Marshal.GetLastWin32Error() == EINTR)
+        StatStruct64 status;
+        while ((result = fstat(handle, out status)) < 0 && Marshal.GetLastWin32Error() == EINTR)
         { }
 
         if (result < 0)
@@ -274,7 +322,8 @@ public class LinuxFileSystem : UnixFileSystem
     {
         Result errResult = default;
         int result;
-        while ((result = stat(filename, out var status)) < 0 && Marshal.GetLastWin32Error() == EINTR)
+        StatStruct64 status;
+        while ((result = stat(filename, out status)) < 0 && Marshal.GetLastWin32Error() == EINTR)
         { }
 
         // On failure an error handler that returns true suppresses the exception, and the returned
@@ -293,7 +342,8 @@ public class LinuxFileSystem : UnixFileSystem
     {
         Result errResult = default;
         int result;
-        while ((result = fstat(handle, out var status)) < 0 && Marshal.GetLastWin32Error() == EINTR)
+        StatStruct64 status;
+        while ((result = fstat(handle, out status)) < 0 && Marshal.GetLastWin32Error() == EINTR)
         { }
 
         if (result < 0 && (errorHandler == null
@@ -309,7 +359,7 @@ public class LinuxFileSystem : UnixFileSystem
 
     /// <summary>
     /// __fxstat/__xstat are glibc's versioned stat entry points and take STAT_VER_LINUX as the
-    /// first argument.
+    /// first argument (STAT_VER_KERNEL on Arm64).
     /// </summary>
     [DllImport("libc.so.6", EntryPoint = "__fxstat", SetLastError = true)]
     private static extern int fstat(int version, SafeFileHandle handle, out StatStruct64 status);
@@ -320,6 +370,29 @@ public class LinuxFileSystem : UnixFileSystem
     [DllImport("libc.so.6", SetLastError = true)]
     private static extern int futimens(SafeFileHandle handle, ref FutimesStruct time);
 
-    private static int fstat(SafeFileHandle handle, out StatStruct64 status) => fstat(STAT_VER_LINUX, handle, out status);
-    private static int stat(string path, out StatStruct64 status) => stat(STAT_VER_LINUX, path, out status);
+    [DllImport("libc.so.6", EntryPoint = "__fxstat", SetLastError = true)]
+    private static extern int fstat(int version, SafeFileHandle handle, out StatStructArm64 status);
+
+    [DllImport("libc.so.6", EntryPoint = "__xstat", SetLastError = true)]
+    private static extern int stat(int version, string path, out StatStructArm64 status);
+
+    private static int fstat(SafeFileHandle handle, out StatStruct64 status)
+    {
+        if (!isArm64)
+            return fstat(STAT_VER_LINUX, handle, out status);
+
+        int result = fstat(STAT_VER_KERNEL, handle, out StatStructArm64 arm64Status);
+        status = arm64Status.ToStatStruct64();
+        return result;
+    }
+
+    private static int stat(string path, out StatStruct64 status)
+    {
+        if (!isArm64)
+            return stat(STAT_VER_LINUX, path, out status);
+
+        int result = stat(STAT_VER_KERNEL, path, out StatStructArm64 arm64Status);
+        status = arm64Status.ToStatStruct64();
+        return result;
+    }
 }

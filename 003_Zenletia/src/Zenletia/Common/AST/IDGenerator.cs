@@ -46,6 +46,11 @@ namespace Zenletia.Common.AST
 
 		internal abstract object CreateGeneratorContext(long key);
 
+		/// <summary>
+		/// Reserves the next block of generator.SetSize ids for the context and returns its first id.
+		/// </summary>
+		internal abstract ulong GetNextSeed(IdGenerator generator, object context);
+
 		public IdGenerator Create(long key, uint setSize, bool refreshable)
 		{
 			IdGenerator generator; 
@@ -127,6 +132,49 @@ namespace Zenletia.Common.AST
 			}
 			return true;
         }
+
+		/// <summary>
+		/// The first call fetches the first block. Callers that find the current set spent or
+		/// being replaced try again with the set that flip points to then.
+		/// </summary>
+		public override ulong GetId()
+		{
+			ulong id = 0;
+			while (true)
+			{
+				if (Volatile.Read(ref initDone) == 0 && Interlocked.CompareExchange(ref initDone, 1, 0) == 0)
+				{
+					try
+					{
+						return Refresh();
+					}
+					catch
+					{
+						Volatile.Write(ref initDone, 0);
+						throw;
+					}
+				}
+				bool current = flip;
+				ref Set set = ref current ? ref setB : ref setA;
+				if (GetId(ref id, Volatile.Read(ref set.limit), ref set))
+					return id;
+				Thread.Yield();
+			}
+		}
+
+		/// <summary>
+		/// Fills the set not in use with the next block: its first id is returned here and later
+		/// callers get seed + 1 up to limit - 1. Then flip makes it the current set.
+		/// </summary>
+		ulong Refresh()
+		{
+			var seed = factory.GetNextSeed(this, context);
+			ref Set next = ref flip ? ref setA : ref setB;
+			next.lastId = seed;
+			Volatile.Write(ref next.limit, seed + SetSize);
+			flip = !flip;
+			return seed;
+		}
 
 		protected internal override void ValidateNextValue(ref ulong nextSeed)
 		{

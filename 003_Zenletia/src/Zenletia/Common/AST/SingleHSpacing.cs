@@ -17,6 +17,25 @@ namespace Zenletia.Common.AST
             output.Spaces(1);
         }
 
+        internal override bool Equals(int len, ushort[] indTbs, ushort[] spaces)
+        {
+            return len == 1 && indTbs[0] == 0 && spaces[0] == 1;
+        }
+
+        /// <summary>Never chained: Create returns the singleton before looking in the cache</summary>
+        internal override HSpacing Next
+        {
+            get
+            {
+                throw new System.NotSupportedException();
+            }
+
+            set
+            {
+                throw new System.NotSupportedException();
+            }
+        }
+
         /// <summary>Gets resultant column</summary>
         /// <param name="currentCol">Column where spacing starts from</param>
         /// <param name="colsPerIndent">Columns per indent; ie: 2, 3 or 4 cols/indent</param>

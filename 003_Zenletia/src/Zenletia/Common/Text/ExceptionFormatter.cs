@@ -61,16 +61,16 @@ public class ExceptionFormatter
 		if (Environment.NewLine == "\n\r")
 		{
 			return new EolFinder(
-				ignoreNonEol: false,
-				treatLAsBreak: true,
+				matchCrLf: false,
+				matchLfCr: true,
 				'\n'
 				);
 		}
 		else
 		{
 			return new EolFinder(
-				ignoreNonEol: RuntimeInformation.IsOSPlatform(OSPlatform.Windows),
-				treatLAsBreak: false,
+				matchCrLf: RuntimeInformation.IsOSPlatform(OSPlatform.Windows),
+				matchLfCr: false,
 				Environment.NewLine.ToCharArray()
 				);
 		}
