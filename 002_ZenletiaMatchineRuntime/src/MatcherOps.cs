@@ -315,6 +315,21 @@ namespace Zenletia.Matchine.Runtime
         }
 
 		[EditorBrowsable(EditorBrowsableState.Never)]
+		public static bool AllocFromStructList<TList, T>(TList collection, ref TopCursor<T> cursor)
+            where TList : struct, IList<T>
+        {
+            StructListMatchingData<T, TList> md = cursor.MatchingData as StructListMatchingData<T, TList>;
+            if (md != null)
+            {
+                md.Init(collection);
+                cursor.Init();
+            }
+            else
+                cursor = new TopCursor<T>(new StructListMatchingData<T, TList>(collection));
+            return true;
+        }
+
+		[EditorBrowsable(EditorBrowsableState.Never)]
 		public static bool AllocFromMSStructEnum<TStruct, T>(TStruct collection, ref TopCursor<T> cursor)
             where TStruct : struct, IEnumerable<T>, IMatchingSource<T>
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -46,19 +47,37 @@ namespace Zenletia.Matchine.Runtime
     public IEnumerable<SchItem<T>> Schematize<T>(object o)
     {
       var sch = GetSchematizer(o);
-      return sch.Schematize<T>(o);
+      // An object with no schematizer holds no items of its own.
+      return sch == null ? Enumerable.Empty<SchItem<T>>() : sch.Schematize<T>(o);
     }
 
+    private static readonly ConcurrentDictionary<Type, ISchematizer> schematizers = new();
+
+    /// <summary>
+    /// Strings get Schematizer2 and List&lt;T&gt; gets Schematizer1&lt;T&gt;; other types get null.
+    /// </summary>
     private ISchematizer GetSchematizer(object o)
     {
-      // With this returning null, the call in Schematize throws a NullReferenceException for every
-      // input.
-      return null;
+      return schematizers.GetOrAdd(o.GetType(), static type =>
+        type == typeof(string) ? new Schematizer2()
+        : type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)
+          ? (ISchematizer)Activator.CreateInstance(typeof(Schematizer1<>).MakeGenericType(type.GetGenericArguments()))
+          : null);
     }
   }
 
-  public abstract partial class BaseSchematizer<T>
+  public abstract partial class BaseSchematizer<T> : ISchematizer
   {
+    IEnumerable<SchItem<TParam>> ISchematizer.Schematize<TParam>(object toSchematize) => Schematize<TParam>(new Schematizer(), toSchematize);
+
+    object ISchematizer.CloneAndReplace<TParam>(object toClone, SchItem<TParam> item) => CloneAndReplace<TParam>(toClone, new[] { item });
+
+    /// <summary>
+    /// A value that is a TParam gives a leaf; any other value is left for Schematizer to flatten.
+    /// </summary>
+    protected static SchItem<TParam> SchResult<TParam, TValue, TData>(TValue value, TData data)
+      => value is TParam v ? new SchItem<TParam, TData>(v, data) : new SchItem<TParam, TData>((object)value, data);
+
     protected abstract IEnumerable<SchItem<TParam>> Schematize<TParam>(T toSchematize);
 
     public IEnumerable<SchItem<TParam>> Schematize<TParam>(Schematizer sch, object toSchematize)

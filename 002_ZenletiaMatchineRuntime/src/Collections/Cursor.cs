@@ -290,6 +290,16 @@ namespace Zenletia.Matchine.Runtime.Collections
 			else if (Cursor.IsMoveEnd(syncIndex))
 				MoveEnd();
         }
+		[EditorBrowsable(EditorBrowsableState.Never)]
+        public unsafe void SyncParent()
+        {
+			// Writes this cursor's position into the parent's sync slot; a TopCursor parent keeps
+			// its slot in the matching data.
+			if (parentSyncIndex == Cursor.MatchingDataSyncIndex)
+				matchingData.syncIndex = index;
+			else if (parentSyncIndex != null)
+				*(int*)parentSyncIndex = index;
+        }
 
         
         public void Release(uint offset = 0)

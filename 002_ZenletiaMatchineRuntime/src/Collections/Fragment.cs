@@ -147,7 +147,7 @@ namespace Zenletia.Matchine.Runtime.Collections
         {
 			int count = Count;
 			T[] array = new T[count];
-			matchingData.CopyTo(array, index: 0, startIndex, count);
+			matchingData.CopyTo(array, itemsIdx: 0, startIndex, count);
 			return array;
         }
 		public TCollection ToCollection<TCollection>(Func<int,TCollection> factory, Action<TCollection,int,T> add)
@@ -210,6 +210,16 @@ namespace Zenletia.Matchine.Runtime.Collections
 			
             if (parentSyncIndex != null)
     			Cursor.Reset(ref GetParentSyncIndex(), idx);
+		}
+		/// <summary>
+		/// A fragment made by a TopCursor holds the marker pointer; its parent's slot is in the
+		/// matching data.
+		/// </summary>
+		private unsafe ref int GetParentSyncIndex()
+		{
+			if (parentSyncIndex == Cursor.MatchingDataSyncIndex)
+				return ref matchingData.syncIndex;
+			return ref *(int*)parentSyncIndex;
 		}
 		public int GetIndex(int position) => startIndex + position;
         

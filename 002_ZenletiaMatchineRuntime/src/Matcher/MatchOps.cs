@@ -17,6 +17,14 @@ namespace Zenletia.Matchine.Runtime.Matcher
     {
         DObjectType() { }
     }
+    public sealed class RStructType
+    {
+        RStructType() { }
+    }
+    public sealed class RObjectType
+    {
+        RObjectType() { }
+    }
 
     /// <summary>
     /// Equality hooks called by generated code; the trailing marker parameter only chooses the

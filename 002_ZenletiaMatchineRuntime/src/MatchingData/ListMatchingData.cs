@@ -121,7 +121,7 @@ namespace Zenletia.Matchine.Runtime.MatchingData
   abstract class MatchingData<T>
   {
     /// <summary>
-    /// syncIndex has no use in the shown code.
+    /// Sync slot of a TopCursor over this data; its fragments' cursors write their position here.
     /// </summary>
     internal int syncIndex;
 
