@@ -32,7 +32,9 @@ namespace Zenletia.XMapProgressManager
 			Aborted,
 			Binaries,
 			Requirements, 
-			NoProjects			
+			NoProjects,
+			RequestCancellation,
+			Completed
 		}
 	}
 	public class OverallProgressEventInfo

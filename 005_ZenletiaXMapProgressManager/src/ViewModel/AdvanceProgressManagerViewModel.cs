@@ -8,7 +8,7 @@ namespace Zenletia.XMapProgressManager.ViewModel {
     using Microsoft.Practices.Prism.Commands;
     using Microsoft.Practices.Prism.Events;
     using Microsoft.Practices.Prism.ViewModel;
-    using Microsoft.Practices.ServiceLocation;
+    using CommonServiceLocator;
     using Zenletia.XMapStudio.Infrastructure;
     using Zenletia.XMapStudio.Infrastructure.Events;
     using System.Collections.ObjectModel;
@@ -266,7 +266,7 @@ namespace Zenletia.XMapProgressManager.ViewModel {
 
         private void OnTaskProgress(string name, string current, int weight, int subtasks, Zenletia.Common.TaskController.Tools.ProgressReporter.TaskProgressData.TaskState state) {
             TaskProgressEvent taskProgressEvent = _eventAggregator.GetEvent<TaskProgressEvent>();
-            taskProgressEvent.Publish(new TaskProgressEventInfo { Task = name, Current = current, Weight = weight, Subtasks = subtasks, State = state });
+            taskProgressEvent.Publish(new TaskProgressEventInfo { Task = name, Current = current, Weight = weight, Subtasks = subtasks, State = (TaskProgressEventInfo.TaskState)state });
         }
 
         /// <summary>

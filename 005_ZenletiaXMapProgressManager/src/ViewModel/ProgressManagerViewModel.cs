@@ -10,7 +10,7 @@ using System.Xml.Linq;
 using System.Xml.XPath;
 using System.Xml;
 using Zenletia.XMapProgressManager;
-using Zenletia.Common.TaskController.Tools;
+using Zenletia.Common.TaskController.Tools.ProgressReporter;
 
 namespace Zenletia.XMapProgressManager.ViewModel
 {
@@ -119,7 +119,7 @@ namespace Zenletia.XMapProgressManager.ViewModel
                 this._progressManager = progressManager;                
             }
 
-            public void Report(ProgressReporter.TaskProgressData t)
+            public void Report(TaskProgressData t)
             {
                 _progressManager.Report(t);
             }

@@ -1,6 +1,6 @@
 using System.Xml.Serialization;
 using Microsoft.Practices.Prism.Events;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace Zenletia.XMapStudio.Infrastructure.ViewModels
 {

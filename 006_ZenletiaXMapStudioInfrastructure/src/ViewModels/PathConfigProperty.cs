@@ -5,7 +5,7 @@ using System.ComponentModel;
 using System.Security.AccessControl;
 using Microsoft.Practices.Prism.Commands;
 using Microsoft.Practices.Prism.Events;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Zenletia.XMapStudio.Infrastructure.Services;
 using System.IO;
 
@@ -78,7 +78,7 @@ namespace Zenletia.XMapStudio.Infrastructure.ViewModels
                             {
                                 try
                                 {
-                                    DirectorySecurity security = Directory.GetAccessControl(Path.GetDirectoryName(Value));
+                                    DirectorySecurity security = new DirectoryInfo(Path.GetDirectoryName(Value)).GetAccessControl();
                                 }
                                 catch (Exception)
                                 {

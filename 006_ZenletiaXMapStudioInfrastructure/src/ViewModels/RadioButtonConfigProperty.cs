@@ -5,7 +5,7 @@ using System.Windows.Input;
 using Microsoft.Practices.Prism.Commands;
 using Microsoft.Practices.Prism.ViewModel;
 using Microsoft.Practices.Prism.Events;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace Zenletia.XMapStudio.Infrastructure.ViewModels
 {
@@ -22,11 +22,7 @@ namespace Zenletia.XMapStudio.Infrastructure.ViewModels
             public string GroupName { get; set; }
             public object Value { get; set; }
             private bool _checked = false;
-            /// <summary>
-            /// Raises "Options" rather than "Checked", so bindings on this item are told that
-            /// Options changed.
-            /// </summary>
-            public Boolean Checked { get { return _checked; } set { _checked = value; RaisePropertyChanged("Options"); } }
+            public Boolean Checked { get { return _checked; } set { _checked = value; RaisePropertyChanged("Checked"); } }
         }
 
         public RadioButtonConfigProperty()

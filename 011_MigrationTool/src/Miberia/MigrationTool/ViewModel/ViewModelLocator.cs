@@ -1,4 +1,4 @@
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Microsoft.Practices.Prism.Events;
 using Miberia.MigrationTool.ViewModel;
 using Miberia.MigrationTool.Model;

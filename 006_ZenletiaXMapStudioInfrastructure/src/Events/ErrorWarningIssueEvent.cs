@@ -1,0 +1,7 @@
+using Microsoft.Practices.Prism.Events;
+
+namespace Zenletia.XMapStudio.Infrastructure.Events
+{
+    public class ErrorWarningIssueEvent : CompositePresentationEvent<EWI>
+    { }
+}
