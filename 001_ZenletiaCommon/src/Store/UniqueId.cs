@@ -75,6 +75,11 @@ namespace Zenletia.Common.Store
         public override string ToString() => "#[" + Encode() + "]";
 
         /// <summary>
+        /// The name of an item that has no name of its own.
+        /// </summary>
+        public string GetItemName() => ToString();
+
+        /// <summary>
         /// Writes id2 only while id1 is still default, and returns true if it did. The key is
         /// reinterpreted as int for Interlocked.
         /// </summary>
