@@ -89,6 +89,16 @@ public class ConfigPropertyTests
         Assert.Equal(new[] { inGroup }, selected);
     }
 
+    [Fact]
+    public void WindowCloseCommandRequestsClose()
+    {
+        var window = new WindowViewModel();
+        var requests = 0;
+        window.RequestClose += () => requests++;
+        window.CloseCommand.Execute(null);
+        Assert.Equal(1, requests);
+    }
+
     class Dialog : Zenletia.XMapStudio.Infrastructure.Services.IFileSystemDialogService
     {
         public string Answer, StartedAt;
