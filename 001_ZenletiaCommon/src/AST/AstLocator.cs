@@ -15,6 +15,39 @@ namespace Zenletia.Common.AST
 
         private protected abstract ref readonly AtomLoc GetRef(uint serial, [System.Diagnostics.CodeAnalysis.UnscopedRef] out bool found);
 
+        internal bool GetLocation(uint serial, out Location loc, bool atEnd = false)
+        {
+            ref readonly var a = ref GetRef(serial, out var found);
+            loc = found ? new Location(in a, atEnd) : default;
+            return found;
+        }
+
+        internal bool GetLocation(uint serial, out FullLocation loc, bool atEnd = false)
+        {
+            ref readonly var a = ref GetRef(serial, out var found);
+            loc = found ? new FullLocation(serial, in a, atEnd) : default;
+            return found;
+        }
+
+        /// <summary>
+        /// Spans from the start of the first serial to the end of the second.
+        /// </summary>
+        internal bool GetLocation(uint serial1, uint serial2, out FullLocation loc)
+        {
+            ref readonly var a = ref GetRef(serial1, out var found1);
+            ref readonly var b = ref GetRef(serial2, out var found2);
+            loc = found1 && found2 ? new FullLocation(serial1, in a, serial2, in b) : default;
+            return found1 && found2;
+        }
+
+        internal bool GetLocation(uint serial, ref PrettyPrinterLocation loc)
+        {
+            ref readonly var a = ref GetRef(serial, out var found);
+            if (found)
+                PrettyPrinterLocation.GetLocation(serial, in a, ref loc);
+            return found;
+        }
+
         /// <summary>
         /// Converts the instance into a fully loaded one.
         /// </summary>
@@ -71,6 +104,8 @@ namespace Zenletia.Common.AST
             private protected override byte Kind => HardRefKind;
 
             internal override AstLocator ToLoaded() => item.GetLocator();
+
+            private protected override ref readonly AtomLoc GetRef(uint serial, [System.Diagnostics.CodeAnalysis.UnscopedRef] out bool found) => ref item.GetRef(serial, out found);
 
             protected override AstLocator Serialize(SerializerContext ctx)
             {
@@ -134,6 +169,8 @@ namespace Zenletia.Common.AST
 
             internal override AstLocator ToLoaded() => Item.GetLocator();
 
+            private protected override ref readonly AtomLoc GetRef(uint serial, [System.Diagnostics.CodeAnalysis.UnscopedRef] out bool found) => ref Item.GetRef(serial, out found);
+
             protected override AstLocator Serialize(SerializerContext ctx)
             {
                 ctx.WriteValue(in id);
@@ -164,7 +201,7 @@ namespace Zenletia.Common.AST
 
                 // The found flag is ignored here; the location is filled in whether or not the
                 // token was already present.
-                ref var loc = ref data.GetRef(tk.serial1, out located);
+                ref var loc = ref data.GetRef(tk.serial1, ref located);
 
                 loc.Fill(tk, line, col);
             }
@@ -176,8 +213,8 @@ namespace Zenletia.Common.AST
 
                 // Both refs point into the same store, so a and b must be valid at the same time
                 // for the copy below.
-                ref AtomLoc a = ref data.GetRef(serial1a, out found1);
-                ref AtomLoc b = ref data.GetRef(serial1b, out found2);
+                ref AtomLoc a = ref data.GetRef(serial1a, ref found1);
+                ref AtomLoc b = ref data.GetRef(serial1b, ref found2);
 
                 if (!found1 || !found2)
                     throw new System.InvalidOperationException("Token not found in location store.");
@@ -191,6 +228,15 @@ namespace Zenletia.Common.AST
 
             internal override AstLocator ToLoaded() => this;
 
+            /// <summary>
+            /// A lookup only: a serial out of the store's range is not found.
+            /// </summary>
+            private protected override ref readonly AtomLoc GetRef(uint serial, [System.Diagnostics.CodeAnalysis.UnscopedRef] out bool found)
+            {
+                found = true;
+                return ref data.GetRef(serial, ref found);
+            }
+
             internal ref LocationStore.Writable GetData() => ref data;
         }
 
@@ -201,6 +247,8 @@ namespace Zenletia.Common.AST
             internal Readonly(in LocationStore.Readonly data) => this.data = data;
 
             internal override AstLocator ToLoaded() => this;
+
+            private protected override ref readonly AtomLoc GetRef(uint serial, [System.Diagnostics.CodeAnalysis.UnscopedRef] out bool found) => ref data.GetRef(serial, out found);
         }
 
         internal sealed class Packed1 : AstLocator
@@ -210,6 +258,8 @@ namespace Zenletia.Common.AST
             internal Packed1(in LocationStore.Packed1 data) => this.data = data;
 
             internal override AstLocator ToLoaded() => this;
+
+            private protected override ref readonly AtomLoc GetRef(uint serial, [System.Diagnostics.CodeAnalysis.UnscopedRef] out bool found) => ref data.GetRef(serial, out found);
         }
 
         internal sealed class Packed2 : AstLocator
@@ -219,6 +269,8 @@ namespace Zenletia.Common.AST
             internal Packed2(in LocationStore.Packed2 data) => this.data = data;
 
             internal override AstLocator ToLoaded() => this;
+
+            private protected override ref readonly AtomLoc GetRef(uint serial, [System.Diagnostics.CodeAnalysis.UnscopedRef] out bool found) => ref data.GetRef(serial, out found);
         }
 
     }

@@ -141,9 +141,9 @@ namespace Zenletia.Common.AST
 		/// The start of an atom with comments is its first above comment, then its first left
 		/// comment, otherwise the atom itself. GetEnd mirrors this with below and then right.
 		/// </summary>
-		IAst IAst.GetStart() => GetContent()?.GetAbove()?.First ?? GetContent()?.GetLeft()?.First ?? this;
+		IAst IAst.GetStart() => GetContent()?.GetAbove()?.First ?? GetContent()?.GetLeft()?.First ?? (IAst)this;
 
-		IAst IAst.GetEnd() => GetContent()?.GetBelow()?.Last ?? GetContent()?.GetRight()?.Last ?? this;
+		IAst IAst.GetEnd() => GetContent()?.GetBelow()?.Last ?? GetContent()?.GetRight()?.Last ?? (IAst)this;
 
 		public Sequence<IComment> this[CommentPos position] => GetContent()?[position];
 
@@ -945,7 +945,8 @@ namespace Zenletia.Common.AST
 			None = 0,
 			/// <summary>Allow atom text to have EOLs.</summary>
 			AllowEol = 1,
-			LocateAtEnd = 2
+			LocateAtEnd = 2,
+			TextIsConstant = 4
 			}
 		/// <summary>
 		/// These are bit flags combined into a comments code. For example, above plus right gives 8

@@ -52,6 +52,18 @@ namespace Zenletia.Common.AST
 		public TOwner GetOwner<TOwner>(Func<TOwner, bool> predicate = null) => GetOwner<TOwner>(Owner, predicate);
 
 		/// <summary>
+		/// The first builder from start up the owner chain that is a TOwner and passes the
+		/// predicate, or default when none does.
+		/// </summary>
+		public static TOwner GetOwner<TOwner>(BaseBuilder start, Func<TOwner, bool> predicate)
+		{
+			for (var builder = start; builder != null; builder = builder.owner)
+				if (builder is TOwner owner && (predicate == null || predicate(owner)))
+					return owner;
+			return default;
+		}
+
+		/// <summary>
 		/// Unlike the Owner setter, this allows a different owner or null, and skips marking when
 		/// null.
 		/// </summary>

@@ -89,7 +89,7 @@ namespace Zenletia.Common.AST
 		{
 			ref readonly var line = ref text[i];
 			info.Item2 = (uint)line.Text.Length;
-			info.Item1 = line.Serial > 0 && locator.GetLocation(line.Serial, out var location, false) ? location.Line : 0;
+			info.Item1 = line.Serial > 0 && locator.GetLocation(line.Serial, out Location location, false) ? location.Line : 0;
 
 			if (i == 0)
 				info.Item2 += (uint)services.GetBlockCommentMarks(Index).Item1.Length;

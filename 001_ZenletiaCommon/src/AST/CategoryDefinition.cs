@@ -99,6 +99,11 @@ namespace Zenletia.Common.AST
 			private short pos2;
 		}
 
+		/// <summary>
+		/// One single category, which every node falls in.
+		/// </summary>
+		public static readonly CategoryDefinition Default = 1;
+
 		internal byte[] Values;
 		internal byte SingleDefinitionCount;
 		internal byte MultiDefinitionCount;

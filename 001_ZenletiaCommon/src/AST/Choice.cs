@@ -104,7 +104,7 @@ public struct Choice<T1, T2>
 	public static Choice<T1, T2> Read(SerializerContext ctx)
 	{
 		var kind = ctx.Reader.ReadByte();
-		return kind != 0 ? new Choice<T1, T2>(ctx.Read(), kind) : default;
+		return kind != 0 ? new Choice<T1, T2>((IAst)ctx.Read(), kind) : default;
 	}
 
 	public static implicit operator Choice<T1, T2>(T1 value)
@@ -181,7 +181,7 @@ public struct Choice<T1, T2, T3>
 	public static Choice<T1, T2, T3> Read(SerializerContext ctx)
 	{
 		var kind = ctx.Reader.ReadByte();
-		return kind != 0 ? new Choice<T1, T2, T3>(ctx.Read(), kind) : default;
+		return kind != 0 ? new Choice<T1, T2, T3>((IAst)ctx.Read(), kind) : default;
 	}
 
 	public static implicit operator Choice<T1, T2, T3>(T1 value)

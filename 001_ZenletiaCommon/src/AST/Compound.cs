@@ -475,7 +475,7 @@ namespace Zenletia.Common.AST
         public int TypeId => this.AstType;
 
         protected virtual void TrackCopy(Compound newNode, ICopyTrackerTokenSource trackerTokenSource)
-            => trackerTokenSource?.Token.Raise(this, newNode);
+            => trackerTokenSource?.Token.Raise(this, newNode, false);
 
         #region Dispatch
 

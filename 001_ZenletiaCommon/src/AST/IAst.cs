@@ -100,6 +100,8 @@ public enum CommentPos
     Left,
     Right,
     Below,
+    BeginOfLine = Left,
+    EndOfLine = Right,
 }
 
 [CLSCompliant(true)]

@@ -2,7 +2,6 @@ namespace Zenletia.Common.AST;
 
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
-using Miberia.Common.Collections;
 using Zenletia.Common.Tools;
 using Miberia.Common.Collections;
 

@@ -76,10 +76,10 @@ namespace Zenletia.Common.AST
         public override bool GetLocation(AstLocatorToken locator, out Location loc) => locator.GetLocation(serial, out loc);
         public override bool GetLocation(AstLocatorToken locator, out FullLocation loc) => locator.GetLocation(serial, out loc);
         protected override int PartCount => 1;
-        protected override void GetPartInfo(int i, LanguageServices services, AstLocatorToken locator, ref (int line, uint columns) info)
+        protected override void GetPartInfo(int i, LanguageServices services, AstLocatorToken locator, ref (int line, uint length) info)
         {
             // Width counts the comment mark plus the text, e.g. "//" and "abc" give 5 columns.
-            info.columns = (uint)(this.text.Length + services.GetLineCommentMark(Index).Length);
+            info.length = (uint)(this.text.Length + services.GetLineCommentMark(Index).Length);
             // Line 0 means the locator has no position for this serial.
             info.line = locator.GetLocation(serial, out Location loc) ? loc.Line : 0;
         }

@@ -525,6 +525,14 @@ namespace Zenletia.Common.AST
                 this.data = data;
             }
             public void Serialize(SerializerContext ctx) => LocationStore.Serialize(this.start, this.end, this.data?[0], this.data, ctx);
+
+            public readonly ref readonly AtomLoc GetRef(uint serial, out bool found)
+            {
+                var array = (found = serial >= this.start && serial <= this.end) ? this.data[(serial - this.start) >> LowIndexBits] : null;
+                if (found = array != null)
+                    return ref array[(serial - this.start) & LowIndexMask];
+                return ref Unsafe.NullRef<AtomLoc>();
+            }
         }
 
         internal struct Packed1
@@ -541,6 +549,13 @@ namespace Zenletia.Common.AST
                 this.data = data;
             }
             public void Serialize(SerializerContext ctx) => LocationStore.Serialize(this.start, this.end, this.data[0], this.data, ctx);
+
+            public readonly ref readonly AtomLoc GetRef(uint serial, out bool found)
+            {
+                if (found = serial >= this.start && serial <= this.end)
+                    return ref this.data[(serial - this.start) >> LowIndexBits][(serial - this.start) & LowIndexMask];
+                return ref Unsafe.NullRef<AtomLoc>();
+            }
         }
         internal struct Packed2
         {
@@ -553,6 +568,13 @@ namespace Zenletia.Common.AST
                 this.data = data; this.start = start; this.end = end;
             }
             public void Serialize(SerializerContext ctx) => LocationStore.Serialize(this.start, this.end, this.data, null, ctx);
+
+            public readonly ref readonly AtomLoc GetRef(uint serial, out bool found)
+            {
+                if (found = serial >= this.start && serial <= this.end)
+                    return ref this.data[serial - this.start];
+                return ref Unsafe.NullRef<AtomLoc>();
+            }
         }
     }
 }

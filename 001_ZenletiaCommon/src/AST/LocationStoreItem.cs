@@ -33,6 +33,8 @@ public abstract class LocationStoreItem: RepositoryItem
 
         internal override AstLocator GetLocator() => new AstLocator.Readonly(in this.data);
 
+        internal override ref readonly AtomLoc GetRef(uint serial, out bool found) => ref this.data.GetRef(serial, out found);
+
         protected override void Serialize(SerializerContext ctx) => this.data.Serialize(ctx);
 
 
@@ -64,7 +66,7 @@ public abstract class LocationStoreItem: RepositoryItem
             {
                 // The payload carries a kind tag, so a stored Readonly item is always rebuilt as
                 // Packed1 (kind 1) or Packed2 (kind 2), never as Readonly; any other kind throws.
-                Deserialize(ctx, out (byte Kind, Array Data, uint Start, uint End) data);
+                LocationStore.Deserialize(ctx, out (byte Kind, Array Data, uint Start, uint End) data);
                 switch (data.Kind)
                 {
                     case 1:
@@ -92,6 +94,8 @@ public abstract class LocationStoreItem: RepositoryItem
 
         internal override AstLocator GetLocator() => new AstLocator.Packed1(in this.data);
 
+        internal override ref readonly AtomLoc GetRef(uint serial, out bool found) => ref this.data.GetRef(serial, out found);
+
         protected override void Serialize(SerializerContext ctx) => this.data.Serialize(ctx);
 
         [Export(typeof(ISerializerDelegate))]
@@ -102,7 +106,7 @@ public abstract class LocationStoreItem: RepositoryItem
             protected override void SerializeItem(Packed1 node, SerializerContext ctx) => node.data.Serialize(ctx);
             protected override Packed1 CreateObject(SerializerContext ctx)
             {
-                Deserialize(ctx, out (byte Kind, Array Data, uint Start, uint End) data);
+                LocationStore.Deserialize(ctx, out (byte Kind, Array Data, uint Start, uint End) data);
                 // This serializer accepts only kind 1, so a kind 2 payload throws instead of being
                 // misread.
                 return data.Kind == (byte)1
@@ -124,6 +128,8 @@ public abstract class LocationStoreItem: RepositoryItem
             => this.data = new (data, start, end);
 
         internal override AstLocator GetLocator() => new AstLocator.Packed2(in this.data);
+
+        internal override ref readonly AtomLoc GetRef(uint serial, out bool found) => ref this.data.GetRef(serial, out found);
         protected override void Serialize(SerializerContext ctx) => this.data.Serialize(ctx);
 
         [Export(typeof(ISerializerDelegate))]
@@ -134,7 +140,7 @@ public abstract class LocationStoreItem: RepositoryItem
             protected override void SerializeItem(Packed2 node, SerializerContext ctx) => node.data.Serialize(ctx);
             protected override Packed2 CreateObject(SerializerContext ctx)
             {
-                Deserialize(ctx, out (byte Kind, Array Data, uint Start, uint End) data);
+                LocationStore.Deserialize(ctx, out (byte Kind, Array Data, uint Start, uint End) data);
                 // Only kind 2 is accepted here; kind 1 data throws.
                 return data.Kind == (byte)2
                     ? new Packed2((AtomLoc[])data.Data, data.Start, data.End)

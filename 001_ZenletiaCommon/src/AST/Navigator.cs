@@ -7,17 +7,6 @@ namespace Zenletia.Common.AST;
 internal partial struct Navigator<TData> where TData : struct
 {
     /// <summary>
-    /// The kind of a stack entry is never stored in a field. GetKind works it out from which
-    /// sentinel, if any, sits in the entry's extra field.
-    /// </summary>
-    internal enum EntryKind
-    {
-        Atom,
-        Compound,
-        Sequence
-    }
-
-    /// <summary>
     /// The values 0 to 7 are the states of an atom entry. While an atom is on the stack, its
     /// Entry.index holds one of these states instead of a child index, and each walker's switch
     /// resumes from it. Each walker moves through them in its own order, so renumbering them
@@ -83,7 +72,8 @@ internal partial struct Navigator<TData> where TData : struct
         public bool IsNull => node == null;
 
         /// <summary>
-        /// Identity comparison against the sentinels. A plain object in extra is always taken as
+        /// The kind of a stack entry is never stored in a field; it follows from which sentinel,
+        /// if any, sits in extra. Identity comparison against the sentinels. A plain object in extra is always taken as
         /// atom content.
         /// </summary>
         internal EntryKind GetKind() => extra == Navigator.CompoundSentinel ? EntryKind.Compound :
@@ -136,7 +126,7 @@ internal partial struct Navigator<TData> where TData : struct
     /// must therefore line up with the matching NavigatorOptions bits, or error-text traversal will
     /// switch on from the wrong bit.
     /// </summary>
-    public void Reset(Compound root, bool leftRight, AstKind searchFor, NavigatorCleanup cleanup)
+    public void Reset(Compound root, bool leftRight, AstKind searchFor, NavigatorCleanup cleanup = NavigatorCleanup.None)
     {
         // Clears any entries left over from an earlier walk before the new root is pushed.
         Reset();
@@ -221,7 +211,7 @@ internal partial struct Navigator<TData> where TData : struct
     /// compIndex is set before Init and EnterCompound, so the handler already sees the new compound
     /// as the current container.
     /// </summary>
-    private ref Entry Push<TDelegate>(Compound node, NavigatorOptions options, ref TDelegate @delegate)
+    private ref Entry Push<TDelegate>(Compound node, NavigatorOptions options, scoped ref TDelegate @delegate)
         where TDelegate : struct, INavigatorDelegate1<TData>
     {
         ref var e = ref Push();
@@ -296,6 +286,91 @@ internal partial struct Navigator<TData> where TData : struct
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     private ref Entry Peek() => ref stack[top];
+
+    /// <summary>
+    /// The stack doubles when full. A new entry records the current compound, which Pop restores.
+    /// </summary>
+    private ref Entry Push()
+    {
+        if (stack == null)
+            stack = new Entry[16];
+        else if (top + 1 == stack.Length)
+            Array.Resize(ref stack, stack.Length * 2);
+        ref var e = ref stack[++top];
+        e.selfIndex = top;
+        e.compIndex = compIndex;
+        return ref e;
+    }
+
+    private ref Entry Push(ISequence seq, int index, int count)
+    {
+        ref var e = ref Push();
+        e.Init(seq);
+        e.index = index;
+        e.count = count;
+        return ref e;
+    }
+
+    /// <summary>
+    /// state is the comment state the atom starts in.
+    /// </summary>
+    private ref Entry Push(Atom atom, int state)
+    {
+        ref var e = ref Push();
+        e.Init(atom);
+        e.index = state;
+        return ref e;
+    }
+
+    /// <summary>
+    /// The entry right below selfIndex, that is the one holding it; the root has none and gets
+    /// itself back.
+    /// </summary>
+    public ref Entry GetContainerNode(int selfIndex, out bool hasParent)
+    {
+        hasParent = selfIndex > 0;
+        return ref stack[hasParent ? selfIndex - 1 : selfIndex];
+    }
+
+    public ref Entry GetContainer(ref Entry e, out bool ownerIsSequence) => ref GetContainer(e.selfIndex, out ownerIsSequence);
+
+    /// <summary>
+    /// The entry holding the node at stackIndex, which may be top + 1 for a node reported without
+    /// being pushed.
+    /// </summary>
+    public ref Entry GetContainer(int stackIndex, out bool ownerIsSequence)
+    {
+        ref var cont = ref GetContainerNode(stackIndex, out var hasParent);
+        ownerIsSequence = hasParent && cont.GetKind() == EntryKind.Sequence;
+        return ref cont;
+    }
+
+    public ref Entry GetOwner(ref Entry e, out bool hasParent) => ref GetOwner(e.selfIndex, out hasParent);
+
+    /// <summary>
+    /// The nearest compound below stackIndex; without one, the bottom entry comes back and
+    /// hasParent is false.
+    /// </summary>
+    public ref Entry GetOwner(int stackIndex, out bool hasParent)
+    {
+        for (var i = Math.Min(stackIndex, top + 1) - 1; i >= 0; i--)
+            if (stack[i].GetKind() == EntryKind.Compound)
+            {
+                hasParent = true;
+                return ref stack[i];
+            }
+        hasParent = false;
+        return ref stack[0];
+    }
+
+    /// <summary>
+    /// isTop tells whether the entry is the top of the stack.
+    /// </summary>
+    public ref Entry Get(int stackIndex, out bool isTop)
+    {
+        isTop = stackIndex == top;
+        return ref stack[stackIndex];
+    }
 
     #endregion
 

@@ -12,7 +12,7 @@ namespace Zenletia.Common.AST;
 /// Holds items in parallel with optional nested builders; slot i is either a built item or a
 /// builder whose result replaces it at build time. All public members take the optional lock.
 /// </summary>
-public abstract class SequenceBuilderBase<TItem, TSequence>: BaseBuilder<TSequence>, IInternalSequenceBuilder<TItem>
+public abstract class SequenceBuilderBase<TItem, TSequence>: BaseBuilder<TSequence>, IInternalSequenceBuilder<TItem>, ISequenceBuilder<TItem>
     where TItem : class, IAst 
 {
     protected readonly ArrayList<TItem> items;

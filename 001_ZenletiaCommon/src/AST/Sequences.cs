@@ -76,6 +76,12 @@ internal enum SlotKind : byte
     Sequence1 = 133,
     Sequence2 = 134,
     Sequence = 128,
+    Class = Choice,
+    One = Option,
+    /// <summary>
+    /// A free bit, or-ed into a sequence kind.
+    /// </summary>
+    Node = 64,
 }
 
 #endregion

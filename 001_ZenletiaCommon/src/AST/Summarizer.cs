@@ -44,4 +44,5 @@ public enum CompoundCategoryOptions : byte
     /// SaveWithLines also records line data for the saved compound.
     /// </summary>
     SaveWithLines,
+    Empty = None,
 }

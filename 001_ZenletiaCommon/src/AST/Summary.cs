@@ -606,7 +606,7 @@ internal struct Summarizer<TCategorizer> : INavigatorDelegate3<SummarizerEntry>,
                 var lf = services.EolFinder;
                 int start = 0, eolIndex, line = loc.Line, count = (int)charCount;
                 int eolLength = 0;
-                while ((eolIndex = lf.Search(text, start, count, ref eolLength)) is >= 0)
+                while ((eolIndex = lf.Search(text, start, count, out eolLength)) is >= 0)
                 {
                     // This advances start past the end of line and yields the length of the
                     // segment including the EOL. For example, start 0 with an EOL at 4 of length 2
@@ -746,6 +746,21 @@ public class Summary
             if (llength is 0)
                 llength = size;
             data = new CompoundClass[llength];
+        }
+
+        /// <summary>
+        /// A type met for the first time gets the next free class.
+        /// </summary>
+        internal ref CompoundClass GetClassData(int typeId, byte categoryCount)
+        {
+            ref var index = ref indexMap[typeId];
+            if (index == ushort.MaxValue)
+            {
+                if (length == data.Length)
+                    Array.Resize(ref data, length * 2);
+                data[index = (ushort)length++].Init((ushort)typeId, categoryCount);
+            }
+            return ref data[index];
         }
 
         internal void Pack(int langId)

@@ -34,7 +34,7 @@ public class TagComment : Comment
     protected override IAst End => this;
 
     protected override int PartCount => default;
-    protected override void GetPartInfo(int i, LanguageServices services, AstLocatorToken locator, ref (int takenCount, uint length) info) {}
+    protected override void GetPartInfo(int i, LanguageServices services, AstLocatorToken locator, ref (int line, uint length) info) {}
 
     /// <summary>
     /// Bit 30 keeps this type id separate from plain kind values. Every tag comment has the same

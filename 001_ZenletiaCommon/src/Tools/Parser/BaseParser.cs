@@ -13,6 +13,7 @@ using Zenletia.Parsers.Coco.Buffers;
 
 using Buffer = Zenletia.Parsers.Coco.Buffer;
 using Token = Zenletia.Parsers.Coco.Token;
+using Matcher = Zenletia.Matchine.Runtime.Matcher;
 using System;
 using System.Collections;
 using Zenletia.Matchine.Runtime.Collections;
@@ -284,7 +285,7 @@ public abstract partial class BaseParser : IPartProducer<LoaderResult>
                 // Only entries that start a new line and carry horizontal spacing are considered.
                 if(loc.vspacing > 0 && loc.hspacing != HSpacingFactory.Empty)
                 {
-                    loc.hspacing.Get(0, ref col, ref lin);
+                    loc.hspacing.Get(0, out col, out lin);
                     if(col > short.MaxValue)
                         return "\t";
                     if(minColumn == 0 || lin < minColumn)
@@ -343,6 +344,17 @@ public abstract partial class BaseParser : IPartProducer<LoaderResult>
     protected internal ref LocationInfo CreateLocationInfo(Atom node, [UnscopedRef] out LocationInfo loc, bool atEnd = false)
     {
         return ref CreateLocationInfo(node.Serial, atEnd, out loc);
+    }
+
+    /// <summary>
+    /// The serial is the locator key; the location itself stays in the locator.
+    /// </summary>
+    private ref LocationInfo CreateLocationInfo(uint serial, bool atEnd, [UnscopedRef] out LocationInfo loc)
+    {
+        loc = default;
+        loc.Serial1 = serial;
+        loc.AtEnd = atEnd;
+        return ref loc;
     }
 
     /// <summary>
@@ -893,6 +905,13 @@ public abstract partial class BaseParser : IPartProducer<LoaderResult>
             in context.host),
             context.cancellationToken);
     }
+
+    /// <summary>
+    /// Parses one part of a partitioned input, from the tokens of fragment on, until
+    /// partitionInfo says the part is complete. Only parsers that split their input override it.
+    /// </summary>
+    protected virtual LoaderResult ParsePart(string name, in Fragment<Token> fragment, ref PartitionInfo partitionInfo)
+        => throw new NotSupportedException($"{GetType().Name} does not parse by parts.");
 
     void IPartProducer<LoaderResult>.Produce(IPartConsumer<LoaderResult> consumer)
     {

@@ -316,6 +316,12 @@ namespace Zenletia.Common.Tools.Parser
         public abstract Sequence<IComment>[] GetAllComments();
 
         /// <summary>
+        /// Drops the comments kept from offset pos onward, since the scanner reads that text
+        /// again; see ClearComments.
+        /// </summary>
+        protected internal abstract void ResetComments(int pos);
+
+        /// <summary>
         /// Comments from start onward are consumed in order: above (earlier lines), left (before
         /// the token offset), inline (same line), then below. Example: with three comments on
         /// earlier lines and one on the token line, above covers indices 0–2 and inline index 3.
@@ -334,11 +340,11 @@ namespace Zenletia.Common.Tools.Parser
                 var i = start;
                 var locatorTk = parser.Scanner.GetLocatorToken();
                 SetComments(ref aboveCmts, comments, ref i, count, locatorTk, tkLine,
-                    (cmt, locator, line) => ((ILocatable)cmt).GetLocation(locator, out var loc) && loc.Line < line);
+                    (cmt, locator, line) => ((ILocatable)cmt).GetLocation(locator, out Location loc) && loc.Line < line);
                 SetComments(ref leftCmts, comments, ref i, count, locatorTk, tk.pos,
-                    (cmt, locator, pos) => ((ILocatable)cmt).GetLocation(locator, out var loc) && loc.Offset1 < pos);
+                    (cmt, locator, pos) => ((ILocatable)cmt).GetLocation(locator, out Location loc) && loc.Offset1 < pos);
                 SetComments(ref inlineCmts, comments, ref i, count, locatorTk, tkLine,
-                    (cmt, locator, line) => ((ILocatable)cmt).GetLocation(locator, out var loc) && loc.Line == line);
+                    (cmt, locator, line) => ((ILocatable)cmt).GetLocation(locator, out Location loc) && loc.Line == line);
                 // The last token takes every remaining comment as below; otherwise the below
                 // comments run up to the last one matching bottomCommentsBinder.
                 if(isLast)
@@ -468,7 +474,7 @@ namespace Zenletia.Common.Tools.Parser
         {
             for (int i = 0, count = comments.Count; i < count; i++)
             {
-                if (((ILocatable)comments[i]).GetLocation(locator, out var loc) && loc.Offset1 >= offset)
+                if (((ILocatable)comments[i]).GetLocation(locator, out Location loc) && loc.Offset1 >= offset)
                 {
                     comments.RemoveRange(i, count - i);
                     break;

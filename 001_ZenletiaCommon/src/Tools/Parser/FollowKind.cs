@@ -13,5 +13,7 @@ public enum FollowKind : byte
 	/// <summary>
 	/// the follow symbol must be parsed only when we are not inside a nested bracket
 	/// </summary>
-	UnNested = 1
+	UnNested = 1,
+
+	Default = Always
 }

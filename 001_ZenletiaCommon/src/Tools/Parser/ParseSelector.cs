@@ -45,6 +45,11 @@ namespace Zenletia.Common.Tools.Parser
             internal readonly TDelegate Method;
             internal readonly ImmutableArray<LookupData> Choices;
 
+            /// <summary>
+            /// An entry without choices maps its first token straight to Method.
+            /// </summary>
+            internal bool IsSingleCase => Choices.IsDefault;
+
             public MethodEntry(TDelegate method, ImmutableArray<LookupData>.Builder? choices)
             {
                 Method = method;

@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using Zenletia.Common.AST;
 using Zenletia.Parsers.Coco;
+using Buffer = Zenletia.Parsers.Coco.Buffer;
 
 namespace Zenletia.Common.Tools.Parser;
 

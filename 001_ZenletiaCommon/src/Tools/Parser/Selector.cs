@@ -341,6 +341,45 @@ namespace Zenletia.Common.Tools.Parser
                 }
             }
 
+            /// <summary>
+            /// Keys each case by its first code, and by each code after a leading run of optional
+            /// ones. Entries of the base selector are kept for the codes this factory leaves out.
+            /// </summary>
+            internal void GetParams(string defaultMethodName, string whenFailMethodName, List<MethodEntry> methodTable,
+                ParseSelector<TDelegate>.Selector baseSelector, out TDelegate defaultMethod, out TDelegate whenFailMethod,
+                out ImmutableDictionary<int, ParseSelector<TDelegate>.MethodEntry> methods)
+            {
+                defaultMethod = defaultMethodName == null ? null : CreateDelegate(defaultMethodName);
+                whenFailMethod = whenFailMethodName == null ? null : CreateDelegate(whenFailMethodName);
+                var builderMap = new Dictionary<int, TempEntry>();
+                foreach (var entry in methodTable ?? new List<MethodEntry>())
+                {
+                    var method = CreateDelegate(entry.MethodName);
+                    foreach (var @case in entry.Codes)
+                    {
+                        if (@case.Length == 1)
+                        {
+                            AddMethod(builderMap, MethodEntryKind.Single, method, @case[0]);
+                            continue;
+                        }
+                        for (int i = 0; i < @case.Length; i++)
+                        {
+                            AddMethod(builderMap, MethodEntryKind.Multi, method, @case[i] & 0x1FFFFFFF, @case, i + 1, i == @case.Length - 1);
+                            if ((@case[i] & unchecked((int)0xE0000000)) != 0x40000000)
+                                break;
+                        }
+                    }
+                }
+                var result = ImmutableDictionary.CreateBuilder<int, ParseSelector<TDelegate>.MethodEntry>();
+                foreach (var pair in builderMap)
+                    result.Add(pair.Key, new ParseSelector<TDelegate>.MethodEntry(pair.Value.Method, pair.Value.Choices));
+                if (baseSelector.MethodTable != null)
+                    foreach (var pair in baseSelector.MethodTable)
+                        if (!result.ContainsKey(pair.Key))
+                            result.Add(pair);
+                methods = result.ToImmutable();
+            }
+
             public TDelegate CreateDelegate(string methodName)
             {
                 // Looks up instance methods of any visibility whose parameters match exactly,

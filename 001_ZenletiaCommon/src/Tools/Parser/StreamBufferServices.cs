@@ -50,7 +50,7 @@ internal sealed class StreamBufferServices : StreamBuffer.Services
         {
             // The detected encoding is committed and the default-encoding delegate is dropped, so
             // it is never consulted later.
-            case EncodingDetector.DetectionResult.Execute:
+            case EncodingDetector.DetectionResult.Default:
                 // If we've already UTF-8-decoded the BOM, our only hope is that we dont find the
                 // UTF-32 BOM (thus indicating an UTF-32 encoding so we can start anew), otherwise
                 // we'll use UTF-8 as the assumed encoding. We opt-out support for UTF-7 BOM.
@@ -63,15 +63,15 @@ internal sealed class StreamBufferServices : StreamBuffer.Services
 
             // Falls back to UTF-8 without a byte order mark instead of the ASCII default of the
             // base buffer.
-            case EncodingDetector.DetectionResult.UseUTF8:
+            case EncodingDetector.DetectionResult.MayTryUTF8:
                 return EncodingDetector.UTF8WithoutBOM;
 
-            case EncodingDetector.DetectionResult.UseDetected:
+            case EncodingDetector.DetectionResult.Succeded:
                 return detected!;
 
             // A null encoding is handed back to the buffer to signal that the stream could not be
             // read.
-            case EncodingDetector.DetectionResult.ReadError:
+            case EncodingDetector.DetectionResult.Failed:
                 return null!;
 
             // Any result added to the detector must get a case here, or reading will throw.

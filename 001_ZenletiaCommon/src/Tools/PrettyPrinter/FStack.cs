@@ -60,7 +60,7 @@ internal struct FStack<T>
     /// Drops count entries at once. With clear set, the vacated slots are zeroed so they no longer
     /// hold references.
     /// </summary>
-    public void Pop(int count, bool clear)
+    public void Pop(int count, bool clear = false)
     {
         if (count > 0)
         {

@@ -358,8 +358,8 @@ public class PrettyPrinterContext : IOperationsQueue
             // All four comment templates start as the default template's first slot.
             belowCommentsTemplate=rightCommentsTemplate=leftCommentsTemplate=aboveCommentsTemplate=defaultTemplate[0,true];
             flagsBackup.Init();
-            atomStorage=new(4);
-            compStorage=new(64);
+            atomStorage=new(4, true);
+            compStorage=new(64, true);
         }
 
         private bool NewLinesEnabled => (flags&Flags.NewLines)!=0;
@@ -2251,6 +2251,31 @@ public class PrettyPrinterContext : IOperationsQueue
             if (count>indentLevel)
                 throw new InvalidOperationException($"It can't unindent {count} levels. Current one is {indentLevel}.");
             indentLevel-=count;
+        }
+
+        /// <summary>
+        /// Restore takes the margin back to what it is here. A save with nothing changed since the
+        /// last one shares its entry through Count.
+        /// </summary>
+        public void Save(object tag)
+        {
+            if (!backup.IsEmpty())
+            {
+                ref var last=ref backup.Peek();
+                if (last.IndentLevel==indentLevel && last.BaseLevel==baseLevel && last.LastAnchor==lastAnchor
+                    && last.MixedMarginCount==mixedMargins.GetCount())
+                {
+                    last.Count++;
+                    return;
+                }
+            }
+            ref var margin=ref backup.Push(out _);
+            margin.IndentLevel=indentLevel;
+            margin.BaseLevel=baseLevel;
+            margin.LastAnchor=lastAnchor;
+            margin.MixedMarginCount=(short)mixedMargins.GetCount();
+            margin.Count=0;
+            margin.Tag=tag;
         }
 
         public void Restore()

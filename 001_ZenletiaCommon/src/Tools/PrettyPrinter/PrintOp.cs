@@ -17,7 +17,7 @@ public class PrintOp
     internal readonly int Value;
     internal object Tag;
 
-    internal PrintOp(PrintOpCode code, int value)
+    internal PrintOp(PrintOpCode code, int value = 0)
     {
         Code = code;
         Value = value;

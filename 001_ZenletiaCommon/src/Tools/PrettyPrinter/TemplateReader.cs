@@ -8,6 +8,7 @@ using System.Collections;
 using Miberia.Common.Collections;
 using FailOps = Zenletia.Matchine.Runtime.FailTest.AnyTypeButStructMatch.MatcherOps;
 using NullableFailOps = Zenletia.Matchine.Runtime.FailTest.Nullable.MatcherOps;
+using Matcher = Zenletia.Matchine.Runtime.Matcher;
 
 
 namespace Zenletia.Common.Tools.PrettyPrinter
