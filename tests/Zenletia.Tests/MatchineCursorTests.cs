@@ -72,6 +72,20 @@ public class MatchineCursorTests
     }
 
     [Fact]
+    public void ConvertedFragmentSyncsTopCursorParent()
+    {
+        var cr = default(CursorForArray<object>);
+        new object[] { 1, "a", "b", 2 }.MλAlloc(ref cr);
+        cr.c.MoveNext();
+        var cf = default(CursorForFragment<string>);
+        cr.c.CreateFragment<string>().MλAlloc(ref cf);
+        cf.c.MoveNext(); cf.c.MoveNext();
+        cf.c.SyncParent();
+        cr.c.Sync();
+        Assert.Equal("b", cr.c.Value);
+    }
+
+    [Fact]
     public void FragmentSyncParentAtEndMovesChildCursorParentToEnd()
     {
         var cr = default(CursorForFragment<int>);

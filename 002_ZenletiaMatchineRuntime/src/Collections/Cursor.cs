@@ -296,7 +296,7 @@ namespace Zenletia.Matchine.Runtime.Collections
 			// Writes this cursor's position into the parent's sync slot; a TopCursor parent keeps
 			// its slot in the matching data.
 			if (parentSyncIndex == Cursor.MatchingDataSyncIndex)
-				matchingData.syncIndex = index;
+				matchingData.SyncIndex = index;
 			else if (parentSyncIndex != null)
 				*(int*)parentSyncIndex = index;
         }

@@ -218,7 +218,7 @@ namespace Zenletia.Matchine.Runtime.Collections
 		private unsafe ref int GetParentSyncIndex()
 		{
 			if (parentSyncIndex == Cursor.MatchingDataSyncIndex)
-				return ref matchingData.syncIndex;
+				return ref matchingData.SyncIndex;
 			return ref *(int*)parentSyncIndex;
 		}
 		public int GetIndex(int position) => startIndex + position;

@@ -125,6 +125,11 @@ namespace Zenletia.Matchine.Runtime.MatchingData
     /// </summary>
     internal int syncIndex;
 
+    /// <summary>
+    /// The slot itself; a converter gives the one of the data it wraps, which its TopCursor reads.
+    /// </summary>
+    internal virtual ref int SyncIndex => ref syncIndex;
+
     internal abstract void LoadAll();
 
     internal abstract bool TryGetValue(int index, out T value);
@@ -183,6 +188,8 @@ namespace Zenletia.Matchine.Runtime.MatchingData
     {
       this.matchingData = matchingData;
     }
+
+    internal override ref int SyncIndex => ref matchingData.SyncIndex;
 
     internal override void LoadAll()
     {
