@@ -38,8 +38,8 @@ public abstract class HashGenerator<T> : IDisposable
                 if (hashAlgorithm == null)
                 {
                     hashAlgorithm = CreateAlgorithm();
-                    buffer = CreateHashBuffer(
-                        namespaceId == Guid.Empty ? null : namespaceId.ToByteArray());
+                    // The namespace is always the prefix, Guid.Empty too, as on the static path.
+                    buffer = CreateHashBuffer(namespaceId.ToByteArray());
                 }
 
                 var count = buffer.Write(name);
@@ -62,7 +62,7 @@ public abstract class HashGenerator<T> : IDisposable
 
     public virtual void Dispose()
     {
-        hashAlgorithm.Dispose();
+        hashAlgorithm?.Dispose();
         GC.SuppressFinalize(this);
     }
 }

@@ -33,11 +33,12 @@ public struct Hasher : IDisposable
 
     /// <summary>
     /// Sends any pending bytes to the algorithm before handing out space, so each Write starts at
-    /// position 0. The buffer is replaced only when a larger size is needed.
+    /// position 0. The buffer is replaced only when a larger size is needed. The first call
+    /// allocates it, even for size 0.
     /// </summary>
     private byte[] GetBuffer(int size)
     {
-        if(buffer == null && size > 0)
+        if(buffer == null)
         {
             bufPos = 0;
             return buffer = new byte[Math.Max(size, 4)];
@@ -95,8 +96,9 @@ public struct Hasher : IDisposable
     {
         var encoder = this.encoder ?? (this.encoder = Encoding.UTF8.GetEncoder());
         var len = value.Length;
-        // At most 100 bytes are staged at once; longer text is hashed in several blocks.
-        int bufLen = Math.Min(100, value.Length * 2);
+        // At most 100 bytes are staged at once; longer text is hashed in several blocks. A char
+        // takes up to 3 bytes, so short text fits in one block.
+        int bufLen = Math.Min(100, value.Length * 3);
         var bt = GetBuffer(bufLen);
 
         if (len > 0)

@@ -337,7 +337,7 @@ namespace Miberia.Common.IO
             {
                 // Remove trailing new lines
                 int i = sb.Length - 1;
-                while (i > 0 && sb[i] == '\r' || sb[i] == '\n')
+                while (i >= 0 && (sb[i] == '\r' || sb[i] == '\n'))
                 {
                     i--;
                 }

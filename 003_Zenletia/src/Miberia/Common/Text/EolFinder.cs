@@ -56,8 +56,8 @@ namespace Miberia.Common.Text
                 // front. For example ['x'] with both pair kinds becomes ['\r', '\n', 'x'].
                 System.Array.Copy(chars, 0, chars, resize - copy_len, copy_len);
                 int index = 0;
-                if (!matchCr) chars[index++] = '\r';
-                if (!matchLf) chars[index] = '\n';
+                if (matchCrLf && !matchCr) chars[index++] = '\r';
+                if (matchLfCr && !matchLf) chars[index] = '\n';
             }
             // The caller's chars plus any added CR or LF must total between 1 and 9, or Create
             // throws.
@@ -117,13 +117,13 @@ namespace Miberia.Common.Text
         public unsafe int SearchBackwards(string target, int start, out int width)
         {
             fixed (char* p_target = target)
-                return GetMatchIndexBackwards(p_target, Searcher.SearchBackwards(target, start, target.Length - start), start, out width);
+                return GetMatchIndexBackwards(p_target, Searcher.SearchBackwards(target, start, start + 1), 0, out width);
         }
 
         public unsafe int SearchBackwards(string target, int start, int count, out int width)
         {
             fixed (char* p_target = target)
-                return GetMatchIndexBackwards(p_target, Searcher.SearchBackwards(target, start, count), start, out width);
+                return GetMatchIndexBackwards(p_target, Searcher.SearchBackwards(target, start, count), start - count + 1, out width);
         }
 
         public unsafe int SearchBackwards(char[] target, out int width)
@@ -135,13 +135,13 @@ namespace Miberia.Common.Text
         public unsafe int SearchBackwards(char[] target, int start, out int width)
         {
             fixed (char* p_target = target)
-                return GetMatchIndexBackwards(p_target, Searcher.SearchBackwards(target, start, target.Length - start), start, out width);
+                return GetMatchIndexBackwards(p_target, Searcher.SearchBackwards(target, start, start + 1), 0, out width);
         }
 
         public unsafe int SearchBackwards(char[] target, int start, int count, out int width)
         {
             fixed (char* p_target = target)
-                return GetMatchIndexBackwards(p_target, Searcher.SearchBackwards(target, start, count), start, out width);
+                return GetMatchIndexBackwards(p_target, Searcher.SearchBackwards(target, start, count), start - count + 1, out width);
         }
 
         /// <summary>
@@ -610,10 +610,10 @@ namespace Miberia.Common.Text
         public int SearchBackwards(string target) => SearchBackwards(target, target.Length - 1, target.Length);
 
         /// <summary>
-        /// Passes count as Length - start + 1. The range check below only requires that start -
-        /// count + 1 is not negative.
+        /// Passes count as start + 1, the chars from start down to index 0. The range check below
+        /// only requires that start - count + 1 is not negative.
         /// </summary>
-        public int SearchBackwards(string target, int start) => SearchBackwards(target, start, target.Length - start + 1);
+        public int SearchBackwards(string target, int start) => SearchBackwards(target, start, start + 1);
 
         public unsafe int SearchBackwards(string target, int start, int count)
         {
@@ -627,7 +627,7 @@ namespace Miberia.Common.Text
 
         public int SearchBackwards(char[] target) => SearchBackwards(target, target.Length - 1, target.Length);
 
-        public int SearchBackwards(char[] target, int start) => SearchBackwards(target, start, target.Length - start + 1);
+        public int SearchBackwards(char[] target, int start) => SearchBackwards(target, start, start + 1);
 
         public unsafe int SearchBackwards(char[] target, int start, int count)
         {

@@ -97,9 +97,10 @@ public class Uf8
 
         if(ctx.buff == null)
         {
-            // Starts at two bytes per char; wider characters make the loop below rent a larger
-            // buffer and restart.
-            ctx.buff = pool.Rent(len * 2);
+            // Starts at two bytes per char plus the longest prefix (5 bytes), so even empty text
+            // has room for its prefix; wider characters make the loop below rent a larger buffer
+            // and restart.
+            ctx.buff = pool.Rent(len * 2 + 5);
             ctx.len = 0;
         }
         int bufLen = ctx.buff.Length;
@@ -265,8 +266,8 @@ Start:
     /// </summary>
     public unsafe static int WriteInt32(int value, Span<byte> bytes)
     {
-        // The size check only covers positive values; a negative value loops through its
-        // sign-extended bits.
+        // The size check only covers positive values; a negative value is written as its unsigned
+        // bits, in 5 bytes.
         if (value > 0 && bytes.Length < (32 - BitOperations.LeadingZeroCount((uint)value) + 6) / 7)
             throw new ArgumentException($"Buffer to small to store {value}.", nameof(bytes));
 
@@ -274,10 +275,10 @@ Start:
 
         fixed (byte* p = &bytes.GetPinnableReference())
         {
-            while (value >= 128)
+            while ((uint)value >= 128)
             {
                 p[i] = (byte)(128 | value);
-                value >>= 7;
+                value = (int)((uint)value >> 7);
                 i++;
             }
             p[i] = (byte)value;

@@ -116,14 +116,14 @@ namespace Zenletia.Common.AST
         /// <summary>
         /// Each later pair is applied only while startPos reaches its index and the len budget is
         /// not used up. len is decremented after each pair is counted. For example, startPos 1 and
-        /// len 1 applies pair 0 only.
+        /// len 1 applies pair 1 only.
         /// </summary>
         internal override int GetColumn(int currentCol, int colsPerIndent, int colsPerTab, int startPos, int len)
         {
             currentCol--;
-            if (startPos >= 0 && len-- > 0)
+            if (startPos <= 0 && len-- > 0)
                 currentCol = ComputeColumn(currentCol, indTb0, spaces0, colsPerIndent, colsPerTab);
-            if (startPos >= 1 && len > 0)
+            if (startPos <= 1 && len > 0)
                 currentCol = ComputeColumn(currentCol, indTb1, spaces1, colsPerIndent, colsPerTab);
             return currentCol + 1;
         }
@@ -201,11 +201,11 @@ namespace Zenletia.Common.AST
         internal override int GetColumn(int currentCol, int colsPerIndent, int colsPerTab, int startPos, int len)
         {
             currentCol--;
-            if (startPos >= 0 && len-- > 0)
+            if (startPos <= 0 && len-- > 0)
                 currentCol = ComputeColumn(currentCol, indTb0, spaces0, colsPerIndent, colsPerTab);
-            if (startPos >= 1 && len-- > 0)
+            if (startPos <= 1 && len-- > 0)
                 currentCol = ComputeColumn(currentCol, indTb1, spaces1, colsPerIndent, colsPerTab);
-            if (startPos >= 2 && len > 0)
+            if (startPos <= 2 && len > 0)
                 currentCol = ComputeColumn(currentCol, indTb2, spaces2, colsPerIndent, colsPerTab);
             return currentCol + 1;
         }
@@ -291,13 +291,13 @@ namespace Zenletia.Common.AST
         internal override int GetColumn(int currentCol, int colsPerIndent, int colsPerTab, int startPos, int len)
         {
             currentCol--;
-            if (startPos >= 0 && len-- > 0)
+            if (startPos <= 0 && len-- > 0)
                 currentCol = ComputeColumn(currentCol, indTb0, spaces0, colsPerIndent, colsPerTab);
-            if (startPos >= 1 && len-- > 0)
+            if (startPos <= 1 && len-- > 0)
                 currentCol = ComputeColumn(currentCol, indTb1, spaces1, colsPerIndent, colsPerTab);
-            if (startPos >= 2 && len-- > 0)
+            if (startPos <= 2 && len-- > 0)
                 currentCol = ComputeColumn(currentCol, indTb2, spaces2, colsPerIndent, colsPerTab);
-            if (startPos >= 3 && len > 0)
+            if (startPos <= 3 && len > 0)
                 currentCol = ComputeColumn(currentCol, indTb3, spaces3, colsPerIndent, colsPerTab);
             return currentCol + 1;
         }
@@ -373,9 +373,9 @@ namespace Zenletia.Common.AST
         {
             currentCol--;
             ushort[] spacing = this.spacing;
-            // j starts at len + startPos, yet the space half begins at spacing.Length / 2. The two
-            // offsets agree only when len equals Count and startPos is 0.
-            for (int i = startPos, j = len + startPos; i < len; i++, j++)
+            // Applies len pairs from startPos; j walks the space half, which begins at
+            // spacing.Length / 2.
+            for (int i = startPos, j = spacing.Length / 2 + startPos, end = startPos + len; i < end; i++, j++)
                 currentCol = ComputeColumn(currentCol, spacing[i], spacing[j], colsPerIndent, colsPerTab);
             return currentCol + 1;
         }

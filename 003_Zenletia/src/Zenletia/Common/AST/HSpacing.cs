@@ -166,10 +166,10 @@ namespace Zenletia.Common.AST
 				tabs = indTb - 32767;
 			else
 				indents = indTb;
-			// Tabs move to a later multiple of colsPerTab; indents and spaces add fixed widths.
-			// For example, col 5, colsPerTab 4, 1 tab and 2 spaces give (5/4 + 1) * 4 + 2 = 10,
-			// and 2 indents of 4 plus 1 space give 9.
-			return spaces + (indents * colsPerIndent) + (tabs > 0 ? ((col / colsPerTab) + tabs) * colsPerTab : 0);
+			// Columns here are 0-based. Tabs move to a later multiple of colsPerTab; indents and
+			// spaces add fixed widths. For example, col 5, colsPerTab 4, 1 tab and 2 spaces give
+			// (5/4 + 1) * 4 + 2 = 10, and col 5 with 2 indents of 4 plus 1 space gives 14.
+			return spaces + (indents * colsPerIndent) + (tabs > 0 ? ((col / colsPerTab) + tabs) * colsPerTab : col);
 		}
 
 		/// <summary>

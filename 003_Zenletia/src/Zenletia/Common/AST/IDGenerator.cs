@@ -69,18 +69,20 @@ namespace Zenletia.Common.AST
 	class SimpleIdGenerator : IdGenerator
 	{
 		ulong currentId;
+		readonly ulong limit;
 
 		internal SimpleIdGenerator(long key, uint setSize, IdGeneratorFactory factory) : base(setSize) 
 		{
 			// The seed is the starting counter. GetId returns the value before each increment and
-			// throws once the incremented value reaches SetSize.
+			// throws once the incremented value passes seed + SetSize, the end of the block.
 			currentId = factory.GetNextSeed(this, factory.CreateGeneratorContext(key));
+			limit = currentId + setSize;
 		}
 
 		public override ulong GetId()
 		{			
 			var newValue = (ulong)Interlocked.Increment(ref Unsafe.As<ulong, long>(ref currentId));
-			if (newValue >= SetSize)
+			if (newValue > limit)
 				throw new InvalidOperationException("No more IDs available");
 			return newValue - 1;
 		}

@@ -1,0 +1,27 @@
+using Zenletia.Common.AST;
+using static Zenletia.Common.AST.HSpace;
+
+namespace Zenletia.Tests;
+
+public class HSpacing003Tests
+{
+    [Fact]
+    public void SpaceTabSpaceIsFiveWide()
+    {
+        var spacing = HSpacing.Create(Space1, Tab, Space1);
+        Assert.Equal(5, spacing.GetWidth(4, 4));
+        Assert.Equal("∙→∙", spacing.ToString());
+    }
+
+    [Theory]
+    [InlineData(new[] { Space2 }, 10, 0, 1, 12)]
+    [InlineData(new[] { Space2, Tab }, 1, 0, 2, 5)]
+    [InlineData(new[] { Indent2, Space1 }, 3, 0, 1, 12)]
+    [InlineData(new[] { Space1, Tab, Space2 }, 1, 1, 1, 7)]
+    [InlineData(new[] { Space1, Tab, Space1, Tab, Space1, Tab, Space1, Tab, Space1 }, 1, 0, 5, 18)]
+    [InlineData(new[] { Space1, Tab, Space1, Tab, Space1, Tab, Space1, Tab, Space1 }, 1, 3, 2, 10)]
+    public void ColumnFollowsTheGivenPairs(HSpace[] spaces, int column, int startPos, int len, int expected)
+    {
+        Assert.Equal(expected, HSpacing.Create(spaces).GetColumn(column, 4, 4, startPos, len));
+    }
+}

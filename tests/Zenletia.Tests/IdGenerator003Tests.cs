@@ -1,0 +1,67 @@
+using Microsoft.Extensions.Configuration;
+using Zenletia.Common;
+using Zenletia.Common.AST;
+
+namespace Zenletia.Tests;
+
+public class IdGenerator003Tests
+{
+    /// <summary>
+    /// Config.Settings can be set once per process: it points the id control files to a fresh
+    /// folder and holds the values the Config test reads.
+    /// </summary>
+    static IdGenerator003Tests()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var settings = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+        {
+            [typeof(SingleMachineIdGeneratorFactory).FullName + ".ControlFolder"] = folder,
+            [typeof(SingleMachineUserIdGeneratorFactory).FullName + ".ControlFolder"] = folder,
+            [typeof(IdGenerator003Tests).FullName + ".Size"] = "42",
+            [typeof(IdGenerator003Tests).FullName + ".On"] = "true",
+            [typeof(IdGenerator003Tests).FullName + ".Name"] = "zen",
+            [typeof(IdGenerator003Tests).FullName + ".Bad"] = "x",
+        }).Build();
+        lock (typeof(Config))
+            if (Config.Settings == null)
+                Config.Settings = settings;
+    }
+
+    [Fact]
+    public void NonRefreshableIdsDifferAcrossGenerators()
+    {
+        var a = IdGeneratorFactory.Instance.Create(1, 10, false);
+        var b = IdGeneratorFactory.Instance.Create(1, 10, false);
+        var ids = new[] { a.GetId(), a.GetId(), b.GetId(), b.GetId() };
+        Assert.Equal(4, ids.Distinct().Count());
+    }
+
+    [Fact]
+    public void NonRefreshableGeneratorStopsAtTheEndOfItsBlock()
+    {
+        var generator = IdGeneratorFactory.Instance.Create(2, 3, false);
+        Assert.Equal(3, Enumerable.Range(0, 3).Select(_ => generator.GetId()).Distinct().Count());
+        Assert.Throws<InvalidOperationException>(() => generator.GetId());
+    }
+
+    [Fact]
+    public void RefreshableIdsStayUniqueAcrossBlocksAndThreads()
+    {
+        var a = IdGeneratorFactory.Instance.Create(3, 7, true);
+        var b = IdGeneratorFactory.Instance.Create(3, 7, true);
+        var ids = new ulong[2000];
+        Parallel.For(0, ids.Length, i => ids[i] = (i % 2 == 0 ? a : b).GetId());
+        Assert.Equal(ids.Length, ids.Distinct().Count());
+    }
+
+    [Fact]
+    public void ConfigReadsTypedValuesOrDefaults()
+    {
+        Assert.Equal(42, Config.GetValue<IdGenerator003Tests>("Size", 1));
+        Assert.Equal(1, Config.GetValue<IdGenerator003Tests>("Bad", 1));
+        Assert.True(Config.GetValue<IdGenerator003Tests>("On", false));
+        Assert.Equal("zen", Config.GetValue<IdGenerator003Tests>("Name", "none"));
+        Assert.Equal("none", Config.GetValue<IdGenerator003Tests>("Missing", "none"));
+        Assert.Equal(42L, Config.GetValue(typeof(IdGenerator003Tests), "Size", 0L, long.TryParse));
+    }
+}
