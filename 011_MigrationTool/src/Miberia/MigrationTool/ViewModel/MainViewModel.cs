@@ -71,7 +71,7 @@ namespace Miberia.MigrationTool.ViewModel
         public const string ViewlogCommandPropertyName = "ViewlogCommand";
         public const string NewSolutionButtonVisibilityPropertyName = "NewSolutionVisibility";
         public const string MigrateButtonEnabledPropertyName = "MigrateButtonEnabled";
-        public const string LogButtonTextPropertyName = "LogButtonText";
+        public const string LogButtonTextPropertyName = "LogButton";
         public const string ProgressBarVisibilityPropertyName = "ProgressBarVisibility";
         public const string OpenNewSolutionCommandPropertyName = "OpenNewSolutionCommand";
         public const string ListViewContentPropertyName = "ListViewContent";
@@ -1492,7 +1492,7 @@ namespace Miberia.MigrationTool.ViewModel
                     {
                         this.Canceled = true;
                         this.InProcess = false;
-                        CloseWindow(window);
+                        window.Close();
                         ExecutionProcessHelper.StopTransformation();
                     }
                 }

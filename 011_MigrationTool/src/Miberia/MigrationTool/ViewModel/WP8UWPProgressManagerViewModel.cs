@@ -128,7 +128,7 @@ namespace Miberia.MigrationTool.ViewModel
                     Current  = current,
                     Weight   = weight,
                     Subtasks = subtasks,
-                    State    = state
+                    State    = (TaskProgressEventInfo.TaskState)state
                 });
         }
 
