@@ -147,7 +147,7 @@ namespace Zenletia.Common.Serialization
 
         public override int GetHashCode()
         {
-            return Hash.Hasher.SimpleCombine(Type1.GetHashCode(), Type2.GetHashCode());
+            return Miberia.Common.Hash.Hasher.SimpleCombine(Type1.GetHashCode(), Type2.GetHashCode());
         }
     }
 

@@ -123,6 +123,15 @@ namespace Zenletia.Common.Serialization
 			return Deserialize(CreateContext(input, cancellationToken, false), init, done);
 		}
 
+		/// <summary>
+		/// The bytes are read asynchronously first, then deserialized from memory.
+		/// </summary>
+		public async System.Threading.Tasks.Task<object> DeserializeAsync(StreamBuffer input, CancellationToken cancellationToken, Action<SerializerContext> init, Action<SerializerContext> done)
+		{
+			using var stream = await input.ReadAsync(cancellationToken).ConfigureAwait(false);
+			return Deserialize(stream, cancellationToken, init, done);
+		}
+
 		public object Deserialize(SerializerContext ctx, Action<SerializerContext> init, Action<SerializerContext> done)
 		{
 			Init();

@@ -1,5 +1,3 @@
-using Zenletia.Common.CILf;
-using Zenletia.Common.CILf.PDBf;
 using System;
 using System.Collections.Generic;
 

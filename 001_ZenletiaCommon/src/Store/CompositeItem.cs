@@ -34,12 +34,12 @@ public partial class CompositeItem : ConsumerContainer
     internal class Content(ItemRef<IAstSource>[] parts) : ConsumerContainer.Content
     {
         internal ItemRef<IAstSource>[] parts = parts;
-        internal Content() : this(null) { }
+        internal Content() : this((ItemRef<IAstSource>[])null) { }
         /// <summary>
         /// Only set 0 is read, because this container has a single relation, Part.
         /// </summary>
         internal Content(Producer.Set[] sets)
-            : this(Content.ChunksToArray(sets[0].Chunks, sets[0].Count))
+            : this(Content.ChunksToArray<ItemRef<IAstSource>>(sets[0].Chunks, sets[0].Count))
         {
         }
 
@@ -237,7 +237,7 @@ public partial class CompositeItem : ConsumerContainer
                     if (itemRef.IsDefault) builder.RemoveAt(i);
                     else if (inserts != null)
                     {
-                        foreach (ItemRef<IAstSource> insertItem in inserts.TryGetValue(itemRef.Id, out _)) builder.Insert(i, insertItem);
+                        foreach (ItemRef<IAstSource> insertItem in inserts.TryGetValue(itemRef.Id, out bool _)) builder.Insert(i, insertItem);
                     }
                 }
             }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Zenletia.Common.Serialization;
 using Zenletia.Common.Tools;
 using System;
@@ -496,7 +497,8 @@ namespace Zenletia.Common.Store
                         do
                         {
                             var rel = next - 1;
-                            ref var z = ref items[rel];
+                            items.Add(default);
+                            ref var z = ref items.GetRef(rel);
                             z.Item2 = rel;
                             z.Item1.itemIndex = -1;
                             z.Item1.relation = relation;
@@ -519,9 +521,9 @@ namespace Zenletia.Common.Store
                     {
                         ref var s = ref enums[enumIndex];
                         // Either a next item exists in the current chunk, or GetNextChunk moves
-                        // this set forward.
-                        if (++s.cd.itemIndex < s.cd.count && s.cd.chunk != null ||
-                            owner.sets[s.setIdx].GetNextChunk(ref s.cd))
+                        // this set forward. A rejected item stays consumed.
+                        if (MoveNext(ref s.cd) == DataRangeStatus.Ok ||
+                            owner.sets[s.setIdx].GetNextChunk(ref s.cd) && MoveNext(ref s.cd) == DataRangeStatus.Ok)
                         {
                             currIdx = s.cd.itemIndex;
                             ++traversedCount;
@@ -529,9 +531,6 @@ namespace Zenletia.Common.Store
                             if (scd.relation.Filter(scd.chunk, currIdx, enumIndex, this))
                                 return true;
                         }
-                        // Undoes the speculative increment, whether the filter rejected the item
-                        // or none was available. That keeps itemIndex on the last consumed item.
-                        s.cd.itemIndex--;
                         if (++enumIndex == enums.Length)
                             enumIndex = 0;
 
@@ -552,9 +551,9 @@ namespace Zenletia.Common.Store
                     if (enums == null)
                         return false;
                     bool complete;
+                    int traversedCountAtLoopStart;
                     do
                     {
-                        int traversedCountAtLoopStart;
                         while (true)
                         {
                             traversedCountAtLoopStart = traversedCount;

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
@@ -388,11 +389,11 @@ public static class EntryProxyExt {
     // The reference is taken again through GetRef each time because a ref local can't live across
     // an await.
     if ((proxy.GetRef().Pending(requiredState) & RefState.Loaded) != 0)
-      await proxy.GetRef().LoadAsync(repo, host, exceptionHandler, cancellationToken).ConfigureAwait(continueOnCapturedContext: true);
+      await proxy.GetRef().LoadAsync(proxy, repo, host, exceptionHandler, cancellationToken).ConfigureAwait(continueOnCapturedContext: true);
     else if ((proxy.GetRef().Pending(requiredState) & RefState.Fixed) != 0)
       proxy.GetRef().Fix(repo, exceptionHandler);
     if ((proxy.GetRef().Pending(requiredState) & RefState.Completed) != 0)
-      await proxy.GetRef().CompleteAsync(exceptionHandler, cancellationToken).ConfigureAwait(continueOnCapturedContext: true);
+      await proxy.GetRef().CompleteAsync().ConfigureAwait(continueOnCapturedContext: true);
     if (!proxy.GetRef().IsFixed)
       DebuggerExt.BreakOrWaitAttach("BreakOnUnfixedRef");
   }

@@ -91,14 +91,14 @@ public class FileSystemItemSourceStore : IItemSourceStore, IRepositoryTool {
         if (thisStamp == 0) {
           var now1 = now >= 0L ? now : now = DateTime.UtcNow.Ticks;
           thisStamp = (uint)(now1 >> StampUnitShift);
-          if (!(fsResult = fs.GetUniqueFileId(name, ref pair, fileNotFound)).Success) return false;
+          if (!(fsResult = fs.GetUniqueFileId(name, out pair, fileNotFound)).Success) return false;
           (thisFileId, thisVolId) = pair;
         }
 
         if (otherStamp == 0) {
           var now1 = now >= 0L ? now : now = DateTime.UtcNow.Ticks;
           otherStamp = (uint)(now1 >> StampUnitShift);
-          if (!(fsResult = fs.GetUniqueFileId(otherKey.name, ref pair, fileNotFound)).Success) return false;
+          if (!(fsResult = fs.GetUniqueFileId(otherKey.name, out pair, fileNotFound)).Success) return false;
           (otherFileId, otherVolId) = pair;
         }
 
@@ -135,14 +135,14 @@ public class FileSystemItemSourceStore : IItemSourceStore, IRepositoryTool {
         if (thisStamp == 0) {
           var now1 = now >= 0L ? now : now = DateTime.UtcNow.Ticks;
           thisStamp = (uint)(now1 >> StampUnitShift);
-          if (!(fsResult = fs.GetUniqueFileId(name, ref pair, fileNotFound)).Success) return false;
+          if (!(fsResult = fs.GetUniqueFileId(name, out pair, fileNotFound)).Success) return false;
           (thisFileId, thisVolId) = pair;
         }
 
         if (otherStamp == 0) {
           var now1 = now >= 0L ? now : now = DateTime.UtcNow.Ticks;
           otherStamp = (uint)(now1 >> StampUnitShift);
-          if (!(fsResult = fs.GetUniqueFileId(other, ref pair, fileNotFound)).Success) return false;
+          if (!(fsResult = fs.GetUniqueFileId(other, out pair, fileNotFound)).Success) return false;
           (otherFileId, otherVolId) = pair;
         }
 

@@ -46,6 +46,13 @@ namespace Zenletia.Common.Store
         public ref TEntry TryGetEntry(string name, out bool found)
             => ref TryGetEntry(new ItemKey.Token(name, null, ItemKeyFlags.Abstract), out found);
 
+        public ref TEntry TryGetEntry(ItemKey.Token key, out bool found)
+        {
+            if (found = GetIndex().TryGetValue(key, out uint idx))
+                return ref this[idx];
+            return ref System.Runtime.CompilerServices.Unsafe.NullRef<TEntry>();
+        }
+
         /// <summary>
         /// Try to get the proxy for the item with the given name.
         /// </summary>

@@ -1,4 +1,4 @@
-using Zenletia.Common.Collections;
+using System.Diagnostics;
 using Zenletia.Common.Tools;
 using Miberia.Common.Collections;
 using System;
@@ -235,6 +235,102 @@ namespace Zenletia.Common.Store
                 throw;
             }
             return itemInstance;
+        }
+
+        /// <summary>
+        /// Async form of GetLatestItem: the entry lock is taken with LockAsync, and versions are
+        /// read and loaded asynchronously.
+        /// </summary>
+        internal async Task<object?> GetLatestItemAsync(string itemName, RetrieveFlags flags, long lastWriteTimeUtc,
+                                        Repository.RetrieveContext ctx)
+        {
+            if (sources == null)
+                throw new NotSupportedException();
+            RetrievePFlags pflags = (RetrievePFlags)flags;
+            bool mustBeLoaded = (flags & RetrieveFlags.Loaded) != 0;
+            bool mustBeCompatible = (flags & RetrieveFlags.CheckSuitability) != 0 && ctx.host != null;
+            TaskCompletionSource<IRepositoryItem>? taskCompletionSource;
+            ItemVersion itemVersion;
+            try
+            {
+                DateTime itemSourceLastWriteTimeUtc = GetItemSourceLastWriteTimeUtc(
+                                                        itemName, lastWriteTimeUtc, in ctx, out var noLastWriteTime);
+                await LockAsync(ctx.cancellationToken).ConfigureAwait(false);
+                try
+                {
+                    int v = versionCount;
+                    while (v-- > 0)
+                    {
+                        if (ctx.cancellationToken.IsCancellationRequested)
+                            return null;
+                        itemVersion = GetOrLoadVersion(v);
+                        if (itemVersion != null
+                                && (!mustBeLoaded || (itemVersion.Flags & ItemFlags.Loaded) != 0)
+                                && MatchesStoredWriteTime(noLastWriteTime, itemVersion, itemSourceLastWriteTimeUtc))
+                        {
+                            if (!mustBeCompatible)
+                                return pflags.HasFlag(RetrievePFlags.ItemVersion) ? itemVersion
+                                    : itemVersion.GetCachedItem<IRepositoryItem>()
+                                        ?? await itemVersion.GetItemAsync<IRepositoryItem>(ctx.exceptionHandler, ctx.cancellationToken).ConfigureAwait(false);
+                            var itemInstance = itemVersion.GetCachedItem<IRepositoryItem>()
+                                ?? await itemVersion.GetItemAsync<IRepositoryItem>(ctx.exceptionHandler, ctx.cancellationToken).ConfigureAwait(false);
+                            if (ctx.host.IsSuitable(itemInstance))
+                                return pflags.HasFlag(RetrievePFlags.ItemVersion) ? itemVersion : itemInstance;
+                        }
+                    }
+
+                    if (!CanLoadWhenMissing(flags))
+                        return null;
+                    if (pflags.HasFlag(RetrievePFlags.ItemVersion))
+                        return GetItemVersion(itemName, ctx, itemSourceLastWriteTimeUtc);
+                    taskCompletionSource = new TaskCompletionSource<IRepositoryItem>(TaskCreationOptions.RunContinuationsAsynchronously);
+                    itemVersion = AddItem(taskCompletionSource.Task, GetNextVersion(), itemSourceLastWriteTimeUtc);
+                }
+                finally
+                {
+                    Unlock();
+                }
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
+            catch (Exception e) when (ctx.exceptionHandler(this, e.SetData("GetLatestItemAsync", itemName, default(UniqueId), RepositoryOperation.Listing)))
+            {
+                return null;
+            }
+
+            try
+            {
+                return await itemVersion.UpdateAndStoreAsync(itemName, taskCompletionSource, ctx).ConfigureAwait(false);
+            }
+            catch (Exception e)
+            {
+                e.SetData("GetLatestItemAsync", itemName, default(UniqueId), RepositoryOperation.Listing);
+                taskCompletionSource.TrySetException(e);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Gives a new item its version number in this entry and records it; the callback from
+        /// ItemVersion.Init then fills in version, flags and entry.
+        /// </summary>
+        internal unsafe void AddNewItem(ItemVersion itemVersion, ItemFlags flags,
+                                        delegate*<ItemVersion, int, ItemFlags, ItemEntry, void> completeInit)
+        {
+            Lock();
+            try
+            {
+                int version = GetNextVersion();
+                if (sources != null)
+                    sources[GetIndex(version)] = itemVersion;
+                completeInit(itemVersion, version, flags, this);
+            }
+            finally
+            {
+                Unlock();
+            }
         }
 
         internal object? GetLatestStoredItem(in Repository.RetrieveContext ctx)

@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using static Miberia.Common.Utils.Tools;
 
 namespace Zenletia.Common.Store;
 

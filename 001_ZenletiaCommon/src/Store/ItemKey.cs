@@ -12,7 +12,7 @@ namespace Zenletia.Common.Store
 {
     public abstract partial class ItemKey
     {
-        protected static readonly Number.CharSet PartCharSet = Number.CharSet.Complete;
+        protected static readonly Number.CharSet PartCharSet = Number.CharSet.AZaz0sc_64;
         protected static readonly byte PartBase = 64;
         /// <summary>
         /// Number of base-64 digits needed for uint.MaxValue; every encoded part is padded to this

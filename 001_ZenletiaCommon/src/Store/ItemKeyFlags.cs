@@ -11,4 +11,9 @@ public enum ItemKeyFlags
 	/// Abstract is both bits together, value 3.
 	/// </summary>
 	Abstract = Check | Existent,
+	CheckStoreExistence = Check,
+	/// <summary>
+	/// Looks in storage only, so the key keeps the plain name.
+	/// </summary>
+	StoredOnly = Abstract,
 }

@@ -37,6 +37,12 @@ namespace Zenletia.Common.Store
 
         public object Accessor => accessor;
 
+        /// <summary>
+        /// The ref points at this value where it lives: a boxed copy, an array slot or the proxy
+        /// passed in.
+        /// </summary>
+        ref ItemRef IRefProxy.GetRef() => ref Unsafe.AsRef(in this);
+
         public UniqueId Id
         {
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -198,6 +204,9 @@ namespace Zenletia.Common.Store
         }
 
         public object Accessor => simpleRef.Accessor;
+
+        ref ItemRef IRefProxy.GetRef() => ref Unsafe.AsRef(in simpleRef);
+        ref ItemRef<T> IRefProxy<T>.GetTypedRef() => ref Unsafe.AsRef(in this);
 
         public UniqueId Id 
         {

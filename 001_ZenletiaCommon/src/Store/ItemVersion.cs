@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Threading;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;

@@ -81,7 +81,7 @@ namespace Zenletia.Common.Store
     DateTime IItemAccessor.LastWriteTimeUtc => new DateTime (0, DateTimeKind.Utc);
 
     public ItemKey.Token Key => throw new NotSupportedException();
-    T? IItemAccessor.GetCachedItem<T>() => default;
+    T? IItemAccessor.GetCachedItem<T>() where T : class => default;
     void IItemAccessor.Load (ref ItemRef itemRef, Repository repo, LoaderHost host, ExceptionHandler exceptionHandler, CancellationToken cancellationToken)
     {
       Identity identity = new ();
@@ -141,9 +141,9 @@ namespace Zenletia.Common.Store
     void IItemAccessor.Complete() => throw new NotSupportedException();
     Task IItemAccessor.CompleteAsync() => throw new NotSupportedException();
 
-    T? IItemAccessor.GetItem<T>(ExceptionHandler exceptionHandler, CancellationToken cancellationToken) => throw new NotSupportedException();
+    T? IItemAccessor.GetItem<T>(ExceptionHandler exceptionHandler, CancellationToken cancellationToken) where T : class => throw new NotSupportedException();
 
-    Task<T?> IItemAccessor.GetItemAsync<T>(ExceptionHandler exceptionHandler, CancellationToken cancellationToken) => throw new NotSupportedException ();
+    Task<T?> IItemAccessor.GetItemAsync<T>(ExceptionHandler exceptionHandler, CancellationToken cancellationToken) where T : class => throw new NotSupportedException ();
   }
 
 }

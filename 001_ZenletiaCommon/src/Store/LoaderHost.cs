@@ -1,5 +1,4 @@
 using Zenletia.Common.AST;
-using Zenletia.Common.Store.BuiltIn;
 using System;
 using System.Collections.Generic;
 using System.Threading;

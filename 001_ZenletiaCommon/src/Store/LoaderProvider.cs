@@ -1,5 +1,3 @@
-using Zenletia.Common.AST.Tools;
-using Zenletia.Common.Store.BuiltIn;
 using System.Collections.Generic;
 namespace Zenletia.Common.Store
 {

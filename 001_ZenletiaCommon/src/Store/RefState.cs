@@ -10,4 +10,9 @@ public enum RefState : byte
 	Loaded = 1,
 	Fixed = 2,
 	Completed = 4,
+	/// <summary>
+	/// A version: fixed, and its item is loaded from storage on demand.
+	/// </summary>
+	Loading = Loaded | Fixed,
+	Unloaded = Any,
 }

@@ -1,4 +1,3 @@
-using Zenletia.Common.Store.BuiltIn;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 
@@ -14,7 +13,7 @@ namespace Zenletia.Common.Store
 		{
 			if (next++ == 0)
 			{
-				relation = r;
+				relation = (ConsumerContainer.Relation)r;
 				count = 1;
 				return true;
 			}
@@ -29,7 +28,7 @@ namespace Zenletia.Common.Store
 			// call onward.
 			if (next < (count = relations.Length))
 			{
-				relation = relations[next++];
+				relation = (ConsumerContainer.Relation)relations[next++];
 				return true;
 			}
 			relation = null;
@@ -40,7 +39,7 @@ namespace Zenletia.Common.Store
 		{
 			if (next < (count = relations.Length))
 			{
-				relation = relations[next++];
+				relation = (ConsumerContainer.Relation)relations[next++];
 				return true;
 			}
 			relation = null;
@@ -53,7 +52,7 @@ namespace Zenletia.Common.Store
 			// one: 0 for the first, and the total once the enumerator ends.
 			if (relations.MoveNext())
 			{
-				relation = relations.Current;
+				relation = (ConsumerContainer.Relation)relations.Current;
 				count = next++;
 				return true;
 			}

@@ -15,7 +15,6 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Miberia.Common.Collections;
 using Miberia.Common.IO;
-using Zenletia.Common.Patterns;
 using Zenletia.Common.Serialization;
 using Zenletia.Common.Text;
 using Zenletia.Common.Tools;
@@ -160,7 +159,7 @@ public class Repository : IDisposable
         this.fileSystem = fileSystem;
         itemLoadGate = new(maxConcurrentItemLoads);
 
-        loaders = new MultiMap<LoaderKey, LoaderProvider>(initialCapacity: 4, LoaderKeyComparer.Instance);
+        loaders = new MultiMap<LoaderKey, LoaderProvider>(capacity: 4, LoaderKeyComparer.Instance);
         byIdIndex = new(UniqueId.Comparer.Instance);
         byNameIndex = new(ItemKey.Token.Comparer.Instance);
         LoadParts(container);
@@ -437,7 +436,7 @@ public class Repository : IDisposable
     {
         var pendingEnumerators =
             new Miberia.Common.Collections.ArrayList<
-                IEnumerator<IRepositoryItem>>(shared: true);
+                IEnumerator<IRepositoryItem>>(isStack: true);
         var enumerator = partEnumerator;
 
         try
@@ -1340,7 +1339,7 @@ public class Repository : IDisposable
         {
             // An exact match on flavor and extension is tried first, then the flavor-less
             // registration made in LoadParts.
-            var e = loaders.TryGetValue(key, out var found).GetEnumerator();
+            var e = loaders.TryGetValue(key, out bool found).GetEnumerator();
             if (!found && key.flavor != null)
             {
                 key.flavor = null;

@@ -82,7 +82,7 @@ namespace Zenletia.Common.Store
                         // A stored item of another type is an error rather than a skip, since
                         // writing back would replace it.
                         if (storedItem == null)
-                            throw new InvalidOperationException("Repository item '" + ret.Name + "' is not of the requested type: " + typeof(TItem).Name + ".");
+                            throw new InvalidOperationException("Repository item '" + ret.GetItemName() + "' is not of the requested type: " + typeof(TItem).Name + ".");
                     }
                 }
 

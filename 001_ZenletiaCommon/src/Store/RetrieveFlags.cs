@@ -17,6 +17,12 @@ public enum RetrieveFlags
 	/// </summary>
 	Latest = LoadIfMissing | Loaded, // Latest = 0b_0110
 	LatestSuitable = CheckSuitability | Latest, // LatestSuitable = 0b_0111
+	/// <summary>
+	/// Asks for the ItemVersion rather than the item, so its write time can be compared; it is
+	/// the bit of RetrievePFlags.ItemVersion.
+	/// </summary>
+	IfModified = 0b_1_0000,
+	Suitable = CheckSuitability | LoadIfMissing,
 	_LastValue = Image
 }
 
@@ -25,7 +31,7 @@ public enum RetrieveFlags
 internal enum RetrievePFlags
 {
 	/// <summary>
-	/// Starts at 16, just above Image, so it never collides with public flags.
+	/// Starts at 16, just above Image; only IfModified shares it.
 	/// </summary>
 	ItemVersion = 0b_1_0000,
 	All = ItemVersion,

@@ -197,12 +197,12 @@ namespace Zenletia.Common.Store
         /// </summary>
         protected object? Deserialize(string itemName, uint fileId, long offset, Action<SerializerContext>? init, Action<SerializerContext>? done, ExceptionHandler exceptionHandler, CancellationToken cancellationToken)
         {
-            using var stream = fileSystem.OpenFileStream(GetObjFilename(fileId, write: true), FileMode.Open, FileAccess.Read, FileShare.ReadWrite, BufferSize,
+            using var stream = fileSystem.OpenFileStream(GetObjFilename(fileId, write: false), FileMode.Open, FileAccess.Read, FileShare.ReadWrite, BufferSize,
                 (UseAsyncIO ? FileOptions.Asynchronous : FileOptions.None) | FileOptions.SequentialScan);
             stream.Position = offset;
             try
             {
-                return serializer.Deserialize(stream, cancellationToken, init: init);
+                return serializer.Deserialize(stream, cancellationToken, init, done);
             }
             catch (OperationCanceledException)
             {
@@ -220,7 +220,7 @@ namespace Zenletia.Common.Store
         /// </summary>
         protected async Task<object?> DeserializeAsync(string itemName, uint fileId, long offset, uint length, Action<SerializerContext>? init, Action<SerializerContext>? done, ExceptionHandler exceptionHandler, CancellationToken cancellationToken)
         {
-            using var fileStream = fileSystem.OpenFileStream(GetObjFilename(fileId, write: true), FileMode.Open, FileAccess.Read, FileShare.ReadWrite, BufferSize, FileOptions.Asynchronous | FileOptions.SequentialScan);
+            using var fileStream = fileSystem.OpenFileStream(GetObjFilename(fileId, write: false), FileMode.Open, FileAccess.Read, FileShare.ReadWrite, BufferSize, FileOptions.Asynchronous | FileOptions.SequentialScan);
             fileStream.Position = offset;
             var streamBuffer = StreamBuffer.FromStream(fileStream, length);
             return await serializer.DeserializeAsync(streamBuffer, cancellationToken, init, done).ConfigureAwait(false);

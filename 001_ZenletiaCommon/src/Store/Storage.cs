@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using Zenletia.Common.Serialization;
 using Zenletia.Common.Tools;
 using Miberia.Common.IO;
-using Miberia.Common.Tools.Pools;
+using System.Buffers;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using System.Runtime.CompilerServices;
@@ -23,7 +23,7 @@ namespace Zenletia.Common.Store
         public const string FolderKey = "Folder";
         public const string RestoreFromKey = "RestoreFrom";
         public const string RestoreRunKey = "RestoreRun";
-        const int BufferSize = 4096;
+        protected const int BufferSize = 4096;
         const int DefaultBufferCount = 512;
 
         protected readonly Serializer serializer;
@@ -42,7 +42,7 @@ namespace Zenletia.Common.Store
         /// <summary>
         /// Shared by all instances: "BufferCount" buffers (default 512) of 4096 bytes each.
         /// </summary>
-        protected static readonly ArrayPool<byte> Pool = new ArrayPool<byte>(Config.GetValue<Storage>("BufferCount", DefaultBufferCount), BufferSize);
+        protected static readonly ArrayPool<byte> Pool = ArrayPool<byte>.Create(BufferSize, Config.GetValue<Storage>("BufferCount", DefaultBufferCount));
         protected static readonly bool UseAsyncIO = Config.GetValue<Storage>(nameof(UseAsyncIO), false);
 
         protected Storage(CompositionContainer container, Dictionary<string, string> a)

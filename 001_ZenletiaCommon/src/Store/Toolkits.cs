@@ -2,13 +2,13 @@ using System.Runtime.CompilerServices;
 
 namespace Zenletia.Common.Store
 {
-    public static class Toolkits
+    public static partial class Toolkits
     {
         // Used to "read" a value and force the compiler to take into account all possible errors related to that value.
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static T Eval<T>(T value) => value;
 
-        public struct Enums
+        public partial struct Enums
         {
             unsafe void* getResult;
         }

@@ -55,14 +55,14 @@ namespace Zenletia.Common.Store
         public static bool IsDefault(UniqueId id)
             => id.key == 0;
 
-        static readonly Number.CharSet charset = Number.CharSet.Base32HexExt;
+        static readonly Number.CharSet charset = Number.CharSet.AZ09_36;
         /// <summary>
         /// Digit count of uint.MaxValue in the largest base of charset. TryParse accepts only
         /// strings of exactly this length.
         /// </summary>
         public static readonly int EncodedLength = Number.GetDigitCount(uint.MaxValue, Number.GetMaxBase(charset));
 
-        string Encode() => Number.ToText(key, 0, EncodedLength, Number.CharSet.Base36);
+        string Encode() => Number.ToText(key, 0, EncodedLength, Number.CharSet.az09_36);
 
         /// <summary>
         /// Writes exactly EncodedLength chars, so buffer must hold at least that many.
@@ -153,7 +153,7 @@ namespace Zenletia.Common.Store
         /// Timestamp is tick 0, in UTC.
         /// </summary>
         DateTime IItemAccessor.LastWriteTimeUtc => new DateTime(0, DateTimeKind.Utc);
-        T? IItemAccessor.GetCachedItem<T>() => null;
+        T? IItemAccessor.GetCachedItem<T>() where T : class => null;
         void IItemAccessor.Load(ref ItemRef itemRef, Repository repo, LoaderHost host, ExceptionHandler exceptionHandler, CancellationToken cancellationToken) { }
         Task IItemAccessor.LoadAsync<TLocation>(in TLocation refProxy, Repository repo, LoaderHost host, ExceptionHandler exceptionHandler, CancellationToken cancellationToken) => Task.CompletedTask;
         void IItemAccessor.FixItemVersion(ref ItemRef itemRef, Repository repo, ExceptionHandler exceptionHandler)

@@ -33,7 +33,7 @@ namespace Zenletia.Common.Store
         /// <summary>
         /// Null after collection. Throws InvalidCastException if the target is not a T.
         /// </summary>
-        T? IItemAccessor.GetCachedItem<T>() => (T?)Target;
+        T? IItemAccessor.GetCachedItem<T>() where T : class => (T?)Target;
 
         void IItemAccessor.Load(ref ItemRef itemRef, Repository repo, LoaderHost host, ExceptionHandler exceptionHandler, CancellationToken cancellationToken) { }
         Task IItemAccessor.LoadAsync<TLocation>(in TLocation refProxy, Repository repo, LoaderHost host, ExceptionHandler exceptionHandler, CancellationToken cancellationToken) => Task.CompletedTask;

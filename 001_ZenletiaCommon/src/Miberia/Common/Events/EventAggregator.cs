@@ -177,7 +177,7 @@ public class EventAggregator {
 		lock(registry) {
 			if(!registry.TryGetValue(entryKey, out EventData entry))
 				throw new InvalidOperationException("The event " + attribute.Name + " has not been registered.");
-			foreach(EventKey key in keys.TryGetValue(entry, out _))
+			foreach(EventKey key in keys.TryGetValue(entry, out bool _))
 				registry.Remove(key);
 
 			keys.Remove(entry);
@@ -235,7 +235,7 @@ public class EventAggregator {
 			// Delegate.Remove drops the last matching occurrence; once no handler is left, every
 			// key of the entry is removed so a later publish or subscribe starts a fresh entry.
 			if((entry.Handler = Delegate.Remove(entry.Handler, handleToken.Handler)) == null) {
-				foreach(EventKey key in keys.TryGetValue(handleToken.Entry, out _))
+				foreach(EventKey key in keys.TryGetValue(handleToken.Entry, out bool _))
 					registry.Remove(key);
 
 				keys.Remove(handleToken.Entry);

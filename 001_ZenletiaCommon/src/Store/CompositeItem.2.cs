@@ -1,0 +1,23 @@
+using System.Threading.Tasks;
+using Zenletia.Common.AST;
+
+namespace Zenletia.Common.Store;
+
+public partial class CompositeItem
+{
+    public partial class Part
+    {
+        /// <summary>
+        /// Registers the accessors of the part entries: the typed and plain references and the
+        /// item tasks.
+        /// </summary>
+        private static unsafe Nil Init()
+        {
+            Toolkits.SetRefAccessor<ItemRef<IAstSource>, ItemRef<IAstSource>>(&wf);
+            Toolkits.SetRefAccessor<ItemRef<IAstSource>, ItemRef>(&ItemRef<IAstSource>.GetSimpleRef);
+            Toolkits.SetResultAccessor<ItemRef<IAstSource>, ItemRef<IAstSource>, Task<IAstSource>>(&wh);
+            Toolkits.SetResultAccessor<ItemRef<IAstSource>, ItemRef<IAstSource>, Task<IRepositoryItem>>(&wi);
+            return default;
+        }
+    }
+}
