@@ -226,4 +226,37 @@ namespace Zenletia.Common.Tools
 
         #endregion
     }
+    /// <summary>
+    /// Replace searcher over the delegates of its <see cref="ReplaceSearcher{TVisitor, TState}.Spec"/>.
+    /// </summary>
+    /// <typeparam name="TState">The state type</typeparam>
+    public class ReplaceSearcher<TState> :
+                            ReplaceSearcher<ReplacerVisitor<IAstDelegate<TState>, TState>, TState>
+        where   TState : IReplaceState
+    {
+        public ReplaceSearcher() : base(null)
+        {
+        }
+
+        protected override ReplacerVisitor<IAstDelegate<TState>, TState> CreateVisitorImpl(Traversal traversal, TState state)
+            => new ReplacerVisitor<IAstDelegate<TState>, TState>(GetProvider(), state, traversal);
+    }
+
+    /// <summary>
+    /// Replace searcher with a <see cref="ReplaceState"/> state.
+    /// </summary>
+    public class ReplaceSearcher : ReplaceSearcher<ReplaceState>
+    {
+        /// <summary>
+        /// Runs in pre-order, left to right.
+        /// </summary>
+        /// <returns><c>true</c> when the tree was replaced.</returns>
+        public bool Execute<T>(ref T ast) where T : class, IAst
+            => Execute(ref ast, Traversal.PreOrderLeftRight);
+
+        /// <summary>
+        /// Returns ReplaceState directly instead of looking up a constructor.
+        /// </summary>
+        protected internal override ReplaceState CreateDefaultState() => new ReplaceState();
+    }
 }

@@ -136,6 +136,36 @@ namespace Zenletia.Common.Tools
 
         protected override IDelegatorVisitor<IAst, IAstDelegate<TContext>, IAst, TContext> CreateVisitorImpl(Traversal traversal, TContext ctx)
             => new AstVisitor<TContext>(GetProvider(), ctx,traversal);
+
+        private Search.SpecDef<TContext> spec;
+
+        /// <summary>
+        /// Sets the delegates the provider is built from, once; the spec is released when the
+        /// provider is built.
+        /// </summary>
+        public Search.SpecDef<TContext> Spec
+        {
+            set
+            {
+                if (spec != null)
+                    throw new InvalidOperationException("Spec already set");
+                spec = value;
+            }
+        }
+
+        protected override IDelegateProvider<IAst, IAstDelegate<TContext>> InitProvider()
+        {
+            if (spec == null)
+                throw new InvalidOperationException("Both Delegate provider and Spec have not been set");
+            try
+            {
+                return new AstDelegateProvider<TContext>(spec.Delegates);
+            }
+            finally
+            {
+                spec = null;
+            }
+        }
     }
 
     public class Searcher: Searcher<SearchState>

@@ -16,7 +16,7 @@ public abstract class ExtensibleAstDelegateBase<TDelegator, TContext>:
     where TDelegator : class, IAst
     where TContext : IExtensibleAstDelegateContext
 {
-    private protected readonly MethodRequests requests;
+    private protected MethodRequests requests;
     private TDelegator last;
      
     protected abstract object SelectionKey { get; }
