@@ -170,7 +170,7 @@ namespace Zenletia.Common.Tools
                 {
                     // Kinds no annotated method touched stay None and get no delegate, so the list
                     // holds only requested kinds.
-                    if( rq_array[rq] != VisitorRequest.None )
+                    if( rq_array[rq] != 0 )
                         list.Add(CreateDelegate(le, rq, rq_array[rq]));
                 }
             }

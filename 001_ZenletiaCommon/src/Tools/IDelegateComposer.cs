@@ -13,6 +13,6 @@ internal interface IDelegateComposer<TDelegate> where TDelegate : class, IWellKn
 	/// delegate.
 	/// </summary>
 	TDelegate Compose(Type key, TDelegate current, TDelegate newDelegate, bool mayMutate);
-	TDelegate ComposeInterfaceTargets(TDelegate current, Miberia.Common.Collections.ArrayList<(Type type, TDelegate del)> targets);
+	TDelegate ComposeInterfaceTargets(TDelegate current, Miberia.Common.Collections.ArrayList<(Type type, TDelegate target)> targets);
 	void Complete(TypeDelegateProvider<TDelegate> provider);
 }

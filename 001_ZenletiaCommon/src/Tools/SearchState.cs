@@ -1,7 +1,6 @@
 using Miberia.Common.Collections;
 using Miberia.Common.Events;
 using Zenletia.Common.AST;
-using Zenletia.Common.Kilo.Fundamental.Delegates;
 using Zenletia.Common.Tools.Composition;
 using Zenletia.Common.Tools.Search;
 using Zenletia.Common.Visitor;

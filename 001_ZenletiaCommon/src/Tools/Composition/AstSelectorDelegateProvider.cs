@@ -220,7 +220,7 @@ namespace Zenletia.Common.Tools.Composition
                 int count = targets.Count;
                 while (i < count)
                 {
-                    ref var target = ref targets[i++];
+                    ref var target = ref targets.GetRef(i++);
 
                     if(!AlreadyComposed(ref composedInterfaces, target.Item1, ref ownedSet))
                     {

@@ -581,7 +581,7 @@ namespace Zenletia.Common.Tools.Composition
 
             GotoNextKeyedPart();
 
-            var anyKeyIndices = index.TryGetValue(ExtensibleDelegateConstants.KeyedDelegateAnyKeyValue, out var anyKeyFound);
+            var anyKeyIndices = index.TryGetValue(ExtensibleDelegateConstants.KeyedDelegateAnyKeyValue, out bool anyKeyFound);
             MultiMap<object, int>.Enumerator anyKeyEnum = default;
             if (anyKeyFound)
             {
@@ -657,7 +657,7 @@ namespace Zenletia.Common.Tools.Composition
 
             // Parts with a null key are the fallback, tried only after every keyed and any-key
             // candidate has failed.
-            nodeKeyEnum = index.TryGetValue(NullKey, out _).GetEnumerator();
+            nodeKeyEnum = index.TryGetValue(NullKey, out bool _).GetEnumerator();
             while (nodeKeyEnum.MoveNext())
                 if (parts[nodeKeyEnum.Current].IsApplicable(node, context, out hLocalCtx))
                 {

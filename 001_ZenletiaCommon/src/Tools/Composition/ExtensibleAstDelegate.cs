@@ -1,4 +1,3 @@
-using Zenletia.Common.Toolkit.AST.Utils;
 using Zenletia.Common.Visitor;
 using Miberia.Common.Collections;
 using Miberia.Common.Tools;

@@ -4,7 +4,6 @@ using Zenletia.Common.Tools.Composition;
 using Zenletia.Common.Tools.Transform;
 using Zenletia.Common.Visitor;
 using Miberia.Common.Events;
-using static Miberia.Common.Utils.Tools;
 
 namespace Zenletia.Common.Tools.Composition;
 

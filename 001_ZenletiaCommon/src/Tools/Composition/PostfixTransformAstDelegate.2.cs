@@ -14,7 +14,7 @@ namespace Zenletia.Common.Tools.Composition;
 /// </summary>
 public abstract class PostfixTransformAstDelegate<TDelegator, TContext, TLocalContext>
     : ExtensibleAstDelegate<TDelegator, TContext, TLocalContext>,
-      ISelectableAstDelegate<TContext>,
+      ISelectableAstDelegate<TContext>, IApplicableAstDelegate<TContext>,
       IOrderableAstDelegate<TContext>
     where TDelegator : class, IAst
     where TContext : IPostfixTransformContext
@@ -47,7 +47,7 @@ public abstract class PostfixTransformAstDelegate<TDelegator, TContext, TLocalCo
             if (requests[Method.GetTransform] != 0)
             {
                 // N to 1
-                var succeeded = this.Transform(current, ref result, ctx, ref localCtx, out var outcome);
+                var succeeded = this.Transform(current, ref result, ctx, ref localCtx, out ICompound outcome);
                 // A null outcome throws even when the transform reports failure, so failures
                 // always carry a fallback node.
                 if (outcome == null)
@@ -67,7 +67,7 @@ public abstract class PostfixTransformAstDelegate<TDelegator, TContext, TLocalCo
             if (requests[Method.GetTransforms] != 0)
             {
                 // N to N
-                var succeeded = this.Transform(current, ref result, ctx, ref localCtx, out var outcomes);
+                var succeeded = this.Transform(current, ref result, ctx, ref localCtx, out ICompound[] outcomes);
                 // Null or empty outcome arrays are errors, as in the single-result form.
                 if (outcomes == null || outcomes.Length == 0)
                     throw new NullReferenceException("Transform outcome cannot be null.");

@@ -14,7 +14,7 @@ namespace Zenletia.Common.Tools.Composition;
 /// </summary>
 public abstract class PostfixTransformAstDelegate<TDelegator, TContext>
     : ExtensibleAstDelegate<TDelegator, TContext>,
-      ISelectableAstDelegate<TContext>,
+      ISelectableAstDelegate<TContext>, IApplicableAstDelegate<TContext>,
       IOrderableAstDelegate<TContext>
     where TDelegator : class, IAst
     where TContext : IPostfixTransformContext
@@ -46,7 +46,7 @@ public abstract class PostfixTransformAstDelegate<TDelegator, TContext>
             if (requests[Method.GetTransform] != 0)
             {
                 // N to 1
-                var succeeded = this.Transform(current, ref result, ctx, out var outcome);
+                var succeeded = this.Transform(current, ref result, ctx, out ICompound outcome);
                 // A null outcome counts as an error even on failure, so the failure path always
                 // has a concrete node, and the ?? DefaultValue below cannot be reached.
                 if (outcome == null)
@@ -66,7 +66,7 @@ public abstract class PostfixTransformAstDelegate<TDelegator, TContext>
             if (requests[Method.GetTransforms] != 0)
             {
                 // N to N
-                var succeeded = this.Transform(current, ref result, ctx, out var outcomes);
+                var succeeded = this.Transform(current, ref result, ctx, out ICompound[] outcomes);
                 // An empty array is rejected like null, because setting no values under a new
                 // parent would be silently dropped.
                 if (outcomes == null || outcomes.Length == 0)

@@ -14,7 +14,7 @@ namespace Zenletia.Common.Tools.Composition;
 /// </summary>
 public abstract class PrefixTransformAstDelegate<TDelegator, TContext, TLocalContext>
     : ExtensibleAstDelegate<TDelegator, TContext, TLocalContext>,
-      ISelectableAstDelegate<TContext>,
+      ISelectableAstDelegate<TContext>, IApplicableAstDelegate<TContext>,
       IOrderableAstDelegate<TContext>
     where TDelegator : class, IAst
     where TContext : IPrefixTransformContext

@@ -14,7 +14,7 @@ namespace Zenletia.Common.Tools.Composition;
 /// </summary>
 public abstract class PrefixTransformAstDelegate<TDelegator, TContext>
     : ExtensibleAstDelegate<TDelegator, TContext>,
-      ISelectableAstDelegate<TContext>,
+      ISelectableAstDelegate<TContext>, IApplicableAstDelegate<TContext>,
       IOrderableAstDelegate<TContext>
     where TDelegator : class, IAst
     where TContext : IPrefixTransformContext

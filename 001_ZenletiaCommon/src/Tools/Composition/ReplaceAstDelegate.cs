@@ -3,7 +3,6 @@ using Zenletia.Common.Tools.Composition;
 using Zenletia.Common.Tools.Transform;
 using Miberia.Common;
 using Miberia.Common.Events;
-using Miberia.Common.Records;
 using Miberia.Common.Tools;
 using System;
 using System.Diagnostics.CodeAnalysis;
@@ -126,7 +125,7 @@ public abstract class ReplaceAstDelegate<
         try {
             // Check if the overload returning a single node was requested.
             if (requests[6u] != 0) {
-                if (Replace(node_, ctx, out var result)) {
+                if (Replace(node_, ctx, out TResult result)) {
                     // ReplaceState and the NodeReplaced event are touched only when Replace
                     // returns true. Returning false leaves the node as it was and raises nothing.
                     ctx.ReplaceState.NewNode = result;
@@ -423,7 +422,7 @@ public abstract class ReplaceAstDelegate<
             if (requests[6u] != 0) {
                 // The single-node overload is preferred; the array overload runs only when
                 // requests[6u] is 0.
-                if (Replace(node_, ctx, ref localCtx, out var result)) {
+                if (Replace(node_, ctx, ref localCtx, out TResult result)) {
                     ctx.ReplaceState.NewNode = result;
 
                     nodeReplaced?.Handler?.Invoke(this, new(

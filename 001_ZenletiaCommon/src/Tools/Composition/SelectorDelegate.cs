@@ -1,5 +1,4 @@
 using Zenletia.Common.AST;
-using Zenletia.Common.Collections;
 using Zenletia.Common.Visitor;
 using Miberia.Common.Collections;
 using Miberia.Common.Tools;

@@ -11,7 +11,7 @@ namespace Zenletia.Common.Tools.Composition
     /// (a.Priority equal to b.Priority) the else branch swaps them, so the second argument runs
     /// first.
     /// </summary>
-    internal class SeriesOf2Delegate<TContext> : IOrderableAstDelegate<TContext> where TContext : ICompositeAwareContext
+    internal class SeriesOf2Delegate<TContext> : IOrderableAstDelegate<TContext>, IComposableDelegate<IOrderableAstDelegate<TContext>, IOrderableAstDelegate<TContext>>, IComposedDelegate<IOrderableAstDelegate<TContext>>, IDumpableDelegate where TContext : ICompositeAwareContext
     {
         IOrderableAstDelegate<TContext> a;
         IOrderableAstDelegate<TContext> b;
@@ -134,7 +134,7 @@ namespace Zenletia.Common.Tools.Composition
     /// Composite of exactly three handlers. The constructor expects a and b already in descending
     /// priority, as SeriesOf2Delegate stores them, and inserts c into that order.
     /// </summary>
-    internal class SeriesOf3Delegate<TContext> : IOrderableAstDelegate<TContext> where TContext : ICompositeAwareContext
+    internal class SeriesOf3Delegate<TContext> : IOrderableAstDelegate<TContext>, IComposableDelegate<IOrderableAstDelegate<TContext>, IOrderableAstDelegate<TContext>>, IComposedDelegate<IOrderableAstDelegate<TContext>>, IDumpableDelegate where TContext : ICompositeAwareContext
     {
         IOrderableAstDelegate<TContext> a;
         IOrderableAstDelegate<TContext> b;
@@ -265,7 +265,7 @@ namespace Zenletia.Common.Tools.Composition
     /// entries are live. Priority order is established only when CompositionComplete sorts the
     /// array.
     /// </summary>
-    internal class SeriesOfNDelegate<TContext> : IOrderableAstDelegate<TContext> where TContext : ICompositeAwareContext
+    internal class SeriesOfNDelegate<TContext> : IOrderableAstDelegate<TContext>, IComposableDelegate<IOrderableAstDelegate<TContext>, IOrderableAstDelegate<TContext>>, IComposedDelegate<IOrderableAstDelegate<TContext>>, IDumpableDelegate where TContext : ICompositeAwareContext
     {
         IOrderableAstDelegate<TContext>[] parts;
         int count;
@@ -414,7 +414,7 @@ namespace Zenletia.Common.Tools.Composition
         {
             var p = parts;
             var c = count;
-            SelectorDelegate.CopyParts(composed, ref p, ref c, mayMutate: mayMutate);
+            SelectorDelegate.CopyParts(composed, ref p, ref c, 0, int.MaxValue, null, mayMutate);
 
             if (mayMutate)
             {

@@ -1,7 +1,6 @@
 namespace Zenletia.Common.Tools.Search;
 
 using Zenletia.Common.AST;
-using Zenletia.Common.Tools.Replace.Notify;
 using Zenletia.Common.Visitor;
 using System;
 using System.Linq;

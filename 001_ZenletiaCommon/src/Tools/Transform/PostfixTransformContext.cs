@@ -68,7 +68,7 @@ namespace Zenletia.Common.Tools.Transform
 
 				var comments = new System.Collections.Generic.List<IComment>(1) { CommentedNode.Create(node, lines) };
 
-				value = (ICompound)value.AppendComments(comments, CommentPos.Right);
+				value = (ICompound)value.AppendComments(comments, CommentPos.Right, null);
 			}
 
 			result.Value = value;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.IO;
 using Zenletia.Common.AST;
-using Zenletia.Common.Collections;
 using Zenletia.Common.Store;
 using Zenletia.Common.Tools.Composition;
 using Zenletia.Common.Tools.Parser;
@@ -134,7 +133,7 @@ namespace Zenletia.Common.Tools.Transform
 		{
 			// Drops every target registered at the current depth, whether or not consumed, so
 			// leftovers don't leak to later nodes.
-			if (levelNodes.TryGetValue(parents.Count, out var nodes))
+			if (levelNodes.TryGetValue(parents.Count, out IEnumerable<IAst> nodes))
 			{
 				foreach (var node in nodes) nodeSlots.Remove(node);
 
@@ -238,7 +237,7 @@ namespace Zenletia.Common.Tools.Transform
 
 				// Comments are appended to the right of the default; with none, the default is
 				// stored as is.
-				slot.Value = (T)(comments is null || comments.Count <= 0 ? defaultValue : defaultValue.AppendComments(comments, CommentPos.Right));
+				slot.Value = (T)(comments is null || comments.Count <= 0 ? defaultValue : defaultValue.AppendComments(comments, CommentPos.Right, null));
 			};
 		}
 

@@ -18,7 +18,7 @@ namespace Zenletia.Common.Tools.Transform
 		/// The node that takes the place of Node in the tree.
 		/// </summary>
 		public readonly IAst NewNode;
-		internal ReplacerEventArgs(string contractName, IReplaceContext context, IAst node, IAst newNode)
+		internal ReplacerEventArgs(string contractName, IReplaceContext context, IAst node, IAst newNode = null)
 		{
 			ContractName = contractName;
 			Context = context;

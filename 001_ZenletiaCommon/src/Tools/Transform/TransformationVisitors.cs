@@ -232,9 +232,9 @@ namespace Zenletia.Common.Tools.Transform
 
             public override int GetHashCode()
                 => hashcode >= 0 ? hashcode :
-                  (hashcode = contract.Combine(
-                       ((int)traversal).SimpleCombine(other == null ? contextType.GetHashCode() :
-                                  contextType.Combine(other.GetHashCode()))));
+                  (hashcode = Hasher.Combine(contract,
+                       Hasher.SimpleCombine((int)traversal, other == null ? contextType.GetHashCode() :
+                                  Hasher.Combine(contextType, other.GetHashCode()))));
 
             /// <summary>
             /// Used both as the dump file tag and the provider tag, e.g. contract "X", traversal 5

@@ -1,6 +1,5 @@
 using Miberia.Common.Collections;
 using Zenletia.Common.AST;
-using Zenletia.Common.Kilo.Fundamental.Delegates;
 using Zenletia.Common.Tools.Composition;
 using Zenletia.Common.Tools.Search;
 using Zenletia.Common.Visitor;
