@@ -328,7 +328,7 @@ namespace Zenletia.Common.AST
 					2 => new TA2Data(text, comments[a.start], comments[a.start + 1]),
 					3 => new TA3Data(text, comments[a.start], comments[a.start + 1], comments[a.start + 2]),
 					4 => new TA4Data(text, comments[a.start], comments[a.start + 1], comments[a.start + 2], comments[a.start + 3]),
-					_ => new TAnData(text, comments.ToArray(a.start, a.len)),
+					_ => new TAnData(text, Sequence.ToArray(comments, a.start, a.len)),
 				};
 			}
 			if (code == (AboveCommentsCode | RightCommentsCode))

@@ -474,7 +474,7 @@ namespace Zenletia.Common.AST
 					2 => new SeqOf2(items[index], items[index + 1]),
 					3 => new SeqOf3(items[index], items[index + 1], items[index + 2]),
 					4 => new SeqOf4(items[index], items[index + 1], items[index + 2], items[index + 3]),
-					_ => new SeqOfN(items.Copy(index, count)),
+					_ => new SeqOfN(Sequence.Copy(items, index, count)),
 				};
 		}
 
@@ -517,7 +517,7 @@ namespace Zenletia.Common.AST
 				2 => new SeqOf2(items[index], items[index + 1]),
 				3 => new SeqOf3(items[index], items[index + 1], items[index + 2]),
 				4 => new SeqOf4(items[index], items[index + 1], items[index + 2], items[index + 3]),
-				_ => new SeqOfN(items.ToArray(index, count)),
+				_ => new SeqOfN(Sequence.ToArray(items, index, count)),
 			};
 		}
 
@@ -535,7 +535,7 @@ namespace Zenletia.Common.AST
 				2 => new SeqOf2(items[index], items[index + 1]),
 				3 => new SeqOf3(items[index], items[index + 1], items[index + 2]),
 				4 => new SeqOf4(items[index], items[index + 1], items[index + 2], items[index + 3]),
-				_ => new SeqOfN(items.ToArray(index, count)),
+				_ => new SeqOfN(Sequence.ToArray(items, index, count)),
 			};
 		}
 
@@ -557,7 +557,7 @@ namespace Zenletia.Common.AST
 				2 => new SeqOf2(items[index], items[index + 1]),
 				3 => new SeqOf3(items[index], items[index + 1], items[index + 2]),
 				4 => new SeqOf4(items[index], items[index + 1], items[index + 2], items[index + 3]),
-				_ => new SeqOfN(items.ToArray(index, count)),
+				_ => new SeqOfN(Sequence.ToArray(items, index, count)),
 			};
 		}
 
