@@ -130,17 +130,17 @@ namespace Zenletia.Common.Tools
 
 			if (node == null || (nodes.Length == 1 && ReferenceEquals(nodes[0], node)))
 				return;
+			var old = Original(node);
 			substitutes[node] = nodes.Length > 0 ? nodes[0] : null;
-			Record(node, nodes);
+			Record(old, nodes);
 		}
 
 		/// <summary>
-		/// Records the substitutes of the node being visited (or of the one it stands for) at the
+		/// Records the substitutes of <paramref name="old"/>, the node of the tree being visited, at the
 		/// visitor's current index in the current parent, or as the new root.
 		/// </summary>
-		private void Record(IAst node, IAst[] nodes)
+		private void Record(IAst old, IAst[] nodes)
 		{
-			IAst old = Original(node);
 			if (levels.Count == 0)
 			{
 				if (nodes.Length > 1)
@@ -164,7 +164,7 @@ namespace Zenletia.Common.Tools
 		private IAst Original(IAst node)
 		{
 			foreach (var pair in substitutes)
-				if (ReferenceEquals(pair.Value, node))
+				if (ReferenceEquals(pair.Value, node) && !ReferenceEquals(pair.Key, node))
 					return Original(pair.Key);
 			return node;
 		}
