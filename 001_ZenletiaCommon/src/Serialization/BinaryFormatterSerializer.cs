@@ -1,3 +1,4 @@
+#pragma warning disable SYSLIB0011 // BinaryFormatter is obsolete; kept for the types that still use it.
 using System;
 using System.Runtime.Serialization.Formatters.Binary;
 

@@ -241,7 +241,7 @@ public partial class CompositeItem : ConsumerContainer
                     }
                 }
             }
-            CompositeItem newci = new(name, Origin.Encoding, new Content(builder.MoveToArray()));
+            CompositeItem newci = new(name, Origin?.Encoding, new Content(builder.MoveToArray()));
             if (origin != null) newci.SetRepository(origin.Repository);
             return newci;
         }

@@ -1501,10 +1501,10 @@ namespace Zenletia.Common.Store
         #endregion
 
         public override IEnumerable<ItemRef> GetItems(RefState state, ItemFilter filter = null, LoaderHost host = null, ExceptionHandler exceptionHandler = null, CancellationToken cancellationToken = default) =>
-            content.FilterItems<ItemRef, ImmutableArray<ContainerItem.Relation>, ItemRef>(this, host, state, childItemRelations, childContainerRelations.GetMoveNext(), filter, null, exceptionHandler, cancellationToken);
+            content.FilterItems<ItemRef, ImmutableArray<ContainerItem.Relation>, ItemRef>(this, host, state, ChildItemRelations, childContainerRelations.GetMoveNext(), filter, null, exceptionHandler, cancellationToken);
 
         public override IAsyncEnumerable<ItemRef> GetItemsAsync(RefState state, ItemFilter filter = null, LoaderHost host = null, ExceptionHandler exceptionHandler = null, CancellationToken cancellationToken = default) =>
-            content.FilterItemsAsync<ItemRef, ImmutableArray<ContainerItem.Relation>, ItemRef>(this, host, state, childItemRelations, childContainerRelations.GetMoveNext(), filter, null, exceptionHandler, cancellationToken);
+            content.FilterItemsAsync<ItemRef, ImmutableArray<ContainerItem.Relation>, ItemRef>(this, host, state, ChildItemRelations, childContainerRelations.GetMoveNext(), filter, null, exceptionHandler, cancellationToken);
 
         public override IEnumerable<TRef> GetRelatedItems<TItem, TRef>(RefState state, IItemRelation<TItem, TRef> relation, ItemFilter<TRef> filter = null, LoaderHost host = null, ExceptionHandler exceptionHandler = null, CancellationToken cancellationToken = default)
         {

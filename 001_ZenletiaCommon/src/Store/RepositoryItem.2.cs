@@ -9,10 +9,10 @@ namespace Zenletia.Common.Store;
 /// </summary>
 public class RepositoryItem<T> : RepositoryItem
 {
-    private string name;
-    private T data;
+    internal string name;
+    internal T data;
 
-    private RepositoryItem() { }
+    internal RepositoryItem() { }
 
     public RepositoryItem(string name, T data)
     {
@@ -23,28 +23,32 @@ public class RepositoryItem<T> : RepositoryItem
     public T Data => data;
 
     public override string GetItemName() => name;
+}
 
-    [Export(typeof(ISerializerDelegate))]
-    private class Serializer : GenericTypeSerializer
+/// <summary>
+/// One serializer for every RepositoryItem&lt;T&gt;: the id, the name, then the data through its own
+/// serializer.
+/// </summary>
+[Export(typeof(ISerializerDelegate))]
+internal sealed class RepositoryItemSerializer : GenericTypeSerializer
+{
+    public RepositoryItemSerializer() : base(typeof(RepositoryItem<>)) { }
+
+    public override long Key => 639014316201458734L;
+
+    private void Serialize<T>(RepositoryItem<T> node, Type[] typeArgs, SerializerContext ctx)
     {
-        public Serializer() : base(typeof(RepositoryItem<>)) { }
+        node.Id.Serialize(ctx);
+        ctx.Writer.Write(node.name);
+        ctx.WriteAny(in node.data);
+    }
 
-        public override long Key => 639014316201458734L;
+    private RepositoryItem<T> CreateObject<T>(Type[] typeArgs, SerializerContext ctx) => new();
 
-        protected void Serialize<TData>(RepositoryItem<TData> node, Type[] typeArgs, SerializerContext ctx)
-        {
-            node.Id.Serialize(ctx);
-            ctx.Writer.Write(node.name);
-            ctx.WriteAny(in node.data);
-        }
-
-        protected RepositoryItem<TData> CreateObject<TData>(Type[] typeArgs, SerializerContext ctx) => new();
-
-        protected void Deserialize<TData>(RepositoryItem<TData> node, Type[] typeArgs, SerializerContext ctx)
-        {
-            UniqueId.Deserialize(ctx, ref node.id);
-            node.name = ctx.Reader.ReadString();
-            ctx.ReadAny(ref node.data);
-        }
+    private void Deserialize<T>(RepositoryItem<T> node, Type[] typeArgs, SerializerContext ctx)
+    {
+        UniqueId.Deserialize(ctx, ref node.id);
+        node.name = ctx.Reader.ReadString();
+        ctx.ReadAny(ref node.data);
     }
 }

@@ -1,0 +1,81 @@
+using System.ComponentModel.Composition;
+using System.ComponentModel.Composition.Hosting;
+using Microsoft.Extensions.Logging.Abstractions;
+using Miberia.Common.Store;
+using Zenletia.Common.Store;
+
+namespace Zenletia.Common.Store.Tests;
+
+public sealed class RepositoryTests : IDisposable
+{
+    private readonly string folder = Directory.CreateTempSubdirectory("store-tests").FullName;
+
+    internal static CompositionContainer Container() => new(new AggregateCatalog(
+        new AssemblyCatalog(typeof(Repository).Assembly), new AssemblyCatalog(typeof(RepositoryTests).Assembly)));
+
+    private Repository Open() => new(Container(), NullLoggerFactory.Instance, "Folder=" + folder);
+
+    public void Dispose() => Directory.Delete(folder, true);
+
+    [Fact]
+    public void OpenFindsTheSqliteStorageByAssemblyName()
+    {
+        using var repo = Open();
+        Assert.IsType<SqliteStorage>(repo.storage);
+        Assert.True(File.Exists(Path.Combine(folder, SqliteStorage.DatabaseFilename)));
+    }
+
+    [Fact]
+    public void StoredItemsComeBackByNameAndIdAfterReopening()
+    {
+        UniqueId a, b;
+        using (var repo = Open())
+        {
+            a = repo.Store("a", 42).Id;
+            b = repo.Store("b", "text").Id;
+            Assert.Equal(42, ((RepositoryItem<int>)repo.RetrieveStored("a")).Data);
+            Assert.Equal("text", ((RepositoryItem<string>)repo.Retrieve(b)).Data);
+        }
+        using (var repo = Open())
+        {
+            Assert.Equal(42, ((RepositoryItem<int>)repo.Retrieve(a)).Data);
+            Assert.Equal("text", ((RepositoryItem<string>)repo.RetrieveStored("b")).Data);
+            Assert.Equal(b, repo.RetrieveStored("b").Id);
+            Assert.Null(repo.RetrieveStored("never"));
+        }
+    }
+
+    [Fact]
+    public void SourceIsReloadedOnlyAfterItChanges()
+    {
+        var path = Path.Combine(folder, "note.txt");
+        File.WriteAllText(path, "one");
+        using var repo = Open();
+        var first = (RepositoryItem<string>)repo.Retrieve(path);
+        Assert.Same(first, repo.Retrieve(path));
+        File.WriteAllText(path, "two");
+        File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddMinutes(1));
+        var second = (RepositoryItem<string>)repo.Retrieve(path);
+        Assert.Equal(("one", "two"), (first.Data, second.Data));
+        Assert.NotEqual(first.Id, second.Id);
+    }
+}
+
+/// <summary>
+/// A loader for ".txt" files, as a caller exports one: the item holds the file's text.
+/// </summary>
+[Export(typeof(LoaderProvider))]
+public sealed class TextLoaderProvider : LoaderProvider, IRepoLoader
+{
+    protected internal override IEnumerable<string> SupportedExtensions => [".txt"];
+
+    protected override IRepoLoader CreateLoader(string itemName, Repository repo, LoaderHost host) => this;
+
+    public bool Load(string itemName, in LoadContext context, out LoaderResult result)
+    {
+        result = new LoaderResult(new RepositoryItem<string>(itemName, File.ReadAllText(itemName)));
+        return true;
+    }
+
+    public Task<LoaderResult> LoadAsync(string itemName, in LoadContext context) => null;
+}
