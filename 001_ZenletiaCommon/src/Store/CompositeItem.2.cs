@@ -5,6 +5,11 @@ namespace Zenletia.Common.Store;
 
 public partial class CompositeItem
 {
+    /// <summary>
+    /// A stored composite reads its parts into empty content.
+    /// </summary>
+    protected override ConsumerContainer.Content CreateEmptyContent() => new Content();
+
     public partial class Part
     {
         /// <summary>

@@ -138,9 +138,12 @@ public abstract class ContainerItem : TextItem, IItemContainer, IAsyncItem, IRep
   protected abstract Builder CreateContainerBuilder();
 
   protected abstract class Serializer<T> : TextItem.Serializer<T> where T : ContainerItem {
-    protected override void SerializeItem(T node, SerializerContext ctx) =>
+    protected override void SerializeItem(T node, SerializerContext ctx) {
+      base.SerializeItem(node, ctx);
       ctx.WriteValue(node.allRelations);
+    }
     protected override void DeserializeItem(T node, SerializerContext ctx) {
+      base.DeserializeItem(node, ctx);
       ctx.ReadValue(ref node.allRelations);
       // The relations are renumbered after reading, since deserialized instances may not carry the
       // index matching their position.

@@ -1,12 +1,13 @@
 using System;
 using System.ComponentModel.Composition;
+using System.Reflection;
 using Zenletia.Common.Serialization;
 
 namespace Zenletia.Common.Store;
 
 /// <summary>
-/// Writes a container relation by its type; reading makes a fresh relation of that type, which
-/// the container numbers again.
+/// Writes a container relation by its type; reading gives the type's shared Instance, or a fresh
+/// relation when it has none, which the container numbers again.
 /// </summary>
 [Export(typeof(ISerializerDelegate))]
 internal sealed class RelationSerializer : SerializerDelegate<ContainerItem.Relation>
@@ -16,5 +17,9 @@ internal sealed class RelationSerializer : SerializerDelegate<ContainerItem.Rela
 	protected override void Serialize(ContainerItem.Relation node, SerializerContext ctx) => ctx.Write(node.GetType());
 
 	protected override ContainerItem.Relation CreateObject(SerializerContext ctx)
-		=> (ContainerItem.Relation)Activator.CreateInstance((Type)ctx.Read(), nonPublic: true);
+	{
+		var type = (Type)ctx.Read();
+		return (ContainerItem.Relation)(type.GetField("Instance", BindingFlags.Public | BindingFlags.Static)?.GetValue(null)
+			?? Activator.CreateInstance(type, nonPublic: true));
+	}
 }
