@@ -46,6 +46,24 @@ public sealed class RepositoryTests : IDisposable
     }
 
     [Fact]
+    public async Task AsyncStoreAndRetrieveGoThroughStorage()
+    {
+        var path = Path.Combine(folder, "note.txt");
+        File.WriteAllText(path, "one");
+        UniqueId id;
+        using (var repo = Open())
+        {
+            id = (await repo.StoreAsync("a", 7)).Id;
+            Assert.Equal("one", ((RepositoryItem<string>)await repo.RetrieveAsync(path)).Data);
+        }
+        using (var repo = Open())
+        {
+            Assert.Equal(7, ((RepositoryItem<int>)await repo.RetrieveAsync(id)).Data);
+            Assert.Equal("one", ((RepositoryItem<string>)await repo.RetrieveAsync(path)).Data);
+        }
+    }
+
+    [Fact]
     public void SourceIsReloadedOnlyAfterItChanges()
     {
         var path = Path.Combine(folder, "note.txt");
