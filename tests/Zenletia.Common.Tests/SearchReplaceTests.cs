@@ -15,7 +15,7 @@ public class SearchReplaceTests
         new Block(new Call(Id("g"), Id("b"), new Call(Id("h"), Id("c")))),
         new Call(Id("k")));
 
-    internal static string Text(Compound node) => string.Join(" ", node.DescendentAtoms().Select(a => a.Text));
+    internal static string Atoms(Compound node) => string.Join(" ", node.DescendentAtoms().Select(a => a.Text));
 
     private static Block Statement(Block b, int i) => (Block)b.Statements[i];
 
@@ -35,8 +35,8 @@ public class SearchReplaceTests
         var replacer = new ReplaceSearcher { Spec = RSpec<ReplaceState>.New((Ident i) => i.Text == "h" ? Id("z") : i) };
 
         Assert.True(replacer.Execute(ref root));
-        Assert.Equal("f a g b z c k", Text(root));
-        Assert.Equal("f a g b h c k", Text(original));
+        Assert.Equal("f a g b z c k", Atoms(root));
+        Assert.Equal("f a g b h c k", Atoms(original));
         Assert.Same(original.Statements[0], root.Statements[0]);
         Assert.Same(original.Statements[2], root.Statements[2]);
         var call = (Call)Statement(root, 1).Statements[0];
@@ -73,7 +73,7 @@ public class SearchReplaceTests
         };
 
         Assert.True(replacer.Execute(ref root, traversal));
-        Assert.Equal("f a f2 g b h1 h2", Text(root));
+        Assert.Equal("f a f2 g b h1 h2", Atoms(root));
         Assert.Equal(3, root.Statements.Count);
     }
 
@@ -83,7 +83,7 @@ public class SearchReplaceTests
         Compound root = Sample();
         var replacer = new ReplaceSearcher { Spec = RSpec<ReplaceState>.New((Block b) => b.Statements.Count == 3 ? new Call(Id("r")) : null) };
         Assert.True(replacer.Execute(ref root));
-        Assert.Equal("r", Text(root));
+        Assert.Equal("r", Atoms(root));
 
         Block block = Sample();
         Assert.True(new ReplaceSearcher { Spec = RSpec<ReplaceState>.New((Block b) => (Block)null) }.Execute(ref block));
@@ -99,11 +99,11 @@ public class SearchReplaceTests
         var replacer = new ReplaceSearcher<ReplaceState>
         {
             Spec = RSpec<ReplaceState>.New((Ident i) => i.Text == "c" ? Id("x") : i)
-                | RSpec<ReplaceState>.New((Block b) => { seen ??= Text(b); return b; })
+                | RSpec<ReplaceState>.New((Block b) => { seen ??= Atoms(b); return b; })
         };
         Assert.True(replacer.Execute(ref root, Traversal.PostOrderLeftRight));
         Assert.Equal("g b h x", seen);
-        Assert.Equal("f a g b h x k", Text(root));
+        Assert.Equal("f a g b h x k", Atoms(root));
     }
 
     [Theory]

@@ -18,6 +18,8 @@ public sealed class Call : Compound
 
     public Call(Ident name, params IAst[] args) : this(name, Sequence.Create(args)) { }
 
+    internal Call(Sequence<PlainAtom> errorText) : base(errorText) => Args = Sequence<IAst>.Empty;
+
     public override LanguageServices Services => MiniLanguage.Instance;
 
     protected override int AstType => MiniLanguage.CallType;

@@ -11,6 +11,8 @@ public sealed class Ident : Atom
 
     internal Ident(string text, ref EmitMetadata md) : base(text, ref md) { }
 
+    internal Ident(string text, ref AtomMetadata md) : base(text, ref md) { }
+
     protected override int AstType => 1;
 
     protected override int NodeIndex => nodeIndex;

@@ -80,8 +80,6 @@ namespace Zenletia.Common.Tools.Matching
             if (!(restMatcher is EmptySeqMatcher<T>))
             {
                 builder.Append("... ,");
-                // Continuation rendering emits only the next element, not the whole remaining
-                // chain.
                 restMatcher.GeneratingMatchinePatterm(builder);
             }
             else
@@ -93,7 +91,13 @@ namespace Zenletia.Common.Tools.Matching
 
         public void GeneratingMatchinePatterm(StringBuilder builder)
         {
-            builder.Append("... ,");
+            // As a continuation it renders the rest of the chain too.
+            builder.Append("...");
+            if (!(restMatcher is EmptySeqMatcher<T>))
+            {
+                builder.Append(" ,");
+                restMatcher.GeneratingMatchinePatterm(builder);
+            }
         }
 
         /// <summary>
@@ -172,6 +176,11 @@ namespace Zenletia.Common.Tools.Matching
         public void GeneratingMatchinePatterm(StringBuilder builder)
         {
             builder.Append(varName + "...");
+            if (!(restMatcher is EmptySeqMatcher<T>))
+            {
+                builder.Append(" ,");
+                restMatcher.GeneratingMatchinePatterm(builder);
+            }
         }
 
         /// <summary>
@@ -246,6 +255,11 @@ namespace Zenletia.Common.Tools.Matching
         public void GeneratingMatchinePatterm(StringBuilder builder)
         {
             innerMatcher.GenerateMatchinePattern(builder);
+            if (!(restMatcher is EmptySeqMatcher<ICompound>))
+            {
+                builder.Append(",");
+                restMatcher.GeneratingMatchinePatterm(builder);
+            }
         }
 
         /// <summary>
@@ -318,6 +332,11 @@ namespace Zenletia.Common.Tools.Matching
         public void GeneratingMatchinePatterm(StringBuilder builder)
         {
             innerMatcher.GenerateMatchinePattern(builder);
+            if (!(restMatcher is EmptySeqMatcher<Atom>))
+            {
+                builder.Append(",");
+                restMatcher.GeneratingMatchinePatterm(builder);
+            }
         }
 
         public IEnumerable<IMatchResult> MultiMatch(int index, ISequence<Atom> sequence, IMatchResult current, IMatchContext ctxt)
@@ -391,6 +410,11 @@ namespace Zenletia.Common.Tools.Matching
         public void GeneratingMatchinePatterm(StringBuilder builder)
         {
             innerMatcher.GenerateMatchinePattern(builder);
+            if (!(restMatcher is EmptySeqMatcher<IAst>))
+            {
+                builder.Append(",");
+                restMatcher.GeneratingMatchinePatterm(builder);
+            }
         }
 
         public IEnumerable<IMatchResult> MultiMatch(int index, ISequence<IAst> sequence, IMatchResult current, IMatchContext ctxt)
