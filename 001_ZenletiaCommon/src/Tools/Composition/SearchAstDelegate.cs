@@ -21,7 +21,7 @@ public abstract class SearchAstDelegate<
     TDelegator,
     TContext>
     : ExtensibleAstDelegate<TDelegator, TContext>
-    , IDumpableDelegate
+    , IOrderableAstDelegate<TContext>, IDumpableDelegate
     where TDelegator : class, IAst
     where TContext : ISearchContext, IExtensibleAstDelegateContext {
 

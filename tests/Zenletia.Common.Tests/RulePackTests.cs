@@ -1,0 +1,135 @@
+using System.ComponentModel.Composition;
+using System.ComponentModel.Composition.Hosting;
+using Zenletia.Common.AST;
+using Zenletia.Common.Tests.Language;
+using Zenletia.Common.Tools;
+using Zenletia.Common.Tools.Composition;
+using Zenletia.Common.Tools.Transform;
+using Zenletia.Common.Visitor;
+using static Zenletia.Common.Tests.SearchReplaceTests;
+
+namespace Zenletia.Common.Tests;
+
+public class RulePackTests
+{
+    [Export("mini", typeof(IExtensibleAstDelegate))]
+    [ExportMetadata("RequiredTraversal", Traversal.PostOrderLeftRight)]
+    public sealed class RenameH : ReplaceAstDelegate<Ident, Ident, ReplaceContext>
+    {
+        public override int Priority => 0;
+        protected override bool IsApplicable(Ident node, ReplaceContext context) => node.Text == "h";
+        protected override bool Replace(Ident node, ReplaceContext ctx, out Ident result)
+        {
+            result = Id("z");
+            return true;
+        }
+    }
+
+    [Export("mini", typeof(IExtensibleAstDelegate))]
+    public sealed class DropK : ReplaceAstDelegate<Call, Call, ReplaceContext>
+    {
+        public override int Priority => 0;
+        protected override bool IsApplicable(Call node, ReplaceContext context) => node.Name.Text == "k";
+        protected override bool Replace(Call node, ReplaceContext ctx, out Call[] result)
+        {
+            result = new Call[0];
+            return true;
+        }
+    }
+
+    public sealed class NamesContext : SearchContext
+    {
+        public NamesContext() : base(null) { }
+        public readonly List<string> Names = new();
+    }
+
+    [Export("mini", typeof(IExtensibleAstDelegate))]
+    public sealed class Low : SearchAstDelegate<Call, NamesContext>
+    {
+        public override int Priority => 1;
+        protected override void Visit(Call node, NamesContext ctx) => ctx.Names.Add(node.Name.Text);
+    }
+
+    [Export("mini", typeof(IExtensibleAstDelegate))]
+    public sealed class High : SearchAstDelegate<Call, NamesContext>
+    {
+        public override int Priority => 2;
+        protected override void Visit(Call node, NamesContext ctx) => ctx.Names.Add(node.Name.Text.ToUpperInvariant());
+    }
+
+    [Export("mini", typeof(IExtensibleAstDelegate))]
+    public sealed class UpperCalls : PostfixTransformAstDelegate<Call, PostfixTransformContext>
+    {
+        public override int Priority => 0;
+        protected override ICompound DefaultValue => new Call(Id("?"));
+        protected override bool Transform(Call node, ref PostfixResult children, PostfixTransformContext context, out ICompound result)
+        {
+            result = new Call(Id(node.Name.Text.ToUpperInvariant()), Results(ref children));
+            return true;
+        }
+    }
+
+    [Export("mini", typeof(IExtensibleAstDelegate))]
+    public sealed class Blocks : PostfixTransformAstDelegate<Block, PostfixTransformContext>
+    {
+        public override int Priority => 0;
+        protected override ICompound DefaultValue => new Block();
+        protected override bool Transform(Block node, ref PostfixResult children, PostfixTransformContext context, out ICompound result)
+        {
+            result = new Block(Results(ref children));
+            return true;
+        }
+    }
+
+    private static IAst[] Results(ref PostfixResult children)
+    {
+        var items = new IAst[children.Count];
+        for (int i = 0; i < items.Length; i++)
+            items[i] = children[i];
+        return items;
+    }
+
+    private static TransformationVisitors Visitors(params Type[] rules) => new(new CompositionContainer(new TypeCatalog(rules)));
+
+    [Fact]
+    public void Replacer_runs_the_replace_rules_of_a_pack()
+    {
+        var source = new MiniSourceBuilder(Sample());
+        var replacer = Visitors(typeof(RenameH), typeof(DropK), typeof(Low)).GetReplacer<ReplaceContext>("mini");
+
+        Assert.True(replacer.Execute(source, new ReplaceContext(null), true));
+        Assert.Equal("f a g b z c", Atoms(source.Root));
+        Assert.False(replacer.Execute(source, new ReplaceContext(null), true));
+    }
+
+    [Fact]
+    public void Collector_runs_composed_rules_in_priority_order()
+    {
+        var ctx = new NamesContext();
+        Visitors(typeof(Low), typeof(High), typeof(RenameH)).GetCollector<NamesContext>("mini").Execute(new MiniSourceBuilder(Sample()), ctx);
+        Assert.Equal("F f G g H h K k", string.Join(" ", ctx.Names));
+    }
+
+    [Fact]
+    public void BottomUpTransformer_builds_a_new_tree_from_the_children_results()
+    {
+        var ctx = new PostfixTransformContext(null);
+        Visitors(typeof(UpperCalls), typeof(Blocks)).GetBottomUpTransformer<PostfixTransformContext>("mini").Execute(new MiniSourceBuilder(Sample()), ctx);
+        Assert.Equal(1, ctx.Result.Count);
+        Assert.Equal("F G H K", Atoms((Compound)ctx.Result[0]));
+    }
+
+    [Fact]
+    public void Providers_compose_the_rules_of_a_node_type()
+    {
+        var container = new CompositionContainer(new TypeCatalog(typeof(Low), typeof(High), typeof(RenameH)));
+        var call = new Call(Id("f"));
+        Assert.NotNull(container.CreateSeriesProvider<NamesContext>("mini").GetDelegate(call));
+        Assert.Null(container.CreateSeriesProvider<NamesContext>("mini").GetDelegate(Id("h")));
+        var selector = container.CreateSelectorProvider<ReplaceContext>("mini", Traversal.PostOrderLeftRight).GetDelegate(Id("h"));
+        Assert.True(selector.Select(Id("h"), new ReplaceContext(null), out _));
+        Assert.False(selector.Select(Id("x"), new ReplaceContext(null), out _));
+        Assert.Empty(container.CreateAllSelectorProviders<ReplaceContext>("mini", Traversal.PreOrderLeftRight)
+            .Where(p => p.Key == Traversal.PreOrderLeftRight));
+    }
+}
