@@ -1,0 +1,51 @@
+using System.IO;
+using Zenletia.Common.AST;
+using Zenletia.Common.Tests.Language;
+using Zenletia.Common.Tools.PrettyPrinter;
+using Zenletia.Parsers.Coco.Buffers;
+
+namespace Zenletia.Common.Tests;
+
+public class PrinterTests
+{
+    private static readonly PrettyPrinterOptions Options = PrettyPrinterOptions.Spaced(4, 4, "\n");
+
+    private static string Print(Action<MiniPrinter, TextWriter> print)
+    {
+        var output = new StringWriter();
+        print(new MiniPrinter(), output);
+        return output.ToString();
+    }
+
+    // Job 15: a parsed text prints back as it was, spacing and comments included (the printer
+    // ends the last line without a line break).
+    [Theory]
+    [InlineData("print a b\nrun x")]
+    [InlineData("// greeting\nprint   a\tb // tail\n\n  run x /* now */")]
+    public void ParsedTextPrintsBackUnchanged(string text)
+    {
+        var source = new MiniParser().Parse("t.mini", new StringBuffer(text));
+
+        Assert.Equal(text, Print((p, w) => p.Print(source, w, Options)));
+    }
+
+    // Job 15: a tree made with builders prints with the template's layout.
+    [Fact]
+    public void BuiltTreePrintsWithTemplateLayout()
+    {
+        var call = new CallBuilder { Name = MiniEmit.Ident("go") }.Arg(MiniEmit.Ident("a")).Arg(MiniEmit.Ident("b")).Build();
+        var block = new Block(call, new Call(MiniEmit.Ident("stop")));
+
+        Assert.Equal("go a b\nstop", Print((p, w) => p.Print(block, w, Options)));
+    }
+
+    [Fact]
+    public void ChangedTreeKeepsSourceLayoutAndAddsTemplateLayout()
+    {
+        var source = new MiniParser().Parse("t.mini", new StringBuffer("print   a\n  run x"));
+        var calls = source.Root.Children().Cast<Call>().ToArray();
+        var changed = new Block(new CallBuilder(calls[0]).Arg(MiniEmit.Ident("c")).Build(), calls[1]);
+
+        Assert.Equal("print   a c\n  run x", Print((p, w) => p.Print(changed, w, Options, null, source.GetLocatorToken())));
+    }
+}
