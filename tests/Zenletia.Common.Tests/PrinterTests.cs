@@ -39,6 +39,38 @@ public class PrinterTests
         Assert.Equal("go a b\nstop", Print((p, w) => p.Print(block, w, Options)));
     }
 
+    // Indent ops of a template set the margin of the lines inside a node, and the margin comes
+    // back when the node ends.
+    [Theory]
+    [InlineData("Call = [ [Name] > [Args [^ Arg] []] < ];", 4, "go\n    alpha\n    beta\nstop")]
+    [InlineData("Call = [ [Name] + [Args [^ Arg] []] - ];", 2, "go\n  alpha\n  beta\nstop")]
+    public void IndentOpsSetTheMargin(string callTemplate, byte indent, string expected)
+    {
+        var printer = new TemplatePrinter("Block = [ [Statements [Statement ^] []] ];\n" + callTemplate);
+
+        Assert.Equal(expected, Print((_, w) => printer.Print(Sample("alpha", "beta"), w, PrettyPrinterOptions.Spaced(indent, 4, "\n"))));
+    }
+
+    // Text past the maximum line length goes on to a new line, words kept in order.
+    [Fact]
+    public void LongLinesAreBroken()
+    {
+        var text = Print((p, w) => p.Print(Sample("alpha", "beta", "gamma", "delta"), w, PrettyPrinterOptions.Spaced(4, 4, "\n", maxLineLength: 12)));
+
+        Assert.All(text.Split('\n'), line => Assert.InRange(line.Length, 1, 12));
+        Assert.Equal("go alpha beta gamma delta stop", string.Join(" ", text.Split((char[])[' ', '\n'], StringSplitOptions.RemoveEmptyEntries)));
+    }
+
+    private static Block Sample(params string[] args)
+        => new(new Call(MiniEmit.Ident("go"), args.Select(a => (IAst)MiniEmit.Ident(a)).ToArray()), new Call(MiniEmit.Ident("stop")));
+
+    private sealed class TemplatePrinter(string template) : PrettyPrinter(null, MiniPrinter.ReadTemplate(template))
+    {
+        public override string Language => "Mini";
+
+        protected override void SetupContext(PrettyPrinterContext ctx) { }
+    }
+
     [Fact]
     public void ChangedTreeKeepsSourceLayoutAndAddsTemplateLayout()
     {

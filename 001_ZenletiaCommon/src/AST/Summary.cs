@@ -990,6 +990,8 @@ public class Summary
             this.count = array is not null ? count : 0;
         }
 
+        public readonly ref T Current => ref array![index];
+
         public bool MoveNext()
         {
             while (++index < count)
