@@ -8,27 +8,24 @@ namespace Zenletia.Common.Tests.Language;
 public sealed class CallBuilder : CompoundBuilder<Call>
 {
     private Ident name;
-    private readonly List<IAst> args = new();
+    private Sequence<IAst> args = Sequence<IAst>.Empty;
 
     public CallBuilder(Call origin = null) : base(origin)
     {
         if (origin != null)
-        {
-            name = origin.Name;
-            args.AddRange(origin.Args);
-        }
+            (name, args) = (origin.Name, origin.Args);
     }
 
     public Ident Name { set { name = value; SetModified(); } }
 
     public CallBuilder Arg(IAst arg)
     {
-        args.Add(arg);
+        args = Sequence.Create(args.Append(arg).ToArray());
         SetModified();
         return this;
     }
 
     public override int TypeId => MiniLanguage.CallType;
 
-    protected override Call BuildImpl() => new Call(name, Sequence.Create(args));
+    protected override Call BuildImpl() => new Call(name, args);
 }

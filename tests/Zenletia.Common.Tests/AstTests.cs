@@ -1,0 +1,59 @@
+using Zenletia.Common.AST;
+using Zenletia.Common.Tests.Language;
+using static Zenletia.Common.Tests.SearchReplaceTests;
+
+namespace Zenletia.Common.Tests;
+
+public class AstTests
+{
+    [Fact]
+    public void Builders_copy_with_one_slot_changed_and_trees_navigate()
+    {
+        var call = new CallBuilder { Name = Id("f") }.Arg(Id("a")).Arg(new Call(Id("g"))).Build();
+        var copy = new CallBuilder(call) { Name = Id("h") }.Build();
+        var root = new Block(call, new Block(copy));
+
+        Assert.Equal(("f", "h"), (call.Name.Text, copy.Name.Text));
+        Assert.Same(call.Args, copy.Args);
+        Assert.Same(call, new CallBuilder(call).Build());
+        Assert.Equal("f a g h a g", Atoms(root));
+        Assert.Equal("g a h g a f", string.Join(" ", root.DescendentAtoms(true).Select(a => a.Text)));
+        Assert.Equal(new[] { "Call", "Block" }, root.Children().Select(c => c.GetType().Name));
+        Assert.Equal(new[] { "Block", "Call" }, root.Children(true).Select(c => c.GetType().Name));
+        Assert.Equal(6, root.DescendentCompounds().Count());
+        Assert.Same(root, root.DescendentCompounds().First());
+        Assert.Same(root, root.DescendentCompounds(true).Last());
+        Assert.Equal(11, root.Descendants().Count());
+        Assert.True(new Block(copy).SEquals(root.Statements[1]));
+        Assert.False(call.SEquals(copy));
+    }
+
+    [Fact]
+    public void Comments_are_added_and_read_back_from_the_atoms()
+    {
+        var builder = new CallBuilder { Name = Id("f") }.Arg(Id("a"));
+        builder.AddCommentsAbove(MiniLanguage.Instance, "one", "two");
+        var call = builder.Build();
+
+        Assert.True(call.Name.GetComments(out var above, out _, out _, out _));
+        Assert.Equal(2, above.Count);
+        Assert.False(call.GetEnd().HasComments);
+        var commented = MiniEmit.Ident("x", new Comments().Add("x", below: above));
+        Assert.Equal(2, commented[CommentPos.Below].Count);
+    }
+
+    private struct KindCategorizer : INodeCategorizer
+    {
+        public CategoryDefinition CategoryDefinition => 2;
+        public void Categorize(ICompound node, ref CompoundCategory category) => category.CategoryIndex = (byte)(node is Block ? 0 : 1);
+        public void Categorize(in AmbiguousLineInfo lineInfo, out LineCategory category) => category = new LineCategory(0, true);
+    }
+
+    [Fact]
+    public void Summary_counts_the_nodes_in_the_categories_of_the_definition()
+    {
+        var summary = new MiniSourceBuilder(Sample()).ComputeSummary(new KindCategorizer());
+        Assert.Equal((6u, 2), (summary.NodeCount, (int)summary.CategoryCount));
+        Assert.Equal((2u, 4u), (summary.GetCategory(0).Count, summary.GetCategory(1).Count));
+    }
+}
