@@ -48,4 +48,17 @@ public class ParserTests
         Assert.Equal(["print", null, null, "run"], calls.Select(c => c.Name?.Text));
         Assert.Equal(["7", "x"], calls[2].GetErrorText().Select(a => a.Text));
     }
+
+    // A bad line is skipped up to the end of line of the recovery's follow set, but not one inside
+    // a nesting pair.
+    [Theory]
+    [InlineData("( x\ny ) z\nrun w", new[] { "(", "x", "y", ")", "z" })]
+    [InlineData("4 (x (\n)\n) \nrun w", new[] { "4", "(", "x", "(", ")", ")" })]
+    public void RecoverySkipsToTheEndOfLineOutsideParentheses(string text, string[] errorText)
+    {
+        var calls = new MiniParser().Parse("t.mini", new StringBuffer(text)).Root.Children().Cast<Call>().ToArray();
+
+        Assert.Equal(errorText, calls[0].GetErrorText().Select(a => a.Text));
+        Assert.Equal("run", calls[1].Name.Text);
+    }
 }

@@ -18,8 +18,12 @@ public sealed class MiniParser : BaseParser<MiniSource>
 
     private static readonly ExpectedTokenSetup Eol = new(MissingEol, "end of line", CommentsFilter._EOL, "", []);
 
+    /// <summary>
+    /// A bad line ends at an end of line outside parentheses.
+    /// </summary>
     internal static readonly RecoverySetup StatementRecovery = new(BadStatement, "statement",
-        new StartSet.Builder { MiniScanner.Other }, new FollowSet.Builder { CommentsFilter._EOL }, default, consumeFollow: true);
+        new StartSet.Builder { MiniScanner.Other, MiniScanner.LParen }, new FollowSet.Builder { { CommentsFilter._EOL, FollowKind.UnNested } },
+        new NestingPairs.Builder { { MiniScanner.LParen, MiniScanner.RParen } }, consumeFollow: true);
 
     public MiniParser() : base(MiniScanner.Ident) { }
 

@@ -11,7 +11,7 @@ namespace Zenletia.Common.Tests.Language;
 /// </summary>
 public sealed class MiniScanner : Scanner
 {
-    public const int Ident = 1, Other = 2, LineCmt = 3, BlockCmt = 4;
+    public const int Ident = 1, Other = 2, LineCmt = 3, BlockCmt = 4, LParen = 5, RParen = 6;
     private const int EOL = '\n';
 
     public MiniScanner(Buffer buffer) : base(buffer)
@@ -81,6 +81,12 @@ public sealed class MiniScanner : Scanner
             NextCh();
             OnAddChCore();
         }
+        else if (ch is '(' or ')')
+        {
+            t.kind = ch == '(' ? LParen : RParen;
+            text.Append((char)ch);
+            NextCh();
+        }
         else
         {
             t.kind = Other;
@@ -88,7 +94,7 @@ public sealed class MiniScanner : Scanner
             {
                 text.Append((char)ch);
                 NextCh();
-            } while (ch != Buffer.EOF && ch != '/' && !IsSpace && !IsLetter);
+            } while (ch is not (Buffer.EOF or '/' or '(' or ')') && !IsSpace && !IsLetter);
         }
         t.val = text.ToString();
         OnNextTokenCore();

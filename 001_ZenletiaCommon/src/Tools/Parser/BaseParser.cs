@@ -662,11 +662,13 @@ public abstract partial class BaseParser : IPartProducer<LoaderResult>
             {
                 forceAdvance = false;
                 // Example: fragment index -1 at 10 and lastIndex at 12 means two tokens are
-                // skipped without testing, and i becomes 2.
+                // skipped without testing the follow set, and i becomes 2.
                 for(int len = lastIndex - parsingSequence.GetIndex(-1); len-- > 0;)
                 {
-                    // advance the cursor to the last token without any further test.
+                    // advance the cursor to the last token; its nesting is still tracked, so the
+                    // partner of an opening start token is balanced.
                     cursor.MoveNext();
+                    Matches(cursor.Current.kind, in parsingSequence, out _);
                     i++;
                 }
             }
