@@ -81,6 +81,38 @@ public class RulePackTests
         }
     }
 
+    /// <summary>
+    /// Builds a block from the targets its statements are transformed into.
+    /// </summary>
+    public sealed class TargetsBlockBuilder : CompoundBuilder<Block>
+    {
+        public readonly Target<Compound>[] Targets;
+        public TargetsBlockBuilder(int count) : base(null) => Targets = Enumerable.Range(0, count).Select(_ => new Target<Compound>()).ToArray();
+        public override int TypeId => MiniLanguage.BlockType;
+        protected override Block BuildImpl() => new Block(Targets.Select(t => (IAst)t.Build()).ToArray());
+    }
+
+    [Export("mini", typeof(IExtensibleAstDelegate))]
+    public sealed class TopDownBlocks : PrefixTransformAstDelegate<Block, PrefixTransformContext>
+    {
+        public override int Priority => 0;
+        protected override void Transform(Block node, IBuilderSlot target, PrefixTransformContext ctx)
+        {
+            var builder = new TargetsBlockBuilder(node.Statements.Count);
+            for (int i = 0; i < builder.Targets.Length; i++)
+                ctx.SetTarget(node.Statements[i], builder.Targets[i], null);
+            ((IBuilderSlot<Block>)target).SetBuilder(builder);
+        }
+    }
+
+    [Export("mini", typeof(IExtensibleAstDelegate))]
+    public sealed class TopDownCalls : PrefixTransformAstDelegate<Call, PrefixTransformContext>
+    {
+        public override int Priority => 0;
+        protected override void Transform(Call node, IBuilderSlot target, PrefixTransformContext ctx)
+            => ((IBuilderSlot<Call>)target).Value = new Call(Id(node.Name.Text.ToUpperInvariant()), node.Args);
+    }
+
     private static IAst[] Results(ref PostfixResult children)
     {
         var items = new IAst[children.Count];
@@ -117,6 +149,16 @@ public class RulePackTests
         Visitors(typeof(UpperCalls), typeof(Blocks)).GetBottomUpTransformer<PostfixTransformContext>("mini").Execute(new MiniSourceBuilder(Sample()), ctx);
         Assert.Equal(1, ctx.Result.Count);
         Assert.Equal("F G H K", Atoms((Compound)ctx.Result[0]));
+    }
+
+    [Fact]
+    public void TopDownTransformer_fills_the_targets_set_by_the_parents()
+    {
+        var root = new Target<Compound>();
+        var ctx = new PrefixTransformContext(null);
+        ctx.Init(root);
+        Visitors(typeof(TopDownBlocks), typeof(TopDownCalls)).GetTopDownTransformer<PrefixTransformContext>("mini").Execute(new MiniSourceBuilder(Sample()), ctx);
+        Assert.Equal("F a G b h c K", Atoms(root.Build()));
     }
 
     [Fact]
