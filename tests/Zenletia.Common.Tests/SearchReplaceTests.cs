@@ -152,4 +152,19 @@ public class SearchReplaceTests
         Assert.False(replacer.Execute(ref root, Traversal.PreOrderLeftRight, state));
         Assert.Equal(13, depths.Count);
     }
+
+    private sealed class TypedDelegate : Delegate<IAst, Ident, object, string>
+    {
+        public string Seen;
+        protected override void Action(Ident node, object ctx, in string local) => Seen = node.Text + local;
+    }
+
+    [Fact]
+    public void Delegate_hands_the_typed_node_and_its_local_context()
+    {
+        var handle = Tools.Composition.LocalContext<string>.Values.Save("!");
+        var d = new TypedDelegate();
+        d.Action(Id("a"), null, handle);
+        Assert.Equal("a!", d.Seen);
+    }
 }

@@ -7,11 +7,12 @@ namespace Zenletia.Common.Visitor
         protected abstract void Action(TDelegator node, TContext ctx, in TLocalContext lCtx);
 
         /// <summary>
-        /// The cast throws InvalidCastException if the node is not a TDelegator.
+        /// The cast throws InvalidCastException if the node is not a TDelegator. The handle selects
+        /// the local context saved for the node in LocalContext&lt;TLocalContext&gt;.Values.
         /// </summary>
         public void Action(TVisitable obj, TContext ctx, uint hLocalCtx)
         {
-            Action((TDelegator) obj, ctx, hLocalCtx);
+            Action((TDelegator) obj, ctx, in Zenletia.Common.Tools.Composition.LocalContext<TLocalContext>.Values.GetRef(hLocalCtx));
         }
     }
 
