@@ -13,7 +13,7 @@ public class PrinterTests
     private static string Print(Action<MiniPrinter, TextWriter> print)
     {
         var output = new StringWriter();
-        print(new MiniPrinter(), output);
+        print((MiniPrinter)MiniLanguage.Instance.PrettyPrinter, output);
         return output.ToString();
     }
 

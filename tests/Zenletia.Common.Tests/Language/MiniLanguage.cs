@@ -45,9 +45,9 @@ public sealed class MiniLanguage : LanguageServices
 
     protected override EolFinder CreateEolFinder() => new EolFinder(true, false, '\r', '\n');
 
-    public override IPrettyPrinter PrettyPrinter => null;
+    public override IPrettyPrinter PrettyPrinter => new MiniPrinter();
 
-    public override SingleLanguageTemplate GetPrettyPrinterTemplate() => null;
+    public override SingleLanguageTemplate GetPrettyPrinterTemplate() => MiniPrinter.ReadTemplate(MiniPrinter.Template);
 
-    protected override TemplateReader GetTemplateReader() => null;
+    protected override TemplateReader GetTemplateReader() => new MiniPrinter.Reader();
 }

@@ -8,7 +8,7 @@ namespace Zenletia.Common.Tests.Language;
 /// <summary>
 /// Pretty printer of <see cref="MiniLanguage"/>: one call a line, its arguments after a space.
 /// </summary>
-public sealed class MiniPrinter() : PrettyPrinter(NoDelegates.Instance, ReadTemplate(Template))
+public sealed class MiniPrinter() : PrettyPrinter(NoDelegates.Instance, MiniLanguage.Instance.GetPrettyPrinterTemplate())
 {
     public const string Template = """
         // One statement a line; arguments follow the name, each after a space.
@@ -24,7 +24,7 @@ public sealed class MiniPrinter() : PrettyPrinter(NoDelegates.Instance, ReadTemp
         => new Reader().Read(new StringReader(text), typeof(MiniPrinter).Assembly.Location,
             new() { ["Block"] = MiniLanguage.BlockType, ["Call"] = MiniLanguage.CallType }, MiniLanguage.CallType + 1);
 
-    private sealed class Reader : TemplateReader
+    internal sealed class Reader : TemplateReader
     {
         protected override Dictionary<string, int[]> Setup() => new();
     }

@@ -60,9 +60,11 @@ public sealed class MiniScanner : Scanner
             t.kind = 0;
         else if (IsLetter)
         {
+            // The text of a name is taken back from the buffer, by its positions.
             t.kind = Ident;
-            for (; IsLetter || ch != Buffer.EOF && char.IsDigit((char)ch); NextCh())
-                text.Append((char)ch);
+            while (IsLetter || ch != Buffer.EOF && char.IsDigit((char)ch))
+                NextCh();
+            buffer.GetSlice(t.pos, pos, text);
         }
         else if (ch == '/' && buffer.Peek() == '/')
         {
