@@ -167,4 +167,36 @@ public class SearchReplaceTests
         d.Action(Id("a"), null, handle);
         Assert.Equal("a!", d.Seen);
     }
+
+    [DelegateProviderRoot(0, MiniLanguage.CallType + 1)]
+    public abstract class MiniProvider : DelegateProviderBase<SearchState>
+    {
+        protected MiniProvider() : base(MiniLanguage.Instance) { }
+    }
+
+    public sealed class RequestsProvider : MiniProvider
+    {
+        public readonly List<string> Seen = new();
+
+        [DelegateRequest(0, MiniLanguage.CallType, VisitorRequest.Visit)]
+        private void OnCall() { }
+
+        [DelegateRequest(0, MiniLanguage.BlockType, VisitorRequest.AfterChildren)]
+        private void OnBlock() { }
+
+        protected override IAstDelegate<SearchState> CreateDelegate(int extent, int astKind, VisitorRequest request) => astKind switch
+        {
+            MiniLanguage.CallType when request == VisitorRequest.Visit => Spec.New<Call>(c => Seen.Add(c.Name.Text)),
+            MiniLanguage.BlockType when request == VisitorRequest.AfterChildren => Spec.New<Block>(null, null, b => Seen.Add("}")),
+            _ => throw new InvalidOperationException(),
+        };
+    }
+
+    [Fact]
+    public void DelegateProviderBase_makes_the_delegates_its_methods_request()
+    {
+        var provider = new RequestsProvider();
+        new Searcher(provider.Provider).Execute(Sample(), Traversal.PreOrderLeftRight);
+        Assert.Equal("f g h } k }", string.Join(" ", provider.Seen));
+    }
 }
