@@ -2,6 +2,9 @@ using System.IO;
 using System.Text;
 using Zenletia.Common.AST;
 using Zenletia.Common.Tests.Language;
+using Zenletia.Common.Tools.Parser;
+using Zenletia.Matchine.Runtime.Collections;
+using Zenletia.Parsers.Coco;
 using Zenletia.Parsers.Coco.Buffers;
 
 namespace Zenletia.Common.Tests;
@@ -60,5 +63,35 @@ public class ParserTests
 
         Assert.Equal(errorText, calls[0].GetErrorText().Select(a => a.Text));
         Assert.Equal("run", calls[1].Name.Text);
+    }
+
+    // A selector picks the parse method by the first token kind, then by the kinds after it; an
+    // optional leading kind keys the case under the next kind too.
+    [Theory]
+    [InlineData(new[] { 1 }, "one")]
+    [InlineData(new[] { 2, 3 }, "pair")]
+    [InlineData(new[] { 2, 9 }, "default")]
+    [InlineData(new[] { 4, 5 }, "skip")]
+    [InlineData(new[] { 5 }, "skip")]
+    [InlineData(new[] { 7 }, "default")]
+    public void SelectorPicksTheMethodByTokenKinds(int[] kinds, string method)
+        => Assert.Equal(method, Rules.Selector.Parse(new Rules(), kinds.Select(k => new Token { kind = k }).ToArray().ToFragment()));
+
+    private sealed class Rules
+    {
+        public static readonly ParseSelector<Rules, string> Selector = new ParseSelectorFactory<Rules, string>("Default")
+        {
+            { "One", 1 },
+            { "Pair", 2, 3 },
+            { "Skip", SelectorCode.Opt | 4, 5 },
+        };
+
+        private string One(in Fragment<Token> s) => "one";
+
+        private string Pair(in Fragment<Token> s) => "pair";
+
+        private string Skip(in Fragment<Token> s) => "skip";
+
+        private string Default(in Fragment<Token> s) => "default";
     }
 }
