@@ -45,6 +45,18 @@ public class SearchReplaceTests
     }
 
     [Fact]
+    public void ReplaceSearcher_reports_the_rebuilt_compounds_to_the_copy_tracker()
+    {
+        Block original = Sample(), root = original;
+        var copies = new List<(ICompound old, ICompound copy)>();
+        CompoundCopyTracker.Register(root, (r, o, n, isClone) => copies.Add((o, n)));
+        new ReplaceSearcher { Spec = RSpec<ReplaceState>.New((Ident i) => i.Text == "c" ? Id("x") : i) }.Execute(ref root);
+        Assert.Equal(new[] { "h", "g" }, copies.Take(2).Select(c => ((Call)c.copy).Name.Text));
+        Assert.Equal((original, root), ((Block)copies[3].old, (Block)copies[3].copy));
+        Assert.Equal(4, copies.Count);
+    }
+
+    [Fact]
     public void ReplaceSearcher_returns_false_when_nothing_changes()
     {
         Block original = Sample(), root = original;
