@@ -65,6 +65,24 @@ public class ParserTests
         Assert.Equal("run", calls[1].Name.Text);
     }
 
+    // A nested parser reads the part of the text after '<' on the shared buffer and locator; the
+    // host goes on after it.
+    [Fact]
+    public void NestedParserReadsPartOfTheText()
+    {
+        var parser = new MiniParser();
+        var source = parser.Parse("t.mini", new StringBuffer("print a < inner b // note\nrun x"));
+
+        var calls = source.Root.Children().Cast<Call>().ToArray();
+        var inner = Assert.IsType<Call>(calls[0].Args[1]);
+        Assert.Equal("inner", inner.Name.Text);
+        Assert.Equal("run", calls[1].Name.Text);
+        Assert.Empty(source.Errors);
+        var locator = parser.GetLocatorToken();
+        Assert.Equal([(1, 1), (1, 7), (1, 11), (1, 17), (2, 1), (2, 5)], source.Root.DescendentAtoms().Select(a => a.GetLocation(locator, out Location loc) ? (loc.Line, loc.Column) : default));
+        Assert.Equal(" note", ((LineComment)((Atom)inner.Args[0])[CommentPos.Right].First).Text);
+    }
+
     // A selector picks the parse method by the first token kind, then by the kinds after it; an
     // optional leading kind keys the case under the next kind too.
     [Theory]

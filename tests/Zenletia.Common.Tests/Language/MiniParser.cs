@@ -60,7 +60,11 @@ public sealed class MiniParser : BaseParser<MiniSource>
             if (c.Current.kind != MiniScanner.Ident)
             {
                 c.Reset(c.RootIndex - 1);
-                break;
+                // The rest of a line after '<' is a call of its own, read by a nested parser.
+                if (Nest<MiniParser, MiniParser, int, Call>(ref c, this, 0, StartsNested, (p, in f, _) => p.ParseNested(f)) is not { } nested)
+                    break;
+                args.Add(nested);
+                continue;
             }
             MλMatched(c.Current);
             args.Add(CreateIdent(c.Current));
@@ -68,6 +72,22 @@ public sealed class MiniParser : BaseParser<MiniSource>
         EXPECT(ref c, Eol);
         c.SyncParent();
         return new Call(name, Sequence.Create(args));
+    }
+
+    private static bool StartsNested(in Fragment<Token> s, MiniParser host, out MiniParser nested)
+    {
+        nested = s[0].val == "<" ? new MiniParser() : null;
+        return nested is not null;
+    }
+
+    private Call ParseNested(Fragment<Token> s)
+    {
+        var c = s.GetCursor();
+        c.MoveNext();
+        var call = ParseCall(c.CreateFragment());
+        c.Sync();
+        c.SyncParent();
+        return call;
     }
 
     private Ident CreateIdent(Token tk) => new(tk.val, ref CreateAtomMetadata(tk, out _));

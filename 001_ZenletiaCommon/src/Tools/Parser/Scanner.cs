@@ -112,6 +112,9 @@ public abstract class Scanner : IBufferOwner
         scanState = Start;
         states?.Clear();
         this.hostScanner = hostScanner;
+        // The start token is read again from its first character.
+        buffer.Reset(tk.pos);
+        NextCh();
     }
 
     /// <summary>
