@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using Zenletia.Common.AST;
 using Zenletia.Common.Tests.Language;
 using Zenletia.Common.Tools;
@@ -54,6 +55,15 @@ public class SearchReplaceTests
         Assert.Equal(new[] { "h", "g" }, copies.Take(2).Select(c => ((Call)c.copy).Name.Text));
         Assert.Equal((original, root), ((Block)copies[3].old, (Block)copies[3].copy));
         Assert.Equal(4, copies.Count);
+    }
+
+    [Fact]
+    public void ReplaceSearcher_rebuilds_a_commented_node_around_its_new_node()
+    {
+        Compound root = new Block(CommentedNode.Create(new Call(Id("f"), Id("a")), ImmutableArray.Create("note")));
+        Assert.True(new ReplaceSearcher { Spec = RSpec<ReplaceState>.New((Ident i) => i.Text == "a" ? Id("b") : i) }.Execute(ref root));
+        var commented = (CommentedNode)((Block)root).Statements[0];
+        Assert.Equal(("f b", "note"), (Atoms(commented), commented.Message[0]));
     }
 
     [Fact]

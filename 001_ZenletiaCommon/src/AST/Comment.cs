@@ -188,7 +188,7 @@ public class CommentedNode : Compound, IComment
     protected internal override Compound Replace(ReplacerContext ctx)
     {
         Compound old = Unsafe.As<Compound>(specialSlot);
-        var @new = old.Replace(ctx);
+        var @new = ctx.Get(old);
         // The original instance is returned when the wrapped node did not change, which keeps the
         // tree shared.
         return ReferenceEquals(@new, old) ? this : Create(@new, Message);

@@ -36,7 +36,9 @@ namespace Zenletia.Common.Tools
         {
             key.GetDispatchData().Decode(out int languageId, out int nodeIndex, out int nodeCount);
             var languageCache = GetLanguageCache(languageId);
-            TDelegate del = GetCachedDelegate(nodeIndex, nodeCount, ref languageCache[languageId]);
+            // Framework nodes (comments, commented nodes, empty atoms) carry indexes past the
+            // language's node count, so the row must reach the index too.
+            TDelegate del = GetCachedDelegate(nodeIndex, Math.Max(nodeCount, nodeIndex + 1), ref languageCache[languageId]);
             // nullDelegate marks a lookup that already found nothing, so null means "not looked up
             // yet" and the base lookup runs once per slot.
             if (del == nullDelegate)
