@@ -95,12 +95,14 @@ public sealed class ReplacerContext
             next++;
         // The recorded node must be the one asked for; a compound that hands the context to another
         // node's Replace gets nothing it does not own.
-        if (next < entries.Count && entries[next].index == index && ReferenceEquals(entries[next].old, node))
-        {
-            nodes = entries[next++].nodes ?? System.Array.Empty<IAst>();
-            Changed = true;
-            return true;
-        }
+        for (int i = next; i < entries.Count && entries[i].index == index; i++)
+            if (ReferenceEquals(entries[i].old, node))
+            {
+                nodes = entries[i].nodes ?? System.Array.Empty<IAst>();
+                next = i + 1;
+                Changed = true;
+                return true;
+            }
         nodes = null;
         return false;
     }

@@ -152,7 +152,7 @@ namespace Zenletia.Common.Tools
 			int index = ((IReplacerVisitor)Visitor).CurrentIndex;
 			// A node already recorded (a rebuilt compound that its delegate then replaced) keeps its
 			// entry, with the new substitutes.
-			if (level.Count > 0 && level[level.Count - 1].index == index)
+			if (level.Count > 0 && level[level.Count - 1].index == index && ReferenceEquals(level[level.Count - 1].old, old))
 				level[level.Count - 1] = (index, level[level.Count - 1].old, nodes);
 			else
 				level.Add((index, old, nodes));
