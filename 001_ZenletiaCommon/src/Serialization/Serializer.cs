@@ -126,7 +126,7 @@ namespace Zenletia.Common.Serialization
 		/// <summary>
 		/// The bytes are read asynchronously first, then deserialized from memory.
 		/// </summary>
-		public async System.Threading.Tasks.Task<object> DeserializeAsync(StreamBuffer input, CancellationToken cancellationToken, Action<SerializerContext> init, Action<SerializerContext> done)
+		public async Task<object> DeserializeAsync(StreamBuffer input, CancellationToken cancellationToken, Action<SerializerContext> init, Action<SerializerContext> done)
 		{
 			using var stream = await input.ReadAsync(cancellationToken).ConfigureAwait(false);
 			return Deserialize(stream, cancellationToken, init, done);

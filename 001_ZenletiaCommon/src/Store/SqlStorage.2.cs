@@ -49,20 +49,15 @@ namespace Zenletia.Common.Store
         /// </summary>
         protected string GetObjFilename(uint id, bool write)
         {
-            if (write && IsRetiredFile(id))
-                throw new InvalidOperationException($"Object file {id} is retired.");
+            lock (filePool)
+                if (write && retiredFiles.Contains(id))
+                    throw new InvalidOperationException($"Object file {id} is retired.");
             lock (objFilenameCache)
             {
                 if (!objFilenameCache.TryGetValue(id, out var name))
                     objFilenameCache.Add(id, name = Path.Combine(folder, Number.ToText(id, 36) + ".obj"));
                 return name;
             }
-        }
-
-        private bool IsRetiredFile(uint id)
-        {
-            lock (filePool)
-                return retiredFiles.Contains(id);
         }
 
         [Flags]
