@@ -18,6 +18,8 @@ public class HSpacing003Tests
     [InlineData(new[] { Space2, Tab }, 1, 0, 2, 5)]
     [InlineData(new[] { Indent2, Space1 }, 3, 0, 1, 12)]
     [InlineData(new[] { Space1, Tab, Space2 }, 1, 1, 1, 7)]
+    [InlineData(new[] { Space1, Tab, Space1, Tab, Space1 }, 1, 1, 1, 6)]
+    [InlineData(new[] { Space1, Tab, Space1, Tab, Space1, Tab, Space1 }, 1, 2, 2, 10)]
     [InlineData(new[] { Space1, Tab, Space1, Tab, Space1, Tab, Space1, Tab, Space1 }, 1, 0, 5, 18)]
     [InlineData(new[] { Space1, Tab, Space1, Tab, Space1, Tab, Space1, Tab, Space1 }, 1, 3, 2, 10)]
     public void ColumnFollowsTheGivenPairs(HSpace[] spaces, int column, int startPos, int len, int expected)

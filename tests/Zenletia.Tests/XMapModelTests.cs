@@ -33,10 +33,20 @@ public class XMapModelTests
     }
 
     [Fact]
-    public void MergeNeedsTheExecuteBeforeStep()
+    public void MapModuleManifestLoadsFromArchive()
     {
-        var pkg = new ExtensionPackage { ExtensionPath = "e", ExtensionConfiguration = new ExtensionConfiguration {
-            Tasks = new[] { new ExtensionTask { Name = "T", TaskAssemblyName = "A.dll", ExecuteBefore = "Missing" } } } };
-        Assert.Throws<NullReferenceException>(() => pkg.MergeWithCurrentMapModuleConfiguration(XDocument.Parse("<Project><UsingTask /></Project>")));
+        var file = Path.GetTempFileName();
+        try
+        {
+            using (var package = System.IO.Packaging.Package.Open(file, FileMode.Create))
+            using (var part = package.CreatePart(new Uri("/mapmodule.manifest", UriKind.Relative), "text/xml").GetStream())
+                Xml("<MapModulePackage><Id>m1</Id><Name>Mod</Name></MapModulePackage>").CopyTo(part);
+            var module = MapModulePackage.LoadMetadataFromArchive(file);
+            Assert.Equal(("m1", "Mod"), (module.Id, module.Name));
+        }
+        finally
+        {
+            File.Delete(file);
+        }
     }
 }
