@@ -55,5 +55,8 @@ public class AstTests
         var summary = new MiniSourceBuilder(Sample()).ComputeSummary(new KindCategorizer());
         Assert.Equal((6u, 2), (summary.NodeCount, (int)summary.CategoryCount));
         Assert.Equal((2u, 4u), (summary.GetCategory(0).Count, summary.GetCategory(1).Count));
+
+        // The default categorizer puts the whole tree in its one category.
+        Assert.Equal(6u, new MiniSourceBuilder(Sample()).ComputeSummary(new Compound.DefaultNodeCategorizer()).GetCategory(0).Count);
     }
 }

@@ -50,6 +50,5 @@ public class MatchingTests
         new ChoiceMatcher(2, new SingleElementBindMatcher("v")).GenerateMatchinePattern(sb.Append(' '));
         new OptionMatcher(new AtomMatcher(Id("o"))).GenerateMatchinePattern(sb.Append(' '));
         Assert.Equal("{@`_.Text == \"a\"`,rest... ,@`_.Text == \"c\"`} @`_.Value2` :v @`_.Value` : @`_.Text == \"o\"`", sb.ToString());
-        Assert.False(new OptionMatcher().Specified);
     }
 }

@@ -126,12 +126,13 @@ public class RulePackTests
     [Fact]
     public void Replacer_runs_the_replace_rules_of_a_pack()
     {
-        var source = new MiniSourceBuilder(Sample());
+        var source = new MiniSourceBuilder(Sample()).ToSource();
         var replacer = Visitors(typeof(RenameH), typeof(DropK), typeof(Low)).GetReplacer<ReplaceContext>("mini");
+        var ctx = new ReplaceContext(null);
 
-        Assert.True(replacer.Execute(source, new ReplaceContext(null), true));
-        Assert.Equal("f a g b z c", Atoms(source.Root));
-        Assert.False(replacer.Execute(source, new ReplaceContext(null), true));
+        Assert.True(replacer.Execute(source, ctx, true));
+        Assert.Equal(("f a g b z c", "f a g b h c k"), (Atoms(ctx.CurrentItem.SourceBuilder.Root), Atoms(source.Root)));
+        Assert.False(replacer.Execute(ctx.CurrentItem.SourceBuilder, new ReplaceContext(null), true));
     }
 
     [Fact]

@@ -534,7 +534,14 @@ namespace Zenletia.Common.AST
         {
             public CategoryDefinition CategoryDefinition => CategoryDefinition.Default;
 
-            public void Categorize(ICompound node, ref CompoundCategory category) => category.OverrideChildrenCategory = true;
+            /// <summary>
+            /// The root takes category 0 and hands it to all its descendants.
+            /// </summary>
+            public void Categorize(ICompound node, ref CompoundCategory category)
+            {
+                category.CategoryIndex = category.ChildrenCategoryIndex = 0;
+                category.OverrideChildrenCategory = true;
+            }
 
             public void Categorize(in AmbiguousLineInfo lineInfo, out LineCategory category)
             {

@@ -4,12 +4,13 @@ using Zenletia.Common.AST;
 namespace Zenletia.Common.Tests.Language;
 
 /// <summary>
-/// Holds a tree of <see cref="MiniLanguage"/> for the rule-pack runners, which read and set its root.
+/// Builds a <see cref="MiniSource"/>, new or from one whose root it changes.
 /// </summary>
 public sealed class MiniSourceBuilder : AstSourceBuilder
 {
     public MiniSourceBuilder(Compound root) : base("mini", Encoding.UTF8) => Root = root;
 
-    // The runners only read and set the root; the tests never build a source from it.
-    protected override AstSource CreateSource() => throw new NotSupportedException();
+    internal MiniSourceBuilder(MiniSource origin) : base(origin) { }
+
+    protected override AstSource CreateSource() => new MiniSource(this);
 }
