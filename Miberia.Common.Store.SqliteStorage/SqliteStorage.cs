@@ -333,17 +333,13 @@ public sealed class SqliteStorage : SqlStorage<SqliteStorage.Connection>
     #endregion
 
     /// <summary>
-    /// The storage's connection over a SqliteConnection; opening twice is harmless.
+    /// The storage's connection over a SqliteConnection.
     /// </summary>
     public sealed class Connection(string connectionString) : SqlConnection
     {
         internal readonly SqliteConnection sqlite = new(connectionString);
 
-        public override void Open()
-        {
-            if (sqlite.State != System.Data.ConnectionState.Open)
-                sqlite.Open();
-        }
+        public override void Open() => sqlite.Open();
 
         public override void Dispose() => sqlite.Dispose();
     }
