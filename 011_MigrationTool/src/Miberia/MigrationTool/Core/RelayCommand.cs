@@ -18,9 +18,6 @@ namespace Miberia.MigrationTool.Core
 
         public RelayCommand(Action<object> execute, Predicate<object> canExecute)
         {
-            if (execute == null)
-                throw new ArgumentNullException("execute");
-
             _execute = execute;
             _canExecute = canExecute;
         }
