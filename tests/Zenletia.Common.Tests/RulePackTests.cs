@@ -153,6 +153,14 @@ public class RulePackTests
     }
 
     [Fact]
+    public void BottomUpTransformer_hands_the_results_under_a_node_without_rule_to_its_parent()
+    {
+        var ctx = new PostfixTransformContext(null);
+        Visitors(typeof(UpperCalls)).GetBottomUpTransformer<PostfixTransformContext>("mini").Execute(new MiniSourceBuilder(Sample()), ctx);
+        Assert.Equal("F G K", string.Join(" ", Results(ref ctx.Result).Select(c => ((Call)c).Name.Text)));
+    }
+
+    [Fact]
     public void TopDownTransformer_fills_the_targets_set_by_the_parents()
     {
         var root = new Target<Compound>();
