@@ -79,9 +79,10 @@ internal enum SlotKind : byte
     Class = Choice,
     One = Option,
     /// <summary>
-    /// A free bit, or-ed into a sequence kind.
+    /// Or-ed into a sequence kind, it leaves that kind as it is: slot readers test for Sequence1
+    /// and Sequence2 by value, and for sequences by bit 128.
     /// </summary>
-    Node = 64,
+    Node = Sequence,
 }
 
 #endregion
