@@ -253,10 +253,5 @@ namespace Zenletia.Common.Tools
         /// <returns><c>true</c> when the tree was replaced.</returns>
         public bool Execute<T>(ref T ast) where T : class, IAst
             => Execute(ref ast, Traversal.PreOrderLeftRight);
-
-        /// <summary>
-        /// Returns ReplaceState directly instead of looking up a constructor.
-        /// </summary>
-        protected internal override ReplaceState CreateDefaultState() => new ReplaceState();
     }
 }
