@@ -57,6 +57,17 @@ public sealed class SqliteStorage : SqlStorage<SqliteStorage.Connection>
                 Flags INTEGER NOT NULL,
                 Length INTEGER NOT NULL);
             """);
+        // The object files written by earlier sessions are reused at their recorded length;
+        // transient ones that reached their maximum size are left retired.
+        Query(c, "SELECT Id, Flags, Length FROM Files WHERE Flags = 0 OR Length < $max;", reader =>
+        {
+            while (reader.Read())
+            {
+                ref var pool = ref filePool[GetPoolIndex((FileFlags)reader.GetInt32(1))];
+                (pool.available ??= new()).Enqueue(((uint)reader.GetInt64(0), reader.GetInt64(2)));
+            }
+            return true;
+        }, ("$max", TransientFileMaxSize));
     }
 
     #region Store

@@ -42,6 +42,14 @@ public sealed class RepositoryTests : IDisposable
             Assert.Equal("text", ((RepositoryItem<string>)repo.RetrieveStored("b")).Data);
             Assert.Equal(b, repo.RetrieveStored("b").Id);
             Assert.Null(repo.RetrieveStored("never"));
+            // A later session appends to the object file written before instead of starting one.
+            repo.Store("c", 3);
+            Assert.Single(Directory.GetFiles(folder, "*.obj"));
+        }
+        using (var repo = Open())
+        {
+            Assert.Equal(42, ((RepositoryItem<int>)repo.Retrieve(a)).Data);
+            Assert.Equal(3, ((RepositoryItem<int>)repo.RetrieveStored("c")).Data);
         }
     }
 
