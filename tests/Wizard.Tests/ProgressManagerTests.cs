@@ -134,11 +134,16 @@ public class ProgressManagerTests
         Assert.Equal((true, "Hide"), (vm.Detail, vm.DetailText));
         vm.DetailCommand.Execute(null);
         Assert.Equal((false, "Detail"), (vm.Detail, vm.DetailText));
+        vm.Setup = true;
         vm.CancelCommand.Execute(null);
         Assert.Equal(new[] { 5 }, processes.Cancelled);
         Assert.Equal(new[] { EventType.Aborted }, _published);
         Assert.Equal("Finished with errors", vm.Title);
         Assert.False(vm.InError);
+        vm.Start();
+        vm.Report(new TaskProgressData { State = State.Setup, TaskName = "LoadSources", Weight = 1 });
+        vm.Report(new TaskProgressData { State = State.Setup, TaskName = "MapTypes", Weight = 1 });
+        Assert.Equal(new[] { "LoadSources", "MapTypes" }, vm.Phases.Select(p => p.TaskName));
     }
 
     class Locator : ServiceLocatorImplBase

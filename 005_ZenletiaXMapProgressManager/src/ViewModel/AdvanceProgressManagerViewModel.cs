@@ -190,8 +190,9 @@ namespace Zenletia.XMapProgressManager.ViewModel {
         private void Cancel() {
             // The running process is cancelled first, then the abort title and event are shown,
             // and Init then resets the view. Init runs after the abort title is set and replaces
-            // it with the setup or error title.
+            // it with the setup or error title. Setup is cleared so the next run creates its phases.
             this.ProcessManager.CancelTransformation(this.ProcessId);
+            Setup = false;
             OnTransformationAborted();
             Init();
         }
