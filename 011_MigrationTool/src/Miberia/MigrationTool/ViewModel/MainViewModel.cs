@@ -1347,14 +1347,16 @@ namespace Miberia.MigrationTool.ViewModel
         }
 
         /// <summary>
-        /// Handles progress events. A cancellation request always marks the run canceled, but
-        /// resets the buttons and message only while a migration is running.
+        /// Handles progress events. A cancellation request always marks the run canceled and the
+        /// view model for reset on close, but resets the buttons and message only while a
+        /// migration is running.
         /// </summary>
         private void ProgressHandler(ConversionProgressEventInfo obj)
         {
             if (obj.EventType == ConversionProgressEventInfo.ConversionProgressEventType.RequestCancellation)
             {
                 this.Canceled = true;
+                this.ResetOnClose = true;
 
                 if (this.InProcess)
                 {
@@ -1498,8 +1500,8 @@ namespace Miberia.MigrationTool.ViewModel
                 }
             }
             
-            // The main view model is rebuilt on close after an error or a finished run, so the
-            // next opening starts fresh.
+            // The main view model is rebuilt on close after an error, a finished or a cancelled
+            // run, so the next opening starts fresh.
             if (this.ResetOnClose)
             {
                 ViewModelLocator.ResetMain();
