@@ -121,6 +121,13 @@ public class RulePackTests
         return items;
     }
 
+    private static string Shape(IAst node) => node switch
+    {
+        Block b => "{" + string.Join("; ", b.Statements.Select(Shape)) + "}",
+        Call c => c.Name.Text + "(" + string.Join(", ", c.Args.Select(Shape)) + ")",
+        _ => ((Ident)node).Text,
+    };
+
     private static TransformationVisitors Visitors(params Type[] rules) => new(new CompositionContainer(new TypeCatalog(rules)));
 
     [Fact]
@@ -149,7 +156,7 @@ public class RulePackTests
         var ctx = new PostfixTransformContext(null);
         Visitors(typeof(UpperCalls), typeof(Blocks)).GetBottomUpTransformer<PostfixTransformContext>("mini").Execute(new MiniSourceBuilder(Sample()), ctx);
         Assert.Equal(1, ctx.Result.Count);
-        Assert.Equal("F G H K", Atoms((Compound)ctx.Result[0]));
+        Assert.Equal("{F(); {G(H())}; K()}", Shape(ctx.Result[0]));
     }
 
     [Fact]

@@ -36,6 +36,9 @@ public partial struct PostfixResult
 
         if (deattachedProgeny != null)
             valueCount += deattachedProgeny.Count;
+        // Values deeper than the level below open their own level, as under a new parent.
+        if (valueCount > 0 && topIndex >= 0 && TraversalLevel > stack[topIndex].Level)
+            levelBaseIndex = topIndex + 1;
         return deattachedProgeny;
     }
 }
