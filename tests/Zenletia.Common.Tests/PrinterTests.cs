@@ -22,6 +22,7 @@ public class PrinterTests
     [Theory]
     [InlineData("print a b\nrun x")]
     [InlineData("// greeting\nprint   a\tb // tail\n\n  run x /* now */")]
+    [InlineData("\tgo  far\n\n\n  back // home\nrest")]
     public void ParsedTextPrintsBackUnchanged(string text)
     {
         var source = new MiniParser().Parse("t.mini", new StringBuffer(text));

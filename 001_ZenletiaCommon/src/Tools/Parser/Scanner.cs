@@ -71,6 +71,7 @@ public abstract class Scanner : IBufferOwner
             this.pos = -1;
             this.line = 1;
             this.col = 0;
+            this.spacingFactory.Set(HSpacingFactory.Empty);
             this.OnInitCore();
             this.oldEols = 0;
             NextCh();
@@ -87,7 +88,6 @@ public abstract class Scanner : IBufferOwner
     {
         this.serial = serial;
         this.previousLine = 0;
-        this.spacingFactory.Set(HSpacingFactory.Empty);
         // A new locator is created from the serial when none is supplied, so tokens are always
         // recorded somewhere.
         this.locator = locator ?? new AstLocator.Writable(serial);
