@@ -3,6 +3,7 @@ using System.ComponentModel.Composition.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
 using Miberia.Common.Store;
 using Zenletia.Common.Store;
+using Zenletia.Common.Tests.Language;
 
 namespace Zenletia.Common.Store.Tests;
 
@@ -58,16 +59,23 @@ public sealed class RepositoryTests : IDisposable
     {
         var path = Path.Combine(folder, "note.txt");
         File.WriteAllText(path, "one");
-        UniqueId id;
+        string[] sources = [Path.Combine(folder, "a.mini"), Path.Combine(folder, "b.mini")];
+        foreach (var source in sources)
+            File.WriteAllText(source, "// note");
+        UniqueId id, parsed;
         using (var repo = Open())
         {
             id = (await repo.StoreAsync("a", 7)).Id;
             Assert.Equal("one", ((RepositoryItem<string>)await repo.RetrieveAsync(path)).Data);
+            // A parsed source is stored with its location store as a part.
+            parsed = Assert.IsType<MiniSource>(repo.Retrieve(sources[0])).Id;
+            Assert.IsType<MiniSource>(await repo.RetrieveAsync(sources[1]));
         }
         using (var repo = Open())
         {
             Assert.Equal(7, ((RepositoryItem<int>)await repo.RetrieveAsync(id)).Data);
             Assert.Equal("one", ((RepositoryItem<string>)await repo.RetrieveAsync(path)).Data);
+            Assert.Equal(parsed, repo.Retrieve(sources[0]).Id);
         }
     }
 
@@ -88,14 +96,16 @@ public sealed class RepositoryTests : IDisposable
 }
 
 /// <summary>
-/// A loader for ".txt" files, as a caller exports one: the item holds the file's text.
+/// A loader for ".txt" files, as a caller exports one: the item holds the file's text. ".mini"
+/// files are parsed by the test language's parser.
 /// </summary>
 [Export(typeof(LoaderProvider))]
 public sealed class TextLoaderProvider : LoaderProvider, IRepoLoader
 {
-    protected internal override IEnumerable<string> SupportedExtensions => [".txt"];
+    protected internal override IEnumerable<string> SupportedExtensions => [".txt", ".mini"];
 
-    protected override IRepoLoader CreateLoader(string itemName, Repository repo, LoaderHost host) => this;
+    protected override IRepoLoader CreateLoader(string itemName, Repository repo, LoaderHost host)
+        => itemName.EndsWith(".mini") ? new MiniParser() : this;
 
     public bool Load(string itemName, in LoadContext context, out LoaderResult result)
     {

@@ -389,7 +389,10 @@ public class Repository : IDisposable
                 rao.SetRepository(this);
             }
             var itemKey = GetKeyFlagsAndStore(prevId, ref flags, ref itemStore);
-            var itemEntry = GetOrCreateItemEntry(item.GetItemName(), flags, itemStore, ref itemKey);
+            // A part named by its id is in no source store, so when loaded its entry is made as
+            // for a stored item.
+            var itemEntry = GetOrCreateItemEntry(item.GetItemName(), flags, itemStore, ref itemKey)
+                ?? GetOrCreateItemEntry(ref itemKey, ItemFlags.None);
             var itemVersion = byIdIndex.GetOrAdd(item.Id, itemVersionFactory);
             // When Init returns false, nothing is added or written, but the key is still returned.
             if (itemVersion.Init(item, out var cacheItem))
@@ -577,7 +580,10 @@ public class Repository : IDisposable
                 rao.SetRepository(this);
             }
             key = GetKeyFlagsAndStore(prevId, ref flags, ref itemStore);
-            var itemEntry = GetOrCreateItemEntry(item.GetItemName(), flags, itemStore, ref key);
+            // A part named by its id is in no source store, so when loaded its entry is made as
+            // for a stored item.
+            var itemEntry = GetOrCreateItemEntry(item.GetItemName(), flags, itemStore, ref key)
+                ?? GetOrCreateItemEntry(ref key, ItemFlags.None);
             var itemVersion = byIdIndex.GetOrAdd(item.Id, itemVersionFactory);
             if (itemVersion.Init(item, out var cacheItem))
             {

@@ -1,4 +1,6 @@
+using System.ComponentModel.Composition;
 using Zenletia.Common.AST;
+using Zenletia.Common.Serialization;
 
 namespace Zenletia.Common.Tests.Language;
 
@@ -26,5 +28,15 @@ public sealed class Block : Compound
     {
         var statements = ctx.Get(Statements);
         return ctx.Changed ? new Block(statements) : this;
+    }
+
+    [Export(typeof(ISerializerDelegate))]
+    private sealed class Serializer : CompoundSerializer<Block>
+    {
+        public override long Key => 639014455001000004L;
+
+        protected override void WriteChildren(Block node, SerializerContext ctx) => Sequence<IAst>.Serialize(node.Statements, ctx);
+
+        protected override Block CreateObject(SerializerContext ctx) => new(Sequence<IAst>.Read(ctx));
     }
 }

@@ -1,4 +1,6 @@
+using System.ComponentModel.Composition;
 using Zenletia.Common.AST;
+using Zenletia.Common.Serialization;
 using Zenletia.Common.Store;
 
 namespace Zenletia.Common.Tests.Language;
@@ -8,6 +10,8 @@ namespace Zenletia.Common.Tests.Language;
 /// </summary>
 public sealed class MiniSource : AstSource
 {
+    private MiniSource() { }
+
     internal MiniSource(in AstSourceMetadata md) : base(in md) { }
 
     internal MiniSource(AstSourceBuilder builder) : base(builder) { }
@@ -17,4 +21,16 @@ public sealed class MiniSource : AstSource
     public override string Language => "Mini";
 
     protected override RepositoryItemBuilder CreateBuilder() => new MiniSourceBuilder(this);
+
+    [Export(typeof(ISerializerDelegate))]
+    private sealed class Serializer : Serializer<MiniSource>
+    {
+        public override long Key => 639014455001000003L;
+
+        protected override MiniSource CreateObject(SerializerContext ctx) => new();
+
+        protected override void SerializeSourceImpl(MiniSource node, SerializerContext ctx) { }
+
+        protected override void DeserializeSourceImpl(MiniSource node, SerializerContext ctx) { }
+    }
 }
