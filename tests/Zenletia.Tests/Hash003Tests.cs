@@ -51,6 +51,9 @@ public class Hash003Tests
         using var hasher = new Hasher(SHA1.Create());
         hasher.Write(text);
         Assert.Equal(SHA1.HashData(Encoding.UTF8.GetBytes(text)), hasher.GetHash());
+        // After GetHash the instance starts over.
+        hasher.Write(2u);
+        Assert.Equal(SHA1.HashData(new byte[] { 2, 0, 0, 0 }), hasher.GetHash());
     }
 
     [Theory]

@@ -140,6 +140,7 @@ public struct Hasher : IDisposable
             algorithm.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
         else
             algorithm.TransformFinalBlock(buffer, 0, bufPos);
+        if (bufPos > 0) bufPos = 0;
 
         var ret = algorithm.Hash;
 
