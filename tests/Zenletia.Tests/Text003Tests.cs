@@ -25,14 +25,27 @@ public class Text003Tests
     [InlineData("")]
     [InlineData("plain")]
     [InlineData("ñ€ and 😀 past ASCII")]
-    public void Uf8RoundTrips(string text)
+    [InlineData("😀")]
+    [InlineData("€€€€")]
+    [InlineData("😀🎉 emoji \uFFFD")]
+    [InlineData("ñ€ and 😀 past ASCII", 1100)]
+    public void Uf8RoundTrips(string text, int repeat = 1)
     {
+        text = string.Concat(Enumerable.Repeat(text, repeat));
         var stream = new MemoryStream();
         Uf8.Write(text, stream);
         Uf8.WriteInt32(-123456, stream);
         stream.Position = 0;
         Assert.Equal(text, Uf8.DecodeString(stream));
         Assert.Equal(-123456, Uf8.ReadInt32(stream));
+
+        // Encode appends to the text already in the context.
+        (System.Buffers.ArrayPool<byte>? pool, byte[]? buff, int len) ctx = default;
+        Uf8.Encode(text, ref ctx);
+        Uf8.Encode("€" + text, ref ctx);
+        stream = new MemoryStream(ctx.buff!, 0, ctx.len);
+        Assert.Equal(text, Uf8.DecodeString(stream));
+        Assert.Equal("€" + text, Uf8.DecodeString(stream));
     }
 
     [Fact]

@@ -103,10 +103,18 @@ public class Uf8
             ctx.buff = pool.Rent(len * 2 + 5);
             ctx.len = 0;
         }
+        else if (ctx.buff.Length - ctx.len < len * 2 + 5)
+        {
+            // An appended text gets the same room after the bytes already there.
+            var buf2 = pool.Rent(ctx.len + len * 2 + 5);
+            Array.Copy(ctx.buff, buf2, ctx.len);
+            pool.Return(ctx.buff, false);
+            ctx.buff = buf2;
+        }
         int bufLen = ctx.buff.Length;
         // The prefix counts UTF-16 units, not bytes, so the reader knows how many chars to
         // produce. For example, 300 is written as the two bytes 0xAC 0x02.
-        var p = WriteInt32(len, ctx.buff.AsSpan(ctx.len, bufLen));
+        var p = ctx.len + WriteInt32(len, ctx.buff.AsSpan(ctx.len));
         bufLen -= p;
 
         fixed (char* cp = &chars.GetPinnableReference())
@@ -211,12 +219,13 @@ Loop:
         fixed (byte* bf = buffer)
         fixed (char* c = &chars.GetPinnableReference())
         {
-            int i = 0;
+            int i = 0, read;
 // On each pass, the bytes left over from a split sequence were moved to the front, and new data is
 // read in after them.
 Start:
-            while ((ctx.sourceBytesLen = input.Read(buffer, ctx.sourceBytesLen, Math.Min(len, buffer.Length - ctx.sourceBytesLen))) > 0)
+            while ((read = input.Read(buffer, ctx.sourceBytesLen, Math.Min(len, buffer.Length - ctx.sourceBytesLen))) > 0)
             {
+                ctx.sourceBytesLen += read;
                 var ptr = bf;
 
                 while (i < len)
