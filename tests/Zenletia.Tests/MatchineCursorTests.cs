@@ -106,6 +106,10 @@ public class MatchineCursorTests
         Assert.Equal(1000, lazy.GetCount(0));
         Assert.Equal(new[] { 4, 5 }, System.Collections.Immutable.ImmutableArray.Create(4, 5).ToFragment().ToImmutableArray());
         Assert.True(new int[0].ToFragment().MλIsEmpty());
+        Assert.Equal(new[] { 1, 2, 3, 4, 5 }, Lazy(5).ToFragment().ToArray());
+        Assert.Equal(new[] { 1, 2, 3, 4, 5 }, Lazy(5).ToFragment().ToImmutableArray());
+        var set = new HashSet<int> { 6, 5, 4, 3, 2, 1 };
+        Assert.Equal(set, set.ToFragment().ToArray());
 
         var cr = default(CursorForArray<int>);
         new[] { 1, 2, 3, 4 }.MλAlloc(ref cr);
@@ -114,6 +118,16 @@ public class MatchineCursorTests
         cr.c.CreateSlice(1, ref slice);
         Assert.Equal(new[] { 2, 3 }, slice.ToArray());
         Assert.Equal(new[] { 2, 3 }, ((Fragment<int>)slice).ToList());
+        // IndexOf counts from the start of the slice or fragment, as the indexer does.
+        Assert.Equal((1, -1, 1), (slice.IndexOf(3), slice.IndexOf(4), ((Fragment<int>)slice).IndexOf(3)));
+        var ce = default(CursorForEnum<int>);
+        Lazy(9).MλAlloc(ref ce);
+        ce.c.MoveNext(); ce.c.MoveNext();
+        var rest = ce.c.CreateFragment();
+        rest.GetCount(0);
+        Assert.Equal(2, rest.IndexOf(5));
+        rest.Cut(0); // drops the items before the fragment from the buffer
+        Assert.Equal(2, rest.IndexOf(5));
     }
 
     [Fact]

@@ -56,7 +56,7 @@ namespace Zenletia.Matchine.Runtime.Collections
 		[EditorBrowsable(EditorBrowsableState.Never)]
         public bool MλIsEmpty() => GetCount(desiredCount: 1) < 1;
         
-		public int IndexOf(T item) => matchingData.IndexOf(item, startIndex, Count);
+		public int IndexOf(T item) => Math.Max(-1, matchingData.IndexOf(item, startIndex, Count) - startIndex);
 
 		public T this[int index]
         {
@@ -145,7 +145,7 @@ namespace Zenletia.Matchine.Runtime.Collections
 		}
         public T[] ToArray()
         {
-			int count = Count;
+			int count = GetCount(0);
 			T[] array = new T[count];
 			matchingData.CopyTo(array, itemsIdx: 0, startIndex, count);
 			return array;
@@ -164,7 +164,7 @@ namespace Zenletia.Matchine.Runtime.Collections
         public ImmutableArray<T> ToImmutableArray()
         {
             // Capacity must equal the count, because MoveToImmutable throws otherwise.
-            var b = ImmutableArray.CreateBuilder<T>(Count);
+            var b = ImmutableArray.CreateBuilder<T>(GetCount(0));
             foreach (var x in this)
 				b.Add(x);
 			return b.MoveToImmutable();
@@ -294,10 +294,14 @@ namespace Zenletia.Matchine.Runtime.Collections
 		public static Fragment<T> ToFragment<T>(this T[] array)
 			=> new Fragment<T>(new MatchingData.ArrayMatchingData<T>(array), 0, array.Length);
 		/// <summary>
-		/// Bounds by the collection's Count taken now; items added later fall outside the fragment.
+		/// Loads the collection now and bounds by its Count; items added later fall outside the fragment.
 		/// </summary>
 		public static Fragment<T> ToFragment<T>(this ICollection<T> collection)
-			=> new Fragment<T>(new MatchingData.GenericEnumeratorMatchingData<T>(collection), 0, collection.Count);
+		{
+			var data = new MatchingData.GenericEnumeratorMatchingData<T>(collection);
+			data.LoadAll();
+			return new Fragment<T>(data, 0, collection.Count);
+		}
 		public static Fragment<T> ToFragment<T>(this IList<T> list)
 			=> new Fragment<T>(new MatchingData.ListMatchingData<T>(list), 0, list.Count);
 		public static Fragment<T> ToFragment<T>(this ImmutableArray<T> array)

@@ -152,7 +152,7 @@ public readonly struct Slice<T> : IList<T>, IReadOnlyList<T>, ICollection, IEqua
 	/// <summary>
 	/// The search covers only the current Count items starting at StartIndex.
 	/// </summary>
-	public int IndexOf(T item) => MatchingData.IndexOf(item, StartIndex, Count);
+	public int IndexOf(T item) => Math.Max(-1, MatchingData.IndexOf(item, StartIndex, Count) - StartIndex);
 
     public void Insert(int index, T item) => throw new NotImplementedException();
 

@@ -198,8 +198,9 @@ namespace Zenletia.Matchine.Runtime.MatchingData
         throw BacktrackingCutException(startIndex);
 
       // The absolute start is turned into a buffer position; the base works on the buffer, and its
-      // result stays relative to the buffer.
-      return base.IndexOf(value, startIndex - arrayOffset, count);
+      // result is turned back into an absolute index.
+      var index = base.IndexOf(value, startIndex - arrayOffset, count);
+      return index < 0 ? index : index + arrayOffset;
     }
 
     internal override void CopyTo(T[] items, int itemsIdx, int startIndex, int count)
