@@ -209,15 +209,16 @@ namespace Zenletia.Common.AST
 
 		IAst IAst.AppendComments(List<IComment> comments, CommentPos position, ICopyTrackerTokenSource copyTracker)
 		{
-			var comments2 = GetContent()?.GetBelow()?.ToBuilder() ?? Sequence.CreateBuilder<IComment>(0);
-			Sequence<IComment> above = null, right = null, below = null;
+			var content = GetContent();
+			Sequence<IComment> above = content?.GetAbove(), left = content?.GetLeft(), right = content?.GetRight(), below = content?.GetBelow();
+			var comments2 = (position == CommentPos.Above ? above : position == CommentPos.Right ? right : below)?.ToBuilder() ?? Sequence.CreateBuilder<IComment>(0);
 			switch (position)
 			{
 				case CommentPos.Above: Comment.AppendComments(comments2, comments, false); above = comments2.Build(); break;
 				case CommentPos.Right: Comment.AppendComments(comments2, comments, true); right = comments2.Build(); break;
 				case CommentPos.Below: Comment.AppendComments(comments2, comments, true); below = comments2.Build(); break;
 			}
-			return Clone(above, null, right, below);
+			return Clone(above, left, right, below);
 		}
 
 		#region Serialization
