@@ -22,13 +22,13 @@ public class ChoiceBuilder<T1, T2> : ChoiceBuilder2<T1, T2, Choice<T1, T2>>
 
     protected override Choice<T1, T2> BuildImpl()
     {
-        // A built value is cached back into its slot, so a second Build returns the same node. If
+        // A pending builder is built on each call, so later edits made through it are kept. If
         // none of value1, value1Builder or value2 is set, value2Builder is dereferenced as is.
         return value1 is not null
             ? value1
             : (value1Builder is not null
-                ? value1 = value1Builder.Build()
-                : value2 ??= value2Builder!.Build());
+                ? value1Builder.Build()
+                : value2 ?? value2Builder!.Build());
     }
 }
 
@@ -55,12 +55,12 @@ public class ChoiceBuilder<T1, T2, T3>: ChoiceBuilder3<T1, T2, T3, Choice<T1, T2
         return value1 is not null
             ? value1
             : (value1Builder is not null
-                ? value1 = value1Builder.Build()
+                ? value1Builder.Build()
                 : value2 is not null
                     ? value2
                     : (value2Builder is not null
-                        ? value2 = value2Builder.Build()
-                        : value3 ??= value3Builder!.Build()));
+                        ? value2Builder.Build()
+                        : value3 ?? value3Builder!.Build()));
     }
 
     /// <summary>
