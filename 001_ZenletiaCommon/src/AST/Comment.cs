@@ -32,7 +32,7 @@ public abstract class Comment : IComment
 
     /// <summary>
     /// Fills info for part i. Implementations may leave info unchanged when the part cannot be
-    /// located, so the caller sees the previous part's values.
+    /// located, so the caller sees the values it passed in.
     /// </summary>
     protected abstract void GetPartInfo(int i, LanguageServices? services, AstLocatorToken locator, ref (int line, uint length) info);
 
@@ -83,6 +83,7 @@ public abstract class Comment : IComment
         (int line, uint length) info = default;
         for (int i = 0; i < n; i++)
         {
+            info = default;
             GetPartInfo(i, services, locator, ref info);
             totalLength += info.length;
             // Lines of zero or less mean no known location. Such parts still count toward the
