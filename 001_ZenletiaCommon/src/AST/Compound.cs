@@ -425,7 +425,7 @@ namespace Zenletia.Common.AST
                     while (++i < count1 && SEquals(ast1.Nodes[i], ast2.Nodes[i])) ;
                 }
 
-                return i == count1;
+                return count1 <= 0 || i == count1;
             }
 
             return false;
