@@ -139,9 +139,11 @@ namespace Zenletia.Common.AST
         /// <remarks>Language services are initialized from base to derived languages.</remarks>
         internal void LoadCompoundSets(int[][][] sets)
         {
-            // Copies this language's own set into the caller's table, then walks up the parent
-            // chain so each ancestor fills its own extent slot.
-            sets[this.languageExtent] = this.compoundDescendantsByLanguage[this.languageExtent];
+            // Copies this language's sets, including the ancestor sets it has extended, into the
+            // caller's slots that are still empty, then walks up the parent chain.
+            for (int e = 0; e <= this.languageExtent; e++)
+                if (sets[e] == null)
+                    sets[e] = this.compoundDescendantsByLanguage[e];
 
             if (this.parent != null)
                 this.parent.LoadCompoundSets(sets);
