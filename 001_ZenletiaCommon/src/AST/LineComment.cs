@@ -67,7 +67,7 @@ namespace Zenletia.Common.AST
                 sb.Append(text, start, i - start);
                 start = i + length;
             }
-            return (sb != null ? sb.ToString() : null) ?? text;
+            return (sb != null ? sb.Append(text, start, text.Length - start).ToString() : null) ?? text;
         }
         public uint Index => this.index;
             public override bool IsLineComment => true;
