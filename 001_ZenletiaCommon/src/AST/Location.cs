@@ -499,10 +499,10 @@ namespace Zenletia.Common.AST
                     this.end = end;
                 }
                 /// <summary>
-                /// Starts one before start and stops before end, so the entry at end itself is
-                /// never visited.
+                /// Starts one before start and stops after end, so the entry at end itself is
+                /// visited.
                 /// </summary>
-                public bool MoveNext() => ++this.current < this.end;
+                public bool MoveNext() => ++this.current <= this.end;
                 public ref AtomLoc Current
                 {
                     get
