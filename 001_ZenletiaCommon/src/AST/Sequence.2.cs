@@ -276,7 +276,7 @@ namespace Zenletia.Common.AST
 		/// an empty sequence.
 		/// </summary>
 		public int Fill(ref Slot slot)
-			=> slot.Fill(this, Count, EmptyAtom, SlotKind.Sequence2);
+			=> slot.Fill(this, Count, EmptyAtom, SlotKind.Sequence1);
 
 		protected virtual Atom EmptyAtom => null;
 	}
@@ -1121,9 +1121,9 @@ namespace Zenletia.Common.AST
 			public override bool Equals<T>(Sequence<T> other) => false;
 			internal override void AddTo(ArrayList<TItem> items) { }
 			/// <summary>
-			/// Returns false on no items, unlike SeqOf0, whose All returns true.
+			/// Returns true on no items, like SeqOf0, whose All returns true.
 			/// </summary>
-			public override bool All(Func<TItem, bool> predicate) => false;
+			public override bool All(Func<TItem, bool> predicate) => true;
 			public override bool Any(Func<TItem, bool> predicate) => false;
 			public override TItem FirstOrDefault(Func<TItem, bool> predicate) => default;
 			public override List<TItem> ToList() => new List<TItem>(0);
