@@ -794,9 +794,9 @@ namespace Zenletia.Common.AST
                 if (!(eitem is null)) builder.Add(sep!, eitem);
                 sep = this[i, true]!;
             }
-            // The last item is added even when it maps to null; the overload with an index skips a
-            // null here.
-            builder.Add(sep!, mapper(this[count])!);
+            // The last item is skipped when it maps to null, as in the overload with an index.
+            eitem = mapper(this[count]);
+            if (!(eitem is null)) builder.Add(sep!, eitem);
 
             // and Build
             return builder.Build();
