@@ -138,7 +138,7 @@ public partial class Sequence
         public void AddRange(Sequence<TItem, TSep> seq)
         {
             const bool CONDITION = true;
-            if (!HasClosingSeparator)
+            if (!HasClosingSeparator && items.Count > 0 && seq.Count > 0)
                 Separators.Add(SeparatorFactory<TSep>.NewSeparator());
             seq.AddTo(items);
             seq.AddTo(Separators);
@@ -192,7 +192,7 @@ public partial class Sequence
         {
             PreInsert(index, out var hcs, out var count2, out var atEnd);
             base.InsertEmptyItems(index, count);
-            PostInsert(index, hcs, count, atEnd);
+            PostInsert(index, hcs, count2, atEnd);
         }
 
         public override void Insert(int index, TItem item) => Insert(index, null!, item);
@@ -233,33 +233,37 @@ public partial class Sequence
         }
 
         /// <summary>
-        /// Here count ends up as the old count minus the new count, which is zero or negative after
-        /// a growing insert. The padding below therefore never runs, and separators stay unchanged.
+        /// Here count ends up as the number of inserted items, less one when appending without a
+        /// closing separator. That many separators are inserted, sharing one instance.
         /// </summary>
         private void PostInsert(int index, bool hcs, int count, bool atEnd)
         {
             var seps = Separators;
-            count -= items.Count;
+            count = items.Count - count;
             if (!hcs && atEnd)
                 count--;
             if (count > 0)
             {
+                if (index > seps.Count)
+                    index = seps.Count;
                 seps.InsertEmptyItems(index, count);
                 var s = SeparatorFactory<TSep>.NewSeparator();
                 while (count-- > 0)
-                    seps[count] = s;
+                    seps[index + count] = s;
             }
         }
 
         /// <summary>
         /// Removing the item at index also removes the separator that follows it. For the last item
-        /// without a closing separator there is none, so seps is left as is.
+        /// without a closing separator there is none, so the separator before it is removed.
         /// </summary>
         public override void RemoveAt(int index)
         {
             base.RemoveAt(index);
             if (seps is not null && index < seps.Count)
                 seps.RemoveAt(index);
+            else if (seps is not null && index > 0 && index == seps.Count)
+                seps.RemoveAt(index - 1);
         }
 
         public void RemoveClosingSeparator()
