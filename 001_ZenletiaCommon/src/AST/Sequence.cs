@@ -202,8 +202,8 @@ public partial class Sequence
         => ReferenceEquals(ast1, ast2) || (ast1 is not null && ast2 is not null && ast1.SEquals(ast2));
 
     /// <summary>
-    /// Two null arrays, or the same array, count as equal. Exactly one null also gives true,
-    /// because the length check is skipped. Elements are compared with the default equality of
+    /// Two null arrays, or the same array, count as equal. Exactly one null gives false.
+    /// Elements are compared with the default equality of
     /// IAst, not SEquals.
     /// </summary>
     internal static bool Equals<T1, T2>(T1[] items1, T2[] items2)
@@ -211,7 +211,9 @@ public partial class Sequence
         where T2 : IAst
     {
         var comp = System.Collections.Generic.EqualityComparer<IAst>.Default;
-        if (!ReferenceEquals(items1, items2) && items1 is not null && items2 is not null)
+        if (items1 is null || items2 is null)
+            return ReferenceEquals(items1, items2);
+        if (!ReferenceEquals(items1, items2))
         {
             var count = items1.Length;
             if (count == items2.Length)
