@@ -304,7 +304,7 @@ public abstract class SequenceBuilderBase<TItem, TSequence>: BaseBuilder<TSequen
                     view.Get(count, ref row);
                     items[pos] = row.Item;
                     builders[pos] = row.Builder;
-                    index?.AddToIndex(pos, row.Keys);
+                    index?.InsertToIndex(insertPos, row.Keys);
                     --pos;
                 }
 
@@ -597,6 +597,11 @@ public abstract class SequenceBuilderBase<TItem, TSequence>: BaseBuilder<TSequen
 
             // Builders are built first so that the comparison sees real items.
             BuildItems();
+            for (var i = 0; i < builders.Count; i++)
+            {
+                builders[i]?.ReplaceOwner(null);
+                builders[i] = null;
+            }
             if (index is null)
                 items.Sort(comparison);
             else if (key is not null)
