@@ -70,9 +70,9 @@ namespace Zenletia.Common.AST
             var count = items.Count;
             if (count == 0) return Sequence<TItem2, TSep>.Empty;
             var nodes = new TItem2[count];
-            // The separator array has the same length as the node array here, so its last slot
-            // stays null.
-            var seps = count == 0 ? Array.Empty<TSep>() : new TSep[count];
+            // The separator array is one shorter than the node array, with one slot per gap
+            // between nodes.
+            var seps = count == 1 ? Array.Empty<TSep>() : new TSep[count - 1];
             if (sep == null) sep = SeparatorFactory<TSep>.NewSeparator();
             count--;
             for (var i = 0; i < count; i++)
@@ -133,25 +133,23 @@ namespace Zenletia.Common.AST
                 sps[i] = convert2(ctx, seps[index2++]);
             }
             nodes[i] = convert1(ctx, items[index1]);
-            if (index2 < count2) sps[i] = convert2(ctx, seps[index2]);
+            if (i < count2) sps[i] = convert2(ctx, seps[index2]);
             return Sequence<TItem2, TSep2>.Create(nodes, sps, true);
         }
 
 
         public static Sequence<TItem, TSep> ToSeq<TItem, TSep>(this IList<TItem> items, IList<TSep> seps, 
-            int itemsIdx = 0, int itemsCount = 0, int sepsIdx = -1, int sepsCount = -1)
+            int itemsIdx = 0, int itemsCount = -1, int sepsIdx = 0, int sepsCount = -1)
             where TItem : class, IAst where TSep : Atom
         {
-            // Only a negative itemsCount means the whole list. With the default of 0, the method
-            // returns empty.
+            // A negative itemsCount means the whole list, which is the default.
             if (itemsCount < 0) itemsCount = items == null ? 0 : items.Count;
             if (sepsCount < 0) sepsCount = seps == null ? 0 : seps.Count;
             if (itemsCount - sepsCount > 1) throw new ArgumentException("Invalid count2");
             if (items == null || itemsCount == 0) return Sequence<TItem, TSep>.Empty;
             var nodes = new TItem[itemsCount];
             var sps = sepsCount == 0 ? Array.Empty<TSep>() : new TSep[sepsCount];
-            // When both inputs are List<T>, a bulk copy is used. It takes sepsIdx as given, so the
-            // default of -1 only works here if sepsCount is 0.
+            // When both inputs are List<T>, a bulk copy is used. It takes sepsIdx as given.
             if (items is List<TItem> list && seps is List<TSep> sepsList)
             {
                 list.CopyTo(itemsIdx, nodes, 0, itemsCount);
@@ -169,7 +167,7 @@ namespace Zenletia.Common.AST
                     sps[i] = seps[sepsIdx++];
                 }
                 nodes[i] = items[itemsIdx];
-                if (sepsIdx < sepsCount) sps[i] = seps[sepsIdx];
+                if (i < sepsCount) sps[i] = seps[sepsIdx];
             }
             return Sequence<TItem, TSep>.Create(nodes, sps, true);
         }
