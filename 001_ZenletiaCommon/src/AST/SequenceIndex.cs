@@ -19,7 +19,7 @@ namespace Zenletia.Common.AST
         protected readonly Dictionary<int, ImmutableArray<object>> indirectToKey = new Dictionary<int, ImmutableArray<object>>();
         /// <summary>
         /// Actual position per indirect slot. A free slot instead holds the free-list link: either
-        /// int.MinValue or the negated next free slot.
+        /// int.MinValue or the next free slot encoded as -(slot + 1).
         /// </summary>
         protected readonly List<int> indirectToActual = new List<int>();
         protected SequenceIndex() { }
@@ -58,7 +58,7 @@ namespace Zenletia.Common.AST
         private readonly Dictionary<object, List<int>> keyToIndirect = new Dictionary<object, List<int>>();
         // matching actual indices to indirect indices to enable fast updates and removes
         private readonly List<int> actualToIndirect = new List<int>();
-        // int.MinValue if no indirect slot is free, otherwise the negated indirect index of the next free slot
+        // int.MinValue if no indirect slot is free, otherwise -(indirect index + 1) of the next free slot
         private int indirectFreeLst = int.MinValue;
 
         internal SequenceIndex(ArrayList<TItem> items, object indexContext, Func<TItem, object, ImmutableArray<object>> indexer)
@@ -90,20 +90,28 @@ namespace Zenletia.Common.AST
             Array.Sort(itemsToSort, actIndicesToSort, new ItemComparer(comparison));
 
             // sync entries and indices
+            var positions = new int[count];
+            var movedIndirect = new int[count];
             for (int i = 0; i < count; i++)
             {
-                var prevActIdx = getActualIndex(i);
+                positions[i] = getActualIndex(i);
+                movedIndirect[i] = actualToIndirect[actIndicesToSort[i]];
+            }
+            for (int i = 0; i < count; i++)
+            {
+                var prevActIdx = positions[i];
                 var newActIdx = actIndicesToSort[i];
                 if (prevActIdx == newActIdx) continue;
                 items[prevActIdx] = itemsToSort[i];
-                indirectToActual[actualToIndirect[prevActIdx]] = newActIdx;
+                indirectToActual[movedIndirect[i]] = prevActIdx;
+                actualToIndirect[prevActIdx] = movedIndirect[i];
             }
 
             // reorder entries matching keys
             var sortedKeys = new HashSet<object>();
             for (int i = 0; i < count; i++)
             {
-                foreach (var key in indirectToKey[actualToIndirect[getActualIndex(i)]])
+                foreach (var key in indirectToKey[actualToIndirect[positions[i]]])
                 {
                     if (!sortedKeys.Contains(key))
                     {
@@ -119,9 +127,8 @@ namespace Zenletia.Common.AST
 
         internal void AddToIndex(int actualIndex, ImmutableArray<object> keys)
         {
-            // Items without keys are not indexed. A later item then makes actualIndex ahead of
-            // actualToIndirect and triggers the sync exception.
-            if (keys.IsDefaultOrEmpty) return;
+            // Items without keys still get a slot with an empty key list, so positions stay in sync.
+            if (keys.IsDefault) keys = ImmutableArray<object>.Empty;
             var indirectIndex = GetIndirectIndex();
             indirectToActual[indirectIndex] = actualIndex;
             // Appending is only valid at the end. The slot is already assigned at this point and
@@ -153,7 +160,7 @@ namespace Zenletia.Common.AST
         {
             int indirectIndex;
             // Reuses the most recently freed slot when there is one, otherwise grows the list.
-            // Slot 0 is never stored on the free list, because its negation is 0.
+            // Free slots are stored as -(slot + 1), so every link is negative, including slot 0.
             if (indirectFreeLst == int.MinValue)
             {
                 indirectIndex = indirectToActual.Count;
@@ -162,7 +169,7 @@ namespace Zenletia.Common.AST
             else
             {
                 // A freed slot's value is the previous free-list head, which is popped here.
-                indirectIndex = -indirectFreeLst;
+                indirectIndex = -indirectFreeLst - 1;
                 indirectFreeLst = indirectToActual[indirectIndex];
             }
 
@@ -238,9 +245,9 @@ namespace Zenletia.Common.AST
                 UpdateActualIndices(actualIndex, -1);
                 actualToIndirect.RemoveAt(actualIndex);
 
-                // Pushes the slot onto the free list as its negated index.
+                // Pushes the slot onto the free list encoded as -(slot + 1).
                 indirectToActual[indirectIndex] = indirectFreeLst;
-                indirectFreeLst = -indirectIndex;
+                indirectFreeLst = -indirectIndex - 1;
             }
         }
 
