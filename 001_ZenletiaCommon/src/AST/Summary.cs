@@ -97,6 +97,7 @@ internal struct Summarizer<TCategorizer> : INavigatorDelegate3<SummarizerEntry>,
         stackData.InnerCategoriesState = 0;
         stackData.InnerSize = stackData.InnerCount = stackData.SelfSize = 0;
         stackData.CategoryIndex = 0;
+        stackData.ChildrenCategoryIndex = 0;
         stackData.SavedIndex = 0;
         stackData.Extra = 0;
 
@@ -115,10 +116,16 @@ internal struct Summarizer<TCategorizer> : INavigatorDelegate3<SummarizerEntry>,
                 // Any SavedIndex above the mask has the line flag set together with a nonzero
                 // slot. That slot opens an item-line accumulator, which is closed again in
                 // SaveItem in LIFO order.
-                if (doNotCatGoryzeChildren && stackData.SavedIndex > SaveWithLinesMask)
-                    SetupItemLines();
-                else // No save
+                if (doNotCatGoryzeChildren)
+                {
+                    if (stackData.SavedIndex > SaveWithLinesMask)
+                        SetupItemLines();
+                }
+                else if (stackData.SavedIndex != 0) // No save
+                {
+                    savedItemsCounter--;
                     stackData.SavedIndex = 0;
+                }
 
                 // 243 flags an error node whose own category is charged in addition to the error
                 // category on exit.
@@ -375,7 +382,7 @@ internal struct Summarizer<TCategorizer> : INavigatorDelegate3<SummarizerEntry>,
     private void SetCategory(Compound node, ref SummarizerEntry nodeData, byte parentCategory)
     {
         CompoundCategory cp = default;
-        cp.CategoryIndex = parentCategory;
+        cp.CategoryIndex = parentCategory >= categoryCount && parentCategory != byte.MaxValue ? (byte)(parentCategory - 2) : parentCategory;
         cp.ChildrenCategoryIndex = byte.MaxValue;
         categorizer.Categorize(node, ref cp);
 
@@ -919,7 +926,7 @@ public class Summary
             InnerCount = entry.InnerCount;
             // Error and comment indexes become negative (-2, -1), matching
             // Summary.ErrorCategoryIndex and CommentCategoryIndex.
-            if ((CategoryIndex = entry.CategoryIndex) >= categoryCount - PredefinedCategoryCount)
+            if ((CategoryIndex = entry.CategoryIndex) >= categoryCount - PredefinedCategoryCount && CategoryIndex < categoryCount)
                 CategoryIndex -= categoryCount;
             innerCategoriesState = entry.InnerCategoriesState;
         }
