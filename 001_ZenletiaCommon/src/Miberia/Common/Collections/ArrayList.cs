@@ -322,7 +322,7 @@ public class ArrayList<T>: IList<T> {
 				throw new IndexOutOfRangeException();
 
 			if(isStack)
-				index = ConvertIndex(index);
+				index = count - index - removeCount;
 
 			// Checked only after the subtraction, so a range running past the end throws with
 			// count already reduced.
@@ -370,7 +370,7 @@ public class ArrayList<T>: IList<T> {
 		if(isStack)
 			startIndex = ConvertIndex(startIndex);
 
-		int ret = System.Array.FindIndex(data, startIndex, findCount, match);
+		int ret = isStack ? System.Array.FindLastIndex(data, startIndex, findCount, match) : System.Array.FindIndex(data, startIndex, findCount, match);
 		if(ret >= 0 && isStack)
 			ret = count - ret - 1;
 
@@ -383,7 +383,7 @@ public class ArrayList<T>: IList<T> {
 		if(isStack)
 			startIndex = ConvertIndex(startIndex);
 
-		int ret = System.Array.FindLastIndex(data, startIndex, findCount, match);
+		int ret = isStack ? System.Array.FindIndex(data, startIndex, findCount, match) : System.Array.FindLastIndex(data, startIndex, findCount, match);
 		if(ret >= 0 && isStack)
 			ret = count - ret - 1;
 
@@ -422,10 +422,10 @@ public class ArrayList<T>: IList<T> {
 			InsertRange(index, _collection);
 		else {
 			if(isStack)
-				index = ConvertIndex(index);
+				index = count - index;
 			int i = index;
 			foreach(T item in collection)
-				Insert(i++, item);
+				Insert(isStack ? count - i++ : i++, item);
 			
 			if(isStack)
 				System.Array.Reverse(data, index, i - index);
@@ -438,7 +438,7 @@ public class ArrayList<T>: IList<T> {
 		version++;
 	}
 	private void CreateInsertSpace(ref int index, int len) {
-		if(isStack) index = ConvertIndex(index);
+		if(isStack) index = count - index;
 		EnsureCapacity(count + len, index);
 		count += len;
 	}
