@@ -14,7 +14,7 @@ public static class HData
         if (index > (uint)~(-1 << indexBitCount))
             throw new InvalidOperationException($"Index can't be stored in {indexBitCount} bits.");
 
-        if (handle > (uint)(-1 >>> indexBitCount))
+        if (handle > (uint)(int.MaxValue >> indexBitCount))
             throw new InvalidOperationException($"Handle does not have space to hold {indexBitCount} bits.");
         
         if ((handle & IndexFlag) != 0)
