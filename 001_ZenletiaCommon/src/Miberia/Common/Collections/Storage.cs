@@ -144,8 +144,12 @@ public class Storage<T>
             }
         }
 
-        if (this.data[arrayIndex] == null)
-            Interlocked.CompareExchange(ref this.data[arrayIndex], new Data[ShortArraySize], null);
+        if (this.data[arrayIndex] == null) {
+            lock (this.lck) {
+                if (this.data[arrayIndex] == null)
+                    this.data[arrayIndex] = new Data[ShortArraySize];
+            }
+        }
     }
 
     private static int SplitIndices(int index, out int shortIndex)
