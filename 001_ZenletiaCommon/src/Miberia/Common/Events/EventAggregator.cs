@@ -55,6 +55,12 @@ public class EventAggregator {
 		/// </summary>
 		internal Delegate Handler;
 
+		/// <summary>
+		/// Set once a publisher has obtained this entry, so its keys stay registered while that
+		/// publisher may still raise through it.
+		/// </summary>
+		internal bool Published;
+
 		internal EventData() { }
 	}
 	/// <summary>
@@ -128,6 +134,7 @@ public class EventAggregator {
 				registry.Add(entryKey, entry = publisher = new EventPublisher<TEvent>());
 				keys.Add(entry, entryKey);
 			}
+			entry.Published = true;
 
 			// Every further contract name aliases the same entry, so subscribers keyed by any of
 			// the publisher's contracts share one handler list.
@@ -232,9 +239,10 @@ public class EventAggregator {
 
 		lock(registry) {
 			EventData entry = handleToken.Entry;
-			// Delegate.Remove drops the last matching occurrence; once no handler is left, every
-			// key of the entry is removed so a later publish or subscribe starts a fresh entry.
-			if((entry.Handler = Delegate.Remove(entry.Handler, handleToken.Handler)) == null) {
+			// Delegate.Remove drops the last matching occurrence; once no handler is left and no
+			// publisher holds the entry, every key of the entry is removed so a later publish or
+			// subscribe starts a fresh entry.
+			if((entry.Handler = Delegate.Remove(entry.Handler, handleToken.Handler)) == null && !entry.Published) {
 				foreach(EventKey key in keys.TryGetValue(handleToken.Entry, out bool _))
 					registry.Remove(key);
 
