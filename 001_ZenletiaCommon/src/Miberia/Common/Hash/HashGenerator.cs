@@ -34,11 +34,11 @@ namespace Miberia.Common.Hash
             // the uncached path below.
             if (Interlocked.CompareExchange(ref this.lck, 1 , 0) == 0) {//share cache
                 try {
-                    // Built lazily under the lock. An empty namespace gives no prefix bytes at
-                    // all.
+                    // Built lazily under the lock. An empty namespace still gives 16 zero prefix
+                    // bytes.
                     if (this.hashAlgorithm == null) {
                         this.hashAlgorithm = this.CreateAlgorithm();
-                        this.buffer = this.CreateHashBuffer(this.namespaceId != Guid.Empty ? this.namespaceId.ToByteArray() : null);
+                        this.buffer = this.CreateHashBuffer(this.namespaceId.ToByteArray());
                     }
 
                     count = this.buffer.Write(name);
