@@ -36,7 +36,7 @@ namespace Miberia.Common.Hash
         /// with bufPos at zero. The first call only allocates, with a minimum of four bytes.
         /// </summary>
         private byte[] GetBuffer(int size) {
-            if (this.buffer == null && size > 0) {
+            if (this.buffer == null) {
                 this.bufPos = 0;
                 return this.buffer = new byte[Math.Max(size, sizeof(int))];
             }
@@ -94,7 +94,7 @@ namespace Miberia.Common.Hash
             var encoder = this.encoder ?? (this.encoder = Encoding.UTF8.GetEncoder());
             var charsLeft = value.Length;
             // E.g. 10 chars give 20 bytes of room, 300 chars are capped at 100.
-            var bufSize = Math.Min(100, value.Length * 2);
+            var bufSize = Math.Min(100, Math.Max(sizeof(int), value.Length * 2));
             var buf = this.GetBuffer(bufSize);
 
 
@@ -130,6 +130,7 @@ namespace Miberia.Common.Hash
                 this.algorithm.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
             else
                 this.algorithm.TransformFinalBlock(this.buffer, 0, this.bufPos);
+            if (this.bufPos > 0) this.bufPos = 0;
             // The result is read before Initialize, which clears the state for the next value.
             var result = this.algorithm.Hash;
             this.algorithm.Initialize();
