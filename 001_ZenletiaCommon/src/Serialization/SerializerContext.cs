@@ -816,9 +816,9 @@ public class SerializerContext
 
 	public Guid ReadGuid()
 	{
-		byte[] bytes = new byte[16];
-		// A short read returns Guid.Empty instead of throwing.
-		return Reader.Read(bytes, 0, 16) == 16 ? new Guid(bytes) : Guid.Empty;
+		byte[] bytes = Reader.ReadBytes(16);
+		// Reaching the end of the stream before 16 bytes returns Guid.Empty instead of throwing.
+		return bytes.Length == 16 ? new Guid(bytes) : Guid.Empty;
 	}
 
 	/// <summary>
