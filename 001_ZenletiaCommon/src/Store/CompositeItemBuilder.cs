@@ -51,10 +51,10 @@ namespace Zenletia.Common.Store
             if ((object)newItem != source.Origin) {
                 var itemRef = this.CreateItemRef(newItem);
 
-                // Here the operation is recorded before the store runs.
-                this.AddOperation(new Operation { Kind = OpKind.Update, RefId = refid, ItemRef = itemRef});
-
+                // Here the operation is recorded after the store runs.
                 await this.repo.StoreAsync(newItem, exceptionHandler, cancellationToken).ConfigureAwait(false);
+
+                this.AddOperation(new Operation { Kind = OpKind.Update, RefId = refid, ItemRef = itemRef});
                 return itemRef;
             }
             return null;
@@ -97,7 +97,7 @@ namespace Zenletia.Common.Store
                 builder = ImmutableArray.CreateBuilder<IItemRef>();
             }
 
-            MultiMap<IItemRef, IItemRef> insertMap = null;
+            MultiMap<int, IItemRef> insertMap = null;
             var hasRemovals = false;
             foreach (var op in this.operations) {
                 try {
@@ -107,9 +107,9 @@ namespace Zenletia.Common.Store
                         case OpKind.Add: builder.Add(op.ItemRef); map.Add(op.ItemRef.RefId, index++); break;
 
                         case OpKind.Insert: 
-                            if (insertMap == null) insertMap = new MultiMap<IItemRef, IItemRef>();
-                            // Keyed by the part at that position when the insert is replayed.
-                            insertMap.Add(builder[map[op.RefId]], op.ItemRef);
+                            if (insertMap == null) insertMap = new MultiMap<int, IItemRef>();
+                            // Keyed by the position of the referenced part.
+                            insertMap.Add(map[op.RefId], op.ItemRef);
                             break;
 
                         case OpKind.Update: builder[map[op.RefId]] = op.ItemRef; break;
@@ -132,10 +132,9 @@ namespace Zenletia.Common.Store
                     var item = builder[i];
                     if (item == null) {
                         builder.RemoveAt(i);
-                        continue;
                     }
                     if (insertMap != null) {
-                        foreach (var ins in insertMap.TryGetValue(item, out _)) {
+                        foreach (var ins in insertMap.TryGetValue(i, out _)) {
                             // Each insert goes in front of the part and pushes earlier inserts
                             // right, so later-enumerated inserts end up first.
                             builder.Insert(i, ins);
