@@ -12,9 +12,9 @@ public static class ContainerExt {
     using var loaderHost = LoaderHost.Pin(host);
 
     // Creates an empty file when none exists, so that the retrieve call has something to open.
-    // CreateNew throws if another process creates the file first.
+    // OpenOrCreate leaves a file that already exists in the repository file system untouched.
     if (!File.Exists(itemName)) {
-      using (var stream = repo.FileSystem.OpenFileStream(itemName, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.Read)) { }
+      using (var stream = repo.FileSystem.OpenFileStream(itemName, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read)) { }
     }
 
     // The captured context is kept, so the caller continues on its original context.
