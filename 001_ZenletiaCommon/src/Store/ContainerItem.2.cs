@@ -356,9 +356,9 @@ namespace Zenletia.Common.Store
         public async Task<int> GetCountAsync(TRelation relation)
         {
             if (IsComplete) return GetCount(relation);
-            // This assumes a producer exists whenever the item is incomplete. If none was ever
-            // created, producer is null here.
-            return await producer.GetCountAsync(GetSetIndex(relation)).ConfigureAwait(false);
+            // Null handler and no cancellation: this may be what creates and starts the producer.
+            var currentProducer = GetProducer(null, default);
+            return await currentProducer.GetCountAsync(GetSetIndex(relation)).ConfigureAwait(false);
         }
 
         public int GetCount(out bool isComplete) => GetCount(ChildItemRelations, out isComplete);
