@@ -263,7 +263,7 @@ public abstract class ContainerItem : TextItem, IItemContainer, IAsyncItem, IRep
 
         // While another thread holds the MaxValue marker, the loop spins until that thread
         // publishes its index.
-        if (initialValue != Int32.MaxValue) { Volatile.Read(ref relation.index);
+        if (initialValue != Int32.MaxValue && initialValue != -1) { Volatile.Read(ref relation.index);
           relation = Unsafe.As<T>(relation.MemberwiseClone());
           relation.Initialize();
           relation.index = value;
