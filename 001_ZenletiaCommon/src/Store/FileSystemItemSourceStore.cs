@@ -113,7 +113,7 @@ public class FileSystemItemSourceStore : IItemSourceStore, IRepositoryTool {
         if (thisStamp == otherStamp) {
           if (now > 0L) return false;
           thisStamp = otherStamp = 0;
-        } else if (thisStamp - otherStamp > RefreshWindowInStampUnit) {
+        } else if ((int)(thisStamp - otherStamp) > 0) {
           otherStamp = 0;
         } else thisStamp = 0;
       }
@@ -154,7 +154,7 @@ public class FileSystemItemSourceStore : IItemSourceStore, IRepositoryTool {
         if (thisStamp == otherStamp) {
           if (now > 0L) return false;
           thisStamp = otherStamp = 0;
-        } else if (thisStamp - otherStamp > RefreshWindowInStampUnit) {
+        } else if ((int)(thisStamp - otherStamp) > 0) {
           otherStamp = 0;
         } else thisStamp = 0;
       }
