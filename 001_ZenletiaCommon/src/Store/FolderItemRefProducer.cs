@@ -85,6 +85,7 @@ namespace Zenletia.Common.Store
             if (rootDir == null)
                 return;
             TextWriter? writer = null;
+            bool complete = false;
             try
             {
                 try
@@ -108,14 +109,15 @@ namespace Zenletia.Common.Store
                             => SpanExt.PathCombine(folder, filename));
                 foreach (string file in files)
                 {
-                    // On cancellation the file keeps only the entries written so far, and later
-                    // reads will take that partial list as complete.
+                    // On cancellation the list file is emptied, so later reads scan the folder
+                    // again instead of taking a partial list as complete.
                     if (cancellationToken.IsCancellationRequested)
                         break;
                     ProduceItem(file, false);
                     if(writer != null)
                         writer.WriteLine(file.Substring(rootLength));
                 }
+                complete = !cancellationToken.IsCancellationRequested;
             }
             finally
             {
@@ -123,6 +125,15 @@ namespace Zenletia.Common.Store
                 {
                     // An IOException on close is swallowed so a failed cache write never hides an
                     // exception from the listing itself.
+                    try
+                    {
+                        if (!complete)
+                        {
+                            writer.Flush();
+                            ((StreamWriter)writer).BaseStream.SetLength(0);
+                        }
+                    }
+                    catch (IOException) { }
                     try { writer.Close(); } catch (IOException) { }
                 }
             }
