@@ -89,8 +89,8 @@ namespace Zenletia.Common.Store
                 Interlocked.CompareExchange(ref index, FillIndex(new Dictionary<ItemKey.Token, uint>(ItemKey.Token.Comparer.Instance)), null);
             else if (index.Count < Count)
             {
-                lock (index)
-                    FillIndex(index);
+                Dictionary<ItemKey.Token, uint> current = index;
+                Interlocked.CompareExchange(ref index, FillIndex(new Dictionary<ItemKey.Token, uint>(current, ItemKey.Token.Comparer.Instance)), current);
             }
             // Reads the field again, so a caller that lost the CompareExchange race still gets the
             // published dictionary.
@@ -227,13 +227,24 @@ namespace Zenletia.Common.Store
                     throw new NotImplementedException();
                 if (deleted != null)
                 {
+                    deleted.Length = count;
+                    uint[] moved = new uint[count];
+                    uint kept = 0;
+                    for (int i = 0; i < count; i++)
+                    {
+                        moved[i] = kept;
+                        if (!deleted[i])
+                            kept++;
+                    }
+                    foreach (ItemKey.Token key in new List<ItemKey.Token>(index.Keys))
+                        index[key] = moved[index[key]];
                     // Backward iteration so removals do not shift the entries still to be checked.
                     for (int i = count - 1; i >= 0; i--)
                     {
                         if (deleted[i])
                         {
-                            // Entries after a removed one slide down, but the index keeps their
-                            // old positions.
+                            // Entries after a removed one slide down; the index already holds
+                            // their new positions.
                             Array.Copy(data, i + 1, data, i, count - i - 1);
                             count--;
                         }
@@ -252,7 +263,7 @@ namespace Zenletia.Common.Store
                     if (origin != null)
                     {
                         // Clone data from origin
-                        index = origin.index; // May have more items than listed by Count. Use Existing comparison to verify.
+                        index = origin.GetIndex(); // May have more items than listed by Count. Use Existing comparison to verify.
                         // The origin index may have grown past Count while another thread filled
                         // it, so it is only copied when the sizes match; otherwise a fresh index
                         // is built from the first Count entries.
