@@ -79,9 +79,9 @@ namespace Zenletia.Common.Store
             try
             {
                 // With offset still -1, version 0 maps to index 1; a version below offset gives a
-                // negative index, which is not caught here.
+                // negative index, which is then loaded from storage.
                 int index = version - offset;
-                if (index < sources.Count)
+                if (index >= 0 && index < sources.Count && sources[index] != null)
                 {
                     return sources[index];
                 }
@@ -484,9 +484,9 @@ namespace Zenletia.Common.Store
         private ItemVersion? GetOrLoadVersion(int version)
         {
             int index = version - offset;
-            // Unlike GetItemVersion, this checks for a negative index and loads from storage in
+            // Like GetItemVersion, this checks for a negative index and loads from storage in
             // that case.
-            if (index >= 0 && index < sources.Count)
+            if (index >= 0 && index < sources.Count && sources[index] != null)
             {
                 return sources[index];
             }
