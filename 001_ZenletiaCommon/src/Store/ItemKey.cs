@@ -182,7 +182,7 @@ namespace Zenletia.Common.Store
                     {
                         if (!(x.value is string xStr))
                         {
-                            result = y.value is ItemKey yKey && Unsafe.As<ItemKey>(x.value).Equals(yKey);
+                            result = x.value is ItemKey xKey && y.value is ItemKey yKey && xKey.Equals(yKey);
                         }
                         else if (!(y.value is string yStr))
                         {
