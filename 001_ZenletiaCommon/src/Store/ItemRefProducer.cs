@@ -420,6 +420,10 @@ namespace Zenletia.Common.Store
 
                     do
                     {
+                        // Each full pass starts from a snapshot of the producer-wide stored total.
+                        if (arrayIndex == prevArrayIndex)
+                            globalCount = Volatile.Read(ref owner.globalCount);
+
                         ref var e = ref this.enums[arrayIndex];
                         // Non-blocking fetch, so an empty set does not hold up the other sets in
                         // the round robin.
@@ -454,6 +458,10 @@ namespace Zenletia.Common.Store
                     {
                         IItemRef[] chunk;
                         int count, index;
+
+                        // Each full pass starts from a snapshot of the producer-wide stored total.
+                        if (arrayIndex == prevArrayIndex)
+                            globalCount = Volatile.Read(ref owner.globalCount);
 
                         // The index advances first and is undone below if no ref is available in
                         // this set.
@@ -541,7 +549,8 @@ namespace Zenletia.Common.Store
 
             // Readers use Count as the bound, so the ref goes into its slot before Count is
             // raised.
-            set.Refs[set.Count++] = itemRef;
+            set.Refs[set.Count] = itemRef;
+            Volatile.Write(ref set.Count, set.Count + 1);
 
             /* After adding the item to the array, we need to advance the count for the 
              * volatile write (monotonic) to be on the last one. */
@@ -854,6 +863,8 @@ namespace Zenletia.Common.Store
                     /* We must wait for refs. */
                     lock (sets[setIndex].Lock)
                     {
+                        if (this.isComplete)
+                            return new ValueTask<(IItemRef[] refs, int count)>((set.Refs, set.Count));
                         if (set.chunkTask == null)
                             set.chunkTask = new TaskCompletionSource<(IItemRef[] refs, int count)>(TaskCreationOptions.RunContinuationsAsynchronously);
                         return new ValueTask<(IItemRef[] refs, int count)>(set.chunkTask.Task);
