@@ -384,12 +384,12 @@ namespace Zenletia.Common.Store
     {
       var taskType = typeof (Task<object>);
       
-      var dynamicMethod = new DynamicMethod ("GetResultFunc", typeof(object), [typeof (object), typeof (Task)], true);
+      var dynamicMethod = new DynamicMethod ("GetResultFunc", typeof(object), [typeof (Task)], true);
 
       // get the iLGenerator for the dynamic method
       var iLGenerator = dynamicMethod.GetILGenerator ();
 
-      iLGenerator.Emit (OpCodes.Ldarg_1);
+      iLGenerator.Emit (OpCodes.Ldarg_0);
       iLGenerator.EmitCall (OpCodes.Call, taskType.GetProperty ("Result").GetMethod, null);
       iLGenerator.Emit (OpCodes.Ret);
 
