@@ -94,8 +94,11 @@ namespace Zenletia.Common.Store
 
       // A name takes precedence; a key is used only when no name is set.
       if (identity.name == null && identity.key.IsDefault)
+      {
+        if (!UniqueId.IsDefault (identity.id)) return;
         throw new InvalidOperationException($"{container.GetType ().FullName}@{location} has no name.");
-      if (identity.store == null)
+      }
+      if (identity.name != null && identity.store == null)
         throw new InvalidOperationException($"{container.GetType ().FullName}@{location} has no store.");
       // The write time ticks are passed as the version to look up.
       ItemRef.WriteAccessor(ref itemRef, identity.name == null?
@@ -116,7 +119,10 @@ namespace Zenletia.Common.Store
 
       // Unlike the synchronous Load, a null store is not rejected here.
       if (identity.name == null && identity.key.IsDefault)
+      {
+        if (!UniqueId.IsDefault (identity.id)) return Task.CompletedTask;
         throw new InvalidOperationException ($"{container.GetType ().FullName}@{location} has no name.");
+      }
 
       return LoadLatestAsync (identity, refProxy, repo, host, exceptionHandler);
     }
