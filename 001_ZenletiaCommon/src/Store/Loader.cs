@@ -77,10 +77,9 @@ namespace Zenletia.Common.Store
       internal readonly System.Text.Encoding? value = value;
 
       /// <summary>
-      /// Uses EncodingKey with no name, so it does not use DefaultEncodingKey, which
-      /// GetDefaultEncoding reads.
+      /// Uses DefaultEncodingKey with no name, which GetDefaultEncoding reads.
       /// </summary>
-      public static implicit operator (ItemMetadata.Key key, object? value)(DefaultEncoding e) => ((ItemMetadata.Key) EncodingKey with { name = null }, e.value);
+      public static implicit operator (ItemMetadata.Key key, object? value)(DefaultEncoding e) => ((ItemMetadata.Key) DefaultEncodingKey with { name = null }, e.value);
     }
   }
 
