@@ -67,9 +67,9 @@ namespace Zenletia.Common.Store
 
 		public static Disposable Pin(LoaderHost outerHost, LoaderHost newHost, out LoaderHost innerHost)
 		{
-			// innerHost is always outerHost. When both hosts are the same, outer is pinned so
-			// disposing the result keeps it alive; otherwise the result disposes newHost.
-			return (innerHost = outerHost) == newHost ? Pin(innerHost = outerHost) : newHost;
+			// innerHost is newHost, or outerHost when newHost is null. When it is outerHost, outer is
+			// pinned so disposing the result keeps it alive; otherwise the result disposes newHost.
+			return (innerHost = newHost ?? outerHost) == outerHost ? Pin(outerHost) : newHost;
 		}
 
 		/// <summary>
