@@ -42,6 +42,7 @@ namespace Zenletia.Common.Tools
                                 List<IComment> below = state.belowComments;
 
                                 Sequence<IComment> newComment;
+                                Atom original = atom;
                                 // The above comments are merged into the start atom and the below
                                 // comments into the end atom, each only once; the list is set to
                                 // null once it has been consumed.
@@ -58,10 +59,10 @@ namespace Zenletia.Common.Tools
                                     {
                                         Sequence<IComment> left = null, right = null, belowCmts = null;
                                         content?.Get(out _, out left, out right, out belowCmts);
-                                        return atom.Clone(newComment, left, right, belowCmts);
+                                        atom = atom.Clone(newComment, left, right, belowCmts);
                                     }
                                 }
-                                else if (below != null && atom == state.end)
+                                if (below != null && original == state.end)
                                 {
                                     IAtomContent content = atom.GetContent();
                                     Sequence<IComment> old = content?.GetBelow();
@@ -501,10 +502,10 @@ namespace Zenletia.Common.Tools
                 HashSet<IComment> set = null;
 
                 var index = 0;
-                Sequence<IComment> above = null;
-                // Both start as null, so a side that is not processed passes null to Clone.
-                Sequence<IComment> below = above;
                 var content = atom.GetContent();
+                // Both start from the atom's current comments, so a side that is not processed keeps them.
+                Sequence<IComment> above = content?.GetAbove();
+                Sequence<IComment> below = content?.GetBelow();
                 if (((traversal & Traversal.LeftRight) != 0) | isLast)
                 {
                     // Comments are sorted by position; this takes every comment that lies on a
