@@ -111,7 +111,7 @@ namespace Zenletia.Common.Tools.Composition
             private ISelectableAstDelegate<TContext> StartComposition(Type key, IApplicableAstDelegate<TContext> current, ISelectableAstDelegate<TContext> newDelegate)
             {
                 if (newDelegate is IApplicableAstDelegate<TContext> applicableDelegate)
-                    return applicableDelegate.IsKeyed
+                    return current.IsKeyed || applicableDelegate.IsKeyed
                         ? Save<SelectorOf2WithKeyDelegate<TContext>>(key, new SelectorOf2WithKeyDelegate<TContext>(current, applicableDelegate), true)
                         : Save<SelectorOf2Delegate<TContext>>(key, new SelectorOf2Delegate<TContext>(current, applicableDelegate), true);
                 else if (newDelegate is IComposedDelegate<IApplicableAstDelegate<TContext>> composedDelegate)
