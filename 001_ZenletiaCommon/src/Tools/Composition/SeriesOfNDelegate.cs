@@ -8,7 +8,7 @@ namespace Zenletia.Common.Tools.Composition
 {
     /// <summary>
     /// Composite of exactly two handlers, stored with the higher Priority in a. On a tie
-    /// (a.Priority equal to b.Priority) the else branch swaps them, so the second argument runs
+    /// (a.Priority equal to b.Priority) they keep their argument order, so the first argument runs
     /// first.
     /// </summary>
     internal class SeriesOf2Delegate<TContext> : IOrderableAstDelegate<TContext>, IComposableDelegate<IOrderableAstDelegate<TContext>, IOrderableAstDelegate<TContext>>, IComposedDelegate<IOrderableAstDelegate<TContext>>, IDumpableDelegate where TContext : ICompositeAwareContext
@@ -18,9 +18,9 @@ namespace Zenletia.Common.Tools.Composition
 
         internal SeriesOf2Delegate(IOrderableAstDelegate<TContext> a, IOrderableAstDelegate<TContext> b)
         {
-            // Strict greater-than: priorities 5 and 3 keep the order (a, b), while 3 and 3 give
-            // (b, a).
-            if (a.Priority > b.Priority)
+            // Greater-or-equal: priorities 5 and 3 keep the order (a, b), and 3 and 3 also keep
+            // (a, b).
+            if (a.Priority >= b.Priority)
             {
                 this.a = a;
                 this.b = b;
