@@ -223,8 +223,10 @@ namespace Zenletia.Common.Tools
                                 = new VisitorRequest[attr.AstPartsCount];
 
 
-                // Walk the member tree up to the root
-                while( type != null && !Attribute.IsDefined(type, DelegateProviderRootAttributeType, false) )
+                // Walk the member tree up to the root; the provider's own class is scanned even
+                // when it declares the root attribute itself
+                Type                                            providerType = type;
+                while( type != null && (type == providerType || !Attribute.IsDefined(type, DelegateProviderRootAttributeType, false)) )
                 {
                     // DeclaredOnly visits each class in the chain once; inherited methods are met
                     // again when the loop reaches their declaring type.
