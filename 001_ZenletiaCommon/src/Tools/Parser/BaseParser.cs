@@ -3108,7 +3108,7 @@ public abstract partial class BaseParser : IPartProducer<LoaderResult>
                     count++;
                     
                     ParseError error = new(recovery.Code, tk.line, tk.col,
-                        parser.GetErrorMessage(recovery.Code, recovery.ExprKind, tk.line, tk.col, matchedSeparator!),
+                        parser.GetErrorMessage(recovery.Code, recovery.ExprKind, tk.line, tk.col, tk),
                         item);
                     parser.AddError(in error);
                 }
@@ -3233,7 +3233,7 @@ public abstract partial class BaseParser : IPartProducer<LoaderResult>
                     count++;
                     
                     ParseError error = new(recovery.Code, tk.line, tk.col,
-                        parser.GetErrorMessage(recovery.Code, recovery.ExprKind, tk.line, tk.col, matchedSeparator!),
+                        parser.GetErrorMessage(recovery.Code, recovery.ExprKind, tk.line, tk.col, tk),
                         item);
                     parser.AddError(error);
                 }
