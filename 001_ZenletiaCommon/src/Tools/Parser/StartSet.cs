@@ -40,10 +40,13 @@ namespace Zenletia.Common.Tools.Parser
         }
 
         public static StartSet operator +(StartSet left, StartSet right)
-            => (Builder)new Builder(left.set.ToBuilder()) {right};
+            => left.set == null || right.set == null ? default(StartSet)
+                : (Builder)new Builder(left.set.ToBuilder()) {right};
 
         public static StartSet operator -(StartSet left, StartSet right)
         {
+            if (left.set == null) return left;
+            if (right.set == null) return new StartSet(ImmutableDictionary<int, ImmutableArray<SetData>>.Empty);
             var newBuilder = new Builder(left.set.ToBuilder());
             newBuilder.Remove(right.set.Keys);
             return newBuilder;
@@ -51,6 +54,8 @@ namespace Zenletia.Common.Tools.Parser
 
         public static StartSet operator &(StartSet left, StartSet right)
         {
+            if (left.set == null) return right;
+            if (right.set == null) return left;
             ImmutableDictionary<int, ImmutableArray<SetData>>.Builder builder = null;
             // Only token kinds whose lookahead lists are equal, in the same order, on both sides
             // are kept.
