@@ -448,13 +448,20 @@ public class Line
         }
         else
             pos = Math.Min(count / 2 + 1, count - 1);
+        int start = pos;
         while (pos >= 0 && pos < count)
         {
             if (text.GetRef(pos).IsBreakable)
                 return pos;
-            // The search moves forward only; no breakable part at or after the start position
-            // means the line is not broken.
+            // The search moves forward first; the parts before the start position are tried
+            // next.
             pos++;
+        }
+
+        for (pos = Math.Min(start, count) - 1; pos > 0; pos--)
+        {
+            if (text.GetRef(pos).IsBreakable)
+                return pos;
         }
 
         // Line can not be broken: should really be exceptional...
