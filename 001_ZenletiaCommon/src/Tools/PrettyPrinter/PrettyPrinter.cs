@@ -226,7 +226,7 @@ namespace Zenletia.Common.Tools.PrettyPrinter
                         // Entries are stored by each service's Id, not by loop position. Slots
                         // with no matching service stay null.
                         GetPrettyPrinterSetup(ls, out providers[id], out templates[id]);
-                        if (providers[i] is not null)
+                        if (providers[id] is not null)
                             allNull = false;
                     }
                     // When every provider is null the result provider is null rather than an
