@@ -94,9 +94,9 @@ public class PrettyPrinterContext : IOperationsQueue
             /* Trailing spaces only in indentString are used to set indent. */
             int endOfSpaces=indentString.Length;
             while (endOfSpaces>0 && indentString[--endOfSpaces]==' ');
-            if (endOfSpaces==0)
+            if (endOfSpaces==0 && (indentString.Length==0 || indentString[0]==' '))
                 colsPerIndent=indentString.Length;
-            else if (endOfSpaces>0 && endOfSpaces==indentString.Length-1)
+            else if (endOfSpaces==indentString.Length-1)
             {	/* some tabs and at least one space. */
                 while (endOfSpaces>=0 && indentString[endOfSpaces]=='\t')
                     endOfSpaces--;
@@ -2384,7 +2384,7 @@ public class PrettyPrinterContext : IOperationsQueue
             // ownerLevel is incremented before the comparison. An OwnerLevel of 0 means the slot
             // is unclaimed. SetCurrent uses int.MaxValue so that any owner can replace a computed
             // value.
-            bool actual=++ownerLevel<indent.OwnerLevel || indent.OwnerLevel==0;
+            bool actual=(ownerLevel!=int.MaxValue && ++ownerLevel<indent.OwnerLevel) || indent.OwnerLevel==0;
             if (actual)
             {
                 indent.Value=value;
