@@ -59,8 +59,8 @@ namespace Zenletia.Common.Tools
         /// <returns><c>true</c> when the tree was replaced.</returns>
         public bool Execute<T>(ref T ast, Traversal traversal) where T : class, IAst
         {
-            // Passing default makes the overload below create a default state.
-            return Execute(ref ast, traversal, default(TState));
+            // A default state is created here, so struct state types get one too.
+            return Execute(ref ast, traversal, CreateDefaultState());
         }
 
         /// <summary>
