@@ -152,7 +152,7 @@ namespace Zenletia.Common.Tools
 				// Cancelling the token stops the visitor that is attached when cancellation fires,
 				// not when the token was set.
 				if (value.CanBeCanceled)
-					value.Register(() => Visitor.Stop(true));
+					value.Register(() => Visitor?.Stop(true));
 				cancellationToken = value;
 			}
 		}
