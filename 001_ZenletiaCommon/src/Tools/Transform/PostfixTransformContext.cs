@@ -77,6 +77,6 @@ namespace Zenletia.Common.Tools.Transform
 
 	public static class PostfixTransformContextExt
 	{
-		public static void Init(this IPostfixTransformContext ctx, BaseBuilder owner = null) => Init(ctx.PostfixTransformContext, owner);
+		public static void Init(this IPostfixTransformContext ctx, BaseBuilder owner = null) => ctx.PostfixTransformContext.Result.Init();
 	}
 }
