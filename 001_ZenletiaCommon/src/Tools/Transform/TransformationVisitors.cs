@@ -31,7 +31,7 @@ namespace Zenletia.Common.Tools.Transform
         {
             // The key holds the comparer by reference, so two distinct comparer instances give
             // separate cache entries.
-            var key = new Key(contract, (byte)traversal, typeof(TContext), keyComparer);
+            var key = new Key(contract, (byte)traversal, typeof(Replacer<TContext>), keyComparer);
             // State is passed as a tuple so the factory lambda captures nothing.
             return (Replacer<TContext>)GetOrAdd(GetCache(), key, (this, contract, traversal, keyComparer),
                 k => k.Item1.CreateReplacer<TContext>(k.contract, k.traversal, k.keyComparer));
@@ -50,7 +50,7 @@ namespace Zenletia.Common.Tools.Transform
             IEqualityComparer<object>? keyComparer = null)
             where TContext : IPrefixTransformContext, ICompositeAwareContext
         {
-            var key = new Key(contract, (byte)traversal, typeof(TContext), keyComparer);
+            var key = new Key(contract, (byte)traversal, typeof(TopDownTransformer<TContext>), keyComparer);
             return (Transformer<TContext>)GetOrAdd(GetCache(), key, (this, contract, traversal, keyComparer),
                 k => k.Item1.CreateTopDownTransformer<TContext>(k.contract, k.traversal, k.keyComparer));
         }
@@ -68,7 +68,7 @@ namespace Zenletia.Common.Tools.Transform
             where TContext : IPostfixTransformContext, ICompositeAwareContext
         {
             // Bottom-up transformers and collectors take no comparer, so their keys leave it null.
-            var key = new Key(contract, (byte)traversal, typeof(TContext));
+            var key = new Key(contract, (byte)traversal, typeof(BottomUpTransformer<TContext>));
             return (Transformer<TContext>)GetOrAdd(GetCache(), key, (this, contract, traversal),
                 k => k.Item1.CreateBottomUpTransformer<TContext>(k.contract, k.traversal));
         }
@@ -84,7 +84,7 @@ namespace Zenletia.Common.Tools.Transform
             Traversal traversal = Traversal.PreOrderLeftRight)
             where TContext : ISearchContext, ICompositeAwareContext
         {
-            var key = new Key(contract, (byte)traversal, typeof(TContext));
+            var key = new Key(contract, (byte)traversal, typeof(Collector<TContext>));
             return (Collector<TContext>)GetOrAdd(GetCache(), key, (this, contract, traversal),
                 k => k.Item1.CreateCollector<TContext>(k.contract, k.traversal));
         }
