@@ -281,9 +281,14 @@ namespace Zenletia.Common.Tools
 					{
 						// The closest registered base wins, whether matched exactly or by generic
 						// type definition. For example, List<int> can match an entry for List<>.
-						if (index.TryGetValue(currentType, out head) ||
-							currentType.IsGenericType && index.TryGetValue(currentType.GetGenericTypeDefinition(), out head))
+						if (index.TryGetValue(currentType, out head))
 							break;
+						if (currentType.IsGenericType && index.TryGetValue(currentType.GetGenericTypeDefinition(), out head))
+						{
+							// A hit on the definition is never an exact match for the requested type.
+							currentType = currentType.GetGenericTypeDefinition();
+							break;
+						}
 						currentType = currentType.BaseType;
 					}
 				else
@@ -396,9 +401,9 @@ namespace Zenletia.Common.Tools
 		}
 
 		/// <summary>
-		/// Returns null when no registered interface matches. Open generic interfaces are checked
-		/// by IsAssignableFrom, but they are only added when that type is itself a key in the
-		/// index.
+		/// Returns null when no registered interface matches. Open generic interfaces match when
+		/// the type implements one of their closed forms, and they are only added when that type
+		/// is itself a key in the index.
 		/// </summary>
 		private ArrayList<(Type type, TDelegate target)>? SearchInterfaces(Type requestedType)
 		{
@@ -412,7 +417,8 @@ namespace Zenletia.Common.Tools
 
 			if (genericInterfaces != null)
 				for (int i = 0, c = genericInterfaces.Count; i < c; i++)
-					if (genericInterfaces[i] is Type genericInterface && genericInterface.IsAssignableFrom(requestedType) &&
+					if (genericInterfaces[i] is Type genericInterface && genericInterface.IsGenericTypeDefinition &&
+						Array.Exists(interfaces, t => t.IsGenericType && t.GetGenericTypeDefinition() == genericInterface) &&
 						index.TryGetValue(interfaceType = genericInterface, out head))
 						(result ??= new ArrayList<(Type type, TDelegate target)>()).Add((interfaceType, targets.Get(head & KeyMask)));
 
@@ -428,9 +434,8 @@ namespace Zenletia.Common.Tools
 			{
 				output.Write(key.FullName);
 				output.Write(" -> [");
-				// Null entries use the full key value, which is masked here the same way as any
-				// other key.
-				if (targets.Get(index[key] & KeyMask) is IDumpableDelegate dd)
+				// Null entries use the full key value and have no stored target, so they are skipped.
+				if (index[key] != NullTargetKey && targets.Get(index[key] & KeyMask) is IDumpableDelegate dd)
 					dd.Dump(output);
 				output.WriteLine(']');
 			}
