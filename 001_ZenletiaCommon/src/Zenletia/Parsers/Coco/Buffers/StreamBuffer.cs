@@ -159,10 +159,11 @@ namespace Zenletia.Parsers.Coco.Buffers
                 }
                 // Without more bytes, only the chars already copied are returned, which may be
                 // zero.
-                if (!LoadByteBuffer(cbEnd))
+                var start = cbEnd == 0 ? bbStart + bbPos : cbEnd;
+                if (!LoadByteBuffer(start))
                     return available;
                 var p = default(DecodeParams);
-                p.cbStart = cbEnd;
+                p.cbStart = start;
                 p.cbLen = len - available;
                 // No byte limit applies here; the count of requested chars bounds the decode.
                 p.maxBytes = int.MaxValue;
@@ -456,6 +457,8 @@ namespace Zenletia.Parsers.Coco.Buffers
             {
                 // Factor 1 matches one byte per char.
                 var next = cbPos < cbLen ? charBuffer[cbPos] : LoadCharBuffer(1);
+                if (next == EOF)
+                    return next;
                 if (next >= 128)
                     onlyAscii = false;
                 cbPos++;
@@ -798,6 +801,13 @@ namespace Zenletia.Parsers.Coco.Buffers
                 var store = Pos;
                 var count = 0;
                 var noMore = false;
+                if (pendingHighSurrogate && len > 0)
+                {
+                    peekedChars[count++] = (char)lowSurrogate;
+                    bbPos += pendingWidth;
+                    pendingWidth = 0;
+                    len--;
+                }
                 while (len-- > 0)
                 {
                     if (bbPos + 6 >= bbLen && !noMore)
@@ -849,6 +859,13 @@ namespace Zenletia.Parsers.Coco.Buffers
                         break;
                     int ps = bbPos;
                     var ch = (char)GetChar();
+                    if (pendingWidth > 0)
+                    {
+                        sb.Append(ch);
+                        ch = (char)lowSurrogate;
+                        bbPos += pendingWidth;
+                        pendingWidth = 0;
+                    }
                     int d = bbPos - ps;
                     sb.Append(ch);
                     // Length counts bytes, so each char subtracts the width of its sequence.
