@@ -171,9 +171,13 @@ namespace Zenletia.Matchine.Runtime.Collections
         }
         public void MoveEnd()
         {
-            // Puts the cursor on the last item of its range without reading it, so Value is
-            // cleared rather than loaded.
-            index = endIndex - 1;
+            // Puts the cursor on the last item of its range, so Value is cleared rather than
+            // loaded. An open-ended range has to step through the data to find its last item.
+            if (endIndex == Cursor.INFINITE) {
+                while (MoveNext()) { }
+            }
+            else
+                index = endIndex - 1;
             Value = default;
         }
         internal bool GetRelativeItem(int relativeOffset, out T item)
