@@ -93,7 +93,7 @@ namespace Zenletia.Matchine.Runtime.MatchingData
         // An open-ended count (int.MaxValue) shows at most 10 elements followed by a "...∞"
         // marker; a bounded count shows everything.
         int limit = count == int.MaxValue ? Math.Min(count, 10) : int.MaxValue;
-        length = Math.Min(index + count, length);
+        length = (int)Math.Min((long)index + count, length);
         for (int i = index; i < length; i++)
         {
           var actual = list[i];
