@@ -129,10 +129,11 @@ namespace Zenletia.Matchine.Runtime
     protected override List<T> CloneAndReplace<TParam>(List<T> toClone, IList<SchItem<TParam>> items)
     {
       List<T> result = new List<T>(toClone);
-      // Every item must be SchItem<TParam, int>, otherwise the foreach cast throws; an item with
-      // data -1 makes the indexer throw ArgumentOutOfRangeException.
+      // Every item must be SchItem<TParam, int>, otherwise the foreach cast throws; the count
+      // header (data -1) has no element slot and is skipped.
       foreach (SchItem<TParam, int> item in items)
-        result[item.data] = (T)(object)item.value;
+        if (item.data >= 0)
+          result[item.data] = (T)(object)item.value;
 
       return result;
     }
