@@ -286,7 +286,12 @@ namespace Miberia.Common.IO
 
             protected override bool ReleaseHandle() => FindClose(handle);
 
-            internal bool CloseHandle() => ReleaseHandle();
+            internal bool CloseHandle()
+            {
+                bool result = ReleaseHandle();
+                SetHandleAsInvalid();
+                return result;
+            }
         }
 
         /// <summary>
