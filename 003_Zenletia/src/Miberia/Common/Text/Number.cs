@@ -51,9 +51,8 @@ public class Number
             buffer.EnsureCapacity(buffer.Length + textWidth);
 
         var offset = buffer.Length;
-        // Pre-filling with '0' supplies the left padding, so this overload always pads with '0'
-        // whatever the charset.
-        buffer.Append('0', textWidth);
+        // Pre-filling with the charset's zero digit supplies the left padding.
+        buffer.Append(ToChar(0, charSet), textWidth);
 
         var idx = offset + textWidth - 1;
         var shift = GetShift(@base);
@@ -126,7 +125,10 @@ public class Number
         if (textWidth <= 0)
             textWidth = GetDigitCount(number, @base);
 
-        // The span length is not compared with textWidth; the caller must supply enough room.
+        // Checked up front because the pointer write below does no bounds checks.
+        if (span.Length < textWidth)
+            throw new ArgumentException("buffer too small.");
+
         fixed (char* b = &span.GetPinnableReference())
             ToText(number, @base, b, textWidth, charSet);
     }
@@ -232,9 +234,9 @@ public class Number
 
         if (shift == 0)
         {
-            // Overflow is not detected: factor and number wrap silently for inputs longer than the
-            // 64-bit range allows.
+            // Values beyond the 64-bit range make the parse fail; leading zeros are accepted.
             ulong factor = 1;
+            bool factorOverflow = false;
             while (!(ptr < value))
             {
                 digit = ToNum(*ptr--, charSet);
@@ -242,8 +244,14 @@ public class Number
                 if (digit < 0 || !(digit < @base))
                     return false;
 
+                if (digit != 0 && (factorOverflow || (ulong)digit > (ulong.MaxValue - number) / factor))
+                    return false;
+
                 number += (ulong)digit * factor;
-                factor *= @base;
+                if (factor > ulong.MaxValue / @base)
+                    factorOverflow = true;
+                else
+                    factor *= @base;
             }
         }
         else
@@ -256,8 +264,12 @@ public class Number
                 if (digit < 0 || !(digit < @base))
                     return false;
 
+                if (digit != 0 && (pos >= 64 || (ulong)digit > (ulong.MaxValue >> pos)))
+                    return false;
+
                 number += (ulong)digit << pos;
-                pos += shift;
+                if (pos < 64)
+                    pos += shift;
             }
         }
 
