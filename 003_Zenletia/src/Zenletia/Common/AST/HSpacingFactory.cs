@@ -110,10 +110,10 @@ namespace Zenletia.Common.AST
             var idx = 0;
             if (eolFinder != null)
             {
-                // When an end of line lies past position 0, only text after it counts, and the
-                // builder restarts from empty. An EOL at index 0 or not found leaves idx at 0.
+                // When an end of line is found, only text after it counts, and the builder
+                // restarts from empty. An EOL that is not found leaves idx at 0.
                 var eolIdx = eolFinder.SearchBackwards(value, out var eolLength);
-                if (eolIdx > 0)
+                if (eolIdx >= 0)
                 {
                     Reset();
                     idx = eolIdx + eolLength;
@@ -251,7 +251,7 @@ namespace Zenletia.Common.AST
                     Add(indTb, spaces);
                 }
                 margin.Get(lastIdx, out indTb, out spaces);
-                indTb -= lastIndTb;
+                indTb -= lastIndTb > TAB_BASE && indTb > lastIndTb ? (ushort)(lastIndTb - TAB_BASE) : lastIndTb;
                 if (spaces < lastSpaces)
                 {
                     // When the remainder has more spaces than the pair, whole indents or tabs are
@@ -373,14 +373,18 @@ namespace Zenletia.Common.AST
                     if (this.curr == 0)
                         return; // discard it
                     this.curr--;
+                    continue;
                 }
 
                 // update tabs
-                if (t > TAB_BASE)
+                var isTab = t > TAB_BASE;
+                if (isTab)
                     t -= TAB_BASE;
                 if (t >= count)
                 {
                     t -= count;
+                    if (isTab && t > 0)
+                        t += TAB_BASE;
                     break; // updated, return or starts new line.
                 }
 
