@@ -161,6 +161,8 @@ namespace Zenletia.Common.AST
                     seed = generator.GetInitialValue();
                     SaveUInt64(buffer, 0, seed + generator.SetSize);
                     buffer[8] = (byte)'V';
+                    fs.SetLength(buffer.Length);
+                    fs.Position = 0;
                     fs.Write(buffer, 0, buffer.Length);
                     return seed;
                 }
