@@ -91,8 +91,8 @@ namespace Zenletia.XMapProgressManager.ViewModel
         }
         
         /// <summary>
-        /// Plain auto-property with no change notification; Abort raises HasFinished itself,
-        /// OnTransformationAborted does not.
+        /// Plain auto-property with no change notification; Abort and OnTransformationAborted
+        /// raise HasFinished themselves.
         /// </summary>
         public bool InError { get; set; }
         public IMapModule MapModule { get; set; }
@@ -150,6 +150,7 @@ namespace Zenletia.XMapProgressManager.ViewModel
 
         public void Start()
         {
+            InError = false;
             CurrentProgress = 0;
             OnProcessStarted();
         }
@@ -212,6 +213,7 @@ namespace Zenletia.XMapProgressManager.ViewModel
         public virtual void OnTransformationAborted()
         {
             InError = true;
+            RaisePropertyChanged("HasFinished");
         }
 
 
