@@ -79,11 +79,11 @@ namespace Zenletia.XMapStudio.Infrastructure.ViewModels
 
         /// <summary>
         /// bool and string values are passed to SetValue directly; other types are converted with
-        /// ToString. With no option checked, result is null and ToString throws.
+        /// ToString. With no option checked, an empty value is written.
         /// </summary>
         public override void ExportValue(System.Xml.Linq.XElement element)
         {
-            object result = GetCheckedValue();
+            object result = GetCheckedValue() ?? String.Empty;
             if (result is bool || result is string)
                 element.SetValue(result);
             else
@@ -92,7 +92,7 @@ namespace Zenletia.XMapStudio.Infrastructure.ViewModels
 
         public override void ExportValue(System.Xml.Linq.XAttribute xAttribute)
         {
-            object result = GetCheckedValue();
+            object result = GetCheckedValue() ?? String.Empty;
             if (result is bool || result is string)
                 xAttribute.SetValue(result);
             else
