@@ -974,7 +974,7 @@ namespace Miberia.MigrationTool.ViewModel
             // The selected project is listed first, before its references.
             GetValidReferencedProjects(project);
 
-            ListViewContent = this.projects;
+            ListViewContent = new List<string>(this.projects);
             Project = project.FullName;
             Solution = dte.Solution.FullName;
             // This must come after Project is set, because the default output folder is derived
@@ -1160,6 +1160,10 @@ namespace Miberia.MigrationTool.ViewModel
         private void GetValidReferencedProjects(EnvDTE.Project project)
         {
             VSLangProj.VSProject VsProject = project.Object as VSLangProj.VSProject;
+            if (VsProject == null)
+            {
+                return;
+            }
 
             foreach (var reference in VsProject.References)
             {
