@@ -40,7 +40,7 @@ namespace Miberia.WinPh2UAP.VSPackage.Classes
                 // When nothing is selected hierarchyPtr stays IntPtr.Zero and the cast below gives
                 // null.
                 srvMonitorSelection.GetCurrentSelection(out hierarchyPtr, out itemid, out mis, out selectionContainerPtr);
-                IVsHierarchy hierarchy = Marshal.GetTypedObjectForIUnknown(hierarchyPtr, typeof(IVsHierarchy)) as IVsHierarchy;
+                IVsHierarchy hierarchy = hierarchyPtr == IntPtr.Zero ? null : Marshal.GetTypedObjectForIUnknown(hierarchyPtr, typeof(IVsHierarchy)) as IVsHierarchy;
                 if (hierarchy != null)
                 {
                     object pvar;
@@ -48,12 +48,12 @@ namespace Miberia.WinPh2UAP.VSPackage.Classes
                     // nodes the as-cast yields null.
                     int hr = hierarchy.GetProperty(itemid, (int)__VSHPROPID.VSHPROPID_ExtObject, out pvar);
                     _prjItem = pvar as Project;
-                    // Throws NullReferenceException when the selected node is not a project.
-                    var strType = _prjItem.Kind;
+                    // Stays null when the selected node is not a project.
+                    var strType = _prjItem != null ? _prjItem.Kind : null;
                 }
                 // Runs even when no hierarchy was found, and then uses the Project kept from an
                 // earlier selection.
-                return isValidProject(ProjectInfo.GetProjectTypeGuids(_prjItem));
+                return _prjItem != null && isValidProject(ProjectInfo.GetProjectTypeGuids(_prjItem));
             }
             catch (Exception)
             {
