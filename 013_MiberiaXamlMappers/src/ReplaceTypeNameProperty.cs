@@ -45,10 +45,15 @@ namespace Miberia.XamlMappers
                         }
                         else
                         {
-                            // Otherwise an xmlns declaration for the same prefix is added with
-                            // NewName as its value; adding a prefix already declared on this
-                            // element throws.
-                            element.Add(new XAttribute(XNamespace.Xmlns + prefix, lastAction.NewName));
+                            // Otherwise the attribute gets the new name qualified by a prefix in
+                            // scope for the new namespace, declaring an unused prefix if none is.
+                            string newPrefix = element.GetPrefixOfNamespace(lastAction.NewNamespace);
+                            if (newPrefix == null)
+                            {
+                                newPrefix = GetUnusedPrefix(element);
+                                element.Add(new XAttribute(XNamespace.Xmlns + newPrefix, lastAction.NewNamespace));
+                            }
+                            att.Value = newPrefix + ":" + lastAction.NewName;
                         }
                     }
                 }
@@ -65,6 +70,16 @@ namespace Miberia.XamlMappers
                             .SelectMany(m => m.Action is ActionSequence ? ((ActionSequence)m.Action).Actions : new XamlElementMappingAction[] { (XamlElementMappingAction)m.Action })
                             .OfType<RenameElement>();
             return actions;
+        }
+
+        private static string GetUnusedPrefix(XElement element)
+        {
+            int i = 0;
+            while (element.GetNamespaceOfPrefix("ns" + i) != null)
+            {
+                i++;
+            }
+            return "ns" + i;
         }
 
         /// <summary>
