@@ -83,6 +83,22 @@ public class ParserTests
         Assert.Equal(" note", ((LineComment)((Atom)inner.Args[0])[CommentPos.Right].First).Text);
     }
 
+    // The parser's writable location store enumerates every stored location, the last one too.
+    [Fact]
+    public void WritableLocationStoreEnumeratesEveryEntry()
+    {
+        var store = new LocationStore.Writable(5);
+        for (uint serial = 5; serial <= 7; serial++)
+        {
+            bool exists = false;
+            store.GetRef(serial, ref exists).line = (int)serial;
+        }
+        var lines = new List<int>();
+        foreach (ref var loc in store)
+            lines.Add(loc.line);
+        Assert.Equal([5, 6, 7], lines);
+    }
+
     // A selector picks the parse method by the first token kind, then by the kinds after it; an
     // optional leading kind keys the case under the next kind too.
     [Theory]
