@@ -50,4 +50,8 @@ public class CommentsTests
         Assert.Equal(1, Count(pruned, ExtractOptions.Above));
         Assert.Equal(0, Count(pruned, ExtractOptions.Inside));
     }
+
+    [Fact]
+    public void Comment_text_loses_its_line_breaks_but_not_the_text_after_them()
+        => Assert.Equal("ab", LineComment.GetText("a\nb", MiniLanguage.Instance.EolFinder));
 }
