@@ -1,6 +1,7 @@
 using Zenletia.Common.AST;
 using Zenletia.Common.Tests.Language;
 using Zenletia.Common.Tools;
+using Zenletia.Common.Visitor;
 using static Zenletia.Common.Tests.SearchReplaceTests;
 
 namespace Zenletia.Common.Tests;
@@ -49,6 +50,23 @@ public class CommentsTests
         var pruned = CommentsManager.PruneComments(Commented(), (parent, atom, comment, pos) => pos == CommentPos.Below);
         Assert.Equal(1, Count(pruned, ExtractOptions.Above));
         Assert.Equal(0, Count(pruned, ExtractOptions.Inside));
+    }
+
+    private static LineComment Line(string text) => LineComment.Emit(text, MiniLanguage.Instance);
+
+    [Fact]
+    public void SetComments_puts_above_and_below_comments_on_a_node_of_one_atom()
+    {
+        var node = CommentsManager.SetComments(new Call(Id("k")), default, [Line("above")], [Line("below")], null);
+        Assert.Equal((1, 1), (Count(node, ExtractOptions.Above), Count(node, ExtractOptions.Below)));
+    }
+
+    [Fact]
+    public void BindComments_keeps_the_comments_of_the_side_it_does_not_bind()
+    {
+        var atom = MiniEmit.Ident("x", new Comments().Add("x", below: Sequence.Create<IComment>(Line("below"))));
+        var bound = CommentsManager.BindComments(atom, [Line("new")], Traversal.PreOrderLeftRight, false, default);
+        Assert.Equal((1, 1), (bound[CommentPos.Above].Count, bound[CommentPos.Below]?.Count ?? 0));
     }
 
     [Fact]
