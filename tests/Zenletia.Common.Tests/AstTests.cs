@@ -42,6 +42,15 @@ public class AstTests
         Assert.Equal(2, commented[CommentPos.Below].Count);
     }
 
+    [Fact]
+    public void Comments_appended_above_an_atom_leave_its_below_comments()
+    {
+        var below = Sequence.Create<IComment>(LineComment.Emit("below", MiniLanguage.Instance));
+        IAst atom = MiniEmit.Ident("x", new Comments().Add("x", below: below));
+        var appended = (Ident)atom.AppendComments([LineComment.Emit("above", MiniLanguage.Instance)], CommentPos.Above, null);
+        Assert.Equal((1, 1), (appended[CommentPos.Above].Count, appended[CommentPos.Below].Count));
+    }
+
     private struct KindCategorizer : INodeCategorizer
     {
         public CategoryDefinition CategoryDefinition => 2;
