@@ -51,6 +51,23 @@ public class AstTests
         Assert.Equal((1, 1), (appended[CommentPos.Above].Count, appended[CommentPos.Below].Count));
     }
 
+    private sealed class CallFactory : IBuilderFactory<Call, CallBuilder>
+    {
+        public CallBuilder CreateBuilder(Call node = null) => new(node);
+    }
+
+    [Fact]
+    public void A_choice_builder_rebuilds_with_the_later_edits_of_its_slot_builder()
+    {
+        var choice = new ChoiceBuilder<Call, Block>(default);
+        var call = choice.GetBuilder1(new CallFactory());
+        call.Name = Id("f");
+        Assert.Equal("f", ((Call)choice.Build().Value).Name.Text);
+
+        call.Name = Id("g");
+        Assert.Equal("g", ((Call)choice.Build().Value).Name.Text);
+    }
+
     private struct KindCategorizer : INodeCategorizer
     {
         public CategoryDefinition CategoryDefinition => 2;
