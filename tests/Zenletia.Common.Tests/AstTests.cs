@@ -1,5 +1,6 @@
 using Zenletia.Common.AST;
 using Zenletia.Common.Tests.Language;
+using Zenletia.Parsers.Coco.Buffers;
 using static Zenletia.Common.Tests.SearchReplaceTests;
 
 namespace Zenletia.Common.Tests;
@@ -84,5 +85,49 @@ public class AstTests
 
         // The default categorizer puts the whole tree in its one category.
         Assert.Equal(6u, new MiniSourceBuilder(Sample()).ComputeSummary(new Compound.DefaultNodeCategorizer()).GetCategory(0).Count);
+    }
+
+    // Only call f hands category 1 to its children, and it has none; the other calls keep the
+    // category 0 they inherit.
+    [Fact]
+    public void Summary_gives_each_node_the_children_category_of_its_own_parent()
+    {
+        var summary = new MiniSourceBuilder(Sample()).ComputeSummary(new ChildrenCategorizer());
+        Assert.Equal((6u, 0u), (summary.GetCategory(0).Count, summary.GetCategory(1).Count));
+    }
+
+    private struct ChildrenCategorizer : INodeCategorizer
+    {
+        public CategoryDefinition CategoryDefinition => 2;
+        public void Categorize(ICompound node, ref CompoundCategory category)
+        {
+            if (node is Block)
+                category.CategoryIndex = 0;
+            else if (((Call)node).Name.Text == "f")
+                category.ChildrenCategoryIndex = 1;
+        }
+        public void Categorize(in AmbiguousLineInfo lineInfo, out LineCategory category) => category = new LineCategory(0, true);
+    }
+
+    private struct SavingCategorizer(CategoryDefinitionOptions options) : INodeCategorizer
+    {
+        public CategoryDefinition CategoryDefinition => new CategoryDefinition.Builder(2, 0, options);
+        public void Categorize(ICompound node, ref CompoundCategory category)
+        {
+            category.CategoryIndex = (byte)(node is Block ? 0 : 1);
+            category.Options = node is Call ? CompoundCategoryOptions.Save : CompoundCategoryOptions.None;
+        }
+        public void Categorize(in AmbiguousLineInfo lineInfo, out LineCategory category) => category = new LineCategory(0, true);
+    }
+
+    // The two bad lines of the text become error calls, saved only when the options say so.
+    [Theory]
+    [InlineData(CategoryDefinitionOptions.CategorizeAndSaveErrors, new[] { "print", null, null, "run" })]
+    [InlineData(CategoryDefinitionOptions.CategorizeErrors, new[] { "print", "run" })]
+    public void Summary_saves_error_nodes_only_when_the_options_ask(CategoryDefinitionOptions options, string[] names)
+    {
+        var source = new MiniParser().Parse("t.mini", new StringBuffer("print a 42\n7 x\nrun y\n"));
+        var summary = source.ComputeSummary(new SavingCategorizer(options));
+        Assert.Equal(names, summary.Items.Select(i => ((Call)i.Node).Name?.Text));
     }
 }
