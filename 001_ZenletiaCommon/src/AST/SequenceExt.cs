@@ -102,9 +102,7 @@ namespace Zenletia.Common.AST
                 sps[i] = convert2(seps[index2++]);
             }
             nodes[i] = convert1(items[index1]);
-            // Compares the absolute index2 with the count. When index2 is nonzero, a trailing
-            // separator may be skipped or read past the range.
-            if (index2 < count2) sps[i] = convert2(seps[index2]);
+            if (i < count2) sps[i] = convert2(seps[index2]);
             return Sequence<TItem2, TSep2>.Create(nodes, sps, true);
         }
 
