@@ -145,6 +145,7 @@ namespace Zenletia.Common.AST
 
         internal void InsertToIndex(int actualIndex, ImmutableArray<object> keys)
         {
+            if (keys.IsDefault) keys = ImmutableArray<object>.Empty;
             var indirectEntryIndex = GetIndirectIndex();
             // Shifts every stored position at or after actualIndex up by one before the new entry
             // is written, so the new entry itself is not shifted.
