@@ -130,4 +130,30 @@ public class AstTests
         var summary = source.ComputeSummary(new SavingCategorizer(options));
         Assert.Equal(names, summary.Items.Select(i => ((Call)i.Node).Name?.Text));
     }
+
+    private static string Text(ISequence seq) => string.Join(" ", Enumerable.Range(0, seq.Count).Select(i => ((Atom)seq[i])?.Text));
+
+    [Fact]
+    public void Separated_sequences_keep_one_separator_between_items()
+    {
+        SeparatorFactory<Ident>.NewSeparator ??= () => Id(",");
+        var abc = new[] { Id("a"), Id("b"), Id("c") }.ToSeq<Ident, Ident>();
+
+        var builder = abc.ToBuilder();
+        builder.RemoveAt(2);
+        Assert.Equal("a , b", Text(builder.Build()));
+
+        builder = Sequence.CreateBuilder<Ident, Ident>(0);
+        builder.AddRange(abc);
+        Assert.Equal("a , b , c", Text(builder.Build()));
+
+        builder = new[] { Id("a"), Id("d") }.ToSeq<Ident, Ident>().ToBuilder();
+        builder.Insert(1, new[] { Id("b"), Id("c") });
+        Assert.Equal("a , b , c , d", Text(builder.Build()));
+
+        Assert.Equal("a , b", Text(abc.Map(x => x.Text == "c" ? null : x)));
+        Assert.Equal("a , b , c", Text(new[] { Id("a"), Id("b"), Id("c") }.ToSeq(new[] { Id(","), Id(",") })));
+        Assert.Equal("a ; b", Text(new[] { "a", "b" }.ToSeq(Id(";"), 0, (_, t) => Id(t))));
+    }
+
 }
