@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using Zenletia.Common.AST;
 using Zenletia.Common.Tests.Language;
 using Zenletia.Parsers.Coco.Buffers;
@@ -156,4 +157,25 @@ public class AstTests
         Assert.Equal("a ; b", Text(new[] { "a", "b" }.ToSeq(Id(";"), 0, (_, t) => Id(t))));
     }
 
+    [Fact]
+    public void Sequence_builders_keep_keys_and_nested_builders_with_their_items()
+    {
+        var builder = new SequenceBuilder<Ident>(Sequence.Create(new[] { Id("a1"), Id("x"), Id("b1") }));
+        builder.CreateIndex(null, (id, _) => id.Text.Length == 2 ? ImmutableArray.Create<object>(id.Text[..1]) : default);
+        var other = new SequenceBuilder<Ident>(Sequence.Create(Id("c1"), Id("c2")));
+        other.CreateIndex(null, (id, _) => ImmutableArray.Create<object>(id.Text[..1]));
+        builder.Insert(1, other["c"]);
+        builder.Insert(0, Id("y"));
+        Assert.Equal(("b1", "c2"), (builder["b"].First.Item.Text, builder["c"].Last.Item.Text));
+
+        builder.Sort((x, y) => string.CompareOrdinal(y.Text, x.Text));
+        Assert.Equal(("a1", "c1"), (builder["a"].First.Item.Text, builder["c"].Last.Item.Text));
+        Assert.Equal("y x c2 c1 b1 a1", string.Join(" ", builder.Build().Select(i => i.Text)));
+
+        var calls = new SequenceBuilder<Call>();
+        calls.AddWithBuilder(new CallBuilder { Name = Id("g") });
+        calls.Add(new Call(Id("f")));
+        calls.Sort((x, y) => string.CompareOrdinal(x.Name.Text, y.Name.Text));
+        Assert.Equal("f g", string.Join(" ", calls.Build().Select(c => c.Name.Text)));
+    }
 }
