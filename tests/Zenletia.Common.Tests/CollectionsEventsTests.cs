@@ -59,4 +59,19 @@ public class CollectionsEventsTests
         storage.GetRef(y) += "!";
         Assert.Equal((x, "z", "y!"), (z, storage.Get(z), storage.Get(y)));
     }
+
+    [Fact]
+    public void ArrayList_in_stack_mode_counts_indexes_from_the_top()
+    {
+        static IEnumerable<string> XY() { yield return "x"; yield return "y"; }
+        var stack = new ArrayList<string>(true);
+        stack.Push("a");
+        stack.Push("b");
+        stack.Push("c");
+        stack.Insert(0, "d");
+        stack.RemoveRange(1, 2);
+        stack.InsertRange(1, XY());
+        Assert.Equal(new[] { "d", "x", "y", "a" }, stack);
+        Assert.Equal((0, 2), (stack.FindIndex(0, 4, s => s != "a"), stack.FindLastIndex(3, 4, s => s != "a")));
+    }
 }
