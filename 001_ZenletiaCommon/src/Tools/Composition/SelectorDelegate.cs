@@ -287,9 +287,9 @@ internal class SelectorOf2Delegate<TContext>
         IApplicableAstDelegate<TContext> a,
         IApplicableAstDelegate<TContext>? b) {
 
-        // The higher priority part goes into a. On equal priority the second argument goes first.
+        // The higher priority part goes into a. On equal priority the first argument goes first.
         // A null b always stays in b.
-        if (b is null || a.Priority > b.Priority) {
+        if (b is null || a.Priority >= b.Priority) {
             this.a = a;
             this.b = b;
         }
