@@ -31,6 +31,21 @@ public class CollectionsEventsTests
     }
 
     [Fact]
+    public void EventAggregator_delivers_through_a_kept_publisher_to_a_subscriber_after_the_last_one_left()
+    {
+        var events = new EventAggregator();
+        Sender a = new();
+        var got = new List<int>();
+        var toA = events.Publish<Ping>(a);
+        events.Unsubscribe(events.Subscribe<Ping>((s, v) => got.Add(-v), a));
+        events.Subscribe<Ping>((s, v) => got.Add(v), a);
+
+        toA.Handler?.Invoke(a, 1);
+
+        Assert.Equal(new[] { 1 }, got);
+    }
+
+    [Fact]
     public void ArrayList_MultiMap_and_Storage_keep_their_items()
     {
         var list = new ArrayList<int> { 1, 2, 4 };
