@@ -221,4 +221,24 @@ public class SearchReplaceTests
         new Searcher(provider.Provider).Execute(Sample(), Traversal.PreOrderLeftRight);
         Assert.Equal("f g h } k }", string.Join(" ", provider.Seen));
     }
+
+    [DelegateProviderRoot(0, MiniLanguage.CallType + 1)]
+    public sealed class OwnRootProvider : DelegateProviderBase<SearchState>
+    {
+        public OwnRootProvider() : base(MiniLanguage.Instance) { }
+        public readonly List<string> Seen = new();
+
+        [DelegateRequest(0, MiniLanguage.CallType, VisitorRequest.Visit)]
+        private void OnCall() { }
+
+        protected override IAstDelegate<SearchState> CreateDelegate(int extent, int astKind, VisitorRequest request) => Spec.New<Call>(c => Seen.Add(c.Name.Text));
+    }
+
+    [Fact]
+    public void DelegateProviderBase_makes_the_delegates_of_a_provider_that_is_its_own_root()
+    {
+        var provider = new OwnRootProvider();
+        new Searcher(provider.Provider).Execute(Sample(), Traversal.PreOrderLeftRight);
+        Assert.Equal("f g h k", string.Join(" ", provider.Seen));
+    }
 }
