@@ -241,4 +241,21 @@ public class SearchReplaceTests
         new Searcher(provider.Provider).Execute(Sample(), Traversal.PreOrderLeftRight);
         Assert.Equal("f g h k", string.Join(" ", provider.Seen));
     }
+
+    public sealed class Named(Type delegator) : IWellKnownDelegate
+    {
+        public Type Delegator { get; } = delegator;
+    }
+
+    [Fact]
+    public void TypeDelegateProvider_finds_delegates_of_generic_definitions_and_open_generic_interfaces()
+    {
+        Named list = new(typeof(List<>)), enumerable = new(typeof(System.Collections.IEnumerable)), comparable = new(typeof(IComparable<>));
+        var provider = new TypeDelegateProvider<Named>(new[] { list, enumerable, comparable });
+
+        Assert.Same(list, provider.GetDelegate(typeof(List<int>)));
+        Assert.Same(list, provider.GetDelegate(typeof(List<int>)));
+        Assert.Same(list, provider.GetDelegate(typeof(List<string>)));
+        Assert.Same(comparable, provider.GetDelegate(typeof(Version)));
+    }
 }
