@@ -58,6 +58,26 @@ public class RulePackTests
     }
 
     [Export("mini", typeof(IExtensibleAstDelegate))]
+    public sealed class LowTwin : SearchAstDelegate<Call, NamesContext>
+    {
+        public override int Priority => 1;
+        protected override void Visit(Call node, NamesContext ctx) => ctx.Names.Add(node.Name.Text + "'");
+    }
+
+    [Export("mini", typeof(IExtensibleAstDelegate))]
+    [ExportMetadata("RequiredTraversal", Traversal.PostOrderLeftRight)]
+    public sealed class RenameHToY : ReplaceAstDelegate<Ident, Ident, ReplaceContext>
+    {
+        public override int Priority => 0;
+        protected override bool IsApplicable(Ident node, ReplaceContext context) => node.Text == "h";
+        protected override bool Replace(Ident node, ReplaceContext ctx, out Ident result)
+        {
+            result = Id("y");
+            return true;
+        }
+    }
+
+    [Export("mini", typeof(IExtensibleAstDelegate))]
     public sealed class UpperCalls : PostfixTransformAstDelegate<Call, PostfixTransformContext>
     {
         public override int Priority => 0;
@@ -148,6 +168,18 @@ public class RulePackTests
         var ctx = new NamesContext();
         Visitors(typeof(Low), typeof(High), typeof(RenameH)).GetCollector<NamesContext>("mini").Execute(new MiniSourceBuilder(Sample()), ctx);
         Assert.Equal("F f G g H h K k", string.Join(" ", ctx.Names));
+    }
+
+    [Fact]
+    public void Rules_of_equal_priority_keep_their_registration_order()
+    {
+        var ctx = new NamesContext();
+        Visitors(typeof(Low), typeof(LowTwin)).GetCollector<NamesContext>("mini").Execute(new MiniSourceBuilder(Sample()), ctx);
+        Assert.Equal("f f' g g' h h' k k'", string.Join(" ", ctx.Names));
+
+        var replaced = new ReplaceContext(null);
+        Assert.True(Visitors(typeof(RenameH), typeof(RenameHToY)).GetReplacer<ReplaceContext>("mini").Execute(new MiniSourceBuilder(Sample()).ToSource(), replaced, true));
+        Assert.Equal("f a g b z c k", Atoms(replaced.CurrentItem.SourceBuilder.Root));
     }
 
     [Fact]
