@@ -183,6 +183,14 @@ public class RulePackTests
     }
 
     [Fact]
+    public void TransformationVisitors_keep_a_transformer_and_a_collector_of_one_context_apart()
+    {
+        var visitors = Visitors(typeof(TopDownBlocks), typeof(TopDownCalls));
+        Assert.IsType<TopDownTransformer<PrefixTransformContext>>(visitors.GetTopDownTransformer<PrefixTransformContext>("mini"));
+        Assert.IsType<Collector<PrefixTransformContext>>(visitors.GetCollector<PrefixTransformContext>("mini"));
+    }
+
+    [Fact]
     public void BottomUpTransformer_builds_a_new_tree_from_the_children_results()
     {
         var ctx = new PostfixTransformContext(null);
