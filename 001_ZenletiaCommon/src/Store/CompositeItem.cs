@@ -151,10 +151,9 @@ public partial class CompositeItem : ConsumerContainer
         private async Task<ItemRef<IAstSource>> UpdatePartAsync(UniqueId prevId, AstSource newSource, ExceptionHandler exceptionHandler, CancellationToken cancellationToken)
         {
             var itemRef = new ItemRef<IAstSource>(newSource.Id);
-            // The operation is queued before the store finishes, so the builder counts as modified
-            // even if the store later fails.
-            AddOperation(new Operation() { kind = OpKind.Update, relatedId = prevId, itemRef = itemRef });
+            // The operation is queued after the store, so a failed store records nothing.
             await repo.StoreAsync(prevId, newSource, ItemFlags.FixedRelations, null, out _, exceptionHandler, cancellationToken).ConfigureAwait(false);
+            AddOperation(new Operation() { kind = OpKind.Update, relatedId = prevId, itemRef = itemRef });
             return itemRef;
         }
         protected override Task UpdateAsync(UniqueId prevId, RepositoryItemBuilder updatedItem, ExceptionHandler exceptionHandler, CancellationToken cancellationToken) => UpdatePartAsync(prevId, (AstSourceBuilder)updatedItem, exceptionHandler, cancellationToken);
@@ -186,7 +185,7 @@ public partial class CompositeItem : ConsumerContainer
             }
             else builder = [];
 
-            MultiMap<UniqueId, ItemRef<IAstSource>> inserts = null;
+            MultiMap<int, ItemRef<IAstSource>> inserts = null;
             bool delete = false;
 
             foreach (var op in operations)
@@ -202,7 +201,7 @@ public partial class CompositeItem : ConsumerContainer
                             map.Add(op.itemRef.Id, i++);
                             break;
                         case OpKind.Insert:
-                            (inserts ??= []).Add(builder[map[op.relatedId]].Id, op.itemRef);
+                            (inserts ??= []).Add(map[op.relatedId], op.itemRef);
                             break;
                         case OpKind.Update:
                             builder[map[op.relatedId]] = op.itemRef;
@@ -235,9 +234,9 @@ public partial class CompositeItem : ConsumerContainer
                 {
                     var itemRef = builder[i];
                     if (itemRef.IsDefault) builder.RemoveAt(i);
-                    else if (inserts != null)
+                    if (inserts != null)
                     {
-                        foreach (ItemRef<IAstSource> insertItem in inserts.TryGetValue(itemRef.Id, out bool _)) builder.Insert(i, insertItem);
+                        foreach (ItemRef<IAstSource> insertItem in inserts.TryGetValue(i, out bool _)) builder.Insert(i, insertItem);
                     }
                 }
             }
