@@ -32,6 +32,32 @@ public sealed class CompositeItemTests : IDisposable
             Assert.Equal(["p1", "p2"], parts.Select(p => p.GetItemName()));
         }
     }
+
+    [Fact]
+    public async Task PartsInsertedBeforeAnUpdatedOrRemovedPartAreKept()
+    {
+        using (var repo = Open())
+        {
+            var builder = new CompositeItem.Builder("whole", repo);
+            var p2 = new MiniParser().Parse("p2.mini", new MemoryStream("// note"u8.ToArray()));
+            await builder.AddPartAsync(new PartSource("p1"));
+            var p2Ref = await builder.AddPartAsync(p2);
+            var p3Ref = await builder.AddPartAsync(new PartSource("p3"));
+            await builder.InsertPartAsync(p2Ref, new PartSource("x2"));
+            await builder.InsertPartAsync(p3Ref, new PartSource("x3"));
+            var edit = p2.ToBuilder();
+            edit.Root = new Block();
+            await builder.UpdatePartAsync(p2Ref.Id, edit);
+            builder.RemovePart(p3Ref);
+            await repo.StoreAsync(await builder.BuildAsync());
+        }
+        using (var repo = Open())
+        {
+            var whole = (CompositeItem)repo.RetrieveStored("whole");
+            var parts = await Task.WhenAll(whole.ListParts());
+            Assert.Equal(["p1", "x2", "p2.mini", "x3"], parts.Select(p => p.GetItemName()));
+        }
+    }
 }
 
 /// <summary>
