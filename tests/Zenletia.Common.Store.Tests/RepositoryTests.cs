@@ -93,6 +93,26 @@ public sealed class RepositoryTests : IDisposable
         Assert.Equal(("one", "two"), (first.Data, second.Data));
         Assert.NotEqual(first.Id, second.Id);
     }
+
+    [Fact]
+    public void KeysOfAReplacedFileAreRefreshedAndStillMatch()
+    {
+        var path = Path.Combine(folder, "Note.txt");
+        var link = Path.Combine(folder, "NOTE.txt");
+        File.WriteAllText(path, "one");
+        File.CreateSymbolicLink(link, path);
+        using var repo = Open();
+        var store = FileSystemItemSourceStore.Instance;
+        IEqualityComparer<ItemKey.Token> comparer = ItemKey.Token.Comparer.Instance;
+        ItemKey.Token key = new(path, store, ItemKeyFlags.Existent), linkKey = new(link, store, ItemKeyFlags.Existent);
+        Assert.True(comparer.Equals(key, linkKey));
+        // The identities cached above are older than the next look-ups, which see a new file.
+        Thread.Sleep(1);
+        File.WriteAllText(path + ".new", "two");
+        File.Move(path + ".new", path, true);
+        var compare = Task.Run(() => key.SameConcreteItem(link) && comparer.Equals(linkKey, new(path, store, ItemKeyFlags.Existent)));
+        Assert.True(compare.Wait(TimeSpan.FromSeconds(10)) && compare.Result);
+    }
 }
 
 /// <summary>
