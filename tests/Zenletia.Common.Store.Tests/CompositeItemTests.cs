@@ -58,6 +58,21 @@ public sealed class CompositeItemTests : IDisposable
             Assert.Equal(["p1", "x2", "p2.mini", "x3"], parts.Select(p => p.GetItemName()));
         }
     }
+
+    [Fact]
+    public async Task LatestRefsToAPartLoadItByItsId()
+    {
+        using var repo = Open();
+        var builder = new CompositeItem.Builder("whole", repo);
+        var p1 = await builder.AddPartAsync(new PartSource("p1"));
+        var whole = (CompositeItem)await builder.BuildAsync();
+        var latest = new ItemRef(new LatestAccessor(whole, 0));
+        latest.Load(repo, null, null, default);
+        IRefProxy proxy = new ItemRef(new LatestAccessor(whole, 0));
+        await ((ItemRef)proxy).LoadAsync(proxy, repo, null, null, default);
+        Assert.Equal((p1.Id, p1.Id), (latest.Id, ((ItemRef)proxy).Id));
+        Assert.Equal("p1", latest.GetItem<IAstSource>(null, default).GetItemName());
+    }
 }
 
 /// <summary>
