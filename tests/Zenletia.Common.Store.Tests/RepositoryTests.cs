@@ -1,5 +1,6 @@
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
+using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using Miberia.Common.Store;
 using Zenletia.Common.Store;
@@ -92,6 +93,19 @@ public sealed class RepositoryTests : IDisposable
         var second = (RepositoryItem<string>)repo.Retrieve(path);
         Assert.Equal(("one", "two"), (first.Data, second.Data));
         Assert.NotEqual(first.Id, second.Id);
+    }
+
+    // The host's default encoding is taken only for a source that is not UTF-8.
+    [Fact]
+    public void SourceFallsBackToTheHostsDefaultEncoding()
+    {
+        string utf8 = Path.Combine(folder, "utf8.mini"), latin1 = Path.Combine(folder, "latin1.mini");
+        File.WriteAllBytes(utf8, Encoding.UTF8.GetBytes("// café"));
+        File.WriteAllBytes(latin1, Encoding.Latin1.GetBytes("// café"));
+        using var repo = Open();
+        using var host = new LoaderHost(ItemMetadata.Empty.Add(new Loader.DefaultEncoding(Encoding.Latin1)));
+        var sources = new[] { utf8, latin1 }.Select(path => (MiniSource)repo.Retrieve(path, host: host));
+        Assert.Equal(["utf-8", "iso-8859-1"], sources.Select(source => source.Encoding.WebName));
     }
 
     [Fact]
