@@ -21,7 +21,7 @@ namespace Zenletia.Common.Tools
         }
         public void Execute<T>(T ast, Traversal traversal) where T : class, IAst
         {
-            this.Execute<T>(ast, traversal, default);
+            this.Execute<T>(ast, traversal, CreateDefaultState());
         }
 
         /// <summary>
