@@ -50,12 +50,13 @@ namespace Zenletia.Common.Tools.Parser
         /// Returns a builder rather than a set so more entries can be chained before the implicit
         /// conversion; entries for keys present on both sides are concatenated, not deduplicated.
         /// </summary>
-        public static Builder operator +(FollowSet left, FollowSet right) => new Builder(left.set.ToBuilder()) { right };
+        public static Builder operator +(FollowSet left, FollowSet right) => new Builder(left.set?.ToBuilder()) { right };
         public static Builder operator -(FollowSet left, FollowSet right)
         {
-            Builder result = new Builder(left.set.ToBuilder());
+            Builder result = new Builder(left.set?.ToBuilder());
             // Removes whole keys of the right operand, regardless of their rule lists.
-            result.Remove(right.set.Keys);
+            if (right.set is not null)
+                result.Remove(right.set.Keys);
             return result;
         }
         /// <summary>
@@ -64,6 +65,8 @@ namespace Zenletia.Common.Tools.Parser
         /// </summary>
         public static FollowSet operator &(FollowSet left, FollowSet right)
         {
+            if (left.set is null || right.set is null)
+                return new FollowSet(ImmutableDictionary<int, ImmutableArray<SetData>>.Empty);
             ImmutableDictionary<int, ImmutableArray<SetData>>.Builder? builder = null;
             int count;
             foreach (KeyValuePair<int, ImmutableArray<SetData>> pair in left.set)
@@ -167,9 +170,9 @@ namespace Zenletia.Common.Tools.Parser
                 {
                     // Reuses the other set's contents as the starting point; it is treated as
                     // immutable, so later adds do not alter it.
-                    builder = set.set.ToBuilder();
+                    builder = set.set?.ToBuilder();
                 }
-                else
+                else if (set.set is not null)
                 {
                     ImmutableDictionary<int, ImmutableArray<SetData>>.Builder builder = GetBuilder();
                     foreach (KeyValuePair<int, ImmutableArray<SetData>> item in set.set)
