@@ -822,12 +822,19 @@ namespace Zenletia.Parsers.Coco.Buffers
                         var nextChar = GetChar();
                         if (nextChar == EOF) break;
                         peekedChars[count++] = (char)nextChar;
+                        if (pendingWidth > 0 && len-- > 0)
+                        {
+                            peekedChars[count++] = (char)lowSurrogate;
+                            bbPos += pendingWidth;
+                            pendingWidth = 0;
+                        }
                     }
                     catch (DecoderFallbackException) when (TryChangeEncoding(out var buffer))
                     {
                         return buffer.Peek(len, peekedChars);
                     }
                 }
+                pendingWidth = 0;
                 Pos = store;
                 // Re-reading restores the pending low surrogate state that restoring Pos cleared.
                 if (pendingHighSurrogate) Read();
