@@ -859,6 +859,7 @@ namespace Zenletia.Parsers.Coco.Buffers
                 if (begin < bbStart && end > bbStart + bbLen && !stream.CanSeek)
                     throw new InvalidOperationException("Can't get buffer slice outside of buffer based on nonseekable streams");
                 int len = end - begin, oldBbPos = Pos;
+                var pendingHighSurrogate = pendingWidth > 0;
                 Pos = begin;
                 while (len > 0)
                 {
@@ -879,7 +880,10 @@ namespace Zenletia.Parsers.Coco.Buffers
                     len -= d;
                 }
                 // The read position is restored after slicing.
+                pendingWidth = 0;
                 Pos = oldBbPos;
+                // Re-reading restores the pending low surrogate state that restoring Pos cleared.
+                if (pendingHighSurrogate) Read();
             }
 
             public override void Reset() => Pos = startPosition;
