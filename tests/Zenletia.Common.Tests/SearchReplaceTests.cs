@@ -154,6 +154,18 @@ public class SearchReplaceTests
     }
 
     [Fact]
+    public void SearchState_takes_a_token_cancelled_before_or_after_the_walk()
+    {
+        using var cts = new CancellationTokenSource();
+        var idents = 0;
+        var searcher = new Searcher<SearchState> { Spec = Spec.New<Ident, SearchState>((i, s) => idents++) };
+        searcher.Execute(Sample(), Traversal.PreOrderLeftRight, new SearchState { CancellationToken = cts.Token });
+        cts.Cancel();
+        Assert.Equal(7, idents);
+        searcher.Execute(Sample(), Traversal.PreOrderLeftRight, new SearchState { CancellationToken = cts.Token });
+    }
+
+    [Fact]
     public void ReplaceState_gives_parents_and_serves_again_after_a_failed_walk()
     {
         var state = new ReplaceState();
