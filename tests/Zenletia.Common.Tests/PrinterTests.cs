@@ -62,6 +62,17 @@ public class PrinterTests
         Assert.Equal("go alpha beta gamma delta stop", string.Join(" ", text.Split((char[])[' ', '\n'], StringSplitOptions.RemoveEmptyEntries)));
     }
 
+    // A comment is never broken, so a long line that can break only before its middle breaks
+    // there.
+    [Fact]
+    public void LongLinesAreBrokenBeforeTheMiddle()
+    {
+        var source = new MiniParser().Parse("t.mini", new StringBuffer("go alpha beta /* a long remark here */"));
+        var lines = Print((p, w) => p.Print(source.Root, w, PrettyPrinterOptions.Spaced(4, 4, "\n", maxLineLength: 16))).Split('\n');
+
+        Assert.Equal(("go alpha", 2), (lines[0], lines.Length));
+    }
+
     private static Block Sample(params string[] args)
         => new(new Call(MiniEmit.Ident("go"), args.Select(a => (IAst)MiniEmit.Ident(a)).ToArray()), new Call(MiniEmit.Ident("stop")));
 
