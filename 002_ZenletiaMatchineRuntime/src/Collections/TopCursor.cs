@@ -36,9 +36,9 @@ namespace Zenletia.Matchine.Runtime.Collections
 
         [EditorBrowsable(EditorBrowsableState.Never)]
         public void MoveEnd() {
-            // EndIndex is int.MaxValue, so this puts the cursor at the largest index and clears
+            // EndIndex is int.MaxValue, so this steps through the data to the last item and clears
             // Value.
-            index = EndIndex - 1;
+            while(MoveNext()) { }
             Value = default;
         }
 
