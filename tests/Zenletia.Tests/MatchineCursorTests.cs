@@ -95,6 +95,21 @@ public class MatchineCursorTests
         cr.c.Sync();
         Assert.Equal(2, cr.c.Index);
         Assert.False(cr.c.MoveNext());
+
+        // Open-ended data: the parent stops on the last item that exists.
+        var cl = default(CursorForFragment<int>);
+        Lazy(3).ToFragment().MλAlloc(ref cl);
+        cl.c.MoveNext();
+        cl.c.CreateFragment().SyncParentAtEnd();
+        cl.c.Sync();
+        Assert.Equal(2, cl.c.Index);
+        var ct = default(CursorForString);
+        "abc".MλAlloc(ref ct);
+        ct.c.MoveNext();
+        ct.c.CreateFragment().SyncParentAtEnd();
+        ct.c.Sync();
+        Assert.Equal(2, ct.c.Index);
+        Assert.False(ct.c.MoveNext());
     }
 
     [Fact]
