@@ -77,5 +77,12 @@ public class MatchineRuleTests
         Assert.Equal("abc", new string(items.Select(i => i.value).ToArray()));
         items[1].value = 'x';
         Assert.Equal("ax", ((ISchematizer)new Schematizer2()).CloneAndReplace("ab", items[1]));
+
+        // The items passed back start with the count header, which is skipped.
+        var numbers = new List<int> { 5, 6 };
+        var numberItems = new Schematizer().Schematize<int>(numbers).ToList();
+        numberItems[2].value = 7;
+        Assert.Equal(new[] { 5, 7 }, (List<int>)new Schematizer1<int>().CloneAndReplace(numbers, numberItems));
+        Assert.Equal(new[] { 5, 6 }, numbers);
     }
 }
