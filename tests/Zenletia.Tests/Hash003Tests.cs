@@ -68,4 +68,22 @@ public class Hash003Tests
         Assert.True(Number.TryParse(text, out ulong parsed, @base, charSet));
         Assert.Equal(number, parsed);
     }
+
+    [Fact]
+    public void NumberPadsWithTheCharsetZeroAndRejectsWhatDoesNotFit()
+    {
+        var text = Number.ToText(5UL, new StringBuilder(), 94, 3, Number.CharSet.Printable94).ToString();
+        Assert.Equal("!!&", text);
+        Assert.True(Number.TryParse(text, out ulong parsed, 94, Number.CharSet.Printable94));
+        Assert.Equal(5UL, parsed);
+        Assert.Throws<ArgumentException>(() => Number.ToText(12345UL, new char[8].AsSpan(0, 2)));
+
+        Assert.True(Number.TryParse("018446744073709551615", out parsed));
+        Assert.Equal(ulong.MaxValue, parsed);
+        Assert.False(Number.TryParse("18446744073709551616", out _));
+        Assert.False(Number.TryParse("100000000000000000000", out _));
+        Assert.True(Number.TryParse("0ffffffffffffffff", out parsed, 16));
+        Assert.Equal(ulong.MaxValue, parsed);
+        Assert.False(Number.TryParse("10000000000000000", out _, 16));
+    }
 }
