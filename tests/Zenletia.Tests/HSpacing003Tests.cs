@@ -1,3 +1,4 @@
+using Miberia.Common.Text;
 using Zenletia.Common.AST;
 using static Zenletia.Common.AST.HSpace;
 
@@ -25,5 +26,30 @@ public class HSpacing003Tests
     public void ColumnFollowsTheGivenPairs(HSpace[] spaces, int column, int startPos, int len, int expected)
     {
         Assert.Equal(expected, HSpacing.Create(spaces).GetColumn(column, 4, 4, startPos, len));
+    }
+
+    [Fact]
+    public void FactoryKeepsTabsAndRestartsAfterALineBreak()
+    {
+        var factory = new HSpacingFactory();
+        factory.AddSpaces(3);
+        factory.Append("\n  ", new EolFinder(true, true, '\n'));
+        Assert.Equal("∙∙", factory.Create().ToString());
+
+        factory.Reset();
+        factory.AddTabs(3);
+        factory.Unindent(1, 4);
+        Assert.Equal("→→", factory.Create().ToString());
+
+        factory.Reset();
+        factory.Indent(2);
+        factory.AddTabs(1);
+        factory.Unindent(1, 4);
+        factory.Unindent(1, 4);
+        Assert.Equal("↔", factory.Create().ToString());
+
+        // Three tabs cut back to eight columns keep two of them as tabs; one column keeps none.
+        Assert.Equal("→→", HSpacingFactory.Adjust(HSpacing.Create(Space8), HSpacing.Create(Space4), HSpacing.Create(Tab3), factory, 2, 4).ToString());
+        Assert.Same(HSpacingFactory.Empty, HSpacingFactory.Adjust(HSpacing.Create(Space9), HSpacing.Create(Space1), HSpacing.Create(Tab2, Space1), factory, 2, 4));
     }
 }
