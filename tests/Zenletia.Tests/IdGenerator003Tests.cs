@@ -45,6 +45,17 @@ public class IdGenerator003Tests
     }
 
     [Fact]
+    public void OverlongControlFileIsReinitializedOnlyOnce()
+    {
+        var folder = Config.Settings[typeof(SingleMachineUserIdGeneratorFactory).FullName + ".ControlFolder"];
+        File.WriteAllBytes(Path.Combine(folder, "4.smid2"), new byte[20]);
+        File.WriteAllBytes(Path.Combine(folder, "4.suid2"), new byte[20]);
+        var a = IdGeneratorFactory.Instance.Create(4, 10, false);
+        var b = IdGeneratorFactory.Instance.Create(4, 10, false);
+        Assert.NotEqual(a.GetId(), b.GetId());
+    }
+
+    [Fact]
     public void RefreshableIdsStayUniqueAcrossBlocksAndThreads()
     {
         var a = IdGeneratorFactory.Instance.Create(3, 7, true);
