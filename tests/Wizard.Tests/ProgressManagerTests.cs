@@ -65,6 +65,23 @@ public class ProgressManagerTests
     }
 
     [Fact]
+    public void AbortNotifiesAndARestartedRunFinishes()
+    {
+        var vm = new ProgressManagerViewModel(_events);
+        var changed = new List<string>();
+        vm.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+        vm.SetupProgress(Script);
+        vm.Start();
+        changed.Clear();
+        vm.TransformationProcessCallback.Report(new TaskProgressData { State = State.Aborted });
+        Assert.Equal(new[] { "HasFinished" }, changed);
+        vm.Start();
+        Assert.False(vm.HasFinished);
+        vm.TransformationProcessCallback.Report(new TaskProgressData { State = State.ProcessProgress, Message = "Save", InProjectFinished = true });
+        Assert.Equal(new[] { EventType.Started, EventType.Started, EventType.Finished }, _published);
+    }
+
+    [Fact]
     public void PhaseReachesFullProgressWhenItsTaskFinishes()
     {
         var vm = new AdvanceProgressManagerViewModel(_events);
