@@ -68,6 +68,9 @@ public class ConfigPropertyTests
         var changed = new List<string>();
         second.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
         Assert.Equal("", property.Value);
+        var element = new XElement("mode", "x");
+        property.ExportValue(element);
+        Assert.Equal("", element.Value);
         second.Checked = true;
         Assert.Equal(new[] { "Checked" }, changed);
         var attribute = new XAttribute("mode", "");
