@@ -20,7 +20,7 @@ public class ParserTests
         yield return ["utf8 without bom", new Func<string, MiniParser, MiniSource>((t, p) => p.Parse("t.mini", new MemoryStream(Encoding.UTF8.GetBytes(t))))];
     }
 
-    // Job 14: the tree, each atom's place through the locator token, and the comments on atoms.
+    // The tree, each atom's place through the locator token, and the comments on atoms.
     [Theory]
     [MemberData(nameof(Buffers))]
     public void ParsesStatementsWithLocationsAndComments(string _, Func<string, MiniParser, MiniSource> parse)
@@ -37,7 +37,7 @@ public class ParserTests
         Assert.Equal(" now ", ((BlockComment)((Atom)calls[1].Args.Last)[CommentPos.Right].First)[0].Text);
     }
 
-    // Job 14: a bad line gives errors with their places, and the next lines are still parsed.
+    // A bad line gives errors with their places, and the next lines are still parsed.
     [Fact]
     public void SyntaxErrorIsReportedAndParsingGoesOn()
     {

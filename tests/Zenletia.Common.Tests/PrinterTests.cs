@@ -17,7 +17,7 @@ public class PrinterTests
         return output.ToString();
     }
 
-    // Job 15: a parsed text prints back as it was, spacing and comments included (the printer
+    // A parsed text prints back as it was, spacing and comments included (the printer
     // ends the last line without a line break).
     [Theory]
     [InlineData("print a b\nrun x")]
@@ -30,7 +30,7 @@ public class PrinterTests
         Assert.Equal(text, Print((p, w) => p.Print(source, w, Options)));
     }
 
-    // Job 15: a tree made with builders prints with the template's layout.
+    // A tree made with builders prints with the template's layout.
     [Fact]
     public void BuiltTreePrintsWithTemplateLayout()
     {
