@@ -4,23 +4,23 @@ using Zenletia.Common.AST;
 
 namespace Zenletia.Tests;
 
-public class IdGenerator003Tests
+public class IdGeneratorTests
 {
     /// <summary>
     /// Config.Settings can be set once per process: it points the id control files to a fresh
     /// folder and holds the values the Config test reads.
     /// </summary>
-    static IdGenerator003Tests()
+    static IdGeneratorTests()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
         var settings = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
         {
             [typeof(SingleMachineIdGeneratorFactory).FullName + ".ControlFolder"] = folder,
             [typeof(SingleMachineUserIdGeneratorFactory).FullName + ".ControlFolder"] = folder,
-            [typeof(IdGenerator003Tests).FullName + ".Size"] = "42",
-            [typeof(IdGenerator003Tests).FullName + ".On"] = "true",
-            [typeof(IdGenerator003Tests).FullName + ".Name"] = "zen",
-            [typeof(IdGenerator003Tests).FullName + ".Bad"] = "x",
+            [typeof(IdGeneratorTests).FullName + ".Size"] = "42",
+            [typeof(IdGeneratorTests).FullName + ".On"] = "true",
+            [typeof(IdGeneratorTests).FullName + ".Name"] = "zen",
+            [typeof(IdGeneratorTests).FullName + ".Bad"] = "x",
         }).Build();
         lock (typeof(Config))
             if (Config.Settings == null)
@@ -68,11 +68,11 @@ public class IdGenerator003Tests
     [Fact]
     public void ConfigReadsTypedValuesOrDefaults()
     {
-        Assert.Equal(42, Config.GetValue<IdGenerator003Tests>("Size", 1));
-        Assert.Equal(1, Config.GetValue<IdGenerator003Tests>("Bad", 1));
-        Assert.True(Config.GetValue<IdGenerator003Tests>("On", false));
-        Assert.Equal("zen", Config.GetValue<IdGenerator003Tests>("Name", "none"));
-        Assert.Equal("none", Config.GetValue<IdGenerator003Tests>("Missing", "none"));
-        Assert.Equal(42L, Config.GetValue(typeof(IdGenerator003Tests), "Size", 0L, long.TryParse));
+        Assert.Equal(42, Config.GetValue<IdGeneratorTests>("Size", 1));
+        Assert.Equal(1, Config.GetValue<IdGeneratorTests>("Bad", 1));
+        Assert.True(Config.GetValue<IdGeneratorTests>("On", false));
+        Assert.Equal("zen", Config.GetValue<IdGeneratorTests>("Name", "none"));
+        Assert.Equal("none", Config.GetValue<IdGeneratorTests>("Missing", "none"));
+        Assert.Equal(42L, Config.GetValue(typeof(IdGeneratorTests), "Size", 0L, long.TryParse));
     }
 }

@@ -2,7 +2,7 @@ using Miberia.Common.IO;
 
 namespace Zenletia.Tests;
 
-public class FileSystem003Tests
+public class FileSystemTests
 {
     private static readonly FileSystem Fs = FileSystem.GetInstance();
 

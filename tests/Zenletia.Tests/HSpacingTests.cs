@@ -4,7 +4,7 @@ using static Zenletia.Common.AST.HSpace;
 
 namespace Zenletia.Tests;
 
-public class HSpacing003Tests
+public class HSpacingTests
 {
     [Fact]
     public void SpaceTabSpaceIsFiveWide()

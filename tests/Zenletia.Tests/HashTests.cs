@@ -6,7 +6,7 @@ using Version = Miberia.Common.Hash.NameBasedGuidGenerator.Version;
 
 namespace Zenletia.Tests;
 
-public class Hash003Tests
+public class HashTests
 {
     private static readonly Guid Dns = new("6ba7b810-9dad-11d1-80b4-00c04fd430c8");
 

@@ -5,7 +5,7 @@ using Zenletia.Common.Text;
 
 namespace Zenletia.Tests;
 
-public class Text003Tests
+public class TextTests
 {
     [Theory]
     [InlineData(true, true, "\n", "a\r\nb", false, 0, 1, 2)]
