@@ -21,9 +21,9 @@ namespace Zenletia.Common.AST
                     // is 0, the loop breaks and the comment node itself is located.
                     while (--i >= 0)
                     {
-                        uint line = bc[i].Serial;
-                        if (line != 0)
-                            return locator.GetLocation(line, out loc);
+                        uint serial = bc[i].Serial;
+                        if (serial != 0)
+                            return locator.GetLocation(serial, out loc);
                     }
 
                     break;

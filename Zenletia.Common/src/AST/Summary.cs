@@ -107,8 +107,8 @@ internal struct Summarizer<TCategorizer> : INavigatorDelegate3<SummarizerEntry>,
         {
             // With CategorizeAndSaveErrors, the error node may be saved with lines. Extra 243
             // marks it, so its size is also charged to the error category.
-            bool doNotCatGoryzeChildren = categoryDefinition.Options == CategoryDefinitionOptions.CategorizeAndSaveErrors;
-            bool categorizeError = doNotCatGoryzeChildren || categoryDefinition.Options == CategoryDefinitionOptions.CategorizeErrors;
+            bool saveErrors = categoryDefinition.Options == CategoryDefinitionOptions.CategorizeAndSaveErrors;
+            bool categorizeError = saveErrors || categoryDefinition.Options == CategoryDefinitionOptions.CategorizeErrors;
             if (categorizeError)
             {
                 SetCategory(node, ref stackData, errorCategoryIndex);
@@ -116,7 +116,7 @@ internal struct Summarizer<TCategorizer> : INavigatorDelegate3<SummarizerEntry>,
                 // Any SavedIndex above the mask has the line flag set together with a nonzero
                 // slot. That slot opens an item-line accumulator, which is closed again in
                 // SaveItem in LIFO order.
-                if (doNotCatGoryzeChildren)
+                if (saveErrors)
                 {
                     if (stackData.SavedIndex > SaveWithLinesMask)
                         SetupItemLines();
@@ -215,11 +215,11 @@ internal struct Summarizer<TCategorizer> : INavigatorDelegate3<SummarizerEntry>,
         else
             UpdateCategories(stackData.CategoryIndex, ref classData, selfSize);
 
-        ref var @new = ref navigator.GetOwner(ref entry, out bool hasParent);
+        ref var owner = ref navigator.GetOwner(ref entry, out bool hasParent);
         // If top node and does not have parent -> not in foreach
         if (hasParent) // Nested
         {
-            ref var data = ref @new.Data;
+            ref var data = ref owner.Data;
             data.InnerSize += selfSize + stackData.InnerSize;
             data.InnerCount += stackData.InnerCount + 1;
 
@@ -600,14 +600,14 @@ internal struct Summarizer<TCategorizer> : INavigatorDelegate3<SummarizerEntry>,
         var text = atom.Text;
         uint charCount = (uint)text.Length;
 
-        ref var @new = ref navigator.GetOwner(stackIndex, out bool someData);
-        @new.Data.SelfSize += charCount; // Add size to node
+        ref var owner = ref navigator.GetOwner(stackIndex, out bool hasParent);
+        owner.Data.SelfSize += charCount; // Add size to node
 
         if (atom.GetLocation(locator, out FullLocation loc))
         {
             if (loc.Line == loc.Line2)
                 // All Atom info in a single line
-                SaveLineInfo(loc.Line, charCount, @new.Data.CategoryIndex);
+                SaveLineInfo(loc.Line, charCount, owner.Data.CategoryIndex);
             else
             {
                 var lf = services.EolFinder;
@@ -619,7 +619,7 @@ internal struct Summarizer<TCategorizer> : INavigatorDelegate3<SummarizerEntry>,
                     // segment including the EOL. For example, start 0 with an EOL at 4 of length 2
                     // gives 6. Text after the last EOL is not recorded.
                     charCount = (uint)(- start + (start = eolIndex + eolLength));
-                    SaveLineInfo(line, charCount, @new.Data.CategoryIndex);
+                    SaveLineInfo(line, charCount, owner.Data.CategoryIndex);
                     line++;
                     count -= (int)charCount;
                 }
