@@ -105,15 +105,15 @@ public partial class Sequence
         /// </summary>
         private void CompleteSeparators()
         {
-            int? c, count = items.Count;
-            var x = seps?.Count;
-            var nmp = (c = x is null ? null : count - x.GetValueOrDefault() - 1) > 0;
+            int? missing, count = items.Count;
+            var sepCount = seps?.Count;
+            var needsSeparators = (missing = sepCount is null ? null : count - sepCount.GetValueOrDefault() - 1) > 0;
 
-            if (nmp)
+            if (needsSeparators)
             {
                 var s = SeparatorFactory<TSep>.NewSeparator();
                 var seps = Separators;
-                for (var i = 0; i < c.GetValueOrDefault(); i++)
+                for (var i = 0; i < missing.GetValueOrDefault(); i++)
                     seps.Add(s);
             }
         }
@@ -659,11 +659,11 @@ public partial class Sequence
         {
             var items = this.items;
             var count = items.Count;
-            var include = new bool[count];
+            var exclude = new bool[count];
             for (var j = 0; j < count; ++j)
-                include[j] = !predicate(items[j], j);
+                exclude[j] = !predicate(items[j], j);
             for (var j = count - 1; j >= 0; --j)
-                if (include[j])
+                if (exclude[j])
                     RemoveAt(j);
             return this;
         }

@@ -589,12 +589,12 @@ namespace Zenletia.Common.AST
                     // Items and separators alternate starting with an item, so items take the
                     // larger half of the total: 5 gives 3 items and 2 separators, and 4 with a
                     // closing separator gives 2 and 2.
-                    int i0 = (c + 1) >> 1; // 5->3, 4->2, 3->2, 2->1, 1->1, 0->0, 
-                    for (int i = 0; i < i0; i++) ctx.Write(itms[i]);
+                    int itemCount = (c + 1) >> 1; // 5->3, 4->2, 3->2, 2->1, 1->1, 0->0, 
+                    for (int i = 0; i < itemCount; i++) ctx.Write(itms[i]);
                     // Whatever the items did not take is the separator count; with 4 entries and 2
                     // items that leaves 2 separators, meaning the list ends with a closing
                     // separator.
-                    c = c - i0; // 5->2, 4->2, 3->1, 2->1, 1->0
+                    c = c - itemCount; // 5->2, 4->2, 3->1, 2->1, 1->0
                     for (int i = 0; i < c; i++) ctx.Write(seps[i]);
                 }
             }
@@ -606,19 +606,19 @@ namespace Zenletia.Common.AST
                 if (count == 0) return Sequence<TItem, TSeparator>.Empty;
                 // This must use the same split as Serialize or items and separators will be read
                 // into the wrong arrays; the order of reads must match the order of writes.
-                int i0 = (count + 1) >> 1; // 5->3, 4->2, 3->2, 2->1, 1->1, 0->0, 
-                TItem[] is0 = new TItem[i0];
-                for (int i = 0; i < i0; i++) is0[i] = (TItem)ctx.Read();
+                int itemCount = (count + 1) >> 1; // 5->3, 4->2, 3->2, 2->1, 1->1, 0->0, 
+                TItem[] items = new TItem[itemCount];
+                for (int i = 0; i < itemCount; i++) items[i] = (TItem)ctx.Read();
                 TSeparator[] seps = null;
                 // Any remaining entries are separators; with none left an empty array is passed
                 // instead, because the constructor rejects a null separator array.
-                count = count - i0; // 5->2, 4->2, 3->1, 2->1, 1->0
+                count = count - itemCount; // 5->2, 4->2, 3->1, 2->1, 1->0
                 if (count > 0)
                 {
                     seps = new TSeparator[count];
                     for (int i = 0; i < count; i++) seps[i] = (TSeparator)ctx.Read();
                 }
-                return new SeqOfN(is0, seps ?? Array.Empty<TSeparator>());
+                return new SeqOfN(items, seps ?? Array.Empty<TSeparator>());
             }
 
             public override TItem this[int index] => items[index];

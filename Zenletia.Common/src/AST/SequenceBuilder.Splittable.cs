@@ -62,13 +62,13 @@ public class SequenceBuilder<TItem, TSep>: SequenceBuilderBase<TItem, Sequence<T
     {
         // Appending at the end needs the separator placed before the new item rather than after
         // it.
-        var inserted = itemIndex == items.Count;
+        var appending = itemIndex == items.Count;
         base.InsertImpl(itemIndex, item);
 
         // Only inserts a separator when items would otherwise outnumber separators by more than
         // one.
         if (separators is not null && items.Count - separators.Count > 1)
-            separators.Insert(inserted ? itemIndex - 1: itemIndex, Separator);
+            separators.Insert(appending ? itemIndex - 1: itemIndex, Separator);
     }
 
     protected override void PrepareSpace(int count)

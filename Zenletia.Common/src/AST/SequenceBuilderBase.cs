@@ -228,10 +228,10 @@ public abstract class SequenceBuilderBase<TItem, TSequence>: BaseBuilder<TSequen
 
     protected virtual void InsertImpl(int itemIndex, TItem item)
     {
-        var inserted = itemIndex == items.Count;
+        var appending = itemIndex == items.Count;
         items.Insert(itemIndex, item);
         builders.Insert(itemIndex, null);
-        if (inserted && seqComments is not null and { Count: > 0 })
+        if (appending && seqComments is not null and { Count: > 0 })
             SetComments(items.Count - 1, ref seqComments, false);
     }
 
@@ -263,10 +263,10 @@ public abstract class SequenceBuilderBase<TItem, TSequence>: BaseBuilder<TSequen
     protected virtual void InsertWithBuilderImpl<TBuilder>(int itemIndex, TBuilder builder)
         where TBuilder : IAstBuilder<TItem>
     {
-        var inserted = itemIndex == items.Count;
+        var appending = itemIndex == items.Count;
         items.Insert(itemIndex, default);
         builders.Insert(itemIndex, builder);
-        if (inserted && seqComments is not null and { Count: > 0 })
+        if (appending && seqComments is not null and { Count: > 0 })
             SetComments(items.Count - 1, ref seqComments, false);
     }
 
