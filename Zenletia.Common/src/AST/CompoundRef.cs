@@ -86,8 +86,7 @@ namespace Zenletia.Common.AST
             {
                 var refSource = referredSource.ToSource();
                 referredSource = null;
-                var val = refSource[InternalGet()];
-                nodeIndex = val;
+                nodeIndex = refSource[InternalGet()];
                 sourceId = refSource.Id;
                 repository?.Pin(sourceId);
             }

@@ -29,9 +29,7 @@ namespace Zenletia.Common.AST
         internal static int GetNodeIndex()
         {
             // Increment returns the new value, so subtracting one makes the first caller get 0.
-            var lastValue = Interlocked.Increment(ref nodeIndex) - 1;
-
-            return (int)lastValue;
+            return Interlocked.Increment(ref nodeIndex) - 1;
         }
 
         internal static int LastLangId => languageId;

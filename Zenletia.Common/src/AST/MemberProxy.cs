@@ -68,8 +68,7 @@ public class BuilderAlias<T>: BaseBuilder<T>
     /// </summary>
     protected override T BuildImpl()
     {
-        var unit = member.Value;
-        return unit ?? member.Builder.Build() ?? 
+        return member.Value ?? member.Builder.Build() ?? 
             throw new InvalidOperationException($"Member instance of {member.GetType().FullName} has not been set.");
     }
     /// <summary>

@@ -488,7 +488,7 @@ internal struct Summarizer<TCategorizer> : INavigatorDelegate3<SummarizerEntry>,
             // Update
             lineData[categoryIndex] += charCount;
             if (latestCategoryIndex == short.MaxValue)
-                latestCategoryIndex = (short)categoryIndex;
+                latestCategoryIndex = categoryIndex;
             else if (categoryIndex != latestCategoryIndex)
                 latestCategoryIndex = -1;
         }
@@ -558,10 +558,10 @@ internal struct Summarizer<TCategorizer> : INavigatorDelegate3<SummarizerEntry>,
         li.Init(lineData);
         categorizer.Categorize(li, out LineCategory lc);
 
-        if ((short)lc.CategoryIndex > categoryCount)
+        if (lc.CategoryIndex > categoryCount)
             throw new InvalidOperationException($"{nameof(lc.CategoryIndex)} ({lc.CategoryIndex}) is out of range.");
 
-        var cat = (short)lc.CategoryIndex;
+        var cat = lc.CategoryIndex;
         // A negative category from the line categorizer counts from the end, so -1 maps to the
         // comment slot and -2 to the error slot.
         if (cat < 0)
