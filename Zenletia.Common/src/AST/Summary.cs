@@ -129,7 +129,7 @@ internal struct Summarizer<TCategorizer> : INavigatorDelegate3<SummarizerEntry>,
 
                 // 243 flags an error node whose own category is charged in addition to the error
                 // category on exit.
-                stackData.Extra = 243;
+                stackData.Extra = SummarizerEntry.ProcessErrorNode;
             }
             else
                 stackData.CategoryIndex = errorCategoryIndex;
@@ -138,12 +138,12 @@ internal struct Summarizer<TCategorizer> : INavigatorDelegate3<SummarizerEntry>,
         {
             if ((node.Kind & AstKind.Comment) != 0)
             {
-                stackData.Extra = 2;
+                stackData.Extra = SummarizerEntry.OverrideChildrenCategory;
                 // Extra 2 makes all descendants inherit this category without calling the
                 // categorizer.
                 stackData.ChildrenCategoryIndex = stackData.CategoryIndex = CommentCategoryIndex;
             }
-            else if (stackData.Extra != 2)
+            else if (stackData.Extra != SummarizerEntry.OverrideChildrenCategory)
             {
                 var parentCat = byte.MaxValue;
                 ref var p = ref navigator.GetOwner(ref entry, out var hasParent);
@@ -151,10 +151,10 @@ internal struct Summarizer<TCategorizer> : INavigatorDelegate3<SummarizerEntry>,
                 {
                     // A parent that forces its category is followed without saving or categorizing
                     // this node.
-                    if (p.Data.Extra == 2)
+                    if (p.Data.Extra == SummarizerEntry.OverrideChildrenCategory)
                     {
                         stackData.ChildrenCategoryIndex = stackData.CategoryIndex = p.Data.ChildrenCategoryIndex;
-                        stackData.Extra = 2;
+                        stackData.Extra = SummarizerEntry.OverrideChildrenCategory;
                         return;
                     }
                     parentCat = p.Data.ChildrenCategoryIndex;
@@ -205,7 +205,7 @@ internal struct Summarizer<TCategorizer> : INavigatorDelegate3<SummarizerEntry>,
         else
             classData.UpdateTopNode(selfSize, stackData.InnerSize, stackData.InnerCount, ref stackData.InnerCategories, stackData.InnerCategoriesState);
 
-        if (stackData.Extra == 243)
+        if (stackData.Extra == SummarizerEntry.ProcessErrorNode)
         {
             classData.UpdateSelfCategories(errorCategoryIndex, selfSize);
             categoryTotals.UpdateCategory(errorCategoryIndex, selfSize);
@@ -237,7 +237,7 @@ internal struct Summarizer<TCategorizer> : INavigatorDelegate3<SummarizerEntry>,
                 data.InnerCategories.Save(ref stackData.InnerCategories,
                     stackData.InnerCategoriesState, ref data.InnerCategoriesState, categoryCount);
 
-            if (stackData.Extra == 243)
+            if (stackData.Extra == SummarizerEntry.ProcessErrorNode)
             {
                 UpdateParentCategories(ref data, errorCategoryIndex, stackData);
                 if (stackData.CategoryIndex != errorCategoryIndex)
@@ -382,7 +382,7 @@ internal struct Summarizer<TCategorizer> : INavigatorDelegate3<SummarizerEntry>,
     private void SetCategory(Compound node, ref SummarizerEntry nodeData, byte parentCategory)
     {
         CompoundCategory cp = default;
-        cp.CategoryIndex = parentCategory >= categoryCount && parentCategory != byte.MaxValue ? (byte)(parentCategory - 2) : parentCategory;
+        cp.CategoryIndex = parentCategory >= categoryCount && parentCategory != byte.MaxValue ? (byte)(parentCategory - Summary.PredefinedCategoryCount) : parentCategory;
         cp.ChildrenCategoryIndex = byte.MaxValue;
         categorizer.Categorize(node, ref cp);
 
@@ -394,7 +394,7 @@ internal struct Summarizer<TCategorizer> : INavigatorDelegate3<SummarizerEntry>,
             // Multi-category indexes from the categorizer follow the single ones. Adding the two
             // predefined slots moves them past the error and comment indexes, so they land at
             // categoryCount and above.
-            cp.CategoryIndex += 2;
+            cp.CategoryIndex += Summary.PredefinedCategoryCount;
         }
         nodeData.CategoryIndex = cp.CategoryIndex;
 
@@ -404,18 +404,18 @@ internal struct Summarizer<TCategorizer> : INavigatorDelegate3<SummarizerEntry>,
             {
                 if (cp.ChildrenCategoryIndex - categoryDefinition.SingleDefinitionCount > categoryDefinition.MultiDefinitionCount)
                     throw new IndexOutOfRangeException($"{nameof(cp.ChildrenCategoryIndex)} ({cp.ChildrenCategoryIndex}) is out of range.");
-                cp.ChildrenCategoryIndex += 2;
+                cp.ChildrenCategoryIndex += Summary.PredefinedCategoryCount;
             }
             nodeData.ChildrenCategoryIndex = cp.ChildrenCategoryIndex;
             if (cp.OverrideChildrenCategory)
-                nodeData.Extra = 2;
+                nodeData.Extra = SummarizerEntry.OverrideChildrenCategory;
         }
 
         // Save
         nodeData.SavedIndex =
             cp.Options == CompoundCategoryOptions.Empty ? 0 : (uint)(
             ((uint)savedItemsCounter++ + 1) | // +1 to avoid 0 == saved at index 0
-            (cp.Options == CompoundCategoryOptions.SaveWithLines ? 1u << 31 : 0));
+            (cp.Options == CompoundCategoryOptions.SaveWithLines ? SaveWithLinesMask : 0));
     }
 
     private ref Summary.CompoundClass GetClassData(ICompound node)
