@@ -91,7 +91,7 @@ namespace Zenletia.Common.AST
         internal void ValidateRoot(Compound root)
         {
             // This TypeId is always rejected, whatever IsValidRoot returns.
-            if (root.TypeId == 1073741831 || !IsValidRoot(root))
+            if (root.TypeId == AstTypes.CommentedRoot || !IsValidRoot(root))
                 throw new System.ArgumentException($"{root.GetType().Name} is not a valid root for {GetType().Name}.");
         }
 

@@ -68,7 +68,7 @@ namespace Zenletia.Common.AST
 			Index = index;
 		}
 
-		protected override int AstType => 1073741828;
+		protected override int AstType => AstTypes.BlockComment;
 		protected override IAst Start => this;
 		protected override IAst End => this;
 		public override bool IsLineComment => false;

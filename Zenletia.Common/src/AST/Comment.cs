@@ -179,7 +179,7 @@ public class CommentedNode : Compound, IComment
         => other.TypeId == ((IAst)this).TypeId
         && Unsafe.As<Compound>(specialSlot).SEquals(Unsafe.As<IAst>(((CommentedNode)other).specialSlot));
 
-    protected override int AstType => 1073741830;
+    protected override int AstType => AstTypes.CommentedNode;
 
     protected override AstKind AstKind => AstKind.Compound | AstKind.Comment;
 
@@ -256,7 +256,7 @@ public class CommentedRoot : Compound
     protected internal override Compound Replace(ReplacerContext ctx)
         => throw new NotSupportedException();
 
-    protected override int AstType => 1073741831;
+    protected override int AstType => AstTypes.CommentedRoot;
 
     public override LanguageServices? Services => null;
 

@@ -12,7 +12,7 @@ namespace Zenletia.Common.AST
                 if (ReferenceEquals(end, node) || end is null)
                     break;
 
-                if (end.TypeId == 0x4000_0004)
+                if (end.TypeId == AstTypes.BlockComment)
                 {
                     var bc = (BlockComment)end;
                     // try find the last valid line of the comment

@@ -20,7 +20,7 @@ namespace Zenletia.Common.AST
             Init("", CreateAtomComments("", comments, null, null, null), ref loc);
         }
 
-        protected override int AstType => 0x4000_0001;
+        protected override int AstType => AstTypes.EmptyAtom;
 
         /// <summary>
         /// LocateAtEnd is set, so an empty atom is located at the end position of its span.

@@ -17,7 +17,7 @@ namespace Zenletia.Common.AST
         /// </summary>
         protected internal override Flag Flags => Flag.LocateAtEnd | (ReferenceEquals(Text, "") ? Flag.TextIsConstant : 0);
 
-        protected override int AstType => 0x4000_0002;
+        protected override int AstType => AstTypes.ErrorAtom;
 
         /// <summary>
         /// Error atoms report both Atom and Error, so atom walks that filter on Error find them.

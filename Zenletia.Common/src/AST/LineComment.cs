@@ -91,7 +91,7 @@ namespace Zenletia.Common.AST
 
         /// <summary>Provides binary serialization support.</summary>
         #region Serializer
-        protected override int AstType => 1073741827;
+        protected override int AstType => AstTypes.LineComment;
 
         [Export(typeof(ISerializerDelegate))]
         private class Serializer : SerializerDelegate<LineComment>
