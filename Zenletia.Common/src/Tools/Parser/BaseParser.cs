@@ -279,17 +279,17 @@ public abstract partial class BaseParser : IPartProducer<LoaderResult>
             // because this is the one supposed to start at an upper level.
             ushort minColumn = 0;
             ushort col = 0;
-            ushort lin = 0;
+            ushort spaces = 0;
             foreach(ref var loc in locator!)
             {
                 // Only entries that start a new line and carry horizontal spacing are considered.
                 if(loc.vspacing > 0 && loc.hspacing != HSpacingFactory.Empty)
                 {
-                    loc.hspacing.Get(0, out col, out lin);
+                    loc.hspacing.Get(0, out col, out spaces);
                     if(col > short.MaxValue)
                         return "\t";
-                    if(minColumn == 0 || lin < minColumn)
-                        minColumn = lin;
+                    if(minColumn == 0 || spaces < minColumn)
+                        minColumn = spaces;
                 }
             }
             return new string(' ', minColumn);

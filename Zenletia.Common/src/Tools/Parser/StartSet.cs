@@ -59,14 +59,14 @@ namespace Zenletia.Common.Tools.Parser
             ImmutableDictionary<int, ImmutableArray<SetData>>.Builder builder = null;
             // Only token kinds whose lookahead lists are equal, in the same order, on both sides
             // are kept.
-            foreach (var right1 in left.set)
+            foreach (var pair in left.set)
             {
                 int end;
-                if (right.set.TryGetValue(right1.Key, out var rightSetData)
-                    && right1.Value.Length == (end = rightSetData.Length))
+                if (right.set.TryGetValue(pair.Key, out var rightSetData)
+                    && pair.Value.Length == (end = rightSetData.Length))
                 {
                     for (var i = 0; i < end; i++)
-                        if (!right1.Value[i].Equals(rightSetData[i]))
+                        if (!pair.Value[i].Equals(rightSetData[i]))
                         {
                             end = -1;
                             break;
@@ -74,7 +74,7 @@ namespace Zenletia.Common.Tools.Parser
                     if (end >= 0)
                     {
                         if (builder == null) builder = ImmutableDictionary.CreateBuilder<int, ImmutableArray<SetData>>();
-                        builder.Add(right1.Key, right1.Value);
+                        builder.Add(pair.Key, pair.Value);
                     }
                 }
             }
@@ -178,7 +178,7 @@ namespace Zenletia.Common.Tools.Parser
                     }
                     var sequenceTokenKind = startSequence[sequenceStartIndex++].kind;
                     requiredKind = Next[nextListIndex++];
-                    if (!(pk<TStart>(sequenceTokenKind, requiredKind) || pl<TStart>(requiredKind)))
+                    if (!(MatchesKind<TStart>(sequenceTokenKind, requiredKind) || IsOptional<TStart>(requiredKind)))
                         return false;
                 }
 
@@ -194,22 +194,22 @@ namespace Zenletia.Common.Tools.Parser
                     if (parsingSequence.GetCount(startCountPlusOne) >=  startCountPlusOne)
                     {
                         var fragmentTokenKind = parsingSequence[fragmentStartIndex++].kind;
-                        if (!(pk<TStart>(fragmentTokenKind, requiredKind) || pl<TStart>(requiredKind)))
+                        if (!(MatchesKind<TStart>(fragmentTokenKind, requiredKind) || IsOptional<TStart>(requiredKind)))
                             return false;
                     }
-                    else if (!pl<TStart>(requiredKind))
+                    else if (!IsOptional<TStart>(requiredKind))
                         return false;
                 }
                 return true;
             }
-            internal static bool pk<TStart>(int tokenKind, int requiredKind)
+            internal static bool MatchesKind<TStart>(int tokenKind, int requiredKind)
                 where TStart : struct, IStartSequence
-                => tokenKind == requiredKind || pl<TStart>(requiredKind);
+                => tokenKind == requiredKind || IsOptional<TStart>(requiredKind);
 
             /// <summary>
             /// A required code carrying OptMask accepts any token, or none at all.
             /// </summary>
-            internal static bool pl<TStart>(int requiredKind)
+            internal static bool IsOptional<TStart>(int requiredKind)
                 where TStart : struct, IStartSequence
                 => (requiredKind & SelectorCode.OptMask) != 0;
         }

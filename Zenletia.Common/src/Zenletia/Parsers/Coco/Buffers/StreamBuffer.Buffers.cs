@@ -237,7 +237,7 @@ namespace Zenletia.Parsers.Coco.Buffers
             protected Decoder decoder;
             private short minDecodeWindow;
             private bool fallbackProxyEnabled;
-            private short fallenBackChars;
+            private short fallenBackBytes;
             private int decodePos, decodeLen;
 
             protected abstract void SetCharBufferPos(int bbPos);
@@ -264,7 +264,7 @@ namespace Zenletia.Parsers.Coco.Buffers
 
                 private sealed partial class FallbackBufferProxy
                 {
-                    private readonly FallbackProxy actualFallback;
+                    private readonly FallbackProxy proxy;
                     private bool relaying;
                     private DecoderFallbackBuffer actualFallbackBuffer;
                 }

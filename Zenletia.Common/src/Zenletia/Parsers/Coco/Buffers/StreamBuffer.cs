@@ -311,7 +311,7 @@ namespace Zenletia.Parsers.Coco.Buffers
                 fallbackProxyEnabled = flush;
                 if (flush)
                     decoder.Reset();
-                fallenBackChars = 0;
+                fallenBackBytes = 0;
                 fixed (byte* bytes = &byteBuffer[0])
                 {
                     decodePos = p.cbStart - bbStart;
@@ -319,7 +319,7 @@ namespace Zenletia.Parsers.Coco.Buffers
                     decoder.Convert(bytes + decodePos, decodeLen, readBuffer, p.cbLen, flush, out p.bytesUsed, out var charsUsed, out _);
                     // Bytes swallowed by the proxy near the window end are excluded from
                     // bytesUsed, so they are decoded again once more bytes arrive.
-                    p.bytesUsed -= fallenBackChars;
+                    p.bytesUsed -= fallenBackBytes;
                     p.cbLen = charsUsed;
                     p.maxBytes -= p.bytesUsed;
                 }
@@ -398,7 +398,7 @@ namespace Zenletia.Parsers.Coco.Buffers
 
                 private sealed partial class FallbackBufferProxy : DecoderFallbackBuffer
                 {
-                    public FallbackBufferProxy(FallbackProxy actualFallback) => this.actualFallback = actualFallback;
+                    public FallbackBufferProxy(FallbackProxy proxy) => this.proxy = proxy;
 
                     // == Methods
 
@@ -415,17 +415,17 @@ namespace Zenletia.Parsers.Coco.Buffers
                     /// </summary>
                     public override bool Fallback(byte[] bytesUnknown, int index)
                     {
-                        var buffer = actualFallback.buffer;
+                        var buffer = proxy.buffer;
                         // Measures how many bytes lie past the failing index in the window; beyond
                         // minDecodeWindow, the real fallback decides.
                         if (!buffer.fallbackProxyEnabled || (buffer.decodeLen - buffer.decodePos - index - 1) > buffer.minDecodeWindow)
                         {
                             relaying = true;
-                            return (actualFallbackBuffer ?? (actualFallbackBuffer = actualFallback.actualFallback.CreateFallbackBuffer())).Fallback(bytesUnknown, index);
+                            return (actualFallbackBuffer ?? (actualFallbackBuffer = proxy.actualFallback.CreateFallbackBuffer())).Fallback(bytesUnknown, index);
                         }
                         else
                         {
-                            buffer.fallenBackChars += (short)bytesUnknown.Length;
+                            buffer.fallenBackBytes += (short)bytesUnknown.Length;
                             // Returning false produces no replacement chars, leaving the bytes to
                             // be decoded again later.
                             return relaying = false;
