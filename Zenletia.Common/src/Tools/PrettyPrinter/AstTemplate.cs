@@ -45,10 +45,10 @@ namespace Zenletia.Common.Tools.PrettyPrinter
             else
             {
                 var olen = ops.Length;
-                var pre2 = pre.Length;
-                var combined = new PrintOp[olen + pre2];
-                Array.Copy(pre, combined, pre2);
-                Array.Copy(ops, 0, combined, pre2, olen);
+                var plen = pre.Length;
+                var combined = new PrintOp[olen + plen];
+                Array.Copy(pre, combined, plen);
+                Array.Copy(ops, 0, combined, plen, olen);
                 pre = combined;
             }
         }

@@ -308,7 +308,7 @@ public class PrettyPrinterContext : IOperationsQueue
         private Storage<CompoundData> compStorage;
 
         internal static readonly PrintOp[] OptNewLineOp=new PrintOp[]{PrintOp.OptNewLine};
-        internal static void nn(ref Core core,Sequence<IComment> cmt,LanguageServices services)
+        internal static void AddServicesOverride(ref Core core,Sequence<IComment> cmt,LanguageServices services)
         {
             foreach (IComment c in cmt)
                 if (c.TypeId==AstKinds.Comment.Line || c.TypeId==AstKinds.Comment.Block)
@@ -466,29 +466,29 @@ public class PrettyPrinterContext : IOperationsQueue
         private void OverrideServiceInComments(Compound node,LanguageServices services)
         {
             Atom start=node.GetStart();
-            IAtomContent left=start?.GetContent();
-            Sequence<IComment> above=left?.GetAbove();
+            IAtomContent content=start?.GetContent();
+            Sequence<IComment> comments=content?.GetAbove();
 
-            if (above!=null)
-                nn(ref this,above,services);
+            if (comments!=null)
+                AddServicesOverride(ref this,comments,services);
 
-            Sequence<IComment> right=left?.GetLeft();
+            Sequence<IComment> left=content?.GetLeft();
 
-            if (right!=null)
-                nn(ref this,right,services);
+            if (left!=null)
+                AddServicesOverride(ref this,left,services);
 
             Atom end=node.GetEnd();
-            IAtomContent content=end?.GetContent();
-            left=content;
+            IAtomContent endContent=end?.GetContent();
+            content=endContent;
 
             // The end atom contributes its comments placed right of it and below it.
-            above=content?.GetRight();
-            if (above!=null)
-                nn(ref this,above,services);
+            comments=endContent?.GetRight();
+            if (comments!=null)
+                AddServicesOverride(ref this,comments,services);
 
-            Sequence<IComment>below=left?.GetBelow();
+            Sequence<IComment>below=content?.GetBelow();
             if (below!=null)
-                nn(ref this,below,services);
+                AddServicesOverride(ref this,below,services);
         }
 
         private bool CommentOutNode(Compound node)
@@ -2116,9 +2116,9 @@ public class PrettyPrinterContext : IOperationsQueue
 
             if (mode==Mode.Pending)
             {
-                var owner = e.GetKind();
+                var kind = e.GetKind();
                 /* Only look for line breaks in sequence nodes. */
-                if (owner==EntryKind.Sequence && HandleSequence((ISequence)e.node,e.index))
+                if (kind==EntryKind.Sequence && HandleSequence((ISequence)e.node,e.index))
                     return true;
             }
             lowerNode=e.node;
