@@ -41,7 +41,7 @@ namespace Zenletia.Common.Tools.Parser
 
         public static StartSet operator +(StartSet left, StartSet right)
             => left.set == null || right.set == null ? default(StartSet)
-                : (Builder)new Builder(left.set.ToBuilder()) {right};
+                : new Builder(left.set.ToBuilder()) {right};
 
         public static StartSet operator -(StartSet left, StartSet right)
         {

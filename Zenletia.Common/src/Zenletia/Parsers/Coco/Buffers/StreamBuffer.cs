@@ -803,7 +803,7 @@ namespace Zenletia.Parsers.Coco.Buffers
                 var noMore = false;
                 if (pendingHighSurrogate && len > 0)
                 {
-                    peekedChars[count++] = (char)lowSurrogate;
+                    peekedChars[count++] = lowSurrogate;
                     bbPos += pendingWidth;
                     pendingWidth = 0;
                     len--;
@@ -824,7 +824,7 @@ namespace Zenletia.Parsers.Coco.Buffers
                         peekedChars[count++] = (char)nextChar;
                         if (pendingWidth > 0 && len-- > 0)
                         {
-                            peekedChars[count++] = (char)lowSurrogate;
+                            peekedChars[count++] = lowSurrogate;
                             bbPos += pendingWidth;
                             pendingWidth = 0;
                         }
@@ -870,7 +870,7 @@ namespace Zenletia.Parsers.Coco.Buffers
                     if (pendingWidth > 0)
                     {
                         sb.Append(ch);
-                        ch = (char)lowSurrogate;
+                        ch = lowSurrogate;
                         bbPos += pendingWidth;
                         pendingWidth = 0;
                     }
