@@ -33,14 +33,12 @@ namespace Zenletia.Common.Tools.Matching
 
         protected virtual ISeqMatcher<ICompound> PrepareCompoundSequenceTypeMatcher(ISequence<ICompound> sequence, IPrepareContext ctxt)
         {
-            ISeqMatcher<ICompound> result = PrepareCompoundSequenceMatcherParts(0, sequence, ctxt);
-            return result;
+            return PrepareCompoundSequenceMatcherParts(0, sequence, ctxt);
         }
 
         protected virtual ISeqMatcher<Atom> PrepareAtomSequenceTypeMatcher(ISequence<Atom> sequence, IPrepareContext ctxt)
         {
-            ISeqMatcher<Atom> result = PrepareAtomSequenceMatcherParts(0, sequence, ctxt);
-            return result;
+            return PrepareAtomSequenceMatcherParts(0, sequence, ctxt);
         }
 
         protected virtual ISeqMatcher<IAst> PrepareSequenceTypeMatcher(ISequence<IAst> sequence, IPrepareContext ctxt)

@@ -8,9 +8,7 @@ namespace Zenletia.Common.Tools.Parser
         public static T? First<T>(this in Fragment<T> list) where T : class
         {
             // Returns null for an empty fragment instead of throwing.
-            T? target = list.GetCount(1) > 0 ? list[0] : default;
-
-            return target;
+            return list.GetCount(1) > 0 ? list[0] : default;
         }
     }
 }

@@ -170,8 +170,7 @@ public class Line
         WriteMessage(output, commentData.CommentMessage2);
 
         // Next HRepeat will start from the right indentation
-        var sp = spacingFactory.Create();
-        sp.Write(output);
+        spacingFactory.Create().Write(output);
     }
 
     private void WriteMessage(PrettyPrinterOutput output, System.Collections.Immutable.ImmutableArray<string> message)
@@ -222,8 +221,7 @@ public class Line
             StartNewLine(output);
 
             // Time to resume spaces computing
-            var sp = spacingFactory.Create();
-            sp.Write(output);
+            spacingFactory.Create().Write(output);
         }
     }
 

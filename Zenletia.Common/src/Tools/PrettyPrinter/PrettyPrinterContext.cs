@@ -2398,8 +2398,7 @@ public class PrettyPrinterContext : IOperationsQueue
             // deeper indents does not resize it each time.
             if (indents.Length<=indentLevel)
             {
-                int newDim=indentLevel+4;
-                Array.Resize(ref indents,newDim);
+                Array.Resize(ref indents,indentLevel+4);
             }
 
             ref var indent=ref indents[indentLevel];

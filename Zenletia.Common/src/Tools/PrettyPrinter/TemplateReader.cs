@@ -745,8 +745,7 @@ namespace Zenletia.Common.Tools.PrettyPrinter
 						cr.c.Sync();
 						cr.c.Commit();
 						cr.c.SyncParent();
-						int body_size = cases.Count;
-						var body = new BaseCompoundTemplate[body_size];
+						var body = new BaseCompoundTemplate[cases.Count];
 						cases.CopyTo(body, 0);
 						return new Template(name.Value2, body);
 					}
@@ -876,8 +875,7 @@ namespace Zenletia.Common.Tools.PrettyPrinter
 							&& cr.c.MoveNext() && !FailOps.MλIsFail(RBracket(cr.c.Value)))
 						{
 							cr.c.SyncParent();
-							int n = items.Count;
-							var body = new BaseSlotTemplate[n];
+							var body = new BaseSlotTemplate[items.Count];
 							items.CopyTo(body, 0);
 							return new CompoundTemplate(exits, body);
 						}
