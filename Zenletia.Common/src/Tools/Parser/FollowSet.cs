@@ -248,8 +248,8 @@ namespace Zenletia.Common.Tools.Parser
                 foreach (int nextEntry in this.Next)
                 {
                     // Bit 30 flags an optional entry; the remaining bits give the expected kind.
-                    bool optional = (nextEntry & 0x40000000) != 0;
-                    int expected = nextEntry & ~0x40000000;
+                    bool optional = (nextEntry & SelectorCode.OptMask) != 0;
+                    int expected = nextEntry & ~SelectorCode.OptMask;
 
                     // GetCount(n) reports how many tokens are available up to n; fewer than
                     // localIndex + 1 means the input ends here.

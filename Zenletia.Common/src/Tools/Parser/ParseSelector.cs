@@ -141,13 +141,13 @@ namespace Zenletia.Common.Tools.Parser
                                 if (value != code) return false;
                                 break;
 
-                            case 0x40000000:
-                                if (value != (code & 0x1FFFFFFF))
+                            case SelectorCode.OptMask:
+                                if (value != (code & SelectorCode.CodeMask))
                                     k--;
                                 break;
 
-                            case 0x20000000:
-                                if (value == (code & 0x1FFFFFFF))
+                            case SelectorCode.NotMask:
+                                if (value == (code & SelectorCode.CodeMask))
                                     return false;
                                 break;
                         }

@@ -364,8 +364,8 @@ namespace Zenletia.Common.Tools.Parser
                         }
                         for (int i = 0; i < @case.Length; i++)
                         {
-                            AddMethod(builderMap, MethodEntryKind.Multi, method, @case[i] & 0x1FFFFFFF, @case, i + 1, i == @case.Length - 1);
-                            if ((@case[i] & unchecked((int)0xE0000000)) != 0x40000000)
+                            AddMethod(builderMap, MethodEntryKind.Multi, method, @case[i] & SelectorCode.CodeMask, @case, i + 1, i == @case.Length - 1);
+                            if ((@case[i] & unchecked((int)0xE0000000)) != SelectorCode.OptMask)
                                 break;
                         }
                     }
