@@ -68,7 +68,7 @@ namespace Zenletia.Common.Tools.Composition
                             // Packs the chosen part's position into the handle using two bits,
                             // enough for the three indexes 0, 1, 2; GetSelected in the base reads
                             // it back.
-                            hLocalCtx = HData.SaveIndex(hLocalCtx, 0, 2);
+                            hLocalCtx = HData.SaveIndex(hLocalCtx, 0, IndexBits);
                             return true;
                         }
                         return false;
@@ -79,7 +79,7 @@ namespace Zenletia.Common.Tools.Composition
                     {
                         if (b.IsApplicable(node, context, out hLocalCtx))
                         {
-                            hLocalCtx = HData.SaveIndex(hLocalCtx, 1, 2);
+                            hLocalCtx = HData.SaveIndex(hLocalCtx, 1, IndexBits);
                             return true;
                         }
                         return false;
@@ -90,7 +90,7 @@ namespace Zenletia.Common.Tools.Composition
                     {
                         if (c.IsApplicable(node, context, out hLocalCtx))
                         {
-                            hLocalCtx = HData.SaveIndex(hLocalCtx, 2, 2);
+                            hLocalCtx = HData.SaveIndex(hLocalCtx, 2, IndexBits);
                             return true;
                         }
                         return false;
@@ -99,17 +99,17 @@ namespace Zenletia.Common.Tools.Composition
                 // No key of the node targets a keyed part, so try the non-keyed parts.
                 if (aKey is null && a.IsApplicable(node, context, out hLocalCtx))
                 {
-                    hLocalCtx = HData.SaveIndex(hLocalCtx, 0, 2);
+                    hLocalCtx = HData.SaveIndex(hLocalCtx, 0, IndexBits);
                     return true;
                 }
                 if (bKey is null && b.IsApplicable(node, context, out hLocalCtx))
                 {
-                    hLocalCtx = HData.SaveIndex(hLocalCtx, 1, 2);
+                    hLocalCtx = HData.SaveIndex(hLocalCtx, 1, IndexBits);
                     return true;
                 }
                 if (cKey is null && c.IsApplicable(node, context, out hLocalCtx))
                 {
-                    hLocalCtx = HData.SaveIndex(hLocalCtx, 2, 2);
+                    hLocalCtx = HData.SaveIndex(hLocalCtx, 2, IndexBits);
                     return true;
                 }
                 hLocalCtx = 0;
@@ -133,7 +133,7 @@ namespace Zenletia.Common.Tools.Composition
 
             // Above 16 keys in total the indexed selector that stores the index in external
             // storage is used instead of packing it into the handle.
-            if (count > 16)
+            if (count > ExtensibleDelegateConstants.SelectorShortIndexMaxCount)
                 return new SelectorOfMWithKeyDelegate<TContext>(
                     a, aCount, aKey, akeys,
                     b, bCount, bKey, bKeys,
@@ -221,7 +221,7 @@ namespace Zenletia.Common.Tools.Composition
             IApplicableAstDelegate<TContext> c,
             IApplicableAstDelegate<TContext> d)
             => new (
-                new IApplicableAstDelegate<TContext>[6] {
+                new IApplicableAstDelegate<TContext>[ExtensibleDelegateConstants.ArrayInitialSize] {
                     a, b, c, d, null!, null!},
                 4
             );
@@ -238,7 +238,7 @@ namespace Zenletia.Common.Tools.Composition
             IApplicableAstDelegate<TContext>[] newParts=null!;
             SelectorDelegate.CopyParts(composed,
                 ref newParts, ref newCount,
-                c is not null ? (byte)3 : b is not null ? (byte)2 : (byte)1, 16, false, true);
+                c is not null ? (byte)3 : b is not null ? (byte)2 : (byte)1, ExtensibleDelegateConstants.SelectorShortIndexMaxCount, false, true);
 
             newParts[newCount++] = a;
             if (b is not null)
@@ -287,15 +287,15 @@ namespace Zenletia.Common.Tools.Composition
         /// matching MaxCount.
         /// </summary>
         private protected virtual uint SaveIndex(uint idx, uint hLocalCtx)
-            => HData.SaveIndex(hLocalCtx, idx, 4);
+            => HData.SaveIndex(hLocalCtx, idx, ExtensibleDelegateConstants.SelectorShortIndexBitCount);
         private protected override IApplicableAstDelegate<TContext> GetSelected(ref uint hLocalCtx)
         {
-            uint idx = HData.GetIndex(hLocalCtx, 4, out hLocalCtx);
+            uint idx = HData.GetIndex(hLocalCtx, ExtensibleDelegateConstants.SelectorShortIndexBitCount, out hLocalCtx);
 
             return parts[idx];
         }
 
-        protected virtual int MaxCount => 16;
+        protected virtual int MaxCount => ExtensibleDelegateConstants.SelectorShortIndexMaxCount;
 
         public override ISelectableAstDelegate<TContext> Compose(IApplicableAstDelegate<TContext> newDelegate, bool mayMutate)
         {
@@ -310,7 +310,7 @@ namespace Zenletia.Common.Tools.Composition
             // Grows in steps of six slots; with 6 slots the array becomes 12. Copying when full
             // also keeps the original array untouched when mutation is not allowed.
             if (newCount >= partsLen)
-                Array.Resize(ref newParts, (partsLen / 6 + 1) * 6);
+                Array.Resize(ref newParts, (partsLen / ExtensibleDelegateConstants.ArrayInitialSize + 1) * ExtensibleDelegateConstants.ArrayInitialSize);
             else if (!mayMutate)
                 newParts = (IApplicableAstDelegate<TContext>[])newParts.Clone();
 
@@ -327,8 +327,8 @@ namespace Zenletia.Common.Tools.Composition
             // Adding a keyed part to an unkeyed selector turns it into a keyed one; more than 16
             // parts need the storage-backed variant.
             if (!isKeyed & newIsKeyed)
-                return count2 > 16 ? new SelectorOfMWithKeyDelegate<TContext>(parts2, count2) : new SelectorOfNWithKeyDelegate<TContext>(parts2, count2);
-            if (count2 > 16)
+                return count2 > ExtensibleDelegateConstants.SelectorShortIndexMaxCount ? new SelectorOfMWithKeyDelegate<TContext>(parts2, count2) : new SelectorOfNWithKeyDelegate<TContext>(parts2, count2);
+            if (count2 > ExtensibleDelegateConstants.SelectorShortIndexMaxCount)
             {
                 if (!isKeyed)
                     throw CreateMaxCountException();
@@ -449,7 +449,7 @@ namespace Zenletia.Common.Tools.Composition
             IApplicableAstDelegate<TContext> c,
             IApplicableAstDelegate<TContext> d)
             => new (
-                new IApplicableAstDelegate<TContext>[6] { a, b, c, d, null!, null! },
+                new IApplicableAstDelegate<TContext>[ExtensibleDelegateConstants.ArrayInitialSize] { a, b, c, d, null!, null! },
                 4);
 
         internal static SelectorOfNWithKeyDelegate<TContext> Create(
@@ -467,7 +467,7 @@ namespace Zenletia.Common.Tools.Composition
             if (b is not null)
                 newParts[newCount++] = b;
 
-            return newCount > 16
+            return newCount > ExtensibleDelegateConstants.SelectorShortIndexMaxCount
                     ? new SelectorOfMWithKeyDelegate<TContext>(newParts, newCount)
                     : new SelectorOfNWithKeyDelegate<TContext>(newParts, newCount);
         }
@@ -492,7 +492,7 @@ namespace Zenletia.Common.Tools.Composition
                     newParts[newCount++] = c;
             }
 
-            return newCount > 16
+            return newCount > ExtensibleDelegateConstants.SelectorShortIndexMaxCount
                     ? new SelectorOfMWithKeyDelegate<TContext>(newParts, newCount)
                     : new SelectorOfNWithKeyDelegate<TContext>(newParts, newCount);
         }

@@ -29,7 +29,7 @@ namespace Zenletia.Common.Tools.Composition
             ref var requests = ref this.requests;
             // The indices match the low bits of the Request values on the overridable methods,
             // here 0x80000003 for BeforeChildren.
-            if (requests[3u] != 0)
+            if (requests[ExtensibleDelegateConstants.BeforeChildrenMethod] != 0)
             {
                 try
                 {
@@ -43,7 +43,7 @@ namespace Zenletia.Common.Tools.Composition
         void IVisitorDelegate<AST.IAst, TContext>.AfterChildren(AST.IAst node, TContext ctx, uint hLocalCtx)
         {
             ref var requests = ref this.requests;
-            if (requests[4u] != 0)
+            if (requests[ExtensibleDelegateConstants.AfterChildrenMethod] != 0)
             {
                 try
                 {
@@ -56,7 +56,7 @@ namespace Zenletia.Common.Tools.Composition
         uint IVisitorDelegate<AST.IAst, TContext>.EnterNode(AST.IAst node, TContext ctx, uint hLocalCtx)
         {
             ref var requests = ref this.requests;
-            if (requests[1u] != 0)
+            if (requests[ExtensibleDelegateConstants.EnterMethod] != 0)
             {
                 try
                 {
@@ -71,7 +71,7 @@ namespace Zenletia.Common.Tools.Composition
         void IVisitorDelegate<AST.IAst, TContext>.ExitNode(AST.IAst node, TContext ctx, uint hLocalCtx)
         {
             ref var requests = ref this.requests;
-            if (requests[5u] != 0)
+            if (requests[ExtensibleDelegateConstants.ExitMethod] != 0)
             {
                 try
                 {
@@ -131,7 +131,7 @@ namespace Zenletia.Common.Tools.Composition
         void IVisitorDelegate<AST.IAst, TContext>.BeforeChildren(AST.IAst node, TContext ctx, uint hLocalCtx)
         {
             ref var requests = ref this.requests;
-            if (requests[3u] != 0)
+            if (requests[ExtensibleDelegateConstants.BeforeChildrenMethod] != 0)
             {
                 try
                 {
@@ -147,7 +147,7 @@ namespace Zenletia.Common.Tools.Composition
         void IVisitorDelegate<AST.IAst, TContext>.AfterChildren(AST.IAst node, TContext ctx, uint hLocalCtx)
         {
             ref var requests = ref this.requests;
-            if (requests[4u] != 0)
+            if (requests[ExtensibleDelegateConstants.AfterChildrenMethod] != 0)
             {
                 try
                 {
@@ -160,7 +160,7 @@ namespace Zenletia.Common.Tools.Composition
         uint IVisitorDelegate<AST.IAst, TContext>.EnterNode(AST.IAst node, TContext ctx, uint hLocalCtx)
         {
             ref var requests = ref this.requests;
-            if (requests[1u] != 0)
+            if (requests[ExtensibleDelegateConstants.EnterMethod] != 0)
             {
                 try
                 {
@@ -175,7 +175,7 @@ namespace Zenletia.Common.Tools.Composition
         void IVisitorDelegate<AST.IAst, TContext>.ExitNode(AST.IAst node, TContext ctx, uint hLocalCtx)
         {
             ref var requests = ref this.requests;
-            if (requests[5u] != 0)
+            if (requests[ExtensibleDelegateConstants.ExitMethod] != 0)
             {
                 try
                 {

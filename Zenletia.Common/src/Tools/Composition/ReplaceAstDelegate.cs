@@ -124,7 +124,7 @@ public abstract class ReplaceAstDelegate<
 
         try {
             // Check if the overload returning a single node was requested.
-            if (requests[6u] != 0) {
+            if (requests[ExtensibleDelegateConstants.SingleReplaceMethod] != 0) {
                 if (Replace(node_, ctx, out TResult result)) {
                     // ReplaceState and the NodeReplaced event are touched only when Replace
                     // returns true. Returning false leaves the node as it was and raises nothing.
@@ -137,7 +137,7 @@ public abstract class ReplaceAstDelegate<
                 }
             }
             // Otherwise check the overload returning several nodes.
-            else if (requests[7u] != 0) {
+            else if (requests[ExtensibleDelegateConstants.MultiReplaceMethod] != 0) {
                 // This must stay the else branch. Running both overloads would set both NewNode
                 // and NewNodes for one node.
                 if (Replace(
@@ -263,8 +263,8 @@ public abstract class ReplaceAstDelegate<
     /// See <see cref="ISelectableAstDelegate{TContext}.IsKeyed"/>.
     /// </summary>
     bool IApplicableAstDelegate<TContext>.IsKeyed =>
-        requests[8u] != 0 ||
-            requests[9u] != 0;
+        requests[ExtensibleDelegateConstants.SelectionKey] != 0 ||
+            requests[ExtensibleDelegateConstants.MultiSelectionKeys] != 0;
 
     /// <summary>
     /// See <see cref="ISelectableAstDelegate{TContext}.GetSelectionKeys(out object, out object[])"/>.
@@ -275,9 +275,9 @@ public abstract class ReplaceAstDelegate<
 
     // For now, using defaults means there is no way to not select a replace
     // delegate based on a key. Use a SearchAstDelegate if this is required.
-    [Request(2147483656u)]
+    [Request(Method.SelectionKey)]
     protected override object? SelectionKey => null;
-    [Request(2147483657u)]
+    [Request(Method.GetSelectionKeys)]
     protected override object?[]? GetSelectionKeys() => null;
 }
 
@@ -419,7 +419,7 @@ public abstract class ReplaceAstDelegate<
         // HandleException.
         try {
             // Check if the overload returning a single node was requested.
-            if (requests[6u] != 0) {
+            if (requests[ExtensibleDelegateConstants.SingleReplaceMethod] != 0) {
                 // The single-node overload is preferred; the array overload runs only when
                 // requests[6u] is 0.
                 if (Replace(node_, ctx, ref localCtx, out TResult result)) {
@@ -432,7 +432,7 @@ public abstract class ReplaceAstDelegate<
                 }
             }
             // Otherwise check the overload returning several nodes.
-            else if (requests[7u] != 0) {
+            else if (requests[ExtensibleDelegateConstants.MultiReplaceMethod] != 0) {
                 // GetRef is called again with the same handle, so it addresses the same slot as
                 // localCtx.
                 if (Replace(
@@ -571,8 +571,8 @@ public abstract class ReplaceAstDelegate<
     /// See <see cref="ISelectableAstDelegate{TContext}.IsKeyed"/>.
     /// </summary>
     bool IApplicableAstDelegate<TContext>.IsKeyed =>
-        requests[8u] != 0 ||
-            requests[9u] != 0;
+        requests[ExtensibleDelegateConstants.SelectionKey] != 0 ||
+            requests[ExtensibleDelegateConstants.MultiSelectionKeys] != 0;
 
     /// <summary>
     /// See <see cref="ISelectableAstDelegate{TContext}.GetSelectionKeys(out object, out object[])"/>.
@@ -583,9 +583,9 @@ public abstract class ReplaceAstDelegate<
 
     // For now, using defaults means there is no way to not select a replace
     // delegate based on a key. Use a SearchAstDelegate if this is required.
-    [Request(2147483656u)]
+    [Request(Method.SelectionKey)]
     protected override object? SelectionKey => null;
-    [Request(2147483657u)]
+    [Request(Method.GetSelectionKeys)]
     protected override object?[]? GetSelectionKeys() => null;
 
     #region IDumpableDelegate

@@ -41,7 +41,7 @@ public abstract class SearchAstDelegate<
     internal override void Action(IAst node, TContext ctx) {
         // The default Visit does nothing. When requests[2u] is 0, both the node conversion and the
         // try block are skipped.
-        if (this.requests[2u] != 0) {
+        if (this.requests[ExtensibleDelegateConstants.VisitMethod] != 0) {
             var node_ = GetNode(node);
 
             try {

@@ -591,7 +591,7 @@ internal class SelectorOf2WithKeyDelegate<TContext>
 
         // The counts that reach here are split by size. For example, 10 keys plus 7 keys makes 17,
         // above 16, so the array-based M form is used.
-        return aKeyCount + bKeyCount > 16 ?
+        return aKeyCount + bKeyCount > ExtensibleDelegateConstants.SelectorShortIndexMaxCount ?
             // If the number of parts is too large for NWithKey we need to
             // use an array instead
             new SelectorOfMWithKeyDelegate<TContext>(

@@ -282,7 +282,7 @@ namespace Zenletia.Common.Tools.Composition
         internal static SeriesOfNDelegate<TContext> Create(IOrderableAstDelegate<TContext> a, IOrderableAstDelegate<TContext> b,
             IOrderableAstDelegate<TContext> c, IOrderableAstDelegate<TContext> newDelegate)
         {
-            var parts = new IOrderableAstDelegate<TContext>[6];
+            var parts = new IOrderableAstDelegate<TContext>[ExtensibleDelegateConstants.ArrayInitialSize];
             parts[0] = a;
             parts[1] = b;
             parts[2] = c;
@@ -391,7 +391,7 @@ namespace Zenletia.Common.Tools.Composition
 
             // Capacity grows to the next multiple of 6 above the current length, e.g. a full
             // 6-slot array becomes 12, and 12 becomes 18.
-            if (c >= pl) Array.Resize(ref p, (pl / 6 + 1) * 6);
+            if (c >= pl) Array.Resize(ref p, (pl / ExtensibleDelegateConstants.ArrayInitialSize + 1) * ExtensibleDelegateConstants.ArrayInitialSize);
             else if (!mayMutate) p = (IOrderableAstDelegate<TContext>[])p.Clone();
 
             p[c++] = newDelegate;
