@@ -329,7 +329,7 @@ public class PrettyPrinterContext : IOperationsQueue
             this.provider=provider;
             this.languageTemplate=languageTemplate;
             this.output=output;
-			/* Line should be initialized with *this*. See AT-106. */
+			/* Line should be initialized with *this*. */
             this.currentLine=currentLine;
             // An empty error list uses the shared empty dictionary. Errors without a node are
             // skipped, and a duplicate node would throw.
@@ -1820,8 +1820,7 @@ public class PrettyPrinterContext : IOperationsQueue
                 // Index 1 to 4 are the above, left, right and below comment slots of an atom. Any
                 // other index throws.
                 case 1:
-                    /* Fixes empty comment created as separator when arguments of a method are split across lines. 
-                       See also AT-93. */
+                    /* Fixes empty comment created as separator when arguments of a method are split across lines. */
                     processor.Post(PrintOp.OptNewLine);
                     template=aboveCommentsTemplate;
                     break;
