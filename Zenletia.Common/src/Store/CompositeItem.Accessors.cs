@@ -18,10 +18,10 @@ public partial class CompositeItem
         /// </summary>
         private static unsafe Nil Init()
         {
-            Toolkits.SetRefAccessor<ItemRef<IAstSource>, ItemRef<IAstSource>>(&wf);
+            Toolkits.SetRefAccessor<ItemRef<IAstSource>, ItemRef<IAstSource>>(&GetTypedRef);
             Toolkits.SetRefAccessor<ItemRef<IAstSource>, ItemRef>(&ItemRef<IAstSource>.GetSimpleRef);
-            Toolkits.SetResultAccessor<ItemRef<IAstSource>, ItemRef<IAstSource>, Task<IAstSource>>(&wh);
-            Toolkits.SetResultAccessor<ItemRef<IAstSource>, ItemRef<IAstSource>, Task<IRepositoryItem>>(&wi);
+            Toolkits.SetResultAccessor<ItemRef<IAstSource>, ItemRef<IAstSource>, Task<IAstSource>>(&GetSourceTask);
+            Toolkits.SetResultAccessor<ItemRef<IAstSource>, ItemRef<IAstSource>, Task<IRepositoryItem>>(&GetRepositoryItemTask);
             return default;
         }
     }

@@ -306,11 +306,11 @@ public partial class CompositeItem : ConsumerContainer
         }
 
         #region Dto callbacks
-        internal static ref ItemRef<IAstSource> wf(ref ItemRef<IAstSource> itemRef) => ref itemRef;
-        internal static ref ItemRef<IAstSource> wg(ref ItemRef<IAstSource> itemRef, ref object a) => ref itemRef;
-        internal static Task<IAstSource> wh(ref ItemRef<IAstSource> itemRef, ref ConsumerContainer.EnumDto<ItemRef<IAstSource>, Task<IAstSource>> dto) => itemRef.GetItemAsync(dto.filterData.exceptionHandler, dto.filterData.cancellationToken);
-        internal static Task<IRepositoryItem> wi(ref ItemRef<IAstSource> itemRef, ref ConsumerContainer.EnumDto<ItemRef<IAstSource>, Task<IRepositoryItem>> dto) => wj(itemRef, dto.filterData.exceptionHandler, dto.filterData.cancellationToken);
-        internal static async Task<IRepositoryItem> wj(ItemRef<IAstSource> itemRef, ExceptionHandler exceptionHandler, CancellationToken cancellationToken) => await itemRef.GetItemAsync(exceptionHandler, cancellationToken).ConfigureAwait(false);
+        internal static ref ItemRef<IAstSource> GetTypedRef(ref ItemRef<IAstSource> itemRef) => ref itemRef;
+        internal static ref ItemRef<IAstSource> GetTypedRef(ref ItemRef<IAstSource> itemRef, ref object state) => ref itemRef;
+        internal static Task<IAstSource> GetSourceTask(ref ItemRef<IAstSource> itemRef, ref ConsumerContainer.EnumDto<ItemRef<IAstSource>, Task<IAstSource>> dto) => itemRef.GetItemAsync(dto.filterData.exceptionHandler, dto.filterData.cancellationToken);
+        internal static Task<IRepositoryItem> GetRepositoryItemTask(ref ItemRef<IAstSource> itemRef, ref ConsumerContainer.EnumDto<ItemRef<IAstSource>, Task<IRepositoryItem>> dto) => GetRepositoryItemAsync(itemRef, dto.filterData.exceptionHandler, dto.filterData.cancellationToken);
+        internal static async Task<IRepositoryItem> GetRepositoryItemAsync(ItemRef<IAstSource> itemRef, ExceptionHandler exceptionHandler, CancellationToken cancellationToken) => await itemRef.GetItemAsync(exceptionHandler, cancellationToken).ConfigureAwait(false);
         #endregion
     }
     #endregion
