@@ -222,7 +222,7 @@ namespace Zenletia.Common.Serialization
 			{
 			    hasher.Write(i.Key);
 			    if (stmp != null)
-			        hasher.Write(it(i.GetType().Assembly, stmp).Ticks);
+			        hasher.Write(GetLastWriteTime(i.GetType().Assembly, stmp).Ticks);
             }
 		}
 
@@ -230,7 +230,7 @@ namespace Zenletia.Common.Serialization
 		/// Caches each assembly's last write time so assemblies holding several serializers are
 		/// read from disk only once per stamp.
 		/// </summary>
-		internal static DateTime it(Assembly a, Dictionary<Assembly, DateTime> map)
+		internal static DateTime GetLastWriteTime(Assembly a, Dictionary<Assembly, DateTime> map)
 		{
 		    DateTime dt;
 		    if (map.TryGetValue(a, out dt))
