@@ -693,7 +693,7 @@ namespace Zenletia.Common.Store
                     ExceptionHandler exceptionHandler, CancellationToken cancellationToken
                     )
                 {
-                    var fixData2 = refProxy;
+                    var proxy = refProxy;
                     return LoadCoreAsync();
 
                     async Task LoadCoreAsync()
@@ -704,7 +704,7 @@ namespace Zenletia.Common.Store
                                 host = owner.host;
                             var version = await repo.GetItemVersionAsync(itemName, 0, host, 
                                 owner.sets[DecodeLocation(location, out var _, out var _)].SourceStore, exceptionHandler).ConfigureAwait(false);
-                            ItemRef.WriteAccessor(ref fixData2.GetRef(), version);
+                            ItemRef.WriteAccessor(ref proxy.GetRef(), version);
                             var key = version?.Key ?? default;
                             try
                             {

@@ -296,9 +296,9 @@ namespace Zenletia.Common.Store
           // Starts at 1: element 0 is taken to be the main item returned by Get.
           for (int i = 1, count = parts.Length; i < count; i++)
           {
-            IRepositoryItem w = parts[i];
-            if (w is IAsyncItem) throw new InvalidOperationException ("Item parts can't be asynchronous.");
-            repo.Store (default, w, versionFlags | ItemFlags.Part, ctx.store ?? ctx.loader.SourceStore, ctx.exceptionHandler, ctx.cancellationToken);
+            IRepositoryItem part = parts[i];
+            if (part is IAsyncItem) throw new InvalidOperationException ("Item parts can't be asynchronous.");
+            repo.Store (default, part, versionFlags | ItemFlags.Part, ctx.store ?? ctx.loader.SourceStore, ctx.exceptionHandler, ctx.cancellationToken);
           }
         }
         repo.storage.Store (this, ctx.exceptionHandler, ctx.cancellationToken);
@@ -325,9 +325,9 @@ namespace Zenletia.Common.Store
         {
           for (int i = 1, count = parts.Length; i < count; i++)
           {
-            IRepositoryItem w = parts[i];
-            if (w is IAsyncItem) throw new InvalidOperationException ("Item's subpart can't be asynchronous.");
-            await repo.StoreAsync (default, w, versionFlags | ItemFlags.Part, ctx.store ?? ctx.loader.SourceStore, out _, ctx.exceptionHandler, ctx.cancellationToken)
+            IRepositoryItem part = parts[i];
+            if (part is IAsyncItem) throw new InvalidOperationException ("Item's subpart can't be asynchronous.");
+            await repo.StoreAsync (default, part, versionFlags | ItemFlags.Part, ctx.store ?? ctx.loader.SourceStore, out _, ctx.exceptionHandler, ctx.cancellationToken)
               .ConfigureAwait (false);
           }
         }

@@ -227,9 +227,9 @@ public class Repository : IDisposable
 
     internal static unsafe bool InitNewPart(ItemVersion itemVersion, ItemEntry itemEntry, IRepositoryItem part)
     {
-        if (itemVersion.Init(part, out var cacheItem))
+        if (itemVersion.Init(part, out var completeInit))
         {
-            itemEntry.AddNewItem(itemVersion, ItemFlags.None, cacheItem);
+            itemEntry.AddNewItem(itemVersion, ItemFlags.None, completeInit);
             return true;
         }
         return false;
@@ -395,9 +395,9 @@ public class Repository : IDisposable
                 ?? GetOrCreateItemEntry(ref itemKey, ItemFlags.None);
             var itemVersion = byIdIndex.GetOrAdd(item.Id, itemVersionFactory);
             // When Init returns false, nothing is added or written, but the key is still returned.
-            if (itemVersion.Init(item, out var cacheItem))
+            if (itemVersion.Init(item, out var completeInit))
             {
-                itemEntry.AddNewItem(itemVersion, flags, cacheItem);
+                itemEntry.AddNewItem(itemVersion, flags, completeInit);
                 if (item is ICompositeRepositoryItem composite)
                 {
                     storage.StoreItems(
@@ -585,9 +585,9 @@ public class Repository : IDisposable
             var itemEntry = GetOrCreateItemEntry(item.GetItemName(), flags, itemStore, ref key)
                 ?? GetOrCreateItemEntry(ref key, ItemFlags.None);
             var itemVersion = byIdIndex.GetOrAdd(item.Id, itemVersionFactory);
-            if (itemVersion.Init(item, out var cacheItem))
+            if (itemVersion.Init(item, out var completeInit))
             {
-                itemEntry.AddNewItem(itemVersion, flags, cacheItem);
+                itemEntry.AddNewItem(itemVersion, flags, completeInit);
                 return item is ICompositeRepositoryItem composite
                     ? storage.StoreItemsAsync(
                         itemVersion,
@@ -629,12 +629,12 @@ public class Repository : IDisposable
             // Flags are inherited from the predecessor. The key is taken from it only when it is
             // indexed and no store was given; otherwise the key stays default and is built later
             // from the item name.
-            if (byIdIndex.TryGetValue(prevId, out var storage))
+            if (byIdIndex.TryGetValue(prevId, out var prevVersion))
             {
-                flags |= storage.Flags;
+                flags |= prevVersion.Flags;
                 if (itemStore == null)
                 {
-                    key = storage.ItemEntry.Key;
+                    key = prevVersion.ItemEntry.Key;
                     itemStore = key.Store;
                 }
             }

@@ -45,7 +45,7 @@ namespace Zenletia.Common.Store
         protected static readonly ArrayPool<byte> Pool = ArrayPool<byte>.Create(BufferSize, Config.GetValue<Storage>("BufferCount", DefaultBufferCount));
         protected static readonly bool UseAsyncIO = Config.GetValue<Storage>(nameof(UseAsyncIO), false);
 
-        protected Storage(CompositionContainer container, Dictionary<string, string> a)
+        protected Storage(CompositionContainer container, Dictionary<string, string> args)
         {
             serializer = new Serializer(container);
             // The repository is put into the context before InitContext subscribers run, so they
