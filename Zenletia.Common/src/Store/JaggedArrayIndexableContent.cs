@@ -60,7 +60,7 @@ namespace Zenletia.Common.Store
       data = new TEntry[length][];
       for (int i = 0, end = count; i < length; i++)
       {
-        TEntry[] items = data[i] = new TEntry[Math.Min (end, 128)];
+        TEntry[] items = data[i] = new TEntry[Math.Min (end, ConsumerContainer.Producer.Set.ChunkCapacity)];
         end -= items.Length;
         for (int j = 0; j < items.Length; j++)
           ctx.ReadAny (ref items[j]);
