@@ -118,11 +118,11 @@ namespace Zenletia.Matchine.Runtime
       foreach (var item in s)
       {
         T e = item;
-        int b = i;
-        i = b + 1;
+        int position = i;
+        i = position + 1;
         // Each element is yielded with its zero-based position as data; for [a, b] this gives
         // (2,-1), (a,0), (b,1).
-        yield return SchResult<TParam, T, int>(e, b);
+        yield return SchResult<TParam, T, int>(e, position);
       }
     }
 
@@ -171,9 +171,9 @@ namespace Zenletia.Matchine.Runtime
       foreach (char item in toSchematize)
       {
         char e = item;
-        int b = i;
-        i = b + 1;
-        yield return SchResult<TParam, char, int>(e, b);
+        int position = i;
+        i = position + 1;
+        yield return SchResult<TParam, char, int>(e, position);
       }
     }
   }

@@ -62,17 +62,17 @@ public struct HashBuffer
                 {
                     // flush is false, so the encoder can keep state between calls; the same
                     // encoder instance must not be shared across buffers.
-                    encoder.Convert(cp + cpos, clen, bp + pos, len, false, out cbsize, out cchsize, out done);
+                    encoder.Convert(cp + cpos, clen, bp + pos, len, false, out cchsize, out cbsize, out done);
                 }
-                pos += cchsize;
+                pos += cbsize;
 
                 if (done) break;
                 else
                 {
                     // Enlarge the buffer, and try again..
-                    cpos += cbsize;
-                    clen -= cbsize;
-                    var nsize = buffer.Length + clen + len - cchsize;
+                    cpos += cchsize;
+                    clen -= cchsize;
+                    var nsize = buffer.Length + clen + len - cbsize;
 
                     Array.Resize(ref buffer, nsize);
                     len = nsize - pos;
