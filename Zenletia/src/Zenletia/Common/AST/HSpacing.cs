@@ -41,8 +41,8 @@ namespace Zenletia.Common.AST
 				Get(i, out ushort indTb, out ushort spaces);
 				// An indTb above 32767 holds a tab count of indTb - 32767; otherwise it is a
 				// number of indent levels. For example, 32769 means 2 tabs and 3 means 3 indents.
-				if (indTb > 32767)
-					strGen.Append(tabChar, indTb - 32767);
+				if (indTb > HSpacingFactory.TAB_BASE)
+					strGen.Append(tabChar, indTb - HSpacingFactory.TAB_BASE);
 				else
 					strGen.Append(indentChar, indTb);
 				strGen.Append(spaceChar, spaces);
@@ -162,8 +162,8 @@ namespace Zenletia.Common.AST
 			int tabs = 0;
 			int indents = 0;
 			// indTb uses the same encoding as in GetText: values above 32767 are tab counts.
-			if (indTb > 32767)
-				tabs = indTb - 32767;
+			if (indTb > HSpacingFactory.TAB_BASE)
+				tabs = indTb - HSpacingFactory.TAB_BASE;
 			else
 				indents = indTb;
 			// Columns here are 0-based. Tabs move to a later multiple of colsPerTab; indents and
@@ -177,8 +177,8 @@ namespace Zenletia.Common.AST
 		/// </summary>
 		protected static void IndentTab(IHSpacingOutput output, ushort indTb)
 		{
-			if (indTb > 32767)
-				output.Tabs(indTb - 32767);
+			if (indTb > HSpacingFactory.TAB_BASE)
+				output.Tabs(indTb - HSpacingFactory.TAB_BASE);
 			else
 				output.Indent(indTb);
 		}
