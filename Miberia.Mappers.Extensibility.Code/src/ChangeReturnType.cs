@@ -19,10 +19,9 @@ namespace Miberia.Mappers.Extensibility.Code
             // The declared return type is mapped with the type rule inherited from
             // ReplaceClassUsage; only that type changes in the copied method.
             var rt = ExecuteType(method.Type, context);
-            var result  = CodeMapResult<CSMethod>.Transform(
+            return CodeMapResult<CSMethod>.Transform(
                 method.Copy(typeParam: rt.TransformedNode)
             );
-            return result;
         }
 
         public override Zenletia.Winph2UAP.XamlLoadResult<BaseCodeAction> Validate(BaseCodeAction obj)

@@ -63,13 +63,12 @@ namespace Miberia.XamlMappers
 
         private static IEnumerable<RenameElement> GetActionsFlatteningActionSequences(XamlElementMapper mapping)
         {
-            var actions = mapping.Maps
+            return mapping.Maps
                             .OfType<XamlMap>()
                             .Where(m => m.Kind == XamlMapKind.Element)
                             .Concat(mapping.Maps.OfType<XamlMap>().Where(m => m.Kind == XamlMapKind.TargetTypeReference))
                             .SelectMany(m => m.Action is ActionSequence ? ((ActionSequence)m.Action).Actions : new XamlElementMappingAction[] { (XamlElementMappingAction)m.Action })
                             .OfType<RenameElement>();
-            return actions;
         }
 
         private static string GetUnusedPrefix(XElement element)

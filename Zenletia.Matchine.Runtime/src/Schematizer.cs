@@ -117,12 +117,11 @@ namespace Zenletia.Matchine.Runtime
       var i = 0;
       foreach (var item in s)
       {
-        T e = item;
         int position = i;
         i = position + 1;
         // Each element is yielded with its zero-based position as data; for [a, b] this gives
         // (2,-1), (a,0), (b,1).
-        yield return SchResult<TParam, T, int>(e, position);
+        yield return SchResult<TParam, T, int>(item, position);
       }
     }
 
@@ -170,10 +169,9 @@ namespace Zenletia.Matchine.Runtime
       var i = 0;
       foreach (char item in toSchematize)
       {
-        char e = item;
         int position = i;
         i = position + 1;
-        yield return SchResult<TParam, char, int>(e, position);
+        yield return SchResult<TParam, char, int>(item, position);
       }
     }
   }

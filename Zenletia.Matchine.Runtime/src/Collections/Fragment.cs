@@ -95,8 +95,7 @@ namespace Zenletia.Matchine.Runtime.Collections
 				// with an open end it is what has been loaded so far.
 				int start, end;
 				int datacount = matchingData.GetCount(start = startIndex);
-                int count = datacount == 0 || (end = endIndex) == Int32.MaxValue ? datacount : end - start;
-				return count;
+                return datacount == 0 || (end = endIndex) == Int32.MaxValue ? datacount : end - start;
 			}
 		}
 		/// <summary>
