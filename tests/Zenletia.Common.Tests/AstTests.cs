@@ -155,6 +155,11 @@ public class AstTests
         Assert.Equal("a , b", Text(abc.Map(x => x.Text == "c" ? null : x)));
         Assert.Equal("a , b , c", Text(new[] { Id("a"), Id("b"), Id("c") }.ToSeq(new[] { Id(","), Id(",") })));
         Assert.Equal("a ; b", Text(new[] { "a", "b" }.ToSeq(Id(";"), 0, (_, t) => Id(t))));
+
+        // A slot filled from a separated sequence carries the kind the sequence reports.
+        var slot = new Slot();
+        abc.Fill(ref slot);
+        Assert.Equal(SlotKind.Sequence2, slot.Kind);
     }
 
     [Fact]

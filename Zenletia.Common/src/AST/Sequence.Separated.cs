@@ -940,7 +940,7 @@ namespace Zenletia.Common.AST
 
         #region ISlotProvider
         public int Fill(ref Slot slot) => slot.Fill(this, Count + SeparatorCount, EmptyAtom, 
-            (SlotKind)((byte)SlotKind.Sequence1 | (byte)SlotKind.Node));
+            (SlotKind)((byte)SlotKind.Sequence2 | (byte)SlotKind.Node));
 
         protected virtual EmptyAtom EmptyAtom => null;
         #endregion // ISlotProvider
