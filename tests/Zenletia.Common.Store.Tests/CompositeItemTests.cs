@@ -30,7 +30,23 @@ public sealed class CompositeItemTests : IDisposable
             var whole = (CompositeItem)repo.RetrieveStored("whole");
             var parts = await Task.WhenAll(whole.ListParts());
             Assert.Equal(["p1", "p2"], parts.Select(p => p.GetItemName()));
+            Assert.Equal(2, whole.GetCount(out _));
         }
+    }
+
+    [Fact]
+    public async Task ABuilderFromACompositeStartsFromItsParts()
+    {
+        using var repo = Open();
+        var builder = new CompositeItem.Builder("whole", repo);
+        var p1 = await builder.AddPartAsync(new PartSource("p1"));
+        await builder.AddPartAsync(new PartSource("p2"));
+        await repo.StoreAsync(await builder.BuildAsync());
+        var edit = new CompositeItem.Builder((CompositeItem)repo.RetrieveStored("whole"), repo);
+        await edit.AddPartAsync(new PartSource("p3"));
+        edit.RemovePart(p1);
+        var parts = await Task.WhenAll(((CompositeItem)await edit.BuildAsync()).ListParts());
+        Assert.Equal(["p2", "p3"], parts.Select(p => p.GetItemName()));
     }
 
     [Fact]

@@ -56,6 +56,17 @@ public sealed class RepositoryTests : IDisposable
     }
 
     [Fact]
+    public void ItemCastsAreCheckedAgainAfterAFailedCast()
+    {
+        var caster = new Zenletia.Common.Tools.Caster();
+        Assert.Throws<InvalidCastException>(() => caster.Cast<string>(42));
+        Assert.Throws<InvalidCastException>(() => caster.Cast<string>(42));
+        var safe = new Zenletia.Common.Tools.Caster();
+        Assert.Throws<InvalidCastException>(() => safe.SafeCast<string>(42));
+        Assert.Throws<InvalidCastException>(() => safe.Cast<string>(42));
+    }
+
+    [Fact]
     public async Task AsyncStoreAndRetrieveGoThroughStorage()
     {
         var path = Path.Combine(folder, "note.txt");

@@ -179,6 +179,7 @@ public partial class CompositeItem : ConsumerContainer
                 await origin.CompleteAsync(exceptionHandler, cancellationToken).ConfigureAwait(false);
                 var parts = (origin.GetContent() as Content).parts;
                 builder = new(parts.Length);
+                builder.AddRange(parts);
                 // Each original part's id maps to its index in the builder, so later operations
                 // can find the slot by id; a duplicate id would make Dictionary.Add throw.
                 for (; i < parts.Length; ) map.Add(parts[i].Id, i++);

@@ -144,7 +144,7 @@ namespace Zenletia.Common.Store
             }
 
             // MoveToImmutable only when count equals capacity, since it throws otherwise.
-            return new CompositeItem(this.name, this.Origin.Encoding,
+            return new CompositeItem(this.name, this.Origin?.Encoding,
                 builder.Capacity == builder.Count ? builder.MoveToImmutable() : builder.ToImmutable());
         }
 

@@ -485,7 +485,7 @@ namespace Zenletia.Common.Store
                         {
                             var rel = next - 1;
                             ref var z = ref enums[rel];
-                            z.setIdx = rel;
+                            z.setIdx = relation.GetIndex(owner.owner.Relations);
                             z.cd.itemIndex = -1;
                             z.cd.relation = relation;
                         } while (moveNext(relations, out relation, ref next, out var _));
@@ -499,7 +499,7 @@ namespace Zenletia.Common.Store
                             var rel = next - 1;
                             items.Add(default);
                             ref var z = ref items.GetRef(rel);
-                            z.Item2 = rel;
+                            z.Item2 = relation.GetIndex(owner.owner.Relations);
                             z.Item1.itemIndex = -1;
                             z.Item1.relation = relation;
                         } while (moveNext(relations, out relation, ref next, out var _));
@@ -517,8 +517,14 @@ namespace Zenletia.Common.Store
                     var startIdx = enumIndex;
                     if (enums == null)
                         return false;
+                    var storedCount = 0;
                     do
                     {
+                        // The producer's count of stored items is read as each cycle starts, so a
+                        // cycle that finds nothing waits only while nothing at all has been stored
+                        // since, whether or not every relation is enumerated.
+                        if (enumIndex == startIdx)
+                            storedCount = Volatile.Read(ref owner.globalCount);
                         ref var s = ref enums[enumIndex];
                         // Either a next item exists in the current chunk, or GetNextChunk moves
                         // this set forward. A rejected item stays consumed.
@@ -534,7 +540,7 @@ namespace Zenletia.Common.Store
                         if (++enumIndex == enums.Length)
                             enumIndex = 0;
 
-                    } while (enumIndex != startIdx || owner.WaitForItems(traversedCount, ref lck));
+                    } while (enumIndex != startIdx || owner.WaitForItems(storedCount, ref lck));
 
                     currIdx = -1;
 
@@ -1261,8 +1267,8 @@ namespace Zenletia.Common.Store
                 try
                 {
                     Monitor.Enter(sets, ref entered);
-                    // globalCount still equal to the caller's traversed count means no new item
-                    // has been stored since the caller last looked.
+                    // globalCount still equal to the count the caller saw means no new item has
+                    // been stored since the caller last looked.
                     if (globalCount == count)
                     {
                         if (isComplete)
@@ -1574,7 +1580,7 @@ namespace Zenletia.Common.Store
         }
 
         public override int GetCount(out bool isComplete) =>
-            GetCount(ChildContainerRelations, out isComplete);
+            GetCount(ChildItemRelations, out isComplete);
 
         public override int GetCount(ImmutableArray<ContainerItem.Relation> relations, out bool isComplete)
         {

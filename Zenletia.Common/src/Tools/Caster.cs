@@ -20,19 +20,21 @@ namespace Zenletia.Common.Tools
 			if (tc == latestTypeCode)
 				return Unsafe.As<T>(obj);
 
-			// The type code is recorded before the checked cast runs, so if the cast throws, the
-			// code is still updated.
+			// The type code is recorded only after the checked cast succeeds, so a cast that
+			// throws leaves the next call on the checked path.
+			var result = (T)obj;
 			latestTypeCode = tc;
-			return (T)obj;
+			return result;
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public T SafeCast<T>(object obj)
 		{
-			// This always performs a checked cast, and it primes the struct so that the next
-			// Cast<T> call for this T takes the unchecked path.
+			// This always performs a checked cast, and once it succeeds it primes the struct so
+			// that the next Cast<T> call for this T takes the unchecked path.
+			var result = (T)obj;
 			latestTypeCode = Codes<T>.TypeCode;
-			return (T)obj;
+			return result;
 		}
 
 		static class Codes<T>
