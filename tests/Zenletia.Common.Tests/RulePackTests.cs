@@ -78,6 +78,43 @@ public class RulePackTests
     }
 
     [Export("mini", typeof(IExtensibleAstDelegate))]
+    public sealed class RenameHToA : ReplaceAstDelegate<Ident, Ident, ReplaceContext>
+    {
+        public override int Priority => 2;
+        protected override bool IsApplicable(Ident node, ReplaceContext context) => node.Text == "h";
+        protected override bool Replace(Ident node, ReplaceContext ctx, out Ident result)
+        {
+            result = Id("a2");
+            return true;
+        }
+    }
+
+    [Export("mini", typeof(IExtensibleAstDelegate))]
+    public sealed class RenameHToB : ReplaceAstDelegate<Ident, Ident, ReplaceContext>
+    {
+        public override int Priority => 1;
+        protected override bool IsApplicable(Ident node, ReplaceContext context) => node.Text == "h";
+        protected override bool Replace(Ident node, ReplaceContext ctx, out Ident result)
+        {
+            result = Id("b1");
+            return true;
+        }
+    }
+
+    [Export("mini", typeof(IExtensibleAstDelegate))]
+    public sealed class KeyedRenameX : ReplaceAstDelegate<Ident, Ident, ReplaceContext>
+    {
+        public override int Priority => 3;
+        protected override object SelectionKey => "x";
+        protected override bool IsApplicable(Ident node, ReplaceContext context) => node.Text == "x";
+        protected override bool Replace(Ident node, ReplaceContext ctx, out Ident result)
+        {
+            result = Id("c3");
+            return true;
+        }
+    }
+
+    [Export("mini", typeof(IExtensibleAstDelegate))]
     public sealed class UpperCalls : PostfixTransformAstDelegate<Call, PostfixTransformContext>
     {
         public override int Priority => 0;
@@ -180,6 +217,18 @@ public class RulePackTests
         var replaced = new ReplaceContext(null);
         Assert.True(Visitors(typeof(RenameH), typeof(RenameHToY)).GetReplacer<ReplaceContext>("mini").Execute(new MiniSourceBuilder(Sample()).ToSource(), replaced, true));
         Assert.Equal("f a g b z c k", Atoms(replaced.CurrentItem.SourceBuilder.Root));
+    }
+
+    [Fact]
+    public void A_keyed_rule_of_higher_priority_keeps_the_other_two_in_their_order()
+    {
+        var replaced = new ReplaceContext(null);
+        Assert.True(Visitors(typeof(RenameHToA), typeof(RenameHToB), typeof(KeyedRenameX)).GetReplacer<ReplaceContext>("mini").Execute(new MiniSourceBuilder(Sample()).ToSource(), replaced, true));
+        Assert.Equal("f a g b a2 c k", Atoms(replaced.CurrentItem.SourceBuilder.Root));
+
+        // A keyed selector composed without mutation stays keyed.
+        var keyed = new SelectorOfNWithKeyDelegate<ReplaceContext>([new RenameHToA(), new KeyedRenameX(), null, null, null, null], 2);
+        Assert.IsType<SelectorOfNWithKeyDelegate<ReplaceContext>>(keyed.Compose(new RenameHToB(), false));
     }
 
     [Fact]

@@ -39,10 +39,10 @@ namespace Zenletia.Common.Tools.Composition
             IApplicableAstDelegate<TContext> c)
         {
             // Orders the three parts by priority, highest first, since Select tries a, b, c in
-            // that order. With priorities a=1, b=3, c=5 this gives (c, b, a); only c is moved, so
-            // a and b keep their relative order otherwise.
+            // that order. With priorities a=3, b=1, c=5 this gives (c, a, b); only c is moved, so
+            // a and b keep their relative order.
             return c.Priority > a.Priority
-                ? new(c, b, a)
+                ? new(c, a, b)
                 : c.Priority > b.Priority
                     ? new(a, c, b)
                     : new(a, b, c);
@@ -337,14 +337,14 @@ namespace Zenletia.Common.Tools.Composition
             }
 
             // Reusing this instance is allowed only when the caller permits mutation; otherwise a
-            // new selector shares no array changes with this one.
+            // new selector of the same keyedness shares no array changes with this one.
             if (mayMutate)
             {
                 parts = parts2;
                 count = count2;
                 return this;
             }
-            return new SelectorOfNDelegate<TContext>(parts2, count2);
+            return isKeyed ? new SelectorOfNWithKeyDelegate<TContext>(parts2, count2) : new SelectorOfNDelegate<TContext>(parts2, count2);
         }
 
         public override ISelectableAstDelegate<TContext> Compose(IComposedDelegate<IApplicableAstDelegate<TContext>> composed, bool mayMutate)
