@@ -27,6 +27,17 @@ public class MatchingTests
         var all = FirstRestLast().MultiMatch(0, Sequence.Create<Atom>(Id("a"), Id("c"), Id("c")), MatchResult.EmptySuccess, null).ToList();
         Assert.Single(all);
         Assert.Equal(new[] { "c" }, ((IEnumerable<Atom>)all[0]["rest"]).Select(a => a.Text));
+
+        // A matcher that reports no match as null fails the sequence.
+        var calls = new SingleCompoundAndContinuationMatcher(new CallMatcher(), new EmptySeqMatcher<ICompound>());
+        Assert.False(calls.Match(0, Sequence.Create<ICompound>(new Block())).Success);
+    }
+
+    private sealed class CallMatcher : BaseTypeMatcher
+    {
+        public override IMatchResult Match(ICompound c) => c is Call ? new MatchResult(true) : null;
+
+        public override void GenerateMatchinePattern(StringBuilder builder) => builder.Append("call");
     }
 
     [Fact]

@@ -222,9 +222,9 @@ namespace Zenletia.Common.Tools.Matching
             // Running past the end fails instead of matching nothing.
             if (sequence.Count > index)
             {
-                var matchRes = innerMatcher.MatchCompound(sequence[index]);
-                // The rest is evaluated even if the head failed; Combine then folds in the
-                // failure.
+                var matchRes = innerMatcher.MatchCompound(sequence[index]) ?? MatchResult.Fail;
+                // A matcher reports no match as null, which counts as a failed head. The rest is
+                // evaluated even if the head failed; Combine then folds in the failure.
                 var restRes = restMatcher.Match(index + 1, sequence);
                 matchRes = matchRes.Combine(restRes);
                 return matchRes;
@@ -301,7 +301,7 @@ namespace Zenletia.Common.Tools.Matching
         {
             if (sequence.Count > index)
             {
-                var matchRes = innerMatcher.MatchAtom(sequence[index]);
+                var matchRes = innerMatcher.MatchAtom(sequence[index]) ?? MatchResult.Fail;
                 var restRes = restMatcher.Match(index + 1, sequence);
                 matchRes = matchRes.Combine(restRes);
                 return matchRes;
@@ -379,7 +379,7 @@ namespace Zenletia.Common.Tools.Matching
                 var ast = sequence[index];
                 // A non-compound that is not an Atom becomes null through the cast and is passed
                 // on as null.
-                var matchRes = ast.Kind == AstKind.Compound ? innerMatcher.MatchCompound(ast as ICompound) : innerMatcher.MatchAtom(ast as Atom);
+                var matchRes = (ast.Kind == AstKind.Compound ? innerMatcher.MatchCompound(ast as ICompound) : innerMatcher.MatchAtom(ast as Atom)) ?? MatchResult.Fail;
                 var restRes = restMatcher.Match(index + 1, sequence);
                 matchRes = matchRes.Combine(restRes);
                 return matchRes;
