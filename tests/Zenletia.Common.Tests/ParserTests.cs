@@ -111,6 +111,14 @@ public class ParserTests
     public void SelectorPicksTheMethodByTokenKinds(int[] kinds, string method)
         => Assert.Equal(method, Rules.Selector.Parse(new Rules(), kinds.Select(k => new Token { kind = k }).ToArray().ToFragment()));
 
+    [Fact]
+    public void StartSetWithADefaultSetAddedMatchesEveryToken()
+    {
+        var builder = new StartSet.Builder { 1 };
+        builder.Add(default(StartSet));
+        Assert.True(((StartSet)builder).IsEmpty);
+    }
+
     private sealed class Rules
     {
         public static readonly ParseSelector<Rules, string> Selector = new ParseSelectorFactory<Rules, string>("Default")

@@ -90,6 +90,7 @@ namespace Zenletia.Common.Tools.Parser
             static IEnumerator emptyEnumerator;
 
             ImmutableDictionary<int, ImmutableArray<SetData>>.Builder builder;
+            bool matchesAll;
             internal Builder(ImmutableDictionary<int, ImmutableArray<SetData>>.Builder builder) => this.builder = builder;
 
             ImmutableDictionary<int, ImmutableArray<SetData>>.Builder GetBuilder() => builder
@@ -111,8 +112,10 @@ namespace Zenletia.Common.Tools.Parser
 
             public void Add(StartSet set)
             {
-                // Adding to an empty builder copies the whole set, choices and all.
-                if (builder == null) builder = set.set.ToBuilder();
+                // A default set matches every token, so the built set does too, as with operator
+                // +. Adding to an empty builder copies the whole set, choices and all.
+                if (set.set == null) matchesAll = true;
+                else if (builder == null) builder = set.set.ToBuilder();
                 else
                 {
                     var localBuilder = GetBuilder();
@@ -136,7 +139,7 @@ namespace Zenletia.Common.Tools.Parser
             IEnumerator IEnumerable.GetEnumerator() => emptyEnumerator ?? (emptyEnumerator = ImmutableDictionary<int, ImmutableArray<SetData>>.Empty.GetEnumerator());
 
             public static implicit operator StartSet(Builder builder)
-                => new StartSet(builder.GetBuilder().ToImmutable());
+                => builder.matchesAll ? default : new StartSet(builder.GetBuilder().ToImmutable());
         }
 
 
