@@ -397,13 +397,13 @@ namespace Zenletia.Matchine.Runtime
         }
 
 		/// <summary>
-		/// An empty cursor takes a fresh cursor from the slice. Otherwise the existing cursor is
-		/// only reset, and the slice argument is not read at all in that case.
+		/// A cursor already over the slice's data from the slice's start is only reset; any other
+		/// cursor, empty or over earlier data, is replaced by a fresh cursor from the slice.
 		/// </summary>
 		[EditorBrowsable(EditorBrowsableState.Never)]
 		internal static bool AllocFromSlice<T>(Slice<T> slice, ref TopCursor<T> cursor)
         {
-			if (cursor.IsNull)
+			if (cursor.IsNull || !ReferenceEquals(cursor.MatchingData, slice.MatchingData) || cursor.RootIndex - cursor.Index != slice.StartIndex)
 				cursor = slice.GetCursor();
 			else
 				cursor.Init();

@@ -38,6 +38,47 @@ public class MatchineCursorTests
         Assert.False(cr.c.MoveNext());
     }
 
+    [Fact]
+    public void SliceAndEnumeratorCursorsAreReusedForANewSource()
+    {
+        var slices = new Slice<int>[2];
+        var arrays = new[] { new[] { 1, 2 }, new[] { 7, 8 } };
+        for (int i = 0; i < 2; i++)
+        {
+            var ca = default(CursorForArray<int>);
+            arrays[i].MλAlloc(ref ca);
+            ca.c.MoveNext(); ca.c.MoveNext();
+            ca.c.CreateSlice(0, ref slices[i]);
+        }
+        var ce = default(CursorForEnum<int>);
+        ((IList<int>)slices[0]).MλAlloc(ref ce);
+        ce.c.MoveNext();
+        ((IList<int>)slices[1]).MλAlloc(ref ce);
+        Assert.True(ce.c.MoveNext());
+        Assert.Equal(7, ce.c.Value);
+
+        var cl = default(CursorForList<int>);
+        System.Collections.Immutable.ImmutableArray.Create(4, 5).MλAlloc<System.Collections.Immutable.ImmutableArray<int>, int>(ref cl);
+        slices[1].MλAlloc(ref cl);
+        Assert.True(cl.c.MoveNext());
+        Assert.Equal(7, cl.c.Value);
+
+        // Lazy sources, generic and not, each read in part before another one.
+        var cg = default(CursorForEnum<int>);
+        Lazy(2).MλAlloc(ref cg);
+        cg.c.MoveNext();
+        new Stack<int>(new[] { 9 }).MλAlloc(ref cg);
+        Assert.True(cg.c.MoveNext());
+        Assert.Equal(9, cg.c.Value);
+        var co = default(CursorForOldEnum);
+        ((System.Collections.IEnumerable)Lazy(2)).MλAlloc(ref co);
+        co.c.MoveNext();
+        ((System.Collections.IEnumerable)new Stack<int>(new[] { 9 })).MλAlloc(ref co);
+        Assert.True(co.c.MoveNext());
+        Assert.Equal(9, co.c.Value);
+        Assert.False(co.c.MoveNext());
+    }
+
     // Consumes two items in a child cursor, one of them through a grandchild fragment synced back.
     static void TakeTwo(in Fragment<char> f)
     {

@@ -20,10 +20,10 @@ public readonly struct Slice<T> : IList<T>, IReadOnlyList<T>, ICollection, IEqua
 {
     [EditorBrowsable(EditorBrowsableState.Never)]
     public bool MλAlloc(ref CursorForList<T> en) {
-        // Reuses the caller's cursor when one already exists, resetting it instead of allocating a
-        // new one; the result is always true.
-        if(en.c.IsNull) en.c = new TopCursor<T>(new StructEnumMatchingData<T, Slice<T>>(this));
-        else en.c.Init();
+        // Reuses the caller's cursor when it already holds slice data, reinitialising it with this
+        // slice instead of allocating a new one; the result is always true.
+        if(en.c.MatchingData is not StructEnumMatchingData<T, Slice<T>> md) en.c = new TopCursor<T>(new StructEnumMatchingData<T, Slice<T>>(this));
+        else { md.Init(this); en.c.Init(); }
         return true;
     }
 

@@ -307,14 +307,11 @@ namespace Zenletia.Matchine.Runtime.MatchingData
 
     internal void Init(IEnumerable<T> collection)
     {
-      // Re-initialising keeps the current enumerator only while it is unused from the start;
-      // otherwise a fresh one begins at offset 0.
-      if (arrayOffset != 0 || enumerator == null)
-      {
-        enumerator = collection.GetEnumerator();
-        arrayOffset = 0;
-        length = 0;
-      }
+      // Re-initialising always starts a fresh enumerator of the given collection at offset 0, so
+      // nothing read from an earlier collection is returned for this one.
+      enumerator = collection.GetEnumerator();
+      arrayOffset = 0;
+      length = 0;
 
       Init();
     }
@@ -334,12 +331,9 @@ namespace Zenletia.Matchine.Runtime.MatchingData
     {
       source = collection;
 
-      if (arrayOffset != 0 || enumerator == null)
-      {
-        enumerator = collection.GetEnumerator();
-        arrayOffset = 0;
-        length = 0;
-      }
+      enumerator = collection.GetEnumerator();
+      arrayOffset = 0;
+      length = 0;
 
       Init();
     }
@@ -377,12 +371,9 @@ namespace Zenletia.Matchine.Runtime.MatchingData
 
     internal void Init(TStruct collection)
     {
-      if (arrayOffset != 0 || enumerator == null)
-      {
-        enumerator = collection.GetEnumerator();
-        arrayOffset = 0;
-        length = 0;
-      }
+      enumerator = collection.GetEnumerator();
+      arrayOffset = 0;
+      length = 0;
 
       Init();
     }
@@ -403,12 +394,9 @@ namespace Zenletia.Matchine.Runtime.MatchingData
     {
       source = collection;
 
-      if (arrayOffset != 0 || enumerator == null)
-      {
-        enumerator = collection.GetEnumerator();
-        arrayOffset = 0;
-        length = 0;
-      }
+      enumerator = collection.GetEnumerator();
+      arrayOffset = 0;
+      length = 0;
 
       Init();
     }
@@ -441,12 +429,9 @@ namespace Zenletia.Matchine.Runtime.MatchingData
 
     internal void Init(TStruct collection)
     {
-      if (arrayOffset != 0 || enumerator == null)
-      {
-        enumerator = new LegacyEnumeratorWrapper(collection.GetEnumerator());
-        arrayOffset = 0;
-        length = 0;
-      }
+      enumerator = new LegacyEnumeratorWrapper(collection.GetEnumerator());
+      arrayOffset = 0;
+      length = 0;
 
       Init();
     }
@@ -462,12 +447,9 @@ namespace Zenletia.Matchine.Runtime.MatchingData
 
     internal void Init(System.Collections.IEnumerable collection)
     {
-      if (arrayOffset != 0 || enumerator == null)
-      {
-        enumerator = new LegacyEnumeratorWrapper(collection.GetEnumerator());
-        // Unlike the sibling Init methods this one leaves length as it is.
-        arrayOffset = 0;
-      }
+      enumerator = new LegacyEnumeratorWrapper(collection.GetEnumerator());
+      arrayOffset = 0;
+      length = 0;
 
       Init();
     }
