@@ -12,6 +12,7 @@ public class HSpacingTests
         var spacing = HSpacing.Create(Space1, Tab, Space1);
         Assert.Equal(5, spacing.GetWidth(4, 4));
         Assert.Equal("∙→∙", spacing.ToString());
+        Assert.Equal("→∙→∙", HSpacing.Create(Space1, Tab, Space1, Tab, Space1).RemovePreffix(HSpacing.Create(Space1)).ToString());
     }
 
     [Theory]

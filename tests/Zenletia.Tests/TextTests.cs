@@ -13,6 +13,8 @@ public class TextTests
     [InlineData(true, true, "\n", "a\nbcdefghi", true, 1, 1, 1)]
     [InlineData(true, false, "\n", "a\r\nb", true, 3, 1, 2)]
     [InlineData(true, false, "\n", "ab\rc", false, 0, -1, -1)]
+    [InlineData(true, true, "", "a\nb\r\nc", false, 0, 3, 2)]
+    [InlineData(true, true, "", "a\r\nb\nc", true, 5, 1, 2)]
     public void EolFinderFindsBreaks(bool crLf, bool lfCr, string chars, string target, bool backwards, int start,
         int index, int width)
     {
@@ -47,6 +49,13 @@ public class TextTests
         Assert.Equal(text, Uf8.DecodeString(stream));
         Assert.Equal("€" + text, Uf8.DecodeString(stream));
     }
+
+    // An invalid lead byte, and a lead byte followed by a byte that does not continue it.
+    [Theory]
+    [InlineData(new byte[] { 1, 0xFF })]
+    [InlineData(new byte[] { 2, 0xC3, 0x41 })]
+    public void Uf8RejectsBytesThatAreNotUtf8(byte[] input)
+        => Assert.Throws<FormatException>(() => Uf8.DecodeString(new MemoryStream(input)));
 
     [Fact]
     public void EncodingDetectorLeavesUtf8ToTheCallerOffWindows()

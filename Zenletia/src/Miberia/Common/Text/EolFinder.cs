@@ -146,11 +146,12 @@ namespace Miberia.Common.Text
 
         /// <summary>
         /// Turns a raw hit into a line break. A CR or LF followed by its pair partner inside the
-        /// range has width 2. A lone CR or LF that is searched only for pairing is treated as no
-        /// match. Other chars always have width 1.
+        /// range has width 2. A lone CR or LF that is searched only for pairing is skipped, and the
+        /// search goes on after it. Other chars always have width 1.
         /// </summary>
         private unsafe int GetMatchIndex(char* target, int idx, int end, out int width)
         {
+        Match:
             // Returns -1 in both outputs when there is no match.
             if (idx < 0) return width = -1;
             width = 1;
@@ -158,25 +159,31 @@ namespace Miberia.Common.Text
             {
                 if (matchCrLf && end - idx >= 1 && target[idx + 1] == '\n')
                     width = 2;
-                else if (!matchCr) return width = -1;
+                else if (!matchCr) goto Next;
             }
             else if (target[idx] == '\n')
             {
                 if (matchLfCr && end - idx >= 1 && target[idx + 1] == '\r')
                     width = 2;
-                else if (!matchLf) return width = -1;
+                else if (!matchLf) goto Next;
             }
 
             return idx;
+        Next:
+            var next = Searcher.Search(target + idx + 1, end - idx);
+            idx = next < 0 ? next : idx + 1 + next;
+            goto Match;
         }
 
         /// <summary>
         /// Scanning backwards lands on the second char of a pair. When the char before it is the
         /// partner and lies at or after start, the result moves back by one so it points at the
-        /// first char of the pair.
+        /// first char of the pair. A lone CR or LF that is searched only for pairing is skipped, and
+        /// the search goes on before it.
         /// </summary>
         private unsafe int GetMatchIndexBackwards(char* target, int idx, int start, out int width)
         {
+        Match:
             if (idx < 0) return width = -1;
 
             width = 1;
@@ -189,7 +196,7 @@ namespace Miberia.Common.Text
                     idx--;
                     width = 2;
                 }
-                else if (!matchCr) return width = -1;
+                else if (!matchCr) goto Next;
             }
             else if (target[idx] == '\n')
             {
@@ -198,9 +205,12 @@ namespace Miberia.Common.Text
                     idx--;
                     width = 2;
                 }
-                else if (!matchLf) return width = -1;
+                else if (!matchLf) goto Next;
             }
             return idx;
+        Next:
+            idx = Searcher.SearchBackwards(target + idx - 1, idx - 1);
+            goto Match;
         }
     }
 

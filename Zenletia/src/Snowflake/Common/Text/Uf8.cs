@@ -232,11 +232,12 @@ Start:
                 {
                     var r = Decode(ptr, ref ctx);
 
-                    // A negative result means the sequence is cut off at the end of the chunk, so
-                    // its leading bytes are kept for the next read.
-                    if (r < 0 && -r <= 6 && ctx.seq == 1)
+                    // A negative result with one byte seen means the sequence is cut off at the
+                    // end of the chunk, so its leading bytes are kept for the next read; any other
+                    // negative result is an invalid lead or continuation byte.
+                    if (r < 0)
                     {
-                        if(ctx.seq == 1)
+                        if(-r <= 6 && ctx.seq == 1)
                         {
                             Array.Copy(buffer, ptr - bf, buffer, 0, ctx.sourceBytesLen);
                             goto Start;

@@ -130,7 +130,7 @@ namespace Zenletia.Common.AST
 			{
 				return this;
 			}
-			else if (++i < count)
+			else if (i < count)
 			{
 				var newLen = count - i;
 				var tbs = new ushort[newLen];
